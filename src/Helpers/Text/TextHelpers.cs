@@ -1,0 +1,29 @@
+using System;
+
+namespace AlvoZo.Helpers.Text
+{
+    public static class TextHelpers
+    {
+        /// <summary>
+        /// インデックスからアルファベットの文字列を生成します。
+        /// 0=A,1=B,2=C...,25=Z,26=AA
+        /// </summary>
+        /// <param name="index"></param>
+        /// <returns></returns>
+        public static string GenerateAlphabetLabel(int index)
+        {
+            // Bijective base 26: 0→A, 25→Z, 26→AA, 701→ZZ, 702→AAA. Negative input returns an
+            // empty string.
+            int l = index;
+            string sl = string.Empty;
+            while (l >= 0)
+            {
+                int n = l % 26;
+                sl = Convert.ToChar(65 + n).ToString() + sl;
+                l = (l / 26) - 1;
+                if (l == -1) break;
+            }
+            return sl;
+        }
+    }
+}
