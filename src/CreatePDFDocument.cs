@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PdfSharp.Fonts;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.DocumentObjectModel.Shapes.Charts;
-using MigraDoc.Rendering;
+using PdfSharpCore.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel.Shapes.Charts;
+using MigraDocCore.Rendering;
 using System.IO;
 using Rhino;
 
@@ -438,6 +438,8 @@ public class JapaneseFontResolver : IFontResolver
     /// Loaded once per process by the static constructor and shared by every resolver instance.
     /// </summary>
     private static readonly byte[] FontDataBold;
+
+    public string DefaultFontName => "NotoSansJP";
 
     /// <summary>
     /// If the regular resource is missing, this returns before loading bold too, so both arrays
