@@ -424,10 +424,10 @@ public class CostTable : Form
             Rows =
             {
                 new TableRow(
-                    new[] { totalValue, _totalValueWithoutTax, taxValue }
+                    new TableCell[] { totalValue, _totalValueWithoutTax, taxValue }
                 ),
                 new TableRow(
-                    new[] { tax, _totalValueWithTax, totalWithTax }
+                    new TableCell[] { tax, _totalValueWithTax, totalWithTax }
                 )
             },
             Spacing = new Size(5, 5),
@@ -446,7 +446,7 @@ public class CostTable : Form
             Rows =
             {
                 new TableRow(
-                    new[] { _errorLabel }
+                    new TableCell[] { _errorLabel }
                 ),
             },
             Spacing = new Size(5, 5),
@@ -458,10 +458,10 @@ public class CostTable : Form
             Rows =
             {
                 new TableRow(
-                    new[] { ankenText, _ankenText }
+                    new TableCell[] { ankenText, _ankenText }
                 ),
                 new TableRow(
-                    new[] { ankenNumberText, _ankenNumberText }
+                    new TableCell[] { ankenNumberText, _ankenNumberText }
                 ),
             },
             Spacing = new Size(5, 5),
@@ -473,10 +473,10 @@ public class CostTable : Form
             Rows =
             {
                new TableRow(
-                new[] { ErrorTable }
+                new TableCell[] { ErrorTable }
                 ),
                  new TableRow(
-                new[] {  totalValueTable, ankenTable }
+                new TableCell[] {  totalValueTable, ankenTable }
                 ),   
 
             }
@@ -494,13 +494,13 @@ public class CostTable : Form
             Rows =
             {
                 new TableRow(
-                    new[] { originalTotal_label, _originalTotal }
+                    new TableCell[] { originalTotal_label, _originalTotal }
                 ),
                 new TableRow(
-                    new[] { totalProfit_label, _totalProfit }
+                    new TableCell[] { totalProfit_label, _totalProfit }
                 ),
                 new TableRow(
-                    new[] { profitRate_label, _profitRate }
+                    new TableCell[] { profitRate_label, _profitRate }
                 )
             }
         };
@@ -542,20 +542,20 @@ public class CostTable : Form
             Rows =
             {
                 // 行1 件名のキーバリュー
-                new TableRow(new[] { leftTable }),
-                new TableRow(new[] { new Panel { Padding = new Padding(5) } }),
+                new TableRow(new TableCell[] { leftTable }),
+                new TableRow(new TableCell[] { new Panel { Padding = new Padding(5) } }),
                 // 行2 table
                 new TableRow(
-                    new[] {_gridView}
+                    new TableCell[] {_gridView}
                 ),
                 // 行3 
-                new TableRow( new[] { new Panel { Padding = new Padding(5) } }),
+                new TableRow( new TableCell[] { new Panel { Padding = new Padding(5) } }),
                 new TableRow(
-                    new[] { profitTable }
+                    new TableCell[] { profitTable }
                 ),
-                new TableRow( new[] { new Panel { Padding = new Padding(5) } }),
+                new TableRow( new TableCell[] { new Panel { Padding = new Padding(5) } }),
                 // 行4: stackButton
-                new TableRow(new[] { stackButton })
+                new TableRow(new TableCell[] { stackButton })
             }
         };
 
@@ -632,8 +632,8 @@ public class CostTable : Form
         try{
             materialList.Clear();
             var typeFilter = new TitleFilter(DB_TypeName, "材料費");
-            var query = new DatabasesQueryParameters{ Filter = typeFilter};
-            var dataBaseResult = await _notionClient.Databases.QueryAsync(_zairyou_db_id, query);
+            var query = new QueryDataSourceRequest{ DataSourceId = _zairyou_db_id, Filter = typeFilter};
+            var dataBaseResult = await _notionClient.DataSources.QueryAsync(query);
             if (dataBaseResult.Results.Count > 0)
             {
                 foreach (var queryResult in dataBaseResult.Results)
@@ -686,14 +686,15 @@ public class CostTable : Form
         var compoundFilter = new CompoundFilter(filters.Cast<Filter>().ToList());
         
         //queryを作成
-        var query = new DatabasesQueryParameters
+        var query = new QueryDataSourceRequest
         {
+            DataSourceId = _zairyou_db_id,
             Filter = compoundFilter
         };
 
         //queryを実行
         try{
-            var dataBaseResult = await _notionClient.Databases.QueryAsync(_zairyou_db_id, query);
+            var dataBaseResult = await _notionClient.DataSources.QueryAsync(query);
 
             //結果を処理します
             if (dataBaseResult.Results.Count > 0)

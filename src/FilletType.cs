@@ -7,6 +7,7 @@ namespace AlvoZo
         B = 2,
         H = 3,
         I = 4,
+        SHEETMETAL = 5,
         /// <summary>
         /// Values are explicit and not contiguous, so reordering members does not change stored
         /// numbers.

@@ -127,7 +127,7 @@ namespace AlvoZo
             var align2 = new AlignObjects(doc, breps, dots, textDots, binXValue, binYValue, 6.35, 33.65);
             if (align)
             {
-                align2.Run(moveToZero: true, positiveY: true, ref resX, ref resY);
+                align2.Run(bakeBoundary: true, rectPack: true, ref resX, ref resY);
             }
             else
             {

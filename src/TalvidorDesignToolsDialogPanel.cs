@@ -1,4 +1,5 @@
 using Eto.Drawing;
+using Font = Eto.Drawing.Font;
 using Eto.Forms;
 using Rhino.DocObjects;
 using Rhino.Geometry;

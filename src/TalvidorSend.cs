@@ -323,9 +323,9 @@ namespace AlvoZo
             // These flags are true when no screw points or no tabs exist at all. They are not set
             // per sheet.
             bool screw = ptsInSheets.Count == 0;
-            bool tab = tabsInSheets.Count == 0;
+            bool noTabs = tabsInSheets.Count == 0;
             string json = "";
-            json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, pts, holes, labels, talvidorFinish, lead, screw, tab, true));
+            json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, pts, holes, labels, talvidorFinish, lead, screw, noTabs, true));
             // In debug mode the job is also written to debugPath, replacing any existing file,
             // before it is sent.
             if (debug)

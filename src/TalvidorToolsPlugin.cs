@@ -34,7 +34,7 @@ namespace AlvoZo
             _languageResources = LoadEmbeddedJson("strings.json");
 
             // Language Setting
-            if (ApplicationSettings.AppearanceSettings.LanguageIdentifier == 1041)
+            if (AppearanceSettings.LanguageIdentifier == 1041)
             {
                 _currentLanguage = "ja";
             } else
