@@ -121,7 +121,8 @@ public class CostTable : Form
             {
                 _notionClient = NotionClientFactory.Create(new ClientOptions
                 {
-                    AuthToken = _notion_secret_key
+                    AuthToken = _notion_secret_key,
+                    BaseUrl = Environment.GetEnvironmentVariable("NOTION_API_BASE_URL") ?? "https://api.notion.com/"
                 });
                 
                 return true;

@@ -1,6 +1,7 @@
 // Stand-in for the host's API (RhinoCommon): commands and plug-ins as the host runs them.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace Rhino.Commands
 {
@@ -8,10 +9,8 @@ namespace Rhino.Commands
   {
     protected Command() { }
     public abstract string EnglishName { get; }
-    public virtual string LocalName => EnglishName;
-    public Guid Id => GetType().GUID;
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
-    /// <summary>The host's way into a command's protected RunCommand.</summary>
+    // The host's way into the protected RunCommand.
     public Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
   }
 
@@ -27,9 +26,12 @@ namespace Rhino.PlugIns
   public abstract partial class PlugIn
   {
     internal static readonly List<PlugIn> Loaded = new List<PlugIn>();
+    PersistentSettings _settings;
     protected PlugIn() { lock (Loaded) Loaded.Add(this); }
-    public Guid Id => Guid.TryParse(((System.Runtime.InteropServices.GuidAttribute)Attribute.GetCustomAttribute(GetType().Assembly, typeof(System.Runtime.InteropServices.GuidAttribute)))?.Value, out var g) ? g : GetType().GUID;
+    // The id is the assembly's [assembly: Guid], as the host reads it.
+    internal Guid Id => Guid.TryParse(((GuidAttribute)Attribute.GetCustomAttribute(GetType().Assembly, typeof(GuidAttribute)))?.Value, out var g) ? g : GetType().GUID;
     public string Version => GetType().Assembly.GetName().Version.ToString();
-    public static PlugIn Find(Guid id) { lock (Loaded) return Loaded.Find(p => p.Id == id); }
+    public PersistentSettings Settings => _settings ?? (_settings = PersistentSettings.ForPlugIn(Id));
+    public static PlugIn Find(Guid pluginId) { lock (Loaded) return Loaded.Find(p => p.Id == pluginId); }
   }
 }

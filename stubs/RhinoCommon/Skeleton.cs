@@ -86,10 +86,6 @@ namespace Rhino.Input.Custom
   public partial class GetNumber : GetBaseClass { }
   public partial class GetInteger : GetBaseClass { }
   public partial class GetString : GetBaseClass { }
-  public partial class GetPoint : GetBaseClass { }
-  public partial class OptionToggle { }
-  public partial class OptionDouble { }
-  public partial class OptionInteger { }
 }
 namespace Rhino.PlugIns { public abstract partial class PlugIn { } }
 namespace Rhino.UI

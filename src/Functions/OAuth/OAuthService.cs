@@ -17,7 +17,7 @@ namespace AlvoZo.Functions.OAuth
     /// </summary>
     public class OAuthService
     {
-        private const string API_BASE_URL = "https://library-api.service.example";
+        private static readonly string API_BASE_URL = Environment.GetEnvironmentVariable("AUTH_API_BASE_URL") ?? "https://library-api.service.example";
         private const int CALLBACK_PORT = 8081;
         private const string REDIRECT_URI = "http://localhost:8081/callback";
 

@@ -1,0 +1,69 @@
+// Stand-in for the host's API (RhinoCommon): the few geometry members the document, its selection and _-Export rely on.
+// TODO(geometry merge): delete the next line and the GEOMETRY_PENDING fallback once the geometry stand-in has these members.
+#define GEOMETRY_PENDING
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+  internal static class DocGeometry
+  {
+#if !GEOMETRY_PENDING
+    // The document holds its own copy; surfaces and extrusions are held as breps, as the host does.
+    internal static GeometryBase Copy(GeometryBase g) => g is Surface s ? s.ToBrep() : g.Duplicate();
+
+    // The object types a piece of geometry counts as for GetObject.GeometryFilter.
+    internal static ObjectType TypeOf(GeometryBase g) =>
+      g is Brep b ? (b.Faces.Count == 1 ? ObjectType.Surface | ObjectType.Brep : ObjectType.Brep | ObjectType.PolysrfFilter) : Kind(g);
+
+    // A text dot can be picked by its text.
+    internal static string Label(GeometryBase g) => (g as TextDot)?.Text;
+
+    // ASCII STL, one solid per mesh, read from the mesh's own vertex (V) and face (T) lists; faces are fanned into triangles.
+    internal static bool WriteStl(IEnumerable<GeometryBase> meshes, string path)
+    {
+      var inv = CultureInfo.InvariantCulture;
+      using (var w = new StreamWriter(path))
+      {
+        int n = 0;
+        foreach (var mesh in meshes.OfType<Mesh>())
+        {
+          w.WriteLine($"solid mesh{n}");
+          foreach (var face in mesh.T)
+            for (int k = 1; k + 1 < face.Length; k++)
+            {
+              Point3d a = mesh.V[face[0]], b = mesh.V[face[k]], c = mesh.V[face[k + 1]];
+              double ux = b.X - a.X, uy = b.Y - a.Y, uz = b.Z - a.Z, vx = c.X - a.X, vy = c.Y - a.Y, vz = c.Z - a.Z;
+              double nx = uy * vz - uz * vy, ny = uz * vx - ux * vz, nz = ux * vy - uy * vx, len = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+              if (len > 0) { nx /= len; ny /= len; nz /= len; }
+              w.WriteLine(string.Format(inv, "  facet normal {0:G9} {1:G9} {2:G9}", nx, ny, nz));
+              w.WriteLine("    outer loop");
+              foreach (var q in new[] { a, b, c }) w.WriteLine(string.Format(inv, "      vertex {0:G9} {1:G9} {2:G9}", q.X, q.Y, q.Z));
+              w.WriteLine("    endloop");
+              w.WriteLine("  endfacet");
+            }
+          w.WriteLine($"endsolid mesh{n++}");
+        }
+      }
+      return true;
+    }
+#else
+    internal static GeometryBase Copy(GeometryBase g) => g;
+    internal static ObjectType TypeOf(GeometryBase g) => g is Brep || g is Surface ? ObjectType.Surface | ObjectType.Brep | ObjectType.PolysrfFilter : Kind(g);
+    internal static string Label(GeometryBase g) => null;
+    internal static bool WriteStl(IEnumerable<GeometryBase> meshes, string path)
+    {
+      RhinoApp.WriteLine("Export: needs the geometry stand-in (the mesh's vertices and faces).");
+      return false;
+    }
+#endif
+
+    static ObjectType Kind(GeometryBase g) =>
+      g is Curve ? ObjectType.Curve : g is Mesh ? ObjectType.Mesh : g is Point ? ObjectType.Point
+      : g is TextDot ? ObjectType.TextDot : g is TextEntity ? ObjectType.Annotation : ObjectType.None;
+  }
+}
