@@ -1,6 +1,4 @@
 // Stand-in for the host's API (RhinoCommon): the few geometry members the document, its selection and _-Export rely on.
-// TODO(geometry merge): delete the next line and the GEOMETRY_PENDING fallback once the geometry stand-in has these members.
-#define GEOMETRY_PENDING
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +10,6 @@ namespace Rhino.DocObjects
 {
   internal static class DocGeometry
   {
-#if !GEOMETRY_PENDING
     // The document holds its own copy; surfaces and extrusions are held as breps, as the host does.
     internal static GeometryBase Copy(GeometryBase g) => g is Surface s ? s.ToBrep() : g.Duplicate();
 
@@ -51,16 +48,6 @@ namespace Rhino.DocObjects
       }
       return true;
     }
-#else
-    internal static GeometryBase Copy(GeometryBase g) => g;
-    internal static ObjectType TypeOf(GeometryBase g) => g is Brep || g is Surface ? ObjectType.Surface | ObjectType.Brep | ObjectType.PolysrfFilter : Kind(g);
-    internal static string Label(GeometryBase g) => null;
-    internal static bool WriteStl(IEnumerable<GeometryBase> meshes, string path)
-    {
-      RhinoApp.WriteLine("Export: needs the geometry stand-in (the mesh's vertices and faces).");
-      return false;
-    }
-#endif
 
     static ObjectType Kind(GeometryBase g) =>
       g is Curve ? ObjectType.Curve : g is Mesh ? ObjectType.Mesh : g is Point ? ObjectType.Point

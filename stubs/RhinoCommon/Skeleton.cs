@@ -68,13 +68,19 @@ namespace Rhino.Geometry
   public partial class Mesh : GeometryBase { }
   public partial class Point : GeometryBase { }
   public partial class TextDot : GeometryBase { }
-  public partial class TextEntity : GeometryBase { }
+  public abstract partial class AnnotationBase : GeometryBase { }
+  public partial class TextEntity : AnnotationBase { }
+  public partial class BrepFace : Surface { }
+  public partial class BrepVertex : Point { }
+  public partial struct Circle { }
+  public partial struct Rectangle3d { }
+  public partial struct ControlPoint { }
   public partial class AreaMassProperties { }
   public partial class VolumeMassProperties { }
   public partial class MeshingParameters { }
 }
-namespace Rhino.Geometry.Collections { public partial class BrepFaceList { } public partial class BrepEdgeList { } public partial class BrepLoopList { } public partial class BrepVertexList { } public partial class MeshVertexList { } public partial class MeshFaceList { } }
-namespace Rhino.Geometry.Intersect { public static partial class Intersection { } }
+namespace Rhino.Geometry.Collections { public partial class BrepFaceList { } public partial class BrepEdgeList { } public partial class BrepLoopList { } public partial class BrepVertexList { } public partial class MeshVertexList { } public partial class MeshFaceList { } public partial class BrepSurfaceList { } public partial class NurbsCurvePointList { } }
+namespace Rhino.Geometry.Intersect { public static partial class Intersection { } public partial class CurveIntersections { } }
 namespace Rhino.FileIO { public partial class File3dm { } }
 namespace Rhino.IO { internal class Placeholder { } }
 namespace Rhino.Input { public static partial class RhinoGet { } }

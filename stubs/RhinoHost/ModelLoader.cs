@@ -1,6 +1,4 @@
 // Stand-in for the host (Rhino) that runs the plug-in: the model file it opens, and how it describes each object — the parts that build and measure geometry.
-// TODO(geometry merge): delete the next line and the #else parts once the geometry stand-in has these members.
-#define GEOMETRY_PENDING
 using System;
 using System.Collections.Generic;
 using Color = System.Drawing.Color;
@@ -47,7 +45,6 @@ namespace RhinoHost
     static double[] Numbers(JToken t) => t?.Select(v => (double)v).ToArray() ?? throw new InvalidDataException("coordinates missing");
     static List<double[]> Points(JToken t) => t?.Select(Numbers).ToList() ?? throw new InvalidDataException("points missing");
 
-#if !GEOMETRY_PENDING
     static Point3d P(double[] c, double z = 0) => new Point3d(c[0], c[1], c.Length > 2 ? c[2] : z);
 
     static PolylineCurve Polyline(IEnumerable<double[]> points, bool closed, double z = 0)
@@ -99,10 +96,10 @@ namespace RhinoHost
       switch (g)
       {
         case Brep b when b.Faces.Count == 1: type = "Surface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
-        case Brep b when b.IsSolid: type = "Closed polysurface"; measure = $"volume={F(VolumeMassProperties.Compute(b).Volume)}"; break;
+        case Brep b when b.IsSolid: type = "Closed polysurface"; measure = $"volume={F(b.Volume())}"; break;
         case Brep b: type = "Open polysurface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
         case Curve c: type = "Curve"; measure = $"length={F(c.GetLength())}"; break;
-        case Mesh m: type = "Mesh"; measure = $"faces={m.Faces.Count}"; break;
+        case Mesh m: type = "Mesh"; measure = $"faces={m.T.Count}"; break;
         case TextDot d: type = $"Text dot \"{d.Text}\""; break;
         case TextEntity t: type = $"Text \"{t.PlainText}\""; break;
         default: type = g.GetType().Name; break;
@@ -112,21 +109,5 @@ namespace RhinoHost
     }
 
     static string F(double x) => Math.Round(x, 4).ToString("0.####", Inv);
-#else
-    static GeometryBase Build(JObject o)
-    {
-      switch ((string)o["type"])
-      {
-        case "box": case "prism": case "surface": return new Brep();
-        case "curve": return new PolylineCurve();
-        case "point": return new Point();
-        case "textdot": return new TextDot();
-        case "text": return new TextEntity();
-        default: throw new InvalidDataException($"unknown type \"{(string)o["type"]}\"");
-      }
-    }
-
-    internal static string Describe(GeometryBase g, string layer) => $"{g.GetType().Name} | {layer} | (geometry pending) |";
-#endif
   }
 }
