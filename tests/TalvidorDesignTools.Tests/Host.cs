@@ -11,8 +11,6 @@ namespace AlvoZo.Tests
   /// <summary>Runs the host with a model and typed lines, as a user would, and returns what it prints.</summary>
   static class Host
   {
-    static readonly string Dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
-
     public static string Run(string model, params string[] lines) => RunIn(NewHome(), model, lines);
 
     public static string NewHome()
@@ -23,6 +21,24 @@ namespace AlvoZo.Tests
     }
 
     public static string RunIn(string home, string model, params string[] lines)
+    {
+      using (var session = new Session(home, model))
+      {
+        foreach (var line in lines) session.Send(line);
+        return session.Finish();
+      }
+    }
+  }
+
+  /// <summary>A running host: lines go in one by one, and the output can be awaited while it runs.</summary>
+  sealed class Session : IDisposable
+  {
+    static readonly string Dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+    readonly Process p;
+    readonly StringBuilder output = new StringBuilder();
+    readonly StreamWriter input;
+
+    public Session(string home, string model)
     {
       string modelPath = null;
       if (model != null)
@@ -41,16 +57,60 @@ namespace AlvoZo.Tests
       };
       psi.EnvironmentVariables["HOME"] = home;
       psi.EnvironmentVariables["RHINOHOST_PLUGIN"] = Path.Combine(Dir, "TalvidorDesignTools.dll");
-      using (var p = Process.Start(psi))
+      p = Process.Start(psi);
+      p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+      p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+      p.BeginOutputReadLine();
+      p.BeginErrorReadLine();
+      input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
+    }
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    public void Send(string line)
+    {
+      try { input.WriteLine(line); } catch (IOException) { }
+    }
+
+    /// <summary>Waits until the output holds the text, and returns the output so far.</summary>
+    public string WaitFor(string text, int seconds = 60)
+    {
+      var until = DateTime.Now.AddSeconds(seconds);
+      while (!Output.Contains(text))
       {
-        var stderr = p.StandardError.ReadToEndAsync();
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        var input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
-        foreach (var line in lines) input.WriteLine(line);
-        input.Close();
-        if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("host did not finish"); }
-        return stdout.Result + stderr.Result;
+        if (DateTime.Now > until || p.HasExited) throw new TimeoutException($"'{text}' not printed:\n{Output}");
+        System.Threading.Thread.Sleep(50);
       }
+      return Output;
+    }
+
+    /// <summary>What the plug-in serves to the CAM web app on the first local port that answers.</summary>
+    public static string FetchServedJson()
+    {
+      for (int port = 8002; port <= 8010; port++)
+      {
+        try
+        {
+          using (var web = new System.Net.WebClient { Encoding = Encoding.UTF8 })
+            return web.DownloadString($"http://localhost:{port}/");
+        }
+        catch (System.Net.WebException) { }
+      }
+      return null;
+    }
+
+    public string Finish()
+    {
+      try { input.Close(); } catch (IOException) { }
+      if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("host did not finish"); }
+      p.WaitForExit();
+      return Output;
+    }
+
+    public void Dispose()
+    {
+      if (!p.HasExited) { try { p.Kill(); } catch (InvalidOperationException) { } }
+      p.Dispose();
     }
   }
 }
