@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AlvoZo.Joint;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace AlvoZo.Tests
+{
+  public class AigakiTests
+  {
+    // Two 18 mm boards, 300 long and 100 high, standing on edge and crossing at right angles in plan;
+    // their overlap is 18 x 18 x 100.
+    const string Cross =
+      "{\"type\":\"box\",\"name\":\"A\",\"min\":[0,141,0],\"max\":[300,159,100]}," +
+      "{\"type\":\"box\",\"name\":\"B\",\"min\":[141,0,0],\"max\":[159,300,100]}";
+
+    [Fact]
+    public void ManualModeReportsNoCrossingThenCutsHalfLapsWithTheDefaultSection()
+    {
+      string model = "[" + Cross + ",{\"type\":\"box\",\"name\":\"C\",\"min\":[400,0,0],\"max\":[418,300,100]}]";
+      string output = Host.Run(model,
+        "emJointAigaki", "A C", "", "",
+        "emJointAigaki", "A B", "", "", "");
+      Assert.Contains("No intersecting parts were found", output);
+      Assert.Contains("emJointAigaki: Cancel", output);
+      Assert.Contains("emJointAigaki: Success", output);
+      // Each notch is 18.2 wide (0.1 clearance each side), 18 through and 50.05 deep: 540000 - 16396.38.
+      Assert.Contains("| (0,141,0)-(300,159,100) | volume=523603.62", output);
+      Assert.Contains("| (141,0,0)-(159,300,100) | volume=523603.62", output);
+      Assert.Contains("| (400,0,0)-(418,300,100) | volume=540000", output);
+      Assert.DoesNotContain("hidden", output);
+    }
+
+    [Fact]
+    public void AutomaticModeCutsHalfLapsAndTheThroughHole()
+    {
+      // Beside the cross, an 18 mm board passes through a 30 mm one.
+      string model = "[" + Cross + "," +
+        "{\"type\":\"box\",\"name\":\"T\",\"min\":[1000,0,0],\"max\":[1400,200,30]}," +
+        "{\"type\":\"box\",\"name\":\"P\",\"min\":[1100,91,-50],\"max\":[1300,109,80]}]";
+      string output = Host.Run(model, "emJointAigaki", "all", "", "Yes");
+      Assert.Contains("Run Normal", output);
+      Assert.Contains("Run penetration", output);
+      // Notches 18.2 x 18 x 50.1: 540000 - 16412.76.
+      Assert.Contains("| (0,141,0)-(300,159,100) | volume=523587.24", output);
+      Assert.Contains("| (141,0,0)-(159,300,100) | volume=523587.24", output);
+      // Hole 200.2 x 18.2 through 30: 2400000 - 109309.2; the passing board stays whole.
+      Assert.Contains("| (1000,0,0)-(1400,200,30) | volume=2290690.8", output);
+      Assert.Contains("| (1100,91,-50)-(1300,109,80) | volume=468000", output);
+    }
+
+    [Fact]
+    public void ConvexHullIsCounterClockwiseFromTheLowestXWithoutRepeatsOrCollinearPoints()
+    {
+      var points = new List<Point2d>
+      {
+        new Point2d(4, 4), new Point2d(2, 2), new Point2d(0, 4), new Point2d(2, 0),
+        new Point2d(4, 0), new Point2d(0, 0), new Point2d(4, 4), new Point2d(4, 2),
+      };
+      Assert.Equal(new[] { new Point2d(0, 0), new Point2d(4, 0), new Point2d(4, 4), new Point2d(0, 4) },
+        ConvexHull.ComputeConvexHull(points));
+
+      // A clockwise input comes back counter-clockwise; a tie on X starts at the lower Y.
+      var triangle = new List<Point2d> { new Point2d(0, 3), new Point2d(5, 1), new Point2d(0, 1) };
+      Assert.Equal(new[] { new Point2d(0, 1), new Point2d(5, 1), new Point2d(0, 3) },
+        ConvexHull.ComputeConvexHull(triangle));
+
+      // Degenerate inputs: points on a line keep their ends, fewer than three stay as they are, sorted.
+      Assert.Equal(new[] { new Point2d(0, 0), new Point2d(2, 2) },
+        ConvexHull.ComputeConvexHull(new List<Point2d> { new Point2d(1, 1), new Point2d(2, 2), new Point2d(0, 0) }));
+      Assert.Equal(new[] { new Point2d(0, 0), new Point2d(1, 1) },
+        ConvexHull.ComputeConvexHull(new List<Point2d> { new Point2d(1, 1), new Point2d(0, 0), new Point2d(1, 1) }));
+    }
+
+    [Fact]
+    public void OnlyBoardsThatShareVolumeArePaired()
+    {
+      var doc = RhinoDoc.ActiveDoc;
+      ObjRef Add(double x0, double y0, double x1, double y1) =>
+        new ObjRef(doc.Objects.AddBrep(Board(x0, y0, x1, y1)));
+
+      var a = Add(0, 141, 300, 159);      // along X
+      var b = Add(141, 0, 159, 300);      // crosses a
+      var touching = Add(300, 0, 318, 300); // meets a's end face only
+      var apart = Add(500, 0, 518, 300);
+      var c = Add(200, 0, 218, 300);      // crosses a, not b
+
+      var aigaki = new Aigaki(new[] { a, b, touching, apart, c }, 0.1, doc);
+      aigaki.RunFindPairs();
+      Assert.Equal(new[] { "0-1", "0-4" }, aigaki.pairs.Select(p => p[0] + "-" + p[1]));
+      Assert.Equal(0, aigaki.errorCode);
+
+      var none = new Aigaki(new[] { a, touching, apart }, 0.1, doc);
+      none.RunFindPairs();
+      Assert.Empty(none.pairs);
+      Assert.Equal(1, none.errorCode);
+    }
+
+    // A board 100 high standing on Z = 0 over the rectangle (x0,y0)-(x1,y1).
+    static Brep Board(double x0, double y0, double x1, double y1)
+    {
+      var outline = new PolylineCurve(new[]
+      {
+        new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0),
+      });
+      return Extrusion.Create(outline, 100, true).ToBrep();
+    }
+  }
+}
