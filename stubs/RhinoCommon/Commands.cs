@@ -32,6 +32,8 @@ namespace Rhino.PlugIns
     internal Guid Id => Guid.TryParse(((GuidAttribute)Attribute.GetCustomAttribute(GetType().Assembly, typeof(GuidAttribute)))?.Value, out var g) ? g : GetType().GUID;
     public string Version => GetType().Assembly.GetName().Version.ToString();
     public PersistentSettings Settings => _settings ?? (_settings = PersistentSettings.ForPlugIn(Id));
+    // Read again from the file at the next use, as at a new start of the host.
+    internal void ReloadSettings() => _settings = null;
     public static PlugIn Find(Guid pluginId) { lock (Loaded) return Loaded.Find(p => p.Id == pluginId); }
   }
 }

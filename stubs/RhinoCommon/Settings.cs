@@ -19,8 +19,10 @@ namespace Rhino
       try { if (File.Exists(path)) _values = JsonConvert.DeserializeObject<Dictionary<string, JToken>>(File.ReadAllText(path)) ?? _values; }
       catch (Exception e) { RhinoApp.WriteLine($"Settings file {path} could not be read ({e.Message}); starting empty."); }
     }
+    // The home whose .rhinohost folder holds the files: the user's home, unless the host gives another.
+    internal static string Home;
     internal static PersistentSettings ForPlugIn(Guid plugInId) =>
-      new PersistentSettings(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rhinohost", plugInId + ".json"));
+      new PersistentSettings(Path.Combine(Home ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rhinohost", plugInId + ".json"));
 
     public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
     public void SetBool(string key, bool value) => Set(key, value);

@@ -21,12 +21,21 @@ namespace RhinoHost
       HostConsole.In = new StreamReader(Console.OpenStandardInput(), utf8);
 
       string model = args.Length > 0 ? Path.GetFullPath(args[0]) : null;
+      Rhino.UI.StandInEtoPlatform.EnsureStarted(); // the host's Eto application exists before any plug-in window
       var doc = RhinoDoc.CreateActive(model);
       if (model != null && !ModelFile.Load(doc, model)) return 1;
 
       var commands = LoadPlugIn(PlugInPath());
       if (commands == null) return 1;
 
+      RunCommandLines(commands, doc);
+      PrintDocument(doc);
+      return 0;
+    }
+
+    // The command line: each line read through HostConsole names a command, which runs; until the end of input.
+    internal static void RunCommandLines(Dictionary<string, Command> commands, RhinoDoc doc)
+    {
       string line;
       while ((line = HostConsole.Ask("Command: ")) != null)
       {
@@ -38,13 +47,11 @@ namespace RhinoHost
         catch (Exception e) { Console.WriteLine($"{command.EnglishName} failed: {e}"); result = Result.Failure; }
         Console.WriteLine($"{command.EnglishName}: {result}");
       }
-      PrintDocument(doc);
-      return 0;
     }
 
     // RHINOHOST_PLUGIN if set, else TalvidorDesignTools.dll beside RhinoHost.exe, else the plug-in's own
     // build output: <repo>/src/bin/Debug/net48/ seen from <repo>/stubs/RhinoHost/bin/Debug/net48/.
-    static string PlugInPath()
+    internal static string PlugInPath()
     {
       string env = Environment.GetEnvironmentVariable("RHINOHOST_PLUGIN");
       if (!string.IsNullOrEmpty(env)) return Path.GetFullPath(env);
@@ -56,7 +63,7 @@ namespace RhinoHost
 
     // As the host does: the PlugIn subclass first, then one instance of every public, non-abstract Command;
     // a command whose name is already taken is reported and skipped.
-    static Dictionary<string, Command> LoadPlugIn(string path)
+    internal static Dictionary<string, Command> LoadPlugIn(string path)
     {
       if (!File.Exists(path)) { Console.Error.WriteLine($"Plug-in not found: {path} (set RHINOHOST_PLUGIN)"); return null; }
       Assembly asm;
@@ -100,7 +107,7 @@ namespace RhinoHost
     }
 
     // One line per object: name | id | type | layer | bounding box | area, volume or length.
-    static void PrintDocument(RhinoDoc doc)
+    internal static void PrintDocument(RhinoDoc doc)
     {
       Console.WriteLine($"Document: {doc.Objects.Live.Count} object(s)");
       foreach (var o in doc.Objects.Live)
