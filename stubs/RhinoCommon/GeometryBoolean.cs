@@ -53,14 +53,24 @@ namespace Rhino.Geometry
     {
       var a = firstSet?.Where(b => b != null).ToList();
       var b2 = secondSet?.Where(b => b != null).ToList();
-      if (a == null || b2 == null || a.Count == 0 || b2.Count == 0 || a.Concat(b2).Any(x => !x.IsSolid)) return null;
+      if (a == null || b2 == null || a.Count == 0 || b2.Count == 0) return null;
       var result = new List<Brep>();
       foreach (var first in a)
         foreach (var s in b2)
         {
           if (!Overlap(first.GetBoundingBox(true), s.GetBoundingBox(true), tolerance)) continue;
-          var polys = Csg.Intersect(Csg.FromBrep(first, 0), Csg.FromBrep(s, first.F.Count));
-          result.AddRange(Csg.ToBreps(polys, tolerance));
+          bool fs = first.IsSolid, ss = s.IsSolid;
+          if (fs && ss)
+          {
+            var polys = Csg.Intersect(Csg.FromBrep(first, 0), Csg.FromBrep(s, first.F.Count));
+            result.AddRange(Csg.ToBreps(polys, tolerance));
+          }
+          else if (fs != ss)
+          {
+            // A solid and an open surface: the part of the surface inside the solid or lying on its boundary.
+            var solid = fs ? first : s; var open = fs ? s : first;
+            result.AddRange(Csg.ToSurfaces(Csg.InsideOrOn(Csg.FromBrep(solid, 0), Csg.FromBrep(open, 0)), tolerance));
+          }
         }
       return result.Count > 0 ? result.ToArray() : null;
     }
@@ -215,6 +225,17 @@ namespace Rhino.Geometry
           if (n._back != null) stack.Push(n._back);
         }
       }
+      // Keeps the parts inside the solid; pieces lying in a node's plane count as inside there.
+      public List<CPoly> KeepInside(List<CPoly> polys)
+      {
+        if (_plane == null) return new List<CPoly>();
+        var f = new List<CPoly>(); var b = new List<CPoly>();
+        foreach (var p in polys) Split(_plane, p, b, b, f, b);
+        f = _front != null ? _front.KeepInside(f) : new List<CPoly>();
+        if (_back != null) b = _back.KeepInside(b);
+        f.AddRange(b);
+        return f;
+      }
       public List<CPoly> AllPolygons()
       {
         var res = new List<CPoly>(); var stack = new Stack<Node>(); stack.Push(this);
@@ -263,6 +284,26 @@ namespace Rhino.Geometry
       a.Invert(); b.ClipTo(a); b.Invert(); a.ClipTo(b); b.ClipTo(a);
       a.Build(b.AllPolygons()); a.Invert();
       return a.AllPolygons();
+    }
+
+    internal static List<CPoly> InsideOrOn(List<CPoly> solid, List<CPoly> surface) => new Node(solid).KeepInside(surface);
+
+    // Open pieces back to surfaces: pieces of one source face merged, then split into connected parts.
+    internal static Brep[] ToSurfaces(List<CPoly> polys, double tolerance)
+    {
+      var all = new Brep();
+      var tags = new List<int>();
+      foreach (var p in polys)
+      {
+        var f = all.AddFace(p.V, null);
+        if (f == null || f.Area(out _) <= 1e-12) { if (f != null) all.F.RemoveAt(all.F.Count - 1); continue; }
+        tags.Add(p.Tag);
+      }
+      if (all.F.Count == 0) return new Brep[0];
+      all.MergeFaces(1e-6, tags);
+      var pieces = Brep.JoinBreps(new[] { all }, Brep.TopoTol) ?? new Brep[0];
+      double minArea = Math.Max(tolerance, 1e-6);
+      return pieces.Where(b => b.GetArea() > minArea * minArea).ToArray();
     }
 
     // Polygons back to Breps: pieces of one source face merged into whole faces, then split into connected solids.

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Clipper2Lib;
 
 namespace Rhino.Geometry.Intersect
 {
@@ -160,7 +161,12 @@ namespace Rhino.Geometry.Intersect
         {
           var na = fa.Normal; var nb = fb.Normal;
           var dir = Vector3d.CrossProduct(na, nb);
-          if (dir.Length < 1e-10) continue;
+          if (dir.Length < 1e-10)
+          {
+            // Coplanar faces: the outline of their overlap.
+            if (Math.Abs((fb.Outer[0] - fa.Outer[0]) * na) <= Math.Max(tolerance, 1e-9)) segs.AddRange(Overlap(fa, fb));
+            continue;
+          }
           dir.Unitize();
           double d1 = new Vector3d(fa.Outer[0]) * na, d2 = new Vector3d(fb.Outer[0]) * nb;
           double c = na * nb, det = 1 - c * c;
@@ -175,6 +181,21 @@ namespace Rhino.Geometry.Intersect
         }
       intersectionCurves = segs.Count > 0 ? Curve.JoinCurves(segs, Math.Max(tolerance, 1e-6)) : new Curve[0];
       return true;
+    }
+
+    // Closed outlines of the overlap of two coplanar faces, in fa's plane.
+    static IEnumerable<Curve> Overlap(BrepFace fa, BrepFace fb)
+    {
+      var pl = new Plane(fa.Outer[0], fa.Normal);
+      PathsD Paths(BrepFace f) => new PathsD(new[] { f.Outer }.Concat(f.Inner).Select(l => new PathD(l.Select(p => { var q = pl.ToLocal(p); return new PointD(q.X, q.Y); }))));
+      var res = Clipper.Intersect(Paths(fa), Paths(fb), FillRule.EvenOdd, 6);
+      foreach (var path in res)
+      {
+        var pts = Polygon.Clean(path.Select(q => pl.PointAt(q.x, q.y)).ToList(), 1e-9);
+        if (pts.Count < 3) continue;
+        pts.Add(pts[0]);
+        yield return new PolylineCurve(pts);
+      }
     }
 
     public static CurveIntersections CurveSelf(Curve curve, double tolerance)

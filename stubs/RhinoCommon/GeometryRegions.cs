@@ -8,7 +8,7 @@ namespace Rhino.Geometry
 {
   public partial class Curve
   {
-    const int ClipPrecision = 6;
+    const int ClipPrecision = 8;
 
     static PathD ToPath(Plane plane, IEnumerable<Point3d> pts)
     {

@@ -18,6 +18,7 @@ namespace RhinoHost
   //   {"type":"surface","points":[[x,y,z],...],"holes":[[[x,y,z],...],...]}                planar region
   //   {"type":"curve","points":[[x,y,z],...],"closed":false}                               polyline
   //   {"type":"point","at":[x,y,z]}   {"type":"textdot","text":"..","at":[x,y,z]}   {"type":"text","text":"..","at":[x,y,z]}
+  //   {"type":"difference","from":{solid item},"minus":[{solid item},...]}                 solid boolean difference (pockets, notches)
   static class ModelFile
   {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -85,6 +86,11 @@ namespace RhinoHost
         case "point": return new Point(P(Numbers(o["at"])));
         case "textdot": return new TextDot((string)o["text"] ?? "", P(Numbers(o["at"])));
         case "text": return new TextEntity(new Plane(P(Numbers(o["at"])), Vector3d.ZAxis), (string)o["text"] ?? "");
+        case "difference":
+          var cutters = (o["minus"] ?? throw new InvalidDataException("minus missing")).OfType<JObject>().Select(m => Build(m) as Brep).ToList();
+          var diff = Brep.CreateBooleanDifference(new[] { Build((JObject)o["from"] ?? throw new InvalidDataException("from missing")) as Brep }, cutters, 0.001);
+          if (diff == null || diff.Length != 1) throw new InvalidDataException("difference is not one solid");
+          return diff[0];
         default: throw new InvalidDataException($"unknown type \"{type}\"");
       }
     }

@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace AlvoZo.Tests
+{
+  /// <summary>emLabel, emCAM2D and emCAM3D as the host runs them, and the checks emCAM3D rests on.</summary>
+  public class LabelAndCamTests
+  {
+    // 600x300x18 with a 100x100 hole; 400x200x18 with a 150x100 pocket 6 deep; a groove on the first; a planar surface.
+    const string Parts = @"
+      {'type':'prism','name':'boardA','points':[[0,0],[600,0],[600,300],[0,300]],'z0':0,'height':18,'holes':[[[100,100],[200,100],[200,200],[100,200]]]},
+      {'type':'difference','name':'boardB','from':{'type':'box','min':[700,0,0],'max':[1100,200,18]},'minus':[{'type':'box','min':[800,50,12],'max':[950,150,30]}]},
+      {'type':'curve','name':'groove','points':[[300,250,18],[550,250,18]]},
+      {'type':'surface','name':'panel','points':[[0,400,0],[500,400,0],[500,700,0],[0,700,0]],'holes':[[[50,450,0],[150,450,0],[150,550,0],[50,550,0]]]}";
+    const string Boards = "[" + Parts + "]";
+
+    static string M(string model) => model.Replace('\'', '"');
+
+    [Fact]
+    public void LabelPutsNumberedDotsOnTheFaceOfEachPart()
+    {
+      string output = Host.Run(M(Boards), "emLabel", "boardA boardB", "emLabel", "");
+      // boardA: the cut through the centre runs past the hole, so the dot sits mid-way along the longer piece (200..600).
+      Assert.Contains("Text dot \"0\" | Default | (400,150,0)-(400,150,0)", output);
+      // boardB: its bottom face is whole (the pocket opens on top), so the dot is at its centre.
+      Assert.Contains("Text dot \"1\" | Default | (900,100,0)-(900,100,0)", output);
+      Assert.Contains("emLabel: Cancel", output);
+    }
+
+    [Fact]
+    public void Cam2DServesOutlineAndHoleWithTheChosenThickness()
+    {
+      var json = RunAndFetch(M(Boards), "\"y\":450.0", "emCAM2D", "panel", "3");
+      var path = json["paths"].Single();
+      Assert.Equal("0,400 0,700 500,400 500,700", Corners(path["ex_path"]));
+      Assert.Equal("50,450 50,550 150,450 150,550", Corners(path["in_paths"].Single()));
+      Assert.Equal(21, (int)json["thickness"]);
+    }
+
+    [Fact]
+    public void Cam3DServesOutlinesHolePocketGrooveAndLabels()
+    {
+      string model = "[" + Parts + @",
+        {'type':'textdot','text':'A1','at':[300,150,18]},
+        {'type':'textdot','text':'7','at':[1000,100,0]} ]";
+      var json = RunAndFetch(M(model), "boardB", "emCAM3D", "boardA boardB", "Yes", "groove", "3", "Yes", "all");
+      Assert.Equal(18, (int)json["thickness"]);
+      var a = json["paths"].Single(p => (string)p["name"] == "boardA");
+      var b = json["paths"].Single(p => (string)p["name"] == "boardB");
+
+      Assert.Equal("0,0 0,300 600,0 600,300", Corners(a["ex_path"]));
+      Assert.Equal("100,100 100,200 200,100 200,200", Corners(a["in_paths"].Single()));
+      Assert.Empty(a["pocket"]);
+      Assert.Equal("700,0 700,200 1100,0 1100,200", Corners(b["ex_path"]));
+      Assert.Empty(b["in_paths"]);
+      Assert.Equal("800,50 800,150 950,50 950,150", Corners(b["pocket"].Single()["ex_pocket"]));
+      Assert.Equal(new[] { 6.0 }, b["po_deepness"].Select(d => (double)d));
+
+      // boardA: the groove (depth 3), then "A1" in four strokes (depth 1) at the dot, 100 font units drawn 28.575 high.
+      Assert.Equal(new[] { 3.0, 1, 1, 1, 1 }, a["single_deepness"].Select(d => (double)d));
+      Assert.Equal("300,250 550,250", Corners(a["single_paths"][0]));
+      var label = a["single_paths"].Skip(1).SelectMany(s => s).ToList();
+      Assert.Equal(300, label.Min(p => (double)p["x"]), 3);
+      Assert.Equal(337.648, label.Max(p => (double)p["x"]), 3);
+      Assert.Equal(150, label.Min(p => (double)p["y"]), 3);
+      Assert.Equal(178.575, label.Max(p => (double)p["y"]), 3);
+      Assert.Single(b["single_paths"]);
+      Assert.Equal(1000, b["single_paths"][0].Min(p => (double)p["x"]), 3);
+    }
+
+    [Fact]
+    public void Cam3DStopsFloatingTooThickAndMixedThicknessParts()
+    {
+      string output = Host.Run(M(@"[
+        {'type':'box','name':'lifted','min':[0,0,0.5],'max':[400,200,18.5]},
+        {'type':'box','name':'tall','min':[500,0,0],'max':[600,100,301]},
+        {'type':'box','name':'thin','min':[0,300,0],'max':[400,500,12]},
+        {'type':'box','name':'thick','min':[500,300,0],'max':[900,500,18]} ]"),
+        "emCAM3D", "lifted", "", "", "emCAM3D", "tall", "", "", "emCAM3D", "thin thick", "", "");
+      Assert.Contains("Some parts are not on the work plane", output);
+      Assert.Contains("A part is too thick", output);
+      Assert.Contains("The parts have different thicknesses", output);
+      Assert.Equal(3, output.Split(new[] { "emCAM3D: Cancel" }, StringSplitOptions.None).Length - 1);
+      Assert.DoesNotContain("Emarfに送信中", output);
+    }
+
+    [Fact]
+    public void Cam3DRejectsASidePocketButSendsARebateCutFromAbove()
+    {
+      string output = Host.Run(M(@"[
+        {'type':'difference','name':'slot','from':{'type':'box','min':[0,0,0],'max':[400,200,18]},'minus':[{'type':'box','min':[100,-10,6],'max':[200,100,12]}]},
+        {'type':'difference','name':'rebate','from':{'type':'box','min':[0,300,0],'max':[400,500,18]},'minus':[{'type':'box','min':[-10,290,10],'max':[50,510,30]}]} ]"),
+        "emCAM3D", "slot", "", "", "emCAM3D", "rebate", "", "");
+      Assert.Contains("A part has a side pocket that cannot be cut from above", output);
+      Assert.Contains("emCAM3D: Cancel", output);
+      Assert.Contains("チェックを実行中。。。サイドポケット [1/1]", output);
+      Assert.Contains("emCAM3D: Success", output);
+    }
+
+    [Fact]
+    public void BottomSurfaceOfAPocketedBoardGivesEachPocketItsDepth()
+    {
+      // A ring pocket 6 deep round a standing island, and a second pocket 3.337 deep (sent truncated to 3.33).
+      var json = RunAndFetch(M(@"[
+        {'type':'difference','name':'pocketed','from':{'type':'box','min':[0,0,0],'max':[500,300,18]},'minus':[
+          {'type':'difference','from':{'type':'box','min':[50,50,12],'max':[250,250,30]},'minus':[{'type':'box','min':[100,100,0],'max':[200,200,40]}]},
+          {'type':'box','min':[300,50,14.663],'max':[450,250,30]} ]} ]"),
+        "pocketed", "emCAM3D", "pocketed", "", "");
+      var path = json["paths"].Single();
+      Assert.Equal("0,0 0,300 500,0 500,300", Corners(path["ex_path"]));
+      var pockets = path["pocket"].Zip(path["po_deepness"], (p, d) => (Corners(p["ex_pocket"]), (double)d, p["in_pocket"].Select(Corners).ToList()))
+        .OrderBy(p => p.Item2).ToList();
+      Assert.Equal(2, pockets.Count);
+      Assert.Equal(("300,50 300,250 450,50 450,250", 3.33), (pockets[0].Item1, pockets[0].Item2));
+      Assert.Empty(pockets[0].Item3);
+      Assert.Equal(("50,50 50,250 250,50 250,250", 6.0), (pockets[1].Item1, pockets[1].Item2));
+      Assert.Equal("100,100 100,200 200,100 200,200", pockets[1].Item3.Single());
+    }
+
+    // The x,y points of a path, sorted, as "x,y x,y ...".
+    static string Corners(JToken points) =>
+      string.Join(" ", points.Select(p => ((double)p["x"], (double)p["y"])).OrderBy(p => p.Item1).ThenBy(p => p.Item2).Select(p => $"{p.Item1:0.###},{p.Item2:0.###}"));
+
+    // Runs the lines, waits for the send, and returns the served JSON that holds marker (ports 8002..8010 are shared).
+    static JObject RunAndFetch(string model, string marker, params string[] lines)
+    {
+      WaitForFreePort(8002);
+      using (var session = new Session(Host.NewHome(), model))
+      {
+        foreach (var line in lines) session.Send(line);
+        session.WaitFor($"{lines[0]}: ");
+        string json = null;
+        for (int port = 8002; port <= 8010 && json == null; port++)
+        {
+          try
+          {
+            using (var web = new WebClient { Encoding = System.Text.Encoding.UTF8 })
+            {
+              string body = web.DownloadString($"http://localhost:{port}/");
+              if (body.Contains(marker)) json = body;
+            }
+          }
+          catch (WebException) { }
+        }
+        string output = session.Finish();
+        Assert.True(json != null, "nothing served:\n" + output);
+        return JObject.Parse(json);
+      }
+    }
+
+    // The send serves on 8002 and, under Mono, does not move on to the next port when 8002 is taken,
+    // so a run waits until another server there has timed out (they last 30 s).
+    static void WaitForFreePort(int port)
+    {
+      var until = DateTime.Now.AddSeconds(45);
+      while (true)
+      {
+        var probe = new TcpListener(IPAddress.Loopback, port);
+        try { probe.Start(); probe.Stop(); return; }
+        catch (SocketException) { if (DateTime.Now > until) return; System.Threading.Thread.Sleep(500); }
+      }
+    }
+  }
+}
