@@ -291,23 +291,19 @@ namespace Rhino.Geometry
     // Open pieces back to surfaces: pieces of one source face merged, then split into connected parts.
     internal static Brep[] ToSurfaces(List<CPoly> polys, double tolerance)
     {
-      var all = new Brep();
-      var tags = new List<int>();
-      foreach (var p in polys)
-      {
-        var f = all.AddFace(p.V, null);
-        if (f == null || f.Area(out _) <= 1e-12) { if (f != null) all.F.RemoveAt(all.F.Count - 1); continue; }
-        tags.Add(p.Tag);
-      }
-      if (all.F.Count == 0) return new Brep[0];
-      all.MergeFaces(1e-6, tags);
-      var pieces = Brep.JoinBreps(new[] { all }, Brep.TopoTol) ?? new Brep[0];
       double minArea = Math.Max(tolerance, 1e-6);
-      return pieces.Where(b => b.GetArea() > minArea * minArea).ToArray();
+      return Pieces(polys).Where(b => b.GetArea() > minArea * minArea).ToArray();
     }
 
     // Polygons back to Breps: pieces of one source face merged into whole faces, then split into connected solids.
     internal static Brep[] ToBreps(List<CPoly> polys, double tolerance)
+    {
+      double minVol = Math.Max(tolerance, 1e-6);
+      minVol = minVol * minVol * minVol;
+      return Pieces(polys).Where(b => b.IsSolid && Math.Abs(b.Volume()) > minVol).ToArray();
+    }
+
+    static Brep[] Pieces(List<CPoly> polys)
     {
       var all = new Brep();
       var tags = new List<int>();
@@ -319,10 +315,7 @@ namespace Rhino.Geometry
       }
       if (all.F.Count == 0) return new Brep[0];
       all.MergeFaces(1e-6, tags);
-      var pieces = Brep.JoinBreps(new[] { all }, Brep.TopoTol) ?? new Brep[0];
-      double minVol = Math.Max(tolerance, 1e-6);
-      minVol = minVol * minVol * minVol;
-      return pieces.Where(b => b.IsSolid && Math.Abs(b.Volume()) > minVol).ToArray();
+      return Brep.JoinBreps(new[] { all }, Brep.TopoTol) ?? new Brep[0];
     }
   }
 }
