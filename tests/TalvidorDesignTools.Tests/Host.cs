@@ -22,23 +22,23 @@ namespace AlvoZo.Tests
 
     public static string RunIn(string home, string model, params string[] lines)
     {
-      using (var session = new Session(home, model))
+      using (var host = new RunningHost(home, model))
       {
-        foreach (var line in lines) session.Send(line);
-        return session.Finish();
+        foreach (var line in lines) host.Send(line);
+        return host.Finish();
       }
     }
   }
 
   /// <summary>A running host: lines go in one by one, and the output can be awaited while it runs.</summary>
-  sealed class Session : IDisposable
+  sealed class RunningHost : IDisposable
   {
     static readonly string Dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
     readonly Process p;
     readonly StringBuilder output = new StringBuilder();
     readonly StreamWriter input;
 
-    public Session(string home, string model)
+    public RunningHost(string home, string model)
     {
       string modelPath = null;
       if (model != null)

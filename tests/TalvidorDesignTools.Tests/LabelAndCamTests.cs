@@ -129,10 +129,10 @@ namespace AlvoZo.Tests
     static JObject RunAndFetch(string model, string marker, params string[] lines)
     {
       WaitForFreePort(8002);
-      using (var session = new Session(Host.NewHome(), model))
+      using (var host = new RunningHost(Host.NewHome(), model))
       {
-        foreach (var line in lines) session.Send(line);
-        session.WaitFor($"{lines[0]}: ");
+        foreach (var line in lines) host.Send(line);
+        host.WaitFor($"{lines[0]}: ");
         string json = null;
         for (int port = 8002; port <= 8010 && json == null; port++)
         {
@@ -146,7 +146,7 @@ namespace AlvoZo.Tests
           }
           catch (WebException) { }
         }
-        string output = session.Finish();
+        string output = host.Finish();
         Assert.True(json != null, "nothing served:\n" + output);
         return JObject.Parse(json);
       }

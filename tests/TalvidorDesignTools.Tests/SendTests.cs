@@ -52,7 +52,7 @@ namespace AlvoZo.Tests
     [Fact]
     public void SendGivesEachPartItsSheetAndSheetRelativeCoordinates()
     {
-      using (var s = new Session(Host.NewHome(), Sheets))
+      using (var s = new RunningHost(Host.NewHome(), Sheets))
       {
         foreach (var line in new[] { "emSend", "s0 s1", "pA pB pC", "c1", "t1 t2", "h1", "sc1", "lb" }) s.Send(line);
         s.WaitFor("emSend: Success");
@@ -94,7 +94,7 @@ namespace AlvoZo.Tests
       string model = Json(@"[
         {'type':'box','name':'b18','min':[7000,0,0],'max':[7060,40,18]},
         {'type':'box','name':'b24','min':[7100,0,0],'max':[7150,30,24]}]");
-      using (var s = new Session(Host.NewHome(), model))
+      using (var s = new RunningHost(Host.NewHome(), model))
       {
         foreach (var line in new[] { "emCAM3DSrf", "b18 b24", "100" }) s.Send(line);
         s.WaitFor("emCAM3DSrf: Success");

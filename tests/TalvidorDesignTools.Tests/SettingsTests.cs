@@ -10,7 +10,7 @@ namespace AlvoZo.Tests
 {
   /// <summary>
   /// The host started in the test's own process (RhinoHost.InProcessHost), so the windows a command
-  /// opens can be driven through Eto's API. Each session has its own home (settings file) and
+  /// opens can be driven through Eto's API. Each host has its own home (settings file) and
   /// collects what the host prints; disposing closes the windows left open.
   /// </summary>
   sealed class InProcess : IDisposable

@@ -50,12 +50,12 @@ namespace AlvoZo.Tests
         Environment.SetEnvironmentVariable("AUTH_API_BASE_URL", $"http://127.0.0.1:{port}");
 
         string home = Host.NewHome();
-        using (var session = new Session(home, null))
+        using (var host = new RunningHost(home, null))
         {
-          session.Send("emLogin");
-          Browse(SignInUrl(session, 1));
-          session.WaitFor("emLogin: ");
-          LoginOutput = session.Finish();
+          host.Send("emLogin");
+          Browse(SignInUrl(host, 1));
+          host.WaitFor("emLogin: ");
+          LoginOutput = host.Finish();
         }
         signedInSettings = File.ReadAllText(SignInTests.SettingsPath(home));
       }
@@ -80,15 +80,15 @@ namespace AlvoZo.Tests
       return home;
     }
 
-    /// <summary>The authorization URL the n-th emLogin of the session printed (its callback listener is up by then).</summary>
-    internal static string SignInUrl(Session session, int n)
+    /// <summary>The authorization URL the n-th emLogin of the host printed (its callback listener is up by then).</summary>
+    internal static string SignInUrl(RunningHost host, int n)
     {
       var until = DateTime.Now.AddSeconds(60);
       while (true)
       {
-        var urls = Regex.Matches(session.Output, @"🔗 認証URL: (\S+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+        var urls = Regex.Matches(host.Output, @"🔗 認証URL: (\S+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         if (urls.Count >= n) return urls[n - 1];
-        if (DateTime.Now > until) throw new TimeoutException("no sign-in URL printed:\n" + session.Output);
+        if (DateTime.Now > until) throw new TimeoutException("no sign-in URL printed:\n" + host.Output);
         Thread.Sleep(50);
       }
     }
@@ -169,22 +169,22 @@ namespace AlvoZo.Tests
     [Fact]
     public void CallbackRefusesAnErrorAMissingCodeAndAForeignState()
     {
-      using (var session = new Session(Host.NewHome(), null))
+      using (var host = new RunningHost(Host.NewHome(), null))
       {
-        session.Send("emLogin");
-        SignInServer.SignInUrl(session, 1);
+        host.Send("emLogin");
+        SignInServer.SignInUrl(host, 1);
         SignInServer.Browse("http://localhost:8081/callback?error=access_denied&error_description=denied");
-        session.WaitFor("emLogin: Failure");
+        host.WaitFor("emLogin: Failure");
 
-        session.Send("emLogin");
-        SignInServer.SignInUrl(session, 2);
+        host.Send("emLogin");
+        SignInServer.SignInUrl(host, 2);
         SignInServer.Browse("http://localhost:8081/callback?state=x");
-        session.WaitFor("無効なコールバック");
+        host.WaitFor("無効なコールバック");
 
-        session.Send("emLogin");
-        SignInServer.Browse(Regex.Replace(SignInServer.SignInUrl(session, 3), "state=[^&]*", "state=forged"));
-        string output = session.WaitFor("受信state: forged");
-        output = session.Finish();
+        host.Send("emLogin");
+        SignInServer.Browse(Regex.Replace(SignInServer.SignInUrl(host, 3), "state=[^&]*", "state=forged"));
+        string output = host.WaitFor("受信state: forged");
+        output = host.Finish();
 
         Assert.Contains("❌ 認証に失敗しました: OAuth認証エラー: access_denied - denied", output);
         Assert.Contains("❌ 認証に失敗しました: 無効なコールバック", output);
