@@ -29,8 +29,9 @@ public class CreatePDFDocument
         Document document = new Document();
 
         // The resolver is process-wide and must be set before rendering, or the "NotoSansJP"
-        // family used by every paragraph cannot be resolved.
-        GlobalFontSettings.FontResolver = new JapaneseFontResolver();
+        // family used by every paragraph cannot be resolved. Once used it cannot be replaced, so
+        // a later PDF keeps the one already set.
+        if (!(GlobalFontSettings.FontResolver is JapaneseFontResolver)) GlobalFontSettings.FontResolver = new JapaneseFontResolver();
 
         // Add a section to the document
         Section section = document.AddSection();
@@ -60,7 +61,7 @@ public class CreatePDFDocument
         }
 
         // Use PdfDocumentRenderer to render the document to a PDF file
-        PdfDocumentRenderer renderer = new PdfDocumentRenderer();
+        PdfDocumentRenderer renderer = new PdfDocumentRenderer(true);
         renderer.Document = document;
 
         // Render the document
@@ -496,7 +497,8 @@ public class JapaneseFontResolver : IFontResolver
         }
     }
     /// <summary>
-    /// Italic is ignored for NotoSansJP. Other families go to the platform resolver.
+    /// Italic is ignored for NotoSansJP. Other families go to the platform resolver, and to the
+    /// regular NotoSansJP face when it finds none.
     /// </summary>
     public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
     {
@@ -507,6 +509,6 @@ public class JapaneseFontResolver : IFontResolver
                 : new FontResolverInfo("NotoSansJP#");
         }
 
-        return PlatformFontResolver.ResolveTypeface(familyName, isBold, isItalic);
+        return PlatformFontResolver.ResolveTypeface(familyName, isBold, isItalic) ?? new FontResolverInfo("NotoSansJP#");
     }
 }
