@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -84,19 +85,38 @@ namespace AlvoZo.Tests
       return Output;
     }
 
-    /// <summary>What the plug-in serves to the CAM web app on the first local port that answers.</summary>
-    public static string FetchServedJson()
+    /// <summary>Every JSON the plug-in serves to the CAM web app on 8002..8010 that passes the filter (other hosts may hold some ports).</summary>
+    public static List<string> Served(Func<string, bool> mine)
     {
+      var found = new List<string>();
       for (int port = 8002; port <= 8010; port++)
       {
         try
         {
           using (var web = new System.Net.WebClient { Encoding = Encoding.UTF8 })
-            return web.DownloadString($"http://localhost:{port}/");
+          {
+            string body = web.DownloadString($"http://localhost:{port}/");
+            if (mine(body)) found.Add(body);
+          }
         }
         catch (System.Net.WebException) { }
       }
-      return null;
+      return found;
+    }
+
+    /// <summary>
+    /// A send serves on 8002 and, under Mono, does not move on to the next port when another process
+    /// holds it, so a run that sends first waits until an earlier server there has timed out (30 s).
+    /// </summary>
+    public static void WaitForFreeCamPort()
+    {
+      var until = DateTime.Now.AddSeconds(45);
+      while (true)
+      {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8002);
+        try { probe.Start(); probe.Stop(); return; }
+        catch (System.Net.Sockets.SocketException) { if (DateTime.Now > until) return; System.Threading.Thread.Sleep(500); }
+      }
     }
 
     public string Finish()

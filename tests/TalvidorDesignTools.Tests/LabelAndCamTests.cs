@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -128,40 +126,15 @@ namespace AlvoZo.Tests
     // Runs the lines, waits for the send, and returns the served JSON that holds marker (ports 8002..8010 are shared).
     static JObject RunAndFetch(string model, string marker, params string[] lines)
     {
-      WaitForFreePort(8002);
+      RunningHost.WaitForFreeCamPort();
       using (var host = new RunningHost(Host.NewHome(), model))
       {
         foreach (var line in lines) host.Send(line);
         host.WaitFor($"{lines[0]}: ");
-        string json = null;
-        for (int port = 8002; port <= 8010 && json == null; port++)
-        {
-          try
-          {
-            using (var web = new WebClient { Encoding = System.Text.Encoding.UTF8 })
-            {
-              string body = web.DownloadString($"http://localhost:{port}/");
-              if (body.Contains(marker)) json = body;
-            }
-          }
-          catch (WebException) { }
-        }
+        string json = RunningHost.Served(body => body.Contains(marker)).FirstOrDefault();
         string output = host.Finish();
         Assert.True(json != null, "nothing served:\n" + output);
         return JObject.Parse(json);
-      }
-    }
-
-    // The send serves on 8002 and, under Mono, does not move on to the next port when 8002 is taken,
-    // so a run waits until another server there has timed out (they last 30 s).
-    static void WaitForFreePort(int port)
-    {
-      var until = DateTime.Now.AddSeconds(45);
-      while (true)
-      {
-        var probe = new TcpListener(IPAddress.Loopback, port);
-        try { probe.Start(); probe.Stop(); return; }
-        catch (SocketException) { if (DateTime.Now > until) return; System.Threading.Thread.Sleep(500); }
       }
     }
   }

@@ -28,30 +28,15 @@ namespace AlvoZo.Tests
 
     static string Json(string s) => s.Replace('\'', '"');
 
-    // Every JSON served on the CAM web app's ports that passes the filter (other hosts may hold some ports).
-    static List<JObject> Served(Func<JObject, bool> mine)
-    {
-      var found = new List<JObject>();
-      for (int port = 8002; port <= 8010; port++)
-      {
-        try
-        {
-          using (var web = new System.Net.WebClient { Encoding = Encoding.UTF8 })
-          {
-            var o = JObject.Parse(web.DownloadString($"http://localhost:{port}/"));
-            if (mine(o)) found.Add(o);
-          }
-        }
-        catch (Exception e) when (e is System.Net.WebException || e is Newtonsoft.Json.JsonException) { }
-      }
-      return found;
-    }
+    static List<JObject> Served(Func<JObject, bool> mine) =>
+      RunningHost.Served(body => body.TrimStart().StartsWith("{") && mine(JObject.Parse(body))).Select(JObject.Parse).ToList();
 
     static string Coords(JToken path) => string.Join(" ", path.Select(c => $"{c["x"]},{c["y"]}"));
 
     [Fact]
     public void SendGivesEachPartItsSheetAndSheetRelativeCoordinates()
     {
+      RunningHost.WaitForFreeCamPort();
       using (var s = new RunningHost(Host.NewHome(), Sheets))
       {
         foreach (var line in new[] { "emSend", "s0 s1", "pA pB pC", "c1", "t1 t2", "h1", "sc1", "lb" }) s.Send(line);
@@ -94,6 +79,7 @@ namespace AlvoZo.Tests
       string model = Json(@"[
         {'type':'box','name':'b18','min':[7000,0,0],'max':[7060,40,18]},
         {'type':'box','name':'b24','min':[7100,0,0],'max':[7150,30,24]}]");
+      RunningHost.WaitForFreeCamPort();
       using (var s = new RunningHost(Host.NewHome(), model))
       {
         foreach (var line in new[] { "emCAM3DSrf", "b18 b24", "100" }) s.Send(line);

@@ -38,22 +38,6 @@ namespace AlvoZo.Tests
       finally { Console.SetIn(typed); }
     }
 
-    /// <summary>The served JSON on 8002..8010 that equals this run's debug file (other servers may share the ports).</summary>
-    static string Served(string expected)
-    {
-      for (int port = 8002; port <= 8010; port++)
-        try
-        {
-          using (var web = new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 })
-          {
-            string json = web.DownloadString($"http://localhost:{port}/");
-            if (json == expected) return json;
-          }
-        }
-        catch (System.Net.WebException) { }
-      return null;
-    }
-
     /// <summary>The document lines as the host prints them now.</summary>
     static string[] Document(InProcess host)
     {
@@ -74,7 +58,7 @@ namespace AlvoZo.Tests
         InProcess.Button(window, "Send to Talvidor").PerformClick();
         ClickDebug(window, "Cancel"); // debug output off again for later runs in this process
         string json = File.ReadAllText(file + ".json").TrimEnd();
-        Assert.Equal(json, Served(json));
+        Assert.Equal(json, RunningHost.Served(body => body == json).FirstOrDefault());
 
         var sent = JObject.Parse(json);
         Assert.Equal(18, (int)sent["thickness"]);
