@@ -18,40 +18,9 @@ namespace AlvoZo.Tests
   /// <summary>The Notion API stand-in on a free port, reached by the cost table through NOTION_API_BASE_URL.</summary>
   public sealed class NotionStandIn : IDisposable
   {
-    readonly Process server;
-    readonly string previousBaseUrl = Environment.GetEnvironmentVariable("NOTION_API_BASE_URL");
+    readonly StandInServer server = new StandInServer("NotionServer", "NOTION_API_BASE_URL", "http://127.0.0.1:{0}/");
 
-    public NotionStandIn()
-    {
-      string testDir = Path.GetDirectoryName(typeof(NotionStandIn).Assembly.Location);
-      string config = new DirectoryInfo(testDir).Parent.Name;
-      string exe = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "..", "stubs", "NotionServer", "bin", config, "net48", "NotionServer.exe"));
-      var probe = new TcpListener(IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
-
-      var ready = new ManualResetEventSlim();
-      server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port}")
-      {
-        UseShellExecute = false,
-        RedirectStandardOutput = true,
-        RedirectStandardError = true,
-      });
-      server.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("listening on")) ready.Set(); };
-      server.ErrorDataReceived += (s, e) => { };
-      server.BeginOutputReadLine();
-      server.BeginErrorReadLine();
-      if (!ready.Wait(30000)) { Dispose(); throw new TimeoutException("NotionServer did not start: " + exe); }
-      Environment.SetEnvironmentVariable("NOTION_API_BASE_URL", $"http://127.0.0.1:{port}/");
-    }
-
-    public void Dispose()
-    {
-      Environment.SetEnvironmentVariable("NOTION_API_BASE_URL", previousBaseUrl);
-      try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
-      server.Dispose();
-    }
+    public void Dispose() => server.Dispose();
   }
 
   public class GaisanTests : IClassFixture<NotionStandIn>

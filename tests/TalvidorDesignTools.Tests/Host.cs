@@ -133,4 +133,45 @@ namespace AlvoZo.Tests
       p.Dispose();
     }
   }
+
+  /// <summary>A stand-in server from stubs/ on a free local port, reached through an environment variable while it runs.</summary>
+  sealed class StandInServer : IDisposable
+  {
+    readonly Process server;
+    readonly string variable, previous;
+
+    public StandInServer(string name, string variable, string baseUrlFormat, string arguments = "")
+    {
+      this.variable = variable;
+      previous = Environment.GetEnvironmentVariable(variable);
+      string testDir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+      string config = new DirectoryInfo(testDir).Parent.Name;
+      string exe = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "..", "stubs", name, "bin", config, "net48", name + ".exe"));
+      var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+
+      var ready = new System.Threading.ManualResetEventSlim();
+      server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} {arguments}")
+      {
+        UseShellExecute = false,
+        RedirectStandardOutput = true,
+        RedirectStandardError = true,
+      });
+      server.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("listening on")) ready.Set(); };
+      server.ErrorDataReceived += (s, e) => { };
+      server.BeginOutputReadLine();
+      server.BeginErrorReadLine();
+      if (!ready.Wait(30000)) { Dispose(); throw new TimeoutException(name + " did not start: " + exe); }
+      Environment.SetEnvironmentVariable(variable, string.Format(baseUrlFormat, port));
+    }
+
+    public void Dispose()
+    {
+      Environment.SetEnvironmentVariable(variable, previous);
+      try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
+      server.Dispose();
+    }
+  }
 }

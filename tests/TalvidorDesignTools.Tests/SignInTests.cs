@@ -18,37 +18,15 @@ namespace AlvoZo.Tests
   public sealed class SignInServer : IDisposable
   {
     const string User = "u-001:taro@example.com:Taro Yamada:+819012345678:admin,users";
-    readonly Process server;
-    readonly string previousBaseUrl = Environment.GetEnvironmentVariable("AUTH_API_BASE_URL");
+    readonly StandInServer server;
     readonly string signedInSettings;
     public readonly string LoginOutput;
 
     public SignInServer()
     {
-      string testDir = Path.GetDirectoryName(typeof(SignInServer).Assembly.Location);
-      string config = new DirectoryInfo(testDir).Parent.Name;
-      string exe = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "..", "stubs", "AuthServer", "bin", config, "net48", "AuthServer.exe"));
-      var probe = new TcpListener(IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
-
-      var ready = new ManualResetEventSlim();
-      server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --user \"{User}\"")
-      {
-        UseShellExecute = false,
-        RedirectStandardOutput = true,
-        RedirectStandardError = true,
-      });
-      server.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("listening on")) ready.Set(); };
-      server.ErrorDataReceived += (s, e) => { };
-      server.BeginOutputReadLine();
-      server.BeginErrorReadLine();
+      server = new StandInServer("AuthServer", "AUTH_API_BASE_URL", "http://127.0.0.1:{0}", $"--user \"{User}\"");
       try
       {
-        if (!ready.Wait(30000)) throw new TimeoutException("AuthServer did not start: " + exe);
-        Environment.SetEnvironmentVariable("AUTH_API_BASE_URL", $"http://127.0.0.1:{port}");
-
         string home = Host.NewHome();
         using (var host = new RunningHost(home, null))
         {
@@ -102,8 +80,6 @@ namespace AlvoZo.Tests
 
     public void Dispose()
     {
-      Environment.SetEnvironmentVariable("AUTH_API_BASE_URL", previousBaseUrl);
-      try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
       server.Dispose();
     }
   }
