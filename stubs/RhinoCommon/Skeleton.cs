@@ -4,16 +4,15 @@ namespace Rhino
   public static partial class RhinoApp { }
   public partial class RhinoDoc { }
   public static partial class RhinoMath { }
-  public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
 }
 namespace Rhino.ApplicationSettings { public static partial class AppearanceSettings { } }
 namespace Rhino.Collections { public partial class Point3dList { } }
 namespace Rhino.Commands
 {
   public abstract partial class Command { }
-  public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModelessDialog = 5, ExitRhino = 0xfffffff }
-  public enum RunMode { Interactive = 0, Scripted = 1 }
-  [System.Flags] public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4, DoNotRepeat = 8, NotUndoable = 16 }
+  public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
+  public enum RunMode { Interactive = 0 }
+  [System.Flags] public enum Style { None = 0, ScriptRunner = 2 }
   [System.AttributeUsage(System.AttributeTargets.Class)]
   public partial class CommandStyleAttribute : System.Attribute { }
 }
@@ -34,7 +33,7 @@ namespace Rhino.DocObjects
   public partial class ObjectAttributes { }
   public partial class Layer { }
   public partial class DimensionStyle { }
-  [System.Flags] public enum ObjectType : uint { None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100, Annotation = 0x200, InstanceReference = 0x1000, TextDot = 0x2000, Grip = 0x4000, Detail = 0x8000, Hatch = 0x10000, MorphControl = 0x20000, SubD = 0x40000, BrepLoop = 0x80000, PolysrfFilter = 0x200000, EdgeFilter = 0x400000, PolyedgeFilter = 0x800000, MeshVertex = 0x01000000, MeshEdge = 0x02000000, MeshFace = 0x04000000, Cage = 0x08000000, Phantom = 0x10000000, ClipPlane = 0x20000000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF }
+  [System.Flags] public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, PolysrfFilter = 0x200000, AnyObject = 0xFFFFFFFF }
 }
 namespace Rhino.DocObjects.Tables
 {
@@ -46,7 +45,6 @@ namespace Rhino.Geometry
 {
   public partial struct Point3d { }
   public partial struct Point2d { }
-  public partial struct Point3f { }
   public partial struct Vector3d { }
   public partial struct Vector2d { }
   public partial struct Plane { }
@@ -61,7 +59,6 @@ namespace Rhino.Geometry
   public partial class PolylineCurve : Curve { }
   public partial class LineCurve : Curve { }
   public partial class NurbsCurve : Curve { }
-  public partial class ArcCurve : Curve { }
   public partial class Surface : GeometryBase { }
   public partial class Brep : GeometryBase { }
   public partial class Extrusion : Surface { }
@@ -76,14 +73,12 @@ namespace Rhino.Geometry
   public partial struct Rectangle3d { }
   public partial struct ControlPoint { }
   public partial class AreaMassProperties { }
-  public partial class VolumeMassProperties { }
   public partial class MeshingParameters { }
 }
-namespace Rhino.Geometry.Collections { public partial class BrepFaceList { } public partial class BrepEdgeList { } public partial class BrepLoopList { } public partial class BrepVertexList { } public partial class MeshVertexList { } public partial class MeshFaceList { } public partial class BrepSurfaceList { } public partial class NurbsCurvePointList { } }
+namespace Rhino.Geometry.Collections { public partial class BrepFaceList { } public partial class BrepVertexList { } public partial class BrepSurfaceList { } public partial class NurbsCurvePointList { } }
 namespace Rhino.Geometry.Intersect { public static partial class Intersection { } public partial class CurveIntersections { } }
-namespace Rhino.FileIO { public partial class File3dm { } }
+namespace Rhino.FileIO { internal class Placeholder { } }
 namespace Rhino.IO { internal class Placeholder { } }
-namespace Rhino.Input { public static partial class RhinoGet { } }
 namespace Rhino.Input.Custom
 {
   public partial class GetBaseClass { }
