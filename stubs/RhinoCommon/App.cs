@@ -1,6 +1,5 @@
 // Stand-in for the host's API (RhinoCommon): the application — command-line output, the host's line reader, scripts (_-Export) and the host account.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -21,9 +20,6 @@ namespace Rhino
     public static bool UserIsLoggedIn => false;
     public static string LoggedInUserName => "";
 
-    // Writes the given meshes to the file; filled by the geometry side (DocGeometry.WriteStl).
-    internal static Func<IEnumerable<GeometryBase>, string, bool> ExportHandler = DocGeometry.WriteStl;
-
     // Only `_-Export "file.stl" _Enter` is understood: the selected, visible meshes of the active document go to the file.
     public static bool RunScript(string script, bool echo)
     {
@@ -36,7 +32,7 @@ namespace Rhino
       string path = tokens[i + 1];
       var meshes = doc.Objects.Live.Where(o => o.IsSelected && !o.IsHidden && o.Geom is Mesh).Select(o => o.Geom).ToList();
       if (meshes.Count == 0) { WriteLine("Export: no mesh is selected."); return false; }
-      bool ok = ExportHandler(meshes, path);
+      bool ok = DocGeometry.WriteStl(meshes, path);
       WriteLine(ok ? $"Export: {meshes.Count} mesh(es) written to {path}" : $"Export: could not write {path}");
       return ok;
     }

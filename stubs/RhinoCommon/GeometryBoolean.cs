@@ -142,10 +142,9 @@ namespace Rhino.Geometry
         if (f.Outer.Count < 3) continue;
         var n = f.Normal;
         var plane = new CPlane { N = n, W = n * new Vector3d(f.Outer[0]) };
-        var pl = new Plane(f.Outer[0], n);
-        var loops = new[] { f.Outer }.Concat(f.Inner).ToList();
+        var loops = f.Loops.ToList();
         var pts = loops.SelectMany(l => l).ToList();
-        foreach (var t in Mesh.Triangulate(pl, loops))
+        foreach (var t in Mesh.Triangulate(f.FacePlane, loops))
           res.Add(new CPoly { V = new List<Point3d> { pts[t[0]], pts[t[1]], pts[t[2]] }, Plane = plane, Tag = tagOffset + f.Index });
       }
       return res;

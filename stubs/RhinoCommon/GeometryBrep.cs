@@ -77,6 +77,10 @@ namespace Rhino.Geometry
     public bool OrientationIsReversed => false;
 
     internal Vector3d Normal { get { var n = Polygon.Newell(Outer); n.Unitize(); return n; } }
+    internal Plane FacePlane => new Plane(Outer[0], Normal);
+    internal IEnumerable<List<Point3d>> Loops => new[] { Outer }.Concat(Inner);
+    internal BrepFace CopyTo(Brep b) => new BrepFace(b, b.F.Count, new List<Point3d>(Outer), Inner.Select(l => new List<Point3d>(l)).ToList());
+    internal void Reverse() { Outer.Reverse(); foreach (var l in Inner) l.Reverse(); }
     internal override Plane Frame
     {
       get
@@ -121,7 +125,7 @@ namespace Rhino.Geometry
     {
       // The face keeps its edges (and so its vertices) as they were in the Brep.
       var b = new Brep();
-      b.F.Add(new BrepFace(b, 0, new List<Point3d>(Outer), Inner.Select(l => new List<Point3d>(l)).ToList()));
+      b.F.Add(CopyTo(b));
       return b;
     }
 
@@ -135,11 +139,10 @@ namespace Rhino.Geometry
 
     internal Point3d ClosestPoint(Point3d p)
     {
-      var pl = new Plane(Outer[0], Normal);
-      var q = pl.ClosestPoint(p);
+      var q = FacePlane.ClosestPoint(p);
       if (Contains(q, 0) >= 0) return q;
       Point3d best = Outer[0]; double bd = double.MaxValue;
-      foreach (var l in new[] { Outer }.Concat(Inner))
+      foreach (var l in Loops)
         for (int i = 0; i < l.Count; i++)
         {
           var c = Polygon.ClosestOnSegment(l[i], l[(i + 1) % l.Count], p);
@@ -151,16 +154,16 @@ namespace Rhino.Geometry
     // 1 inside, 0 on the boundary (within tol), -1 outside; q is taken in the face plane.
     internal int Contains(Point3d q, double tol)
     {
-      var pl = new Plane(Outer[0], Normal);
-      var lq = pl.ToLocal(q); lq.Z = 0;
-      foreach (var l in new[] { Outer }.Concat(Inner))
+      var pl = FacePlane;
+      var lq = Polygon.Flat(pl, q);
+      foreach (var l in Loops)
       {
-        var ll = l.Select(p => { var r = pl.ToLocal(p); r.Z = 0; return r; }).ToList();
+        var ll = Polygon.Flat(pl, l);
         for (int i = 0; i < ll.Count; i++) if (Polygon.DistanceToSegment(ll[i], ll[(i + 1) % ll.Count], lq) <= tol) return 0;
       }
-      if (!Polygon.Inside2d(Outer.Select(p => { var r = pl.ToLocal(p); r.Z = 0; return r; }).ToList(), lq)) return -1;
+      if (!Polygon.Inside2d(Polygon.Flat(pl, Outer), lq)) return -1;
       foreach (var h in Inner)
-        if (Polygon.Inside2d(h.Select(p => { var r = pl.ToLocal(p); r.Z = 0; return r; }).ToList(), lq)) return -1;
+        if (Polygon.Inside2d(Polygon.Flat(pl, h), lq)) return -1;
       return 1;
     }
   }
@@ -228,12 +231,12 @@ namespace Rhino.Geometry
     internal override void ApplyTransform(Transform xform)
     {
       foreach (var f in F) f.ApplyTransform(xform);
-      if (xform.Determinant3 < 0) foreach (var f in F) { f.Outer.Reverse(); foreach (var l in f.Inner) l.Reverse(); }
+      if (xform.Determinant3 < 0) foreach (var f in F) f.Reverse();
     }
     internal override GeometryBase Copy()
     {
       var b = new Brep();
-      foreach (var f in F) b.F.Add(new BrepFace(b, b.F.Count, new List<Point3d>(f.Outer), f.Inner.Select(l => new List<Point3d>(l)).ToList()));
+      foreach (var f in F) b.F.Add(f.CopyTo(b));
       return b;
     }
     internal override bool CheckValid() => F.Count > 0 && F.All(f => f.IsValid);
@@ -363,10 +366,9 @@ namespace Rhino.Geometry
           }
         }
       }
-      for (int i = 0; i < F.Count; i++) if (flip[i] < 0) ReverseFace(F[i]);
-      if (t.Edges.Values.All(u => u.Count == 2) && Volume() < 0) foreach (var f in F) ReverseFace(f);
+      for (int i = 0; i < F.Count; i++) if (flip[i] < 0) F[i].Reverse();
+      if (t.Edges.Values.All(u => u.Count == 2) && Volume() < 0) foreach (var f in F) f.Reverse();
     }
-    static void ReverseFace(BrepFace f) { f.Outer.Reverse(); foreach (var l in f.Inner) l.Reverse(); }
 
     public bool MergeCoplanarFaces(double tolerance)
     {
@@ -406,14 +408,13 @@ namespace Rhino.Geometry
         var outers = pts.Where(l => Polygon.Newell(l) * normal > 0).ToList();
         var holes = pts.Where(l => Polygon.Newell(l) * normal <= 0).ToList();
         var plane = new Plane(F[members[0]].Outer[0], normal);
-        List<Point3d> Flat(List<Point3d> l) => l.Select(p => { var r = plane.ToLocal(p); r.Z = 0; return r; }).ToList();
-        var flatOuters = outers.Select(Flat).ToList();
+        var flatOuters = outers.Select(o => Polygon.Flat(plane, o)).ToList();
         var owner = new Dictionary<List<Point3d>, List<List<Point3d>>>();
         foreach (var o in outers) owner[o] = new List<List<Point3d>>();
         foreach (var h in holes)
         {
           // A hole belongs to the smallest outer loop around it.
-          var hp = Flat(h);
+          var hp = Polygon.Flat(plane, h);
           var probe = Polygon.Average(hp);
           int best = -1; double bestArea = double.MaxValue;
           for (int k = 0; k < outers.Count; k++)
@@ -502,11 +503,11 @@ namespace Rhino.Geometry
     static bool Coplanar(Plane pl, List<Point3d> pts, double tol) => pts.All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tol, 1e-9));
     static bool InsideLoop(List<Point3d> outer, Plane pl, List<Point3d> inner)
     {
-      var lo = outer.Select(p => { var r = pl.ToLocal(p); r.Z = 0; return r; }).ToList();
+      var lo = Polygon.Flat(pl, outer);
       int inside = 0, outside = 0;
       foreach (var p in inner)
       {
-        var q = pl.ToLocal(p); q.Z = 0;
+        var q = Polygon.Flat(pl, p);
         bool on = false;
         for (int i = 0; i < lo.Count && !on; i++) on = Polygon.DistanceToSegment(lo[i], lo[(i + 1) % lo.Count], q) <= 1e-9;
         if (on) continue;
@@ -521,7 +522,7 @@ namespace Rhino.Geometry
       foreach (var b in brepsToJoin)
       {
         if (b == null) continue;
-        foreach (var f in b.F) all.F.Add(new BrepFace(all, all.F.Count, new List<Point3d>(f.Outer), f.Inner.Select(l => new List<Point3d>(l)).ToList()));
+        foreach (var f in b.F) all.F.Add(f.CopyTo(all));
       }
       if (all.F.Count == 0) return null;
       // Weld the vertices within tolerance, then split into connected pieces.
@@ -551,7 +552,7 @@ namespace Rhino.Geometry
     public static Brep MergeBreps(IEnumerable<Brep> brepsToMerge, double tolerance)
     {
       var b = new Brep();
-      foreach (var x in brepsToMerge) if (x != null) foreach (var f in x.F) b.F.Add(new BrepFace(b, b.F.Count, new List<Point3d>(f.Outer), f.Inner.Select(l => new List<Point3d>(l)).ToList()));
+      foreach (var x in brepsToMerge) if (x != null) foreach (var f in x.F) b.F.Add(f.CopyTo(b));
       return b.F.Count > 0 ? b : null;
     }
   }
@@ -586,7 +587,7 @@ namespace Rhino.Geometry
       foreach (var f in b.F)
       {
         int li = 0;
-        foreach (var l in new[] { f.Outer }.Concat(f.Inner))
+        foreach (var l in f.Loops)
         {
           var ids = new List<int>();
           foreach (var p in l) { int id = t.Id(p); if (ids.Count == 0 || ids[ids.Count - 1] != id) ids.Add(id); }

@@ -102,10 +102,8 @@ namespace Rhino.Geometry
     public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
     {
       if (!Closed) return PointContainment.Unset;
-      var poly = P.Select(p => plane.ToLocal(p)).ToList();
-      var q = plane.ToLocal(testPoint);
-      q.Z = 0;
-      for (int i = 0; i < poly.Count; i++) poly[i] = new Point3d(poly[i].X, poly[i].Y, 0);
+      var poly = Polygon.Flat(plane, P);
+      var q = Polygon.Flat(plane, testPoint);
       for (int i = 0; i + 1 < poly.Count; i++)
         if (Polygon.DistanceToSegment(poly[i], poly[i + 1], q) <= tolerance) return PointContainment.Coincident;
       return Polygon.Inside2d(poly, q) ? PointContainment.Inside : PointContainment.Outside;

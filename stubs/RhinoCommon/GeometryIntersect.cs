@@ -51,52 +51,17 @@ namespace Rhino.Geometry.Intersect
       return true;
     }
 
-    // Parameter ranges of segment a-b (lying in the face plane) that fall inside the face.
-    static List<(double, double)> SegmentInFace(BrepFace f, Point3d a, Point3d b, double tol)
-    {
-      var cuts = new List<double> { 0, 1 };
-      var pl = new Plane(f.Outer[0], f.Normal);
-      var la = pl.ToLocal(a); var lb = pl.ToLocal(b);
-      foreach (var l in new[] { f.Outer }.Concat(f.Inner))
-        for (int i = 0; i < l.Count; i++)
-        {
-          var p = pl.ToLocal(l[i]); var q = pl.ToLocal(l[(i + 1) % l.Count]);
-          if (Cross2(la, lb, p, q, out var s, out _)) cuts.Add(s);
-        }
-      cuts = cuts.Where(x => x >= 0 && x <= 1).Distinct().OrderBy(x => x).ToList();
-      var res = new List<(double, double)>();
-      for (int i = 0; i + 1 < cuts.Count; i++)
-      {
-        if (cuts[i + 1] - cuts[i] < 1e-12) continue;
-        var mid = a + (b - a) * ((cuts[i] + cuts[i + 1]) / 2);
-        if (f.Contains(mid, tol) >= 0)
-        {
-          if (res.Count > 0 && Math.Abs(res[res.Count - 1].Item2 - cuts[i]) < 1e-12) res[res.Count - 1] = (res[res.Count - 1].Item1, cuts[i + 1]);
-          else res.Add((cuts[i], cuts[i + 1]));
-        }
-      }
-      return res;
-    }
-
-    // 2D (local XY) intersection of segments p0-p1 and q0-q1; s and t are their parameters.
-    internal static bool Cross2(Point3d p0, Point3d p1, Point3d q0, Point3d q1, out double s, out double t)
-    {
-      double rx = p1.X - p0.X, ry = p1.Y - p0.Y, sx = q1.X - q0.X, sy = q1.Y - q0.Y;
-      double den = rx * sy - ry * sx;
-      s = t = 0;
-      if (Math.Abs(den) < 1e-15) return false;
-      double qx = q0.X - p0.X, qy = q0.Y - p0.Y;
-      s = (qx * sy - qy * sx) / den; t = (qx * ry - qy * rx) / den;
-      return s >= -1e-12 && s <= 1 + 1e-12 && t >= -1e-12 && t <= 1 + 1e-12;
-    }
+    // Parameter ranges of segment a-b (lying in the face plane) that fall inside the face: those of its line, cut to the segment.
+    static IEnumerable<(double, double)> SegmentInFace(BrepFace f, Point3d a, Point3d b, double tol) =>
+      LineInFace(f, a, b - a, tol).Select(r => (Math.Max(r.Item1, 0), Math.Min(r.Item2, 1))).Where(r => r.Item2 - r.Item1 >= 1e-12);
 
     // The pieces of the line (point o, direction d, both in the face plane) inside face f, as parameter ranges on the line.
     internal static List<(double, double)> LineInFace(BrepFace f, Point3d o, Vector3d d, double tol)
     {
-      var pl = new Plane(f.Outer[0], f.Normal);
+      var pl = f.FacePlane;
       var lo = pl.ToLocal(o); var ld = pl.ToLocal(o + d) - lo;
       var cuts = new List<double>();
-      foreach (var l in new[] { f.Outer }.Concat(f.Inner))
+      foreach (var l in f.Loops)
         for (int i = 0; i < l.Count; i++)
         {
           var p = pl.ToLocal(l[i]); var q = pl.ToLocal(l[(i + 1) % l.Count]);
@@ -140,11 +105,7 @@ namespace Rhino.Geometry.Intersect
         var dir = Vector3d.CrossProduct(fn, n);
         if (dir.Length < 1e-10) continue; // parallel or coplanar faces give no crossing line
         dir.Unitize();
-        // A point on both planes.
-        double d1 = new Vector3d(f.Outer[0]) * fn, d2 = new Vector3d(plane.Origin) * n;
-        double c = fn * n;
-        double det = 1 - c * c;
-        var o = new Point3d(((d1 - d2 * c) / det) * fn + ((d2 - d1 * c) / det) * n);
+        var o = OnBothPlanes(fn, f.Outer[0], n, plane.Origin);
         foreach (var (s0, s1) in LineInFace(f, o, dir, tolerance)) segs.Add(new LineCurve(o + dir * s0, o + dir * s1));
       }
       intersectionCurves = segs.Count > 0 ? Curve.JoinCurves(segs, Math.Max(tolerance, 1e-6)) : new Curve[0];
@@ -168,9 +129,7 @@ namespace Rhino.Geometry.Intersect
             continue;
           }
           dir.Unitize();
-          double d1 = new Vector3d(fa.Outer[0]) * na, d2 = new Vector3d(fb.Outer[0]) * nb;
-          double c = na * nb, det = 1 - c * c;
-          var o = new Point3d(((d1 - d2 * c) / det) * na + ((d2 - d1 * c) / det) * nb);
+          var o = OnBothPlanes(na, fa.Outer[0], nb, fb.Outer[0]);
           var ra = LineInFace(fa, o, dir, tolerance); var rb = LineInFace(fb, o, dir, tolerance);
           foreach (var (a0, a1) in ra)
             foreach (var (b0, b1) in rb)
@@ -183,11 +142,19 @@ namespace Rhino.Geometry.Intersect
       return true;
     }
 
+    // A point on both planes, each given by its unit normal and a point on it; the planes must not be parallel.
+    static Point3d OnBothPlanes(Vector3d n1, Point3d p1, Vector3d n2, Point3d p2)
+    {
+      double d1 = new Vector3d(p1) * n1, d2 = new Vector3d(p2) * n2;
+      double c = n1 * n2, det = 1 - c * c;
+      return new Point3d(((d1 - d2 * c) / det) * n1 + ((d2 - d1 * c) / det) * n2);
+    }
+
     // Closed outlines of the overlap of two coplanar faces, in fa's plane.
     static IEnumerable<Curve> Overlap(BrepFace fa, BrepFace fb)
     {
-      var pl = new Plane(fa.Outer[0], fa.Normal);
-      PathsD Paths(BrepFace f) => new PathsD(new[] { f.Outer }.Concat(f.Inner).Select(l => new PathD(l.Select(p => { var q = pl.ToLocal(p); return new PointD(q.X, q.Y); }))));
+      var pl = fa.FacePlane;
+      PathsD Paths(BrepFace f) => new PathsD(f.Loops.Select(l => new PathD(l.Select(p => { var q = pl.ToLocal(p); return new PointD(q.X, q.Y); }))));
       var res = Clipper.Intersect(Paths(fa), Paths(fb), FillRule.EvenOdd, 6);
       foreach (var path in res)
       {

@@ -50,10 +50,9 @@ namespace Rhino.Geometry
       foreach (var f in brep.F)
       {
         var m = new Mesh();
-        var pl = new Plane(f.Outer[0], f.Normal);
-        var loops = new[] { f.Outer }.Concat(f.Inner).ToList();
+        var loops = f.Loops.ToList();
         foreach (var l in loops) m.V.AddRange(l);
-        foreach (var tri in Triangulate(pl, loops)) m.T.Add(tri);
+        foreach (var tri in Triangulate(f.FacePlane, loops)) m.T.Add(tri);
         if (meshingParameters != null && meshingParameters.MaximumEdgeLength > 0) m.Refine(meshingParameters.MaximumEdgeLength);
         res.Add(m);
       }

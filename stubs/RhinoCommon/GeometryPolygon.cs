@@ -16,6 +16,10 @@ namespace Rhino.Geometry
     internal static Point3d ClosestOnSegment(Point3d a, Point3d b, Point3d p) => a + (b - a) * SegmentParam(a, b, p);
     internal static double DistanceToSegment(Point3d a, Point3d b, Point3d p) => p.DistanceTo(ClosestOnSegment(a, b, p));
 
+    // Points in the plane's local XY, their height dropped.
+    internal static Point3d Flat(Plane plane, Point3d p) { var q = plane.ToLocal(p); q.Z = 0; return q; }
+    internal static List<Point3d> Flat(Plane plane, IEnumerable<Point3d> pts) => pts.Select(p => Flat(plane, p)).ToList();
+
     // Newell normal (not unitized) of a loop; the loop may or may not repeat its first point.
     internal static Vector3d Newell(IList<Point3d> pts)
     {

@@ -59,9 +59,8 @@ namespace Rhino.Geometry
       double side;
       if (Closed)
       {
-        var local = P.Select(p => { var q = plane.ToLocal(p); q.Z = 0; return q; }).ToList();
-        var d = plane.ToLocal(directionPoint); d.Z = 0;
-        bool inside = Polygon.Inside2d(local, d);
+        var local = Polygon.Flat(plane, P);
+        bool inside = Polygon.Inside2d(local, Polygon.Flat(plane, directionPoint));
         bool ccw = Polygon.SignedArea2d(local) > 0;
         // Right of a counter-clockwise curve is outside.
         side = inside == ccw ? -1 : 1;
@@ -110,10 +109,7 @@ namespace Rhino.Geometry
       var paths = new PathsD(list.Select(c => ToPath(plane, Polygon.OpenLoop(c.P))));
       bool ccw = Clipper.IsPositive(paths[0]);
       var res = Clipper.Union(new PathsD(paths.Select(p => Clipper.IsPositive(p) ? p : Clipper.ReversePath(p))), new PathsD(), FillRule.NonZero, ClipPrecision);
-      var outp = Ordered(plane, res, ccw).ToArray();
-      var h = plane.ZAxis * plane.ToLocal(list[0].P[0]).Z;
-      foreach (var c in outp) c.Translate(h);
-      return outp;
+      return Ordered(plane, res, ccw).ToArray();
     }
 
     public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance)
@@ -129,10 +125,7 @@ namespace Rhino.Geometry
         clips.Add(Clipper.IsPositive(b) ? b : Clipper.ReversePath(b));
       }
       var res = Clipper.Difference(new PathsD { a }, clips, FillRule.NonZero, ClipPrecision);
-      var outp = Ordered(plane, res, ccw).ToArray();
-      var h = plane.ZAxis * plane.ToLocal(curveA.P[0]).Z;
-      foreach (var c in outp) c.Translate(h);
-      return outp;
+      return Ordered(plane, res, ccw).ToArray();
     }
   }
 }

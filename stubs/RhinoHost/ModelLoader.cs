@@ -46,6 +46,9 @@ namespace RhinoHost
     static double[] Numbers(JToken t) => t?.Select(v => (double)v).ToArray() ?? throw new InvalidDataException("coordinates missing");
     static List<double[]> Points(JToken t) => t?.Select(Numbers).ToList() ?? throw new InvalidDataException("points missing");
 
+    // The outline "points" and the "holes" of an item.
+    static IEnumerable<List<double[]>> Loops(JObject o) => new[] { Points(o["points"]) }.Concat(o["holes"]?.Select(Points) ?? Enumerable.Empty<List<double[]>>());
+
     static Point3d P(double[] c, double z = 0) => new Point3d(c[0], c[1], c.Length > 2 ? c[2] : z);
 
     static PolylineCurve Polyline(IEnumerable<double[]> points, bool closed, double z = 0)
@@ -77,11 +80,9 @@ namespace RhinoHost
           return Prism(new[] { Polyline(rect, true, a[2]) }, a[2], b[2] - a[2]);
         case "prism":
           double z0 = (double?)o["z0"] ?? 0;
-          var loops = new[] { Points(o["points"]) }.Concat(o["holes"]?.Select(Points) ?? Enumerable.Empty<List<double[]>>());
-          return Prism(loops.Select(l => Polyline(l, true, z0)), z0, (double?)o["height"] ?? throw new InvalidDataException("height missing"));
+          return Prism(Loops(o).Select(l => Polyline(l, true, z0)), z0, (double?)o["height"] ?? throw new InvalidDataException("height missing"));
         case "surface":
-          var sLoops = new[] { Points(o["points"]) }.Concat(o["holes"]?.Select(Points) ?? Enumerable.Empty<List<double[]>>());
-          return Region(sLoops.Select(l => Polyline(l, true)));
+          return Region(Loops(o).Select(l => Polyline(l, true)));
         case "curve": return Polyline(Points(o["points"]), (bool?)o["closed"] ?? false);
         case "point": return new Point(P(Numbers(o["at"])));
         case "textdot": return new TextDot((string)o["text"] ?? "", P(Numbers(o["at"])));
