@@ -1,7 +1,6 @@
 // Stand-in for the Notion API, for local runs and tests: serves POST /v1/data_sources/{id}/query from unitcosts.json.
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -18,8 +17,6 @@ namespace NotionServer
     public static class Program
     {
         static UnitCostStore _store;
-        static string _onlyDataSourceId;
-        static bool _verbose;
 
         public static int Main(string[] args)
         {
@@ -31,11 +28,9 @@ namespace NotionServer
                 string next = i + 1 < args.Length ? args[i + 1] : null;
                 if (a == "--port" && next != null && int.TryParse(next, out var p)) { port = p; i++; }
                 else if (a == "--data" && next != null) { dataPath = next; i++; }
-                else if (a == "--data-source-id" && next != null) { _onlyDataSourceId = next; i++; }
-                else if (a == "--verbose") _verbose = true;
                 else if (a == "--help" || a == "-h")
                 {
-                    Console.WriteLine("NotionServer [--port 8091] [--data unitcosts.json] [--data-source-id ID] [--verbose]");
+                    Console.WriteLine("NotionServer [--port 8091] [--data unitcosts.json]");
                     return 0;
                 }
                 else
@@ -142,19 +137,10 @@ namespace NotionServer
                     "Notion-Version header failed validation: Notion-Version header should be defined, instead was `undefined`."));
 
             string dataSourceId = Uri.UnescapeDataString(parts[2]);
-            if (_onlyDataSourceId != null && !SameId(dataSourceId, _onlyDataSourceId))
-                return (404, Error(404, "object_not_found",
-                    "Could not find data_source with ID: " + dataSourceId + ". Make sure the relevant pages and databases are shared with your integration."));
 
             string text;
             using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
                 text = reader.ReadToEnd();
-            if (_verbose)
-            {
-                foreach (string h in req.Headers.AllKeys)
-                    Console.WriteLine("  " + h + ": " + (h == "Authorization" ? "Bearer ***" : req.Headers[h]));
-                Console.WriteLine("  body: " + text);
-            }
             JObject query;
             try
             {
@@ -167,18 +153,13 @@ namespace NotionServer
 
             try
             {
-                var keep = (req.QueryString.GetValues("filter_properties") ?? new string[0])
-                    .Concat(req.QueryString.GetValues("filter_properties[]") ?? new string[0]).ToList();
-                return (200, _store.Query(dataSourceId, query, keep));
+                return (200, _store.Query(dataSourceId, query));
             }
             catch (QueryException ex)
             {
                 return (400, Error(400, "validation_error", ex.Message));
             }
         }
-
-        static bool SameId(string a, string b) =>
-            string.Equals(a.Replace("-", ""), b.Replace("-", ""), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Notion's error object: {"object":"error","status":..,"code":..,"message":..,"request_id":..}.</summary>
         public static JObject Error(int status, string code, string message) => new JObject

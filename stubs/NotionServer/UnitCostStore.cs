@@ -1,4 +1,4 @@
-// Stand-in for the Notion API, for local runs and tests: the unit-cost rows of unitcosts.json as Notion page objects, and the data source query over them.
+// Stand-in for the Notion API, for local runs and tests: the unit-cost rows of unitcosts.json as Notion page objects, and the data source query over them (filter only).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,10 +54,10 @@ namespace NotionServer
         }
 
         /// <summary>
-        /// The answer to POST /v1/data_sources/{id}/query: filter, sorts, start_cursor and page_size
-        /// applied as Notion does, then a "list" of "page" objects.
+        /// The answer to POST /v1/data_sources/{id}/query: the filter applied as Notion does, then one
+        /// "list" page of "page" objects (the table is far below Notion's page size of 100).
         /// </summary>
-        public JObject Query(string dataSourceId, JObject query, IList<string> filterProperties = null)
+        public JObject Query(string dataSourceId, JObject query)
         {
             var pages = Rows.Select((r, i) => ToPage(r, i, dataSourceId)).ToList();
 
@@ -68,86 +68,16 @@ namespace NotionServer
                 pages = pages.Where(p => Filters.Matches((JObject)p["properties"], f)).ToList();
             }
 
-            pages = Sort(pages, query["sorts"]);
-
-            int pageSize = 100;
-            var sizeToken = query["page_size"];
-            if (sizeToken != null && sizeToken.Type != JTokenType.Null)
-            {
-                if (sizeToken.Type != JTokenType.Integer || (int)sizeToken < 1 || (int)sizeToken > 100)
-                    throw new QueryException("body failed validation: body.page_size should be a number between 1 and 100.");
-                pageSize = (int)sizeToken;
-            }
-
-            int start = 0;
-            string cursor = query.Value<string>("start_cursor");
-            if (!string.IsNullOrEmpty(cursor))
-            {
-                start = pages.FindIndex(p => (string)p["id"] == cursor);
-                if (start < 0) throw new QueryException("The start_cursor provided is invalid: " + cursor);
-            }
-
-            var batch = pages.Skip(start).Take(pageSize).ToList();
-            bool hasMore = start + batch.Count < pages.Count;
-            if (filterProperties != null && filterProperties.Count > 0)
-                foreach (var p in batch) KeepProperties((JObject)p["properties"], filterProperties);
-
             return new JObject
             {
                 ["object"] = "list",
-                ["results"] = new JArray(batch),
-                ["next_cursor"] = hasMore ? pages[start + batch.Count]["id"] : JValue.CreateNull(),
-                ["has_more"] = hasMore,
+                ["results"] = new JArray(pages),
+                ["next_cursor"] = JValue.CreateNull(),
+                ["has_more"] = false,
                 ["type"] = "page_or_data_source",
                 ["page_or_data_source"] = new JObject(),
                 ["request_id"] = Guid.NewGuid().ToString(),
             };
-        }
-
-        static void KeepProperties(JObject properties, IList<string> keep)
-        {
-            foreach (var prop in properties.Properties().ToList())
-            {
-                string id = (string)prop.Value["id"];
-                if (!keep.Contains(prop.Name) && !keep.Contains(id) && !keep.Contains(Uri.UnescapeDataString(id)))
-                    prop.Remove();
-            }
-        }
-
-        static List<JObject> Sort(List<JObject> pages, JToken sorts)
-        {
-            if (sorts == null || sorts.Type == JTokenType.Null) return pages;
-            if (!(sorts is JArray list)) throw new QueryException("body failed validation: body.sorts should be an array.");
-            IOrderedEnumerable<JObject> ordered = null;
-            foreach (var s in list.OfType<JObject>())
-            {
-                bool descending = (string)s["direction"] == "descending";
-                string property = (string)s["property"];
-                Func<JObject, IComparable> key;
-                if (property != null)
-                {
-                    if (pages.Count > 0 && pages[0]["properties"][property] == null)
-                        throw new QueryException("Could not find sort property with name or id: " + property);
-                    key = p => Filters.SortKey(p["properties"][property]);
-                }
-                else
-                {
-                    key = p => (string)p[(string)s["timestamp"] ?? "created_time"];
-                }
-                var cmp = Comparer<IComparable>.Create(CompareKeys);
-                ordered = ordered == null
-                    ? (descending ? pages.OrderByDescending(key, cmp) : pages.OrderBy(key, cmp))
-                    : (descending ? ordered.ThenByDescending(key, cmp) : ordered.ThenBy(key, cmp));
-            }
-            return ordered?.ToList() ?? pages;
-        }
-
-        static int CompareKeys(IComparable a, IComparable b)
-        {
-            if (a == null) return b == null ? 0 : 1; // empty values last, as Notion shows them
-            if (b == null) return -1;
-            if (a.GetType() != b.GetType()) return string.CompareOrdinal(a.ToString(), b.ToString());
-            return a is string sa ? string.CompareOrdinal(sa, (string)b) : a.CompareTo(b);
         }
 
         JObject ToPage(UnitCostRow row, int index, string dataSourceId)
