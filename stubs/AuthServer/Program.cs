@@ -1,13 +1,12 @@
 // A stand-in for the sign-in API that src/Functions/OAuth/OAuthService.cs calls, for local runs and tests (not a sign-in service).
 //
 // Build:  dotnet build stubs/AuthServer/AuthServer.csproj
-// Run:    mono stubs/AuthServer/bin/Debug/net48/AuthServer.exe [--port 8090] [--user SUB:EMAIL:NAME:PHONE:GROUPS] [--expires-in 3600]
+// Run:    mono stubs/AuthServer/bin/Debug/net48/AuthServer.exe [--port 8090] [--user SUB:EMAIL:NAME:PHONE:GROUPS]
 //   --port N         listen on http://127.0.0.1:N/ (default 8090)
 //   --user ...       the one user every sign-in returns: five fields joined by ':' (so no field may contain ':'),
 //                    GROUPS joined by ','; SUB and EMAIL are required, NAME, PHONE and GROUPS may be empty
 //                    (an empty one leaves that claim out), e.g. --user "u-001:taro@example.com:Taro Yamada:+819012345678:admin,users"
 //                    default: test-user:test@example.com:Test User:+819000000000:users
-//   --expires-in N   lifetime in seconds of the access and id tokens (default 3600), so a test can make short-lived tokens
 // Prints "listening on http://127.0.0.1:<port>/" once ready, then one line per request.
 //
 // Routes (JSON names are those of src/Classes/OAuth/OAuthModels.cs):
@@ -35,7 +34,7 @@ namespace AuthServer
     internal static class Program
     {
         private static int _port = 8090;
-        private static int _expiresIn = 3600;
+        private const int ExpiresIn = 3600;
         private static string _sub = "test-user", _email = "test@example.com", _name = "Test User", _phone = "+819000000000";
         private static string[] _groups = { "users" };
 
@@ -54,7 +53,7 @@ namespace AuthServer
             catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is IndexOutOfRangeException)
             {
                 Console.Error.WriteLine("AuthServer: " + ex.Message);
-                Console.Error.WriteLine("usage: AuthServer.exe [--port N] [--user SUB:EMAIL:NAME:PHONE:GROUP1,GROUP2] [--expires-in SECONDS]");
+                Console.Error.WriteLine("usage: AuthServer.exe [--port N] [--user SUB:EMAIL:NAME:PHONE:GROUP1,GROUP2]");
                 return 2;
             }
 
@@ -81,10 +80,6 @@ namespace AuthServer
                     case "--port":
                         _port = int.Parse(args[++i]);
                         if (_port <= 0 || _port > 65535) throw new ArgumentException("--port must be 1..65535");
-                        break;
-                    case "--expires-in":
-                        _expiresIn = int.Parse(args[++i]);
-                        if (_expiresIn <= 0) throw new ArgumentException("--expires-in must be a positive number of seconds");
                         break;
                     case "--user":
                         var f = args[++i].Split(':');
@@ -215,7 +210,7 @@ namespace AuthServer
             ["access_token"] = RandomToken(32),
             ["id_token"] = MakeIdToken(),
             ["refresh_token"] = refreshToken,
-            ["expires_in"] = _expiresIn,
+            ["expires_in"] = ExpiresIn,
             ["token_type"] = "Bearer",
         };
 
@@ -235,7 +230,7 @@ namespace AuthServer
                 ["jti"] = Guid.NewGuid().ToString(),
                 ["auth_time"] = now,
                 ["iat"] = now,
-                ["exp"] = now + _expiresIn,
+                ["exp"] = now + ExpiresIn,
             };
             if (_name.Length > 0) claims["name"] = _name;
             if (_phone.Length > 0) { claims["phone_number"] = _phone; claims["phone_number_verified"] = true; }
