@@ -16,6 +16,7 @@ using AlvoZo.Helpers.Text;
 using System.Drawing;
 using AlvoZo.Display;
 using AlvoZo.Classes.Hozo;
+using AlvoZo.Settings;
 
 namespace AlvoZo
 {
@@ -131,7 +132,7 @@ namespace AlvoZo
         {
             objRefs = null;
 
-            tolerance = doc.ModelAbsoluteTolerance;
+            tolerance = TalvidorAppSettings.HozoToleranceSetting;
             var toleranceOption = new OptionDouble(tolerance);
 
             // At least two polysurfaces are required, because a joint needs a pair of touching

@@ -516,6 +516,9 @@ namespace AlvoZo
       previewAlignObjects = RunAlignObjects(fabReadyBreps, crvs, textDots, true);
 
       List<Brep> fabBreps = GetFabFilletObjects(previewAlignObjects.objs, ref layerIndexes);
+      // Each relieved copy is keyed to its source object, as breps[i] was.
+      Dictionary<Brep, ObjRef> fabObjRefDictionary = new Dictionary<Brep, ObjRef>();
+      for (int i = 0; i < fabBreps.Count; i++) fabObjRefDictionary[fabBreps[i]] = brepObjRefDictionary[breps[i]];
 
       TalvidorDesignTools25D talvidorDesignTools25D = new TalvidorDesignTools25D(
         doc,
@@ -525,7 +528,7 @@ namespace AlvoZo
         binX,
         binY,
         this.crvDeepness,
-        brepObjRefDictionary
+        fabObjRefDictionary
       );
 
       talvidorDesignTools25D.Run();

@@ -85,6 +85,8 @@ namespace AlvoZo.Tests
         var window = Open(host);
         Assert.Equal("secret_123", InProcess.Beside<TextBox>(window, Key).Text);
         Assert.Equal("0.5", InProcess.Beside<TextBox>(window, Tolerance).Text);
+        // emJointHozo starts its tolerance from the stored joint tolerance.
+        Assert.Contains("( Tolerance=0.5 )", host.Run("emJointHozo", "Cancel"));
       }
     }
 

@@ -147,7 +147,10 @@ namespace AlvoZo.Tests
       {
         host.Send("emLogin");
         SignInServer.SignInUrl(host, 1);
-        SignInServer.Browse("http://localhost:8081/callback?error=access_denied&error_description=denied");
+        string page;
+        using (var web = new WebClient { Encoding = System.Text.Encoding.UTF8 })
+          page = web.DownloadString("http://localhost:8081/callback?error=access_denied&error_description=denied");
+        Assert.Contains("<strong>エラー:</strong> access_denied<br>", page);
         host.WaitFor("emLogin: Failure");
 
         host.Send("emLogin");
@@ -165,6 +168,7 @@ namespace AlvoZo.Tests
         Assert.Contains("❌ 認証に失敗しました: State不一致", output);
         Assert.Equal(3, Regex.Matches(output, "emLogin: Failure").Count);
         Assert.DoesNotContain("トークン交換中", output);
+        Assert.DoesNotContain("コールバック処理エラー", output);
       }
     }
 

@@ -65,13 +65,16 @@ namespace AlvoZo.Tests
         var paths = sent["paths"].ToArray();
         Assert.Equal(2, paths.Length);
         // Laid out from the sheet corner with a margin of (2 x 6.35 + 33.65) / 2 = 23.175 around each part.
-        var b1 = paths.Single(p => p["in_paths"].Count() == 1);
+        // Each part carries its source object's name, as emCAM3D sends it.
+        var b1 = paths.Single(p => (string)p["name"] == "b1");
+        Assert.Equal("Default,#Black", (string)b1["label"]);
+        Assert.Single(b1["in_paths"]);
         Assert.Equal(23.175, b1["ex_path"].Min(c => (double)c["x"]), 3);
         Assert.Equal(623.175, b1["ex_path"].Max(c => (double)c["x"]), 3);
         // The hole gets type A reliefs: the cutter circle (6.37) widens it beyond its 100 mm.
         var hole = b1["in_paths"][0];
         Assert.InRange(hole.Max(c => (double)c["x"]) - hole.Min(c => (double)c["x"]), 106.3, 106.4);
-        var b2 = paths.Single(p => p["in_paths"].Count() == 0);
+        var b2 = paths.Single(p => (string)p["name"] == "b2");
         Assert.Equal(new[] { 719.525, 123.175, 1019.525, 123.175 }, b2["single_paths"][0].SelectMany(c => new[] { (double)c["x"], (double)c["y"] }).Select(v => Math.Round(v, 3)));
         Assert.Equal(4.0, (double)b2["single_deepness"][0]);
       }

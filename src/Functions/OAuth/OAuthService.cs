@@ -290,6 +290,8 @@ namespace AlvoZo.Functions.OAuth
         {
             var request = context.Request;
             var response = context.Response;
+            // The wait is settled only after the page is sent, because the waiting code stops the listener.
+            Action? settle = null;
             
             try
             {
@@ -310,7 +312,7 @@ namespace AlvoZo.Functions.OAuth
                     // エラーレスポンス
                     var errorDescription = queryParams["error_description"] ?? "詳細不明";
                     responseHtml = GenerateErrorHtml(error, errorDescription);
-                    _callbackCompletionSource?.TrySetException(new InvalidOperationException("OAuth認証エラー: " + error + " - " + errorDescription));
+                    settle = () => _callbackCompletionSource?.TrySetException(new InvalidOperationException("OAuth認証エラー: " + error + " - " + errorDescription));
                 }
                 else if (!string.IsNullOrEmpty(code))
                 {
@@ -318,13 +320,13 @@ namespace AlvoZo.Functions.OAuth
                     responseHtml = GenerateSuccessHtml(code);
                     // A missing state becomes "", which then fails the state check in
                     // AuthenticateAsync.
-                    _callbackCompletionSource?.TrySetResult((code, state ?? ""));
+                    settle = () => _callbackCompletionSource?.TrySetResult((code, state ?? ""));
                 }
                 else
                 {
                     // 無効なレスポンス
                     responseHtml = GenerateErrorHtml("invalid_request", "認証コードが見つかりません");
-                    _callbackCompletionSource?.TrySetException(new InvalidOperationException("無効なコールバック"));
+                    settle = () => _callbackCompletionSource?.TrySetException(new InvalidOperationException("無効なコールバック"));
                 }
                 
                 // HTMLレスポンスを返す
@@ -341,13 +343,14 @@ namespace AlvoZo.Functions.OAuth
             catch (Exception ex)
             {
                 RhinoApp.WriteLine("❌ コールバック処理エラー: " + ex.Message);
-                _callbackCompletionSource?.TrySetException(ex);
+                settle = () => _callbackCompletionSource?.TrySetException(ex);
             }
             finally
             {
                 // Always closes the response, so the browser gets an answer even when writing the
                 // page failed.
                 response.Close();
+                settle?.Invoke();
             }
         }
         
