@@ -52,6 +52,8 @@ namespace Rhino.DocObjects.Tables
   {
     readonly RhinoDoc _doc;
     internal readonly List<RhinoObject> Live = new List<RhinoObject>();
+    // Deleted objects are kept for undo, as the host does, so references to them still reach their geometry.
+    internal readonly List<RhinoObject> Deleted = new List<RhinoObject>();
     internal ObjectTable(RhinoDoc doc) { _doc = doc; }
 
     // The document keeps its own copy of the geometry and of the attributes.
@@ -80,6 +82,7 @@ namespace Rhino.DocObjects.Tables
       var o = Find(objectId);
       if (o == null) return false;
       o.IsSelected = false;
+      Deleted.Add(o);
       return Live.Remove(o);
     }
 

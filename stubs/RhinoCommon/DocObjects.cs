@@ -37,7 +37,11 @@ namespace Rhino.DocObjects
     public ObjRef(RhinoObject rhinoObject) { _doc = rhinoObject?.Document; ObjectId = rhinoObject?.Id ?? Guid.Empty; }
     public ObjRef(Guid id) { ObjectId = id; }
     public Guid ObjectId { get; }
-    public RhinoObject Object() => (_doc ?? RhinoDoc.ActiveDoc).Objects.Find(ObjectId);
+    public RhinoObject Object()
+    {
+      var objects = (_doc ?? RhinoDoc.ActiveDoc).Objects;
+      return objects.Find(ObjectId) ?? objects.Deleted.Find(o => o.Id == ObjectId);
+    }
     public GeometryBase Geometry() => Object()?.Geometry;
     public Rhino.Geometry.Brep Brep() => Geometry() as Rhino.Geometry.Brep;
     public Rhino.Geometry.Curve Curve() => Geometry() as Rhino.Geometry.Curve;

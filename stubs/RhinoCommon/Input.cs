@@ -168,7 +168,7 @@ namespace Rhino.Input.Custom
     public GetResult Get() => Ask(null, line => { RhinoApp.WriteLine($"Unknown option: {line}"); return null; }, () => NothingOrCancel());
   }
 
-  // A selection line holds object names, ids or `all`, separated by spaces ("quoted names" may hold spaces);
+  // A selection line holds object names, ids or `all`, separated by spaces ("quoted names" may hold spaces), or `?` to list what may be picked;
   // a name that is no object's name may be a text dot's text. Only visible objects that pass the filters count.
   public partial class GetObject
   {
@@ -221,6 +221,11 @@ namespace Rhino.Input.Custom
     GetResult? Pick(string line, int min, int max)
     {
       var eligible = Eligible().ToList();
+      if (line == "?")
+      {
+        foreach (var o in eligible) RhinoApp.WriteLine(DocGeometry.Describe(o));
+        return null;
+      }
       var chosen = new List<RhinoObject>();
       foreach (Match m in Regex.Matches(line, "\"([^\"]*)\"|(\\S+)"))
       {

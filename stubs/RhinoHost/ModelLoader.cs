@@ -1,4 +1,4 @@
-// Stand-in for the host (Rhino) that runs the plug-in: the model file it opens, and how it describes each object — the parts that build and measure geometry.
+// Stand-in for the host (Rhino) that runs the plug-in: the model file it opens.
 using System;
 using System.Collections.Generic;
 using Color = System.Drawing.Color;
@@ -95,26 +95,5 @@ namespace RhinoHost
         default: throw new InvalidDataException($"unknown type \"{type}\"");
       }
     }
-
-    // type | layer | bounding box | area, volume or length
-    internal static string Describe(GeometryBase g, string layer)
-    {
-      string type, measure = "";
-      switch (g)
-      {
-        case Brep b when b.Faces.Count == 1: type = "Surface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
-        case Brep b when b.IsSolid: type = "Closed polysurface"; measure = $"volume={F(b.Volume())}"; break;
-        case Brep b: type = "Open polysurface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
-        case Curve c: type = "Curve"; measure = $"length={F(c.GetLength())}"; break;
-        case Mesh m: type = "Mesh"; measure = $"faces={m.T.Count}"; break;
-        case TextDot d: type = $"Text dot \"{d.Text}\""; break;
-        case TextEntity t: type = $"Text \"{t.PlainText}\""; break;
-        default: type = g.GetType().Name; break;
-      }
-      var box = g.GetBoundingBox(true);
-      return $"{type} | {layer} | ({F(box.Min.X)},{F(box.Min.Y)},{F(box.Min.Z)})-({F(box.Max.X)},{F(box.Max.Y)},{F(box.Max.Z)}) | {measure}";
-    }
-
-    static string F(double x) => Math.Round(x, 4).ToString("0.####", Inv);
   }
 }

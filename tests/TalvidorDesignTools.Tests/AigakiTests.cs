@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using AlvoZo.Joint;
 using Rhino;
 using Rhino.DocObjects;
@@ -32,6 +33,25 @@ namespace AlvoZo.Tests
       Assert.Contains("| (141,0,0)-(159,300,100) | volume=523603.62", output);
       Assert.Contains("| (400,0,0)-(418,300,100) | volume=540000", output);
       Assert.DoesNotContain("hidden", output);
+    }
+
+    [Fact]
+    public void ManualModeCutsHalfLapsWithAnotherSectionPickedByItsListedId()
+    {
+      // B's end stands against A's face over 18 x 18 x 300; the other section halves the overlap across B.
+      string model = "[{\"type\":\"box\",\"name\":\"A\",\"min\":[0,100,0],\"max\":[600,118,300]}," +
+        "{\"type\":\"box\",\"name\":\"B\",\"min\":[200,100,0],\"max\":[218,400,300]}]";
+      using (var host = new RunningHost(Host.NewHome(), model))
+      {
+        foreach (var line in new[] { "emJointAigaki", "A B", "", "", "Yes", "?" }) host.Send(line);
+        host.Send(Regex.Match(host.WaitFor("area=5400"), @"(\S+) \| Surface \| Default \| \(200,109,0\)-\(218,109,300\)").Groups[1].Value);
+        host.Send("");
+        string output = host.Finish();
+        Assert.Contains("emJointAigaki: Success", output);
+        Assert.DoesNotContain("[エラー]", output);
+        Assert.Contains("| (0,100,0)-(600,118,300) | volume=3190587", output);
+        Assert.Contains("| (200,109.05,0)-(218,400,300) | volume=1571130", output);
+      }
     }
 
     [Fact]
