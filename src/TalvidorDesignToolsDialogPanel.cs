@@ -1,5 +1,4 @@
 using Eto.Drawing;
-using Font = Eto.Drawing.Font;
 using Eto.Forms;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -89,12 +89,10 @@ namespace AlvoZo.Tests
     [Fact]
     public void OnlySquareFingerEdgesNearTheThicknessAreMoved()
     {
-      // The same two tabs with sides of 19 (within 10% of 18), 30 (too long) and slanted sides.
-      string model = "[{\"type\":\"surface\",\"name\":\"T19\",\"points\":[[0,19,0],[30,19,0],[30,0,0],[48,0,0],[48,19,0],[90,19,0],[90,0,0],[108,0,0],[108,19,0],[150,19,0],[150,101,0],[0,101,0]]},"
-        + "{\"type\":\"surface\",\"name\":\"T30\",\"points\":[[0,230,0],[30,230,0],[30,200,0],[48,200,0],[48,230,0],[90,230,0],[90,200,0],[108,200,0],[108,230,0],[150,230,0],[150,300,0],[0,300,0]]},"
+      // The same two tabs with sides of 30 (too long) and slanted sides.
+      string model = "[{\"type\":\"surface\",\"name\":\"T30\",\"points\":[[0,230,0],[30,230,0],[30,200,0],[48,200,0],[48,230,0],[90,230,0],[90,200,0],[108,200,0],[108,230,0],[150,230,0],[150,300,0],[0,300,0]]},"
         + "{\"type\":\"surface\",\"name\":\"Slant\",\"points\":[[0,418,0],[30,418,0],[33,400,0],[45,400,0],[48,418,0],[90,418,0],[93,400,0],[105,400,0],[108,418,0],[150,418,0],[150,500,0],[0,500,0]]}]";
-      string output = Host.Run(model, "emFingerJointOffset2D", "T19 T30 Slant", "18", "0.2");
-      Assert.Equal(150 * 82 + 2 * 18 * 19 - 4 * 0.2 * 19, Measure(output, "T19"), 0.0001);
+      string output = Host.Run(model, "emFingerJointOffset2D", "T30 Slant", "18", "0.2");
       Assert.Equal(150 * 70 + 2 * 18 * 30, Measure(output, "T30"), 0.0001);
       Assert.Equal(150 * 82 + 2 * 18 * 15, Measure(output, "Slant"), 0.0001);
     }

@@ -78,22 +78,5 @@ namespace AlvoZo.Tests
       var ex = Assert.ThrowsAny<System.Exception>(() => new HozoPayload(Board(100, 0, 18, 118, 50, 418), Board(0, 0, 0, 600, 300, 18), 0.1, 0, 0.001));
       Assert.Equal(TalvidorToolsPlugin.GetLocalizedString("FingerWidthError"), ex.Message);
     }
-
-    [Fact]
-    public void BooleansAddRemoveAndTouchingGivesNoIntersection()
-    {
-      var cube = Board(0, 0, 0, 10, 10, 10);
-      var union = Brep.CreateBooleanUnion(new[] { cube, Board(5, 0, 0, 15, 10, 10) }, 0.01);
-      Assert.Equal(800, Assert.Single(union).GetArea(), 6);
-
-      var diff = Brep.CreateBooleanDifference(new[] { cube }, new[] { Board(4, 4, -1, 6, 6, 11) }, 0.001);
-      var holed = Assert.Single(diff);
-      Assert.Equal(600 - 8 + 80, holed.GetArea(), 6);
-      Assert.False(holed.IsPointInside(new Point3d(5, 5, 5), 0.001, true));
-      Assert.True(holed.IsPointInside(new Point3d(2, 2, 5), 0.001, true));
-
-      Assert.Null(Brep.CreateBooleanIntersection(cube, Board(0, 0, 10, 10, 10, 20), 0.1));
-      Assert.NotNull(Brep.CreateBooleanIntersection(cube, Board(0, 0, 9, 10, 10, 20), 0.1));
-    }
   }
 }

@@ -8,10 +8,10 @@ namespace AlvoZo.Tests
   /// <summary>emLabel, emCAM2D and emCAM3D as the host runs them, and the checks emCAM3D rests on.</summary>
   public class LabelAndCamTests
   {
-    // 600x300x18 with a 100x100 hole; 400x200x18 with a 150x100 pocket 6 deep; a groove on the first; a planar surface.
+    // 600x300x18 with a 100x100 hole; 400x200x18 with a 150x100 pocket 5.997 deep round a 50x40 island; a groove on the first; a planar surface.
     const string Parts = @"
       {'type':'prism','name':'boardA','points':[[0,0],[600,0],[600,300],[0,300]],'z0':0,'height':18,'holes':[[[100,100],[200,100],[200,200],[100,200]]]},
-      {'type':'difference','name':'boardB','from':{'type':'box','min':[700,0,0],'max':[1100,200,18]},'minus':[{'type':'box','min':[800,50,12],'max':[950,150,30]}]},
+      {'type':'difference','name':'boardB','from':{'type':'box','min':[700,0,0],'max':[1100,200,18]},'minus':[{'type':'difference','from':{'type':'box','min':[800,50,12.003],'max':[950,150,30]},'minus':[{'type':'box','min':[850,80,0],'max':[900,120,40]}]}]},
       {'type':'curve','name':'groove','points':[[300,250,18],[550,250,18]]},
       {'type':'surface','name':'panel','points':[[0,400,0],[500,400,0],[500,700,0],[0,700,0]],'holes':[[[50,450,0],[150,450,0],[150,550,0],[50,550,0]]]}";
     const string Boards = "[" + Parts + "]";
@@ -56,7 +56,8 @@ namespace AlvoZo.Tests
       Assert.Equal("700,0 700,200 1100,0 1100,200", Corners(b["ex_path"]));
       Assert.Empty(b["in_paths"]);
       Assert.Equal("800,50 800,150 950,50 950,150", Corners(b["pocket"].Single()["ex_pocket"]));
-      Assert.Equal(new[] { 6.0 }, b["po_deepness"].Select(d => (double)d));
+      Assert.Equal("850,80 850,120 900,80 900,120", Corners(b["pocket"].Single()["in_pocket"].Single()));
+      Assert.Equal(new[] { 5.99 }, b["po_deepness"].Select(d => (double)d)); // sent truncated
 
       // boardA: the groove (depth 3), then "A1" in four strokes (depth 1) at the dot, 100 font units drawn 28.575 high.
       Assert.Equal(new[] { 3.0, 1, 1, 1, 1 }, a["single_deepness"].Select(d => (double)d));
@@ -97,26 +98,6 @@ namespace AlvoZo.Tests
       Assert.Contains("emCAM3D: Cancel", output);
       Assert.Contains("チェックを実行中。。。サイドポケット [1/1]", output);
       Assert.Contains("emCAM3D: Success", output);
-    }
-
-    [Fact]
-    public void BottomSurfaceOfAPocketedBoardGivesEachPocketItsDepth()
-    {
-      // A ring pocket 6 deep round a standing island, and a second pocket 3.337 deep (sent truncated to 3.33).
-      var json = RunAndFetch(M(@"[
-        {'type':'difference','name':'pocketed','from':{'type':'box','min':[0,0,0],'max':[500,300,18]},'minus':[
-          {'type':'difference','from':{'type':'box','min':[50,50,12],'max':[250,250,30]},'minus':[{'type':'box','min':[100,100,0],'max':[200,200,40]}]},
-          {'type':'box','min':[300,50,14.663],'max':[450,250,30]} ]} ]"),
-        "pocketed", "emCAM3D", "pocketed", "", "");
-      var path = json["paths"].Single();
-      Assert.Equal("0,0 0,300 500,0 500,300", Corners(path["ex_path"]));
-      var pockets = path["pocket"].Zip(path["po_deepness"], (p, d) => (Corners(p["ex_pocket"]), (double)d, p["in_pocket"].Select(Corners).ToList()))
-        .OrderBy(p => p.Item2).ToList();
-      Assert.Equal(2, pockets.Count);
-      Assert.Equal(("300,50 300,250 450,50 450,250", 3.33), (pockets[0].Item1, pockets[0].Item2));
-      Assert.Empty(pockets[0].Item3);
-      Assert.Equal(("50,50 50,250 250,50 250,250", 6.0), (pockets[1].Item1, pockets[1].Item2));
-      Assert.Equal("100,100 100,200 200,100 200,200", pockets[1].Item3.Single());
     }
 
     // The x,y points of a path, sorted, as "x,y x,y ...".

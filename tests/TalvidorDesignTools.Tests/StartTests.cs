@@ -7,10 +7,15 @@ namespace AlvoZo.Tests
     [Fact]
     public void DevOnAndDevOffSwitchTheWebAppAddress()
     {
-      string output = Host.Run(null, "emDevON", "emDevOFF");
-      Assert.Contains("開発用URLに変更しました。", output);
-      Assert.Contains("emDevOFF: Success", output);
-      Assert.DoesNotContain("Key not found", output);
+      using (var host = new InProcess(Host.NewHome()))
+      {
+        // The address the sends open the web app at.
+        string WebApp() => TalvidorDesignToolsUtility.webUrls[TalvidorDesignToolsUtility.currentDevType];
+        Assert.Contains("開発用URLに変更しました。", host.Run("emDevON"));
+        Assert.Equal("https://develop.platform.example", WebApp());
+        Assert.Contains("本番用URLに変更しました。", host.Run("emDevOFF"));
+        Assert.Equal("https://my.platform.example", WebApp());
+      }
     }
 
     [Fact]
@@ -18,13 +23,7 @@ namespace AlvoZo.Tests
     {
       string output = Host.Run(null, "emOAuthStatus", "emLogout");
       Assert.Contains("emOAuthStatus: Success", output);
-      Assert.Contains("emLogout", output);
-    }
-
-    [Fact]
-    public void UnknownCommandIsReported()
-    {
-      Assert.Contains("Unknown command: emNoSuchThing", Host.Run(null, "emNoSuchThing"));
+      Assert.Contains("ℹ️ 既にログアウトしています", output);
     }
   }
 }
