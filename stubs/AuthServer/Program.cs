@@ -14,11 +14,11 @@
 //   POST /auth/oauth/authorize  {redirect_uri, state, scope} -> {authorization_url} = http://127.0.0.1:<port>/login?redirect_uri=..&state=..
 //   GET  /login                 302 to redirect_uri?code=<one-time code>&state=<same state> (no page, no password)
 //   POST /auth/token            {code, redirect_uri} -> {access_token, id_token, refresh_token, expires_in, token_type};
-//                               a code works once, for 10 minutes, and only with the redirect_uri it was issued for
+//                               a code works once
 //   POST /auth/refresh          {refresh_token} -> the same shape; new access and id tokens, the same refresh token (still valid)
-//   anything else, or a bad/used code, an unknown refresh token, a bad body: 4xx {error, message}
-// The id_token is an HS256 JWT (signed with a key made at each start) whose payload carries the claims UserInfo
-// reads: sub, email, email_verified, name, phone_number, phone_number_verified, cognito:groups, plus iss, aud, token_use, jti, iat, exp.
+//   anything else, a used code or an unknown refresh token: 4xx {error, message}
+// The id_token is an unsigned JWT (the plug-in reads its payload only) carrying the claims UserInfo
+// reads: sub, email, email_verified, name, phone_number, phone_number_verified, cognito:groups.
 // State lives in memory only: codes and refresh tokens are forgotten when the server stops.
 using System;
 using System.Collections.Generic;
@@ -38,10 +38,8 @@ namespace AuthServer
         private static string _sub = "test-user", _email = "test@example.com", _name = "Test User", _phone = "+819000000000";
         private static string[] _groups = { "users" };
 
-        private static readonly byte[] SigningKey = RandomBytes(32);
-        private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(10);
-        // code -> (redirect_uri it was issued for, when); a code is removed at its first use, good or bad.
-        private static readonly Dictionary<string, (string RedirectUri, DateTime IssuedAt)> Codes = new Dictionary<string, (string, DateTime)>();
+        // A code is removed at its first use.
+        private static readonly HashSet<string> Codes = new HashSet<string>();
         private static readonly HashSet<string> RefreshTokens = new HashSet<string>();
 
         private static int Main(string[] args)
@@ -134,8 +132,6 @@ namespace AuthServer
                 case "POST /auth/refresh":
                     return Refresh(request, response);
             }
-            if (path == "/" || path == "/login" || path == "/auth/oauth/authorize" || path == "/auth/token" || path == "/auth/refresh")
-                return Error(response, 405, "method_not_allowed", $"{request.HttpMethod} is not allowed on {path}");
             return Error(response, 404, "not_found", "no route " + request.HttpMethod + " " + path);
         }
 
@@ -143,11 +139,8 @@ namespace AuthServer
         private static (int, string) Authorize(HttpListenerRequest request, HttpListenerResponse response)
         {
             var body = ReadJsonBody(request);
-            if (body == null) return Error(response, 400, "invalid_request", "the body must be a JSON object");
             var redirectUri = (string)body["redirect_uri"];
             var state = (string)body["state"];
-            if (!IsHttpUri(redirectUri)) return Error(response, 400, "invalid_request", "redirect_uri must be an absolute http(s) URL");
-
             var url = $"http://127.0.0.1:{_port}/login?redirect_uri={Uri.EscapeDataString(redirectUri)}";
             if (state != null) url += "&state=" + Uri.EscapeDataString(state);
             return (WriteJson(response, 200, new { authorization_url = url }), "scope=" + ((string)body["scope"] ?? ""));
@@ -158,10 +151,8 @@ namespace AuthServer
         {
             var redirectUri = request.QueryString["redirect_uri"];
             var state = request.QueryString["state"];
-            if (!IsHttpUri(redirectUri)) return Error(response, 400, "invalid_request", "redirect_uri must be an absolute http(s) URL");
-
             var code = RandomToken(24);
-            Codes[code] = (redirectUri, DateTime.UtcNow);
+            Codes.Add(code);
             var location = redirectUri + (redirectUri.Contains("?") ? "&" : "?") + "code=" + Uri.EscapeDataString(code);
             if (state != null) location += "&state=" + Uri.EscapeDataString(state);
 
@@ -177,16 +168,8 @@ namespace AuthServer
         // POST /auth/token {code, redirect_uri} -> tokens
         private static (int, string) Token(HttpListenerRequest request, HttpListenerResponse response)
         {
-            var body = ReadJsonBody(request);
-            if (body == null) return Error(response, 400, "invalid_request", "the body must be a JSON object");
-            var code = (string)body["code"];
-            var redirectUri = (string)body["redirect_uri"];
-            if (string.IsNullOrEmpty(code)) return Error(response, 400, "invalid_request", "code is required");
-            if (!Codes.TryGetValue(code, out var issued)) return Error(response, 400, "invalid_grant", "unknown or already used authorization code");
-            Codes.Remove(code);
-            if (DateTime.UtcNow - issued.IssuedAt > CodeLifetime) return Error(response, 400, "invalid_grant", "the authorization code has expired");
-            if (redirectUri != null && redirectUri != issued.RedirectUri)
-                return Error(response, 400, "invalid_grant", "redirect_uri does not match the one the code was issued for");
+            var code = (string)ReadJsonBody(request)["code"];
+            if (code == null || !Codes.Remove(code)) return Error(response, 400, "invalid_grant", "unknown or already used authorization code");
 
             var refreshToken = RandomToken(32);
             RefreshTokens.Add(refreshToken);
@@ -196,11 +179,8 @@ namespace AuthServer
         // POST /auth/refresh {refresh_token} -> tokens (same refresh token)
         private static (int, string) Refresh(HttpListenerRequest request, HttpListenerResponse response)
         {
-            var body = ReadJsonBody(request);
-            if (body == null) return Error(response, 400, "invalid_request", "the body must be a JSON object");
-            var refreshToken = (string)body["refresh_token"];
-            if (string.IsNullOrEmpty(refreshToken)) return Error(response, 400, "invalid_request", "refresh_token is required");
-            if (!RefreshTokens.Contains(refreshToken)) return Error(response, 401, "invalid_grant", "unknown refresh token");
+            var refreshToken = (string)ReadJsonBody(request)["refresh_token"];
+            if (refreshToken == null || !RefreshTokens.Contains(refreshToken)) return Error(response, 401, "invalid_grant", "unknown refresh token");
             return (WriteJson(response, 200, NewTokens(refreshToken)), "tokens refreshed");
         }
 
@@ -214,42 +194,27 @@ namespace AuthServer
             ["token_type"] = "Bearer",
         };
 
-        // A JWT (header.payload.signature, base64url without padding) whose payload has the UserInfo claims.
+        // An unsigned JWT (header.payload. in base64url without padding) whose payload has the UserInfo claims.
         private static string MakeIdToken()
         {
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var claims = new JObject
             {
                 ["sub"] = _sub,
                 ["email"] = _email,
                 ["email_verified"] = true,
-                ["iss"] = $"http://127.0.0.1:{_port}/",
-                ["aud"] = "alvozo-authserver-stand-in",
-                ["token_use"] = "id",
-                ["cognito:username"] = _sub,
-                ["jti"] = Guid.NewGuid().ToString(),
-                ["auth_time"] = now,
-                ["iat"] = now,
-                ["exp"] = now + ExpiresIn,
             };
             if (_name.Length > 0) claims["name"] = _name;
             if (_phone.Length > 0) { claims["phone_number"] = _phone; claims["phone_number_verified"] = true; }
             if (_groups.Length > 0) claims["cognito:groups"] = new JArray(_groups);
 
-            var header = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
-            var payload = Base64Url(Encoding.UTF8.GetBytes(claims.ToString(Formatting.None)));
-            using var hmac = new HMACSHA256(SigningKey);
-            var signature = Base64Url(hmac.ComputeHash(Encoding.ASCII.GetBytes(header + "." + payload)));
-            return header + "." + payload + "." + signature;
+            var header = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"none\",\"typ\":\"JWT\"}"));
+            return header + "." + Base64Url(Encoding.UTF8.GetBytes(claims.ToString(Formatting.None))) + ".";
         }
 
-        // Null when the body is not a JSON object.
         private static JObject ReadJsonBody(HttpListenerRequest request)
         {
             using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
-            var text = reader.ReadToEnd();
-            try { return JToken.Parse(text) as JObject; }
-            catch (JsonException) { return null; }
+            return JObject.Parse(reader.ReadToEnd());
         }
 
         // The ErrorResponse shape of OAuthModels.cs.
@@ -265,9 +230,6 @@ namespace AuthServer
             response.OutputStream.Write(bytes, 0, bytes.Length);
             return status;
         }
-
-        private static bool IsHttpUri(string s)
-            => Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps);
 
         private static byte[] RandomBytes(int n)
         {

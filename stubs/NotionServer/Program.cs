@@ -11,8 +11,8 @@ namespace NotionServer
 {
     /// <summary>
     /// Answers the one Notion call the plug-in makes (Notion.Net's DataSources.QueryAsync) the way the
-    /// API does: Bearer token required, Notion-Version required, filters applied to the pages of the
-    /// data file, results as a paginated "list" of "page" objects; everything else is an error object.
+    /// API does: Bearer token required, filters applied to the pages of unitcosts.json (beside the
+    /// program), results as a "list" of "page" objects; everything else is an error object.
     /// </summary>
     public static class Program
     {
@@ -21,26 +21,14 @@ namespace NotionServer
         public static int Main(string[] args)
         {
             int port = 8091;
-            string dataPath = null;
-            for (int i = 0; i < args.Length; i++)
+            if (args.Length == 2 && args[0] == "--port") port = int.Parse(args[1]);
+            else if (args.Length > 0)
             {
-                string a = args[i];
-                string next = i + 1 < args.Length ? args[i + 1] : null;
-                if (a == "--port" && next != null && int.TryParse(next, out var p)) { port = p; i++; }
-                else if (a == "--data" && next != null) { dataPath = next; i++; }
-                else if (a == "--help" || a == "-h")
-                {
-                    Console.WriteLine("NotionServer [--port 8091] [--data unitcosts.json]");
-                    return 0;
-                }
-                else
-                {
-                    Console.Error.WriteLine("unknown argument: " + a);
-                    return 2;
-                }
+                Console.Error.WriteLine("usage: NotionServer [--port 8091]");
+                return 2;
             }
 
-            dataPath = dataPath ?? FindDataFile();
+            string dataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unitcosts.json");
             try
             {
                 _store = UnitCostStore.Load(dataPath);
@@ -75,14 +63,6 @@ namespace NotionServer
                 ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
             }
             return 0;
-        }
-
-        static string FindDataFile()
-        {
-            string beside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unitcosts.json");
-            if (File.Exists(beside)) return beside;
-            string here = Path.Combine(Directory.GetCurrentDirectory(), "unitcosts.json");
-            return File.Exists(here) ? here : beside;
         }
 
         static void Handle(HttpListenerContext ctx)
@@ -120,10 +100,8 @@ namespace NotionServer
             string[] parts = req.Url.AbsolutePath.Trim('/').Split('/');
             bool isQuery = parts.Length == 4 && parts[0] == "v1" && parts[1] == "data_sources" && parts[3] == "query"
                 && parts[2].Length > 0;
-            if (!isQuery)
+            if (!isQuery || req.HttpMethod != "POST")
                 return (404, Error(404, "invalid_request_url", "Invalid request URL."));
-            if (req.HttpMethod != "POST")
-                return (405, Error(405, "invalid_request", "Unsupported request: " + req.HttpMethod + " " + req.Url.AbsolutePath + "."));
 
             // Notion checks the token before anything else.
             string auth = req.Headers["Authorization"] ?? "";
@@ -131,25 +109,12 @@ namespace NotionServer
             if (token.Length == 0)
                 return (401, Error(401, "unauthorized", "API token is invalid."));
 
-            string version = req.Headers["Notion-Version"];
-            if (string.IsNullOrWhiteSpace(version))
-                return (400, Error(400, "missing_version",
-                    "Notion-Version header failed validation: Notion-Version header should be defined, instead was `undefined`."));
-
             string dataSourceId = Uri.UnescapeDataString(parts[2]);
 
             string text;
             using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
                 text = reader.ReadToEnd();
-            JObject query;
-            try
-            {
-                query = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
-            }
-            catch (JsonException)
-            {
-                return (400, Error(400, "invalid_json", "Error parsing JSON body."));
-            }
+            JObject query = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
 
             try
             {

@@ -61,12 +61,8 @@ namespace NotionServer
         {
             var pages = Rows.Select((r, i) => ToPage(r, i, dataSourceId)).ToList();
 
-            var filter = query["filter"];
-            if (filter != null && filter.Type != JTokenType.Null)
-            {
-                if (!(filter is JObject f)) throw new QueryException("body failed validation: body.filter should be an object.");
+            if (query["filter"] is JObject f)
                 pages = pages.Where(p => Filters.Matches((JObject)p["properties"], f)).ToList();
-            }
 
             return new JObject
             {

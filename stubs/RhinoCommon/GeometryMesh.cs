@@ -5,19 +5,18 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
+  // Faces here are planar, so only MaximumEdgeLength changes a mesh; the other settings are taken and not used.
   public partial class MeshingParameters
   {
     internal MeshingParameters() { }
-    public MeshingParameters(double density, double minimumEdgeLength) { Density = density; MinimumEdgeLength = minimumEdgeLength; }
+    public MeshingParameters(double density, double minimumEdgeLength) { }
     public static MeshingParameters Default => new MeshingParameters();
-    internal double Density { get; set; }
-    internal double MinimumEdgeLength { get; set; }
     public double MaximumEdgeLength { internal get; set; }
-    public double GridAspectRatio { internal get; set; } = 6;
-    public double GridAngle { internal get; set; } = 20 * Math.PI / 180;
-    public bool RefineGrid { internal get; set; } = true;
-    public bool SimplePlanes { internal get; set; }
-    public bool JaggedSeams { internal get; set; }
+    public double GridAspectRatio { set { } }
+    public double GridAngle { set { } }
+    public bool RefineGrid { set { } }
+    public bool SimplePlanes { set { } }
+    public bool JaggedSeams { set { } }
   }
 
   public partial class Mesh

@@ -80,13 +80,6 @@ namespace Rhino.Geometry
       }
       return l;
     }
-    // Closed copy (first point repeated at the end).
-    internal static List<Point3d> Closed(List<Point3d> loop)
-    {
-      var l = new List<Point3d>(loop);
-      if (l.Count > 0) l.Add(l[0]);
-      return l;
-    }
     // Area-weighted centroid and area of a planar region (outer loop and holes, open loops), computed in the loop's own plane.
     internal static double AreaCentroid(Plane plane, List<Point3d> outer, IEnumerable<List<Point3d>> inners, out Point3d centroid)
     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Application = Eto.Forms.Application;
-using DialogResult = Eto.Forms.DialogResult;
 using Window = Eto.Forms.Window;
 using Rhino;
 using Rhino.Commands;
@@ -36,8 +35,6 @@ namespace RhinoHost
     {
       StandInEtoPlatform.EnsureStarted();
       CloseWindows();
-      StandInEtoPlatform.ModalHandler = null;
-      StandInEtoPlatform.MessageBoxResult = DialogResult.Ok;
       PersistentSettings.Home = home;
       lock (PlugIn.Loaded) foreach (var p in PlugIn.Loaded) p.ReloadSettings();
       Doc = RhinoDoc.CreateActive(modelPath == null ? null : Path.GetFullPath(modelPath));
