@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using Color = System.Drawing.Color;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -21,8 +20,6 @@ namespace RhinoHost
   //   {"type":"difference","from":{solid item},"minus":[{solid item},...]}                 solid boolean difference (pockets, notches)
   static class ModelFile
   {
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
     internal static bool Load(RhinoDoc doc, string path)
     {
       JArray items;
