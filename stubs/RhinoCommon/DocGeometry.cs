@@ -10,12 +10,13 @@ namespace Rhino.DocObjects
 {
   internal static class DocGeometry
   {
-    // The document holds its own copy; surfaces and extrusions are held as breps, as the host does.
-    internal static GeometryBase Copy(GeometryBase g) => g is Surface s ? s.ToBrep() : g.Duplicate();
+    // The document holds its own copy; surfaces are held as breps, extrusions stay extrusions, as the host does.
+    internal static GeometryBase Copy(GeometryBase g) => g is Surface s && !(g is Extrusion) ? s.ToBrep() : g.Duplicate();
 
     // The object types a piece of geometry counts as for GetObject.GeometryFilter.
     internal static ObjectType TypeOf(GeometryBase g) =>
-      g is Brep b ? (b.Faces.Count == 1 ? ObjectType.Surface | ObjectType.Brep : ObjectType.Brep | ObjectType.PolysrfFilter) : Kind(g);
+      g is Brep b ? (b.Faces.Count == 1 ? ObjectType.Surface | ObjectType.Brep : ObjectType.Brep | ObjectType.PolysrfFilter)
+      : g is Extrusion ? ObjectType.Extrusion | ObjectType.Brep | ObjectType.PolysrfFilter : Kind(g);
 
     // A text dot can be picked by its text.
     internal static string Label(GeometryBase g) => (g as TextDot)?.Text;
@@ -32,6 +33,7 @@ namespace Rhino.DocObjects
         case Brep b when b.Faces.Count == 1: type = "Surface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
         case Brep b when b.IsSolid: type = "Closed polysurface"; measure = $"volume={F(b.Volume())}"; break;
         case Brep b: type = "Open polysurface"; measure = $"area={F(AreaMassProperties.Compute(b).Area)}"; break;
+        case Extrusion e: type = "Extrusion"; measure = $"volume={F(e.ToBrep().Volume())}"; break;
         case Curve c: type = "Curve"; measure = $"length={F(c.GetLength())}"; break;
         case Mesh m: type = "Mesh"; measure = $"faces={m.T.Count}"; break;
         case TextDot d: type = $"Text dot \"{d.Text}\""; break;

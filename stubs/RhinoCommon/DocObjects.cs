@@ -43,7 +43,7 @@ namespace Rhino.DocObjects
       return objects.Find(ObjectId) ?? objects.Deleted.Find(o => o.Id == ObjectId);
     }
     public GeometryBase Geometry() => Object()?.Geometry;
-    public Rhino.Geometry.Brep Brep() => Geometry() as Rhino.Geometry.Brep;
+    public Rhino.Geometry.Brep Brep() => Geometry() is Extrusion e ? e.ToBrep() : Geometry() as Rhino.Geometry.Brep;
     public Rhino.Geometry.Curve Curve() => Geometry() as Rhino.Geometry.Curve;
     public Rhino.Geometry.Mesh Mesh() => Geometry() as Rhino.Geometry.Mesh;
     public Rhino.Geometry.Point Point() => Geometry() as Rhino.Geometry.Point;

@@ -33,7 +33,7 @@ namespace Rhino.DocObjects
   public partial class ObjectAttributes { }
   public partial class Layer { }
   public partial class DimensionStyle { }
-  [System.Flags] public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, PolysrfFilter = 0x200000, AnyObject = 0xFFFFFFFF }
+  [System.Flags] public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, PolysrfFilter = 0x200000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF }
 }
 namespace Rhino.DocObjects.Tables
 {

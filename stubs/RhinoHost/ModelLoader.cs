@@ -14,6 +14,7 @@ namespace RhinoHost
   // The model file is a JSON list; each item has a "type", an optional "name" and an optional "layer" (made if missing):
   //   {"type":"box","min":[x,y,z],"max":[x,y,z]}
   //   {"type":"prism","points":[[x,y],...],"z0":0,"height":18,"holes":[[[x,y],...],...]}   closed outline extruded up
+  //   {"type":"extrusion","points":[[x,y],...],"z0":0,"height":18}                         closed outline as a lightweight extrusion
   //   {"type":"surface","points":[[x,y,z],...],"holes":[[[x,y,z],...],...]}                planar region
   //   {"type":"curve","points":[[x,y,z],...],"closed":false}                               polyline
   //   {"type":"point","at":[x,y,z]}   {"type":"textdot","text":"..","at":[x,y,z]}   {"type":"text","text":"..","at":[x,y,z]}
@@ -78,6 +79,9 @@ namespace RhinoHost
         case "prism":
           double z0 = (double?)o["z0"] ?? 0;
           return Prism(Loops(o).Select(l => Polyline(l, true, z0)), z0, (double?)o["height"] ?? throw new InvalidDataException("height missing"));
+        case "extrusion":
+          return Extrusion.Create(Polyline(Points(o["points"]), true, (double?)o["z0"] ?? 0), (double?)o["height"] ?? throw new InvalidDataException("height missing"), true)
+            ?? throw new InvalidDataException("extrusion failed");
         case "surface":
           return Region(Loops(o).Select(l => Polyline(l, true)));
         case "curve": return Polyline(Points(o["points"]), (bool?)o["closed"] ?? false);
