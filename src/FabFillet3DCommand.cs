@@ -63,7 +63,7 @@ namespace AlvoZo
                 }
 
                 // false selects the solid handling; the 2D command passes true.
-                FabFillet fab = new FabFillet(brepRef.Geometry() as Brep, millSize, degree, (FilletType)filletTypeValue, doc, false);
+                FabFillet fab = new FabFillet(brepRef.Brep(), millSize, degree, (FilletType)filletTypeValue, doc, false);
                 var fabBreps = fab.GetFabFillet();
                 if (fabBreps.Count > 0)
                 {

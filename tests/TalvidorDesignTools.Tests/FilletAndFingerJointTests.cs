@@ -38,12 +38,15 @@ namespace AlvoZo.Tests
     public void Fillet3DGrowsTheHoleOfASolidAtEachCorner()
     {
       string model = "[{\"type\":\"prism\",\"name\":\"P\",\"points\":[[0,0],[100,0],[100,100],[0,100]],\"z0\":0,\"height\":18,"
-        + "\"holes\":[[[30,30],[70,30],[70,70],[30,70]]]}]";
-      string output = Host.Run(model, "emFillet3D", "P", "1");
+        + "\"holes\":[[[30,30],[70,30],[70,70],[30,70]]]},"
+        + "{\"type\":\"extrusion\",\"name\":\"E\",\"points\":" + LPrism + ",\"z0\":0,\"height\":18}]";
+      string output = Host.Run(model, "emFillet3D", "P E", "1");
       Assert.Contains("emFillet3D: Success", output);
       Assert.Contains("P | ", output);
       Assert.Contains("| Closed polysurface |", output);
       Assert.Equal((8400 - 4 * TBone) * 18, Measure(output, "P"), 0.2);
+      // A lightweight extrusion is filleted like any other solid.
+      Assert.Equal((6400 - TBone) * 18, Measure(output, "E"), 0.2);
     }
 
     [Fact]
