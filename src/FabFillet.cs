@@ -233,7 +233,7 @@ namespace AlvoZo
 
             for (int i = 0; i < brep.Faces.Count; i++)
             {
-                Brep cBrep = brep.Faces.ExtractFace(brep.Faces[i].FaceIndex);
+                Brep cBrep = brep.Faces[i].DuplicateFace(false);
                 if (cBrep == null)
                 {
                     cBrep = brep.Faces[i].ToBrep();
@@ -401,8 +401,8 @@ namespace AlvoZo
                         maxAreaPosition = i;
                     }
                     areaList.Add(area);
-                    i++;
                 }
+                i++;
             }
 
             // An outer loop is labelled only when the loop with the largest bounding box also
