@@ -20,13 +20,16 @@ namespace AlvoZo
         protected override void PreDrawObjects(DrawEventArgs e)
         {
             // With depth testing off, the wires stay visible even where the boards would cover
-            // them.
+            // them; it is turned back on for the scene's objects.
             e.Display.EnableDepthWriting(false);
             e.Display.EnableDepthTesting(false);
             base.PreDrawObjects(e);
             var view_port = e.Display.Viewport;
 
             e.Display.DrawBrepWires(b_brep, b_color);
+
+            e.Display.EnableDepthWriting(true);
+            e.Display.EnableDepthTesting(true);
         }
     }
 }

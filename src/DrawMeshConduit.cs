@@ -22,7 +22,7 @@ namespace AlvoZo
         protected override void PreDrawObjects(DrawEventArgs e)
         {
             // Depth writing and testing are turned off so the preview shows through the boards
-            // instead of being hidden by them.
+            // instead of being hidden by them, and turned back on for the scene's objects.
             e.Display.EnableDepthWriting(false);
             e.Display.EnableDepthTesting(false);
             base.PreDrawObjects(e);
@@ -30,8 +30,8 @@ namespace AlvoZo
 
             e.Display.DrawMeshShaded(m_mesh, m_material);
 
-            e.Display.EnableDepthWriting(false);
-            e.Display.EnableDepthTesting(false);
+            e.Display.EnableDepthWriting(true);
+            e.Display.EnableDepthTesting(true);
         }
     }
 }
