@@ -87,12 +87,13 @@ namespace AlvoZo.Alignment
 
                             if (boxArea > parentContainerArea)
                                 continue;
-                            // Parts whose padded size cannot fit the board in either orientation
-                            // are skipped for good. They are never added to packedIndices, so the
-                            // early return is how the loop ends while they remain.
-                            if (boxHeight > bin.X && boxWidth < bin.Y)
+                            // Parts with a padded side longer than both sides of the board cannot
+                            // fit it in either orientation and are skipped for good. They are never
+                            // added to packedIndices, so the early return is how the loop ends
+                            // while they remain.
+                            if (boxHeight > bin.X && boxHeight > bin.Y)
                                 continue;
-                            if (boxWidth > bin.X && boxHeight < bin.Y)
+                            if (boxWidth > bin.X && boxWidth > bin.Y)
                                 continue;
 
                             // The third size (0.9) is a thin depth so the packer's 3D container
@@ -271,9 +272,9 @@ namespace AlvoZo.Alignment
         }
 
         /// <summary>
-        /// Rotates 90 degrees about the world origin, then shifts by w minus half the spacing. A
-        /// part with its corner at the origin then starts again from x = 0. Line 136 adds that half
-        /// spacing back.
+        /// Rotates 90 degrees about the world origin, then shifts by w (the padded width the part
+        /// takes once turned) minus the spacing. A part with its corner at the origin then starts
+        /// again from x = 0. The placement adds half the spacing, as for a part not turned.
         /// </summary>
         void TransformObject(GeometryBase geo,double w)
         {
@@ -281,7 +282,7 @@ namespace AlvoZo.Alignment
                 return;
 
             geo.Rotate(Math.PI / 2.0, Vector3d.ZAxis, Point3d.Origin);
-            geo.Translate(new Vector3d(w - this.offset * 0.5, 0, 0));
+            geo.Translate(new Vector3d(w - this.offset, 0, 0));
         }
 
         /// <summary>

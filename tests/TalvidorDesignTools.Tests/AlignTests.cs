@@ -83,6 +83,25 @@ namespace AlvoZo.Tests
     }
 
     [Fact]
+    public void AlignFillsASheetTallerThanWideWithTurnedPartsAFullSpacingApart()
+    {
+      // Laid flat, both boards are 1000 x 200; on a 600 x 1200 sheet they fit only turned.
+      const string model = @"[
+        {""type"":""box"",""name"":""T"",""min"":[0,0,0],""max"":[200,1000,18]},
+        {""type"":""box"",""name"":""W"",""min"":[1000,0,0],""max"":[2000,200,18]}]";
+      string output = Host.Run(model, "emAlign", "T W", "", "", "600", "1200", "No");
+      Assert.Contains("emAlign: Success", output);
+      Assert.DoesNotContain("emAlign出来ないパーツ", output);
+
+      var doc = Document(output);
+      Assert.Equal(new[] { 0.0, 0, 0, 600, 1200, 0 }, Assert.Single(doc, o => o.Layer == "Layout Board").Box);
+      // Each part sits half the spacing (2 * 6.35 + 33.65 = 46.35) inside its cell.
+      var boxes = doc.Where(o => o.Name == "T" || o.Name == "W").Select(o => o.Box).OrderBy(b => b[0])
+        .Select(b => new[] { b[0], b[1], b[3], b[4] }.Select(v => System.Math.Round(v, 3)).ToArray()).ToArray();
+      Assert.Equal(new[] { new[] { 23.175, 23.175, 223.175, 1023.175 }, new[] { 269.525, 23.175, 469.525, 1023.175 } }, boxes);
+    }
+
+    [Fact]
     public void PackingPlacesItemsInsideWithoutOverlapTurningOneThatFitsOnlyTurned()
     {
       var items = new List<Item>
