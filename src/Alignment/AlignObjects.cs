@@ -72,6 +72,11 @@ namespace AlvoZo.Alignment
 
                 while (packingResultCount == 0)
                 {
+                    // Each try lists the remaining items afresh, so an item kept from a failed
+                    // try is not listed twice.
+                    items.Clear();
+                    itemsArea = 0;
+
                     for (int i = 0; i < myCustomBoxes.Count; i++)
                     {
                         int id = myCustomBoxes[i].id;
