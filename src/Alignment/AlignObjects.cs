@@ -389,6 +389,7 @@ namespace AlvoZo.Alignment
             Transform tempTranslateTrans = Transform.Identity;
             Plane tempPlane = Plane.WorldXY;
             Point3d tempPoint = new Point3d(0, 0, 0);
+            Box tempWrapBox = new Box();
 
             // Tries the five largest faces as the bottom in turn. It keeps the first one that
             // leaves no side pocket and a planar bottom. If none qualifies, it falls back to the
@@ -423,6 +424,7 @@ namespace AlvoZo.Alignment
                     tempTranslateTrans = translateTrans;
                     tempPlane = plane;
                     tempPoint = point;
+                    tempWrapBox = origWrapBox;
                 }
 
 
@@ -449,7 +451,7 @@ namespace AlvoZo.Alignment
                 orientTransform = tempTransform;
                 point = tempPoint;
                 plane = tempPlane;
-
+                origWrapBox = tempWrapBox;
             }
 
             this.obj.Transform(orientTransform);
@@ -471,8 +473,7 @@ namespace AlvoZo.Alignment
             }
 
             // Inverse of the laying-flat step: undo the shift to the origin, then map back to the
-            // face plane. On the fallback path, origWrapBox still holds the last try's box, not
-            // the chosen one.
+            // face plane, with the box of the chosen try.
             invertOrientTransform = Transform.PlaneToPlane(new Plane(point, Vector3d.XAxis, Vector3d.YAxis), plane) * Transform.Translation(new Vector3d(origWrapBox.GetCorners()[0]));
         }
 
