@@ -6,9 +6,9 @@ namespace ObnoRex.ContainerPacking.Algorithms
     public enum AlgorithmType
     {
         /// <summary>
-        /// Explicit value and DataMember keep serialized data stable if members are added.
+        /// Explicit value and EnumMember keep serialized data stable if members are added.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         EB_AFIT = 1,
     }
 }
