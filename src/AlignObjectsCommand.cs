@@ -232,12 +232,15 @@ namespace AlvoZo
                         if (!p_cleandBrep.IsValidWithLog(out p_log))
                         {
                             // RebuildBrep can return null when no face has an area above 0.1; the
-                            // add below then receives null.
+                            // part is then not added.
                             p_cleandBrep = RebuildBrep(p_cleandBrep, 0.1);
                         }
-                        newId = doc.Objects.AddBrep(p_cleandBrep, newAttr);
-                        Rhino.DocObjects.ObjRef p_objref = new Rhino.DocObjects.ObjRef(doc.Objects.Find(newId));
-                        doc.Objects.Replace(p_objref, newBrep);
+                        newId = p_cleandBrep != null ? doc.Objects.AddBrep(p_cleandBrep, newAttr) : Guid.Empty;
+                        if (newId != Guid.Empty)
+                        {
+                            Rhino.DocObjects.ObjRef p_objref = new Rhino.DocObjects.ObjRef(doc.Objects.Find(newId));
+                            doc.Objects.Replace(p_objref, newBrep);
+                        }
                     }
                     if (newId != Guid.Empty)
                     {
