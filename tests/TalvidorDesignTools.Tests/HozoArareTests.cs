@@ -57,6 +57,14 @@ namespace AlvoZo.Tests
       Assert.Equal(100, pair.Item3.fingerWidthList[0], 6);
       Assert.Equal(18, pair.Item3.fingerLengthList[0], 6);
 
+      // A shelf grooved up both faces near the joint (at Y 200-210 and 150-160): the lower edge
+      // piece 210-300 and the upper edge piece 0-150 do not overlap and bound no face.
+      var grooved = new Polyline(new[] { new Point3d(100, 0, 18), new Point3d(118, 0, 18), new Point3d(118, 150, 18), new Point3d(113, 150, 18),
+        new Point3d(113, 160, 18), new Point3d(118, 160, 18), new Point3d(118, 300, 18), new Point3d(100, 300, 18), new Point3d(100, 210, 18),
+        new Point3d(105, 210, 18), new Point3d(105, 200, 18), new Point3d(100, 200, 18), new Point3d(100, 0, 18) }).ToPolylineCurve();
+      var faces = new HozoDetector().DetectHozo(new List<Brep> { Board(0, 0, 0, 600, 300, 18), Extrusion.Create(grooved, 400, true).ToBrep() }, 0.001);
+      Assert.Equal(new[] { 90.0, 150.0 }, Assert.Single(faces).Item3.osuWidthList.Select(w => System.Math.Round(w, 6)).OrderBy(w => w));
+
       string contactError = TalvidorToolsPlugin.GetLocalizedString("FingerContactError");
       foreach (var shelf in new[] { Board(100, 0, 10, 118, 300, 418), Board(100, 0, 30, 118, 300, 430) })
       {

@@ -515,6 +515,11 @@ namespace AlvoZo.Classes.Hozo
                             double startLength_YBigLines = YBigLines[j].PointAtStart.X;
                             double endLength_YBigLines = YBigLines[j].PointAtEnd.X;
 
+                            // Segments that do not overlap in X, or only touch at one point, bound
+                            // no face.
+                            if (Math.Min(endLength_YsmallLines, endLength_YBigLines) - Math.Max(startLength_YsmallLines, startLength_YBigLines) <= modelAbsoluteTolerance)
+                                continue;
+
                             // YsmallLinesのi番目の始点・終点の一つ目のXの値の比較を行う。
                             if ((startLength_YsmallLines <= startLength_YBigLines) &&
                                 (endLength_YsmallLines <= endLength_YBigLines))
@@ -525,8 +530,6 @@ namespace AlvoZo.Classes.Hozo
                                     new Vector3d(0, 1, 0)),
                                     endLength_YsmallLines - startLength_YBigLines, osuThickness);
                                 // The four branches choose the larger start and the smaller end.
-                                // Pairs that do not overlap give a zero or negative width, and no
-                                // filter is applied to them here.
                                 YsmallLinesBrep.Add(Brep.CreatePlanarBreps(
                                     rect.ToPolyline().ToPolylineCurve(), tolerance)[0]);
                             }
