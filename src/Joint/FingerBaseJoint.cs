@@ -223,7 +223,7 @@ namespace AlvoZo.Joint
             Brep[] contact_solids = Brep.CreateBooleanIntersection(this.osu, this.mesu, tolerance);
 
             // 干渉がある場合はエラーを出力
-            if (contact_solids != null) { errorCode = 1; return null; };
+            if (contact_solids != null && contact_solids.Length != 0) { errorCode = 1; return null; };
 
 
             // 返り値

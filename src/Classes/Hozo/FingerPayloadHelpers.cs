@@ -19,9 +19,9 @@ namespace AlvoZo.Classes.Hozo
             Rhino.Geometry.Brep[] intersection
                 = Brep.CreateBooleanIntersection(osu, mesu, tolerance);
 
-            // Any non-null result of the Boolean intersection is treated as a volume overlap.
-            // Panels that only touch are expected to return null here.
-            if (intersection != null) return null;
+            // Any non-empty result of the Boolean intersection is treated as a volume overlap.
+            // Panels that only touch give null or an empty array here.
+            if (intersection != null && intersection.Length != 0) return null;
 
             // 穂と目がそれぞれのサーフェスを見て接触しているかを判定する
             var osuContactSurfaces = new List<Rhino.Geometry.Brep>();
