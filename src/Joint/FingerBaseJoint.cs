@@ -57,7 +57,7 @@ namespace AlvoZo.Joint
         public double fingerLength;             // 指の長さ
 
         /// <summary>
-        /// Also set to 5 when no tab area is wide enough.
+        /// Also set to 5 when no tab area is wide enough, and to 6 when no tab area is found.
         /// </summary>
         public int errorCode;                   // 0:正常終了 1:干渉エラー 2:法線エラー 3:箱型でないエラー
 
@@ -250,7 +250,7 @@ namespace AlvoZo.Joint
                 }
             }
             // エラー出力
-            if (output_brep_list == null) { errorCode = 1; return null; }
+            if (output_brep_list.Count == 0) { errorCode = 1; return null; }
 
             return output_brep_list;
 
@@ -342,7 +342,7 @@ namespace AlvoZo.Joint
                 }
             }
 
-            // The dialog is shown here, but errorCode is left at 0.
+            // The dialog is shown here; Measure sets errorCode.
             if (outputBrepList.Count == 0) {
                 Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("FingerGetContactSurfaceError"),
                 TalvidorToolsPlugin.GetLocalizedString("ErrorMessage"));
@@ -462,6 +462,9 @@ namespace AlvoZo.Joint
                         double y_min = yAxisCurve[k].PointAtStart.X;
                         double y_max = yAxisCurve[k].PointAtEnd.X;
 
+                        // A base edge and an upper edge that do not overlap in X, or only touch
+                        // at one point, bound no tab area.
+                        if (Math.Min(x_max, y_max) - Math.Max(x_min, y_min) <= modelAbsoluteTolerance) continue;
 
                         // 交差判定
                         if (x_min <= y_min && x_max <= y_max)
@@ -699,12 +702,14 @@ namespace AlvoZo.Joint
             // 突起部分のsurfaceを取得
             osuHozoSurfaces = GetOsuHozoSurfaces(osuContactSurfaces, mesuContactSurface);
 
-            // A null result from GetOsuHozoSurfaces is not handled here, and an empty list reaches
-            // the index below.
-            if (osuHozoSurfaces.Count == 0)
+            // A null result from GetOsuHozoSurfaces has shown its dialog already; both end measuring.
+            if (osuHozoSurfaces == null || osuHozoSurfaces.Count == 0)
             {
-                Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("FingerGetContactSurfaceError"),
-                TalvidorToolsPlugin.GetLocalizedString("ErrorMessage"));
+                if (osuHozoSurfaces != null)
+                    Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("FingerGetContactSurfaceError"),
+                    TalvidorToolsPlugin.GetLocalizedString("ErrorMessage"));
+                errorCode = 6;
+                return;
             }
 
             // 法線ベクトルを求める
