@@ -185,6 +185,10 @@ namespace AlvoZo.Joint
                 fingerSupports.Add(osu);
 
                 var unionedOsu = Brep.CreateBooleanUnion(fingerSupports.ToArray(), 0.01);
+                var trimedMesu = Brep.CreateBooleanDifference(new Brep[] { mesu }, holeSupports.ToArray(), 1e-3);
+                // When either boolean fails, neither part is changed.
+                if (unionedOsu == null || unionedOsu.Length == 0 || trimedMesu == null || trimedMesu.Length == 0)
+                    return false;
                 unionedOsu[0].MergeCoplanarFaces(tolerance);
 
                 // With no document only generatedOsu and generatedMesu carry the result.
@@ -192,7 +196,6 @@ namespace AlvoZo.Joint
                     doc.Objects.Replace(osuRef, unionedOsu[0]);
                 generatedOsu = unionedOsu[0];
 
-                var trimedMesu = Brep.CreateBooleanDifference(new Brep[] { mesu }, holeSupports.ToArray(), 1e-3);
                 trimedMesu[0].MergeCoplanarFaces(tolerance);
 
                 if (doc != null)
