@@ -28,9 +28,9 @@ namespace AlvoZo.Joint
             List<Brep> originalBreps,
             List<Tuple<Tuple<int, int>, HozoPayload>> hozoConfigurations)
         {
-            // Each result is produced by GenerateHozo from the payload's own geometry. Within a
-            // group, currentBrep is replaced by each result in turn, so the stored value comes
-            // from the last configuration in that group.
+            // Within a group, each configuration cuts the result of the one before, so every
+            // tenon and hole is kept; a part that is osu in one joint and mesu in another gets its
+            // tenons first and then its holes. A configuration whose boolean fails is skipped.
             var processedBreps = new Dictionary<int, Brep>();
 
             // オスのブレプごとにグループ化
@@ -50,8 +50,8 @@ namespace AlvoZo.Joint
                 var currentBrep = originalBreps[osuIndex];
                 foreach (var config in osuGroup.Value)
                 {
-                    var processed = _generator.GenerateHozo(config.Item2);
-                    currentBrep = processed.Item1; // オスの結果を使用
+                    var processed = _generator.GenerateHozo(config.Item2, osu: currentBrep);
+                    currentBrep = processed?.Item1 ?? currentBrep; // オスの結果を使用
                 }
                 processedBreps[osuIndex] = currentBrep;
             }
@@ -60,11 +60,11 @@ namespace AlvoZo.Joint
             foreach (var mesuGroup in mesuGroups)
             {
                 var mesuIndex = mesuGroup.Key;
-                var currentBrep = originalBreps[mesuIndex];
+                var currentBrep = processedBreps.ContainsKey(mesuIndex) ? processedBreps[mesuIndex] : originalBreps[mesuIndex];
                 foreach (var config in mesuGroup.Value)
                 {
-                    var processed = _generator.GenerateHozo(config.Item2);
-                    currentBrep = processed.Item2; // メスの結果を使用
+                    var processed = _generator.GenerateHozo(config.Item2, mesu: currentBrep);
+                    currentBrep = processed?.Item2 ?? currentBrep; // メスの結果を使用
                 }
                 processedBreps[mesuIndex] = currentBrep;
             }
