@@ -146,7 +146,7 @@ namespace AlvoZo.Joint
 
         /// <summary>
         /// Every per-surface list in the payload has to be at least as long as osuHozoSurfaces.
-        /// Both boolean results are read at index 0, so neither operation may come back empty.
+        /// Returns null when either boolean fails or comes back empty.
         /// </summary>
         public Tuple<Brep, Brep> MakeAll()
         {
@@ -165,6 +165,8 @@ namespace AlvoZo.Joint
 
             Brep[] osuUnion = Brep.CreateBooleanUnion(fingerList.ToArray(), 0.01);
             Brep[] mesuDifference = Brep.CreateBooleanDifference(new Brep[] { _payload.mesu }, holeList.ToArray(), 0.01);
+            if (osuUnion == null || osuUnion.Length == 0 || mesuDifference == null || mesuDifference.Length == 0)
+                return null;
 
             generatedOsu = osuUnion[0];
             generatedMesu = mesuDifference[0];

@@ -65,9 +65,9 @@ namespace AlvoZo.Joint
                 {
                     var fingers = additionsMap[index];
                     var osuUnion = Brep.CreateBooleanUnion(new[] { brep }.Concat(fingers).ToArray(), 0.01);
-                    // If a boolean operation comes back empty, the part keeps its previous
-                    // geometry instead of throwing.
-                    if (osuUnion.Length > 0)
+                    // If a boolean operation fails or comes back empty, the part keeps its
+                    // previous geometry instead of throwing.
+                    if (osuUnion != null && osuUnion.Length > 0)
                     {
                         brep = osuUnion[0];
                         brep.MergeCoplanarFaces(0.01);
@@ -79,7 +79,7 @@ namespace AlvoZo.Joint
                 {
                     var holes = subtractionsMap[index];
                     var mesuResult = Brep.CreateBooleanDifference(new[] { brep }, holes.ToArray(), 0.001);
-                    if (mesuResult.Length > 0)
+                    if (mesuResult != null && mesuResult.Length > 0)
                     {
                         brep = mesuResult[0];
                         brep.MergeCoplanarFaces(0.01);
