@@ -54,12 +54,13 @@ namespace AlvoZo
             }
 
             // Get the offset distance value
-            offsetValue = GetNumberInput(TalvidorToolsPlugin.GetLocalizedString("ArareOffsetValuePrompt"), offsetValue);
-            // A negative value is the cancel sentinel returned by GetNumberInput.
-            if (offsetValue < 0)
+            var offsetInput = GetNumberInput(TalvidorToolsPlugin.GetLocalizedString("ArareOffsetValuePrompt"), offsetValue);
+            // A negative value is the cancel sentinel returned by GetNumberInput; it is not kept.
+            if (offsetInput < 0)
             {
                 return Result.Cancel;
             }
+            offsetValue = offsetInput;
 
             // Choose the end of the mesu side, and setting the edge to id
             var meEdgeId = 0;

@@ -54,11 +54,13 @@ namespace AlvoZo
 
             // GetNumber has no limits here. A typed negative number is therefore treated the same
             // as a cancel (-1), while 0 passes through.
-            thicknessValue = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DThicknessPrompt"), thicknessValue);
-            if (thicknessValue < 0) return Rhino.Commands.Result.Cancel;
+            double thicknessInput = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DThicknessPrompt"), thicknessValue);
+            if (thicknessInput < 0) return Rhino.Commands.Result.Cancel;
+            thicknessValue = thicknessInput;
 
-            offsetValue = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DOffsetValuePrompt"), offsetValue);
-            if (offsetValue < 0) return Rhino.Commands.Result.Cancel;
+            double offsetInput = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DOffsetValuePrompt"), offsetValue);
+            if (offsetInput < 0) return Rhino.Commands.Result.Cancel;
+            offsetValue = offsetInput;
 
             foreach (var brepRef in brepRefs)
             {

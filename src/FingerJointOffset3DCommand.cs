@@ -50,13 +50,15 @@ namespace AlvoZo
 
             // The thickness and offset prompts reuse the 2D resource keys. Only the selection
             // prompt has its own 3D key.
-            thicknessValue = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DThicknessPrompt"), thicknessValue);
+            double thicknessInput = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DThicknessPrompt"), thicknessValue);
             // A negative entry cannot be told apart from the -1 cancel value, so it also ends the
             // command.
-            if (thicknessValue < 0) return Rhino.Commands.Result.Cancel;
+            if (thicknessInput < 0) return Rhino.Commands.Result.Cancel;
+            thicknessValue = thicknessInput;
 
-            offsetValue = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DOffsetValuePrompt"), offsetValue);
-            if (offsetValue < 0) return Rhino.Commands.Result.Cancel;
+            double offsetInput = GetDoubleVal(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DOffsetValuePrompt"), offsetValue);
+            if (offsetInput < 0) return Rhino.Commands.Result.Cancel;
+            offsetValue = offsetInput;
 
             foreach (var brepRef in brepRefs)
             {
