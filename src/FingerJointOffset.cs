@@ -86,14 +86,15 @@ namespace AlvoZo
 
             // フィンガージョイント処理
             Brep[] baseBreps = OffsetJointSides(pointsList, dezumiirizumiList, curveIndexExteriorOrInterior, distanceList);
-            if (!is2D)
+            if (!is2D && baseBreps != null)
             {
                 // 2D input returns the planar faces as they are; 3D input gets them thickened back
                 // into solids.
                 baseBreps = GetIntersection(baseBreps);
             }
 
-            return baseBreps.ToList();
+            // A failed face or boolean gives an empty list, which leaves the part unchanged.
+            return baseBreps?.ToList() ?? new List<Brep>();
         }
 
         /// <summary>
