@@ -46,7 +46,7 @@ namespace AlvoZo.Joint
             {
                 // Stops at the first part that is not a planar board and reports it. FindPairs
                 // still runs after this check.
-                if (!TalvidorDesignToolsUtility.IsBrepPlanar(objref.Geometry() as Brep))
+                if (!TalvidorDesignToolsUtility.IsBrepPlanar(objref.Brep()))
                 {
                     Dialogs.ShowMessage(
                         "部材には板材を選択してください。\n", "エラー");
@@ -64,10 +64,11 @@ namespace AlvoZo.Joint
             {
                 for (int j = i + 1; j < this.objrefs.Length; j++)
                 {
-                    Brep brep0 = this.objrefs[i].Geometry() as Brep;
-                    Brep brep1 = this.objrefs[j].Geometry() as Brep;
-                    // A non-null intersection result counts as a crossing, whatever its size.
-                    if (Brep.CreateBooleanIntersection(brep0, brep1, this.tolerance) != null)
+                    Brep brep0 = this.objrefs[i].Brep();
+                    Brep brep1 = this.objrefs[j].Brep();
+                    // A non-empty intersection result counts as a crossing, whatever its size.
+                    Brep[] intersection = Brep.CreateBooleanIntersection(brep0, brep1, this.tolerance);
+                    if (intersection != null && intersection.Length > 0)
                     {
                         List<int> indexPair = new List<int>{i, j};
                         this.pairs.Add(indexPair);
@@ -437,14 +438,19 @@ namespace AlvoZo.Joint
         }
 
         /// <summary>
-        /// Returns false when the crossing cannot be notched. On true, validDirList holds the
-        /// candidate notch directions, longest box edge first.
+        /// Returns false when the crossing cannot be notched or no box fits it. On true,
+        /// validDirList holds the candidate notch directions, longest box edge first.
         /// </summary>
         public bool RunDirection(Brep intersectPart, Brep brep0, Brep brep1, out Box bbox, out List<Vector3d> validDirList)
         {
             validDirList = new List<Vector3d>();
             List<Vector3d> dirList;
             GetBboxOfIntersectPart(intersectPart, out bbox, out dirList);
+            // Without two perpendicular face pairs no box is fitted and the directions stay zero.
+            if (dirList == null || dirList[0].Length == 0)
+            {
+                return false;
+            }
 
             List<Vector3d> sortedDirList;
             SortByLength(bbox, dirList, brep0, brep1, out sortedDirList);
@@ -623,10 +629,10 @@ namespace AlvoZo.Joint
                 }
             }
             
-            // brep0 is absent beyond both faces along the notch axis, so either sense gives a
-            // valid cut.
+            // Both boards are absent beyond both faces along the notch axis, so either sense gives
+            // a valid cut.
             if ( dict0[index] [0] == 1 && dict0[index] [1] == 1 && 
-                 dict0[index] [0] == 1 && dict0[index] [1] == 1 
+                 dict1[index] [0] == 1 && dict1[index] [1] == 1 
             ) 
             {
                 isFlipNecessary = true;
