@@ -115,7 +115,7 @@ namespace AlvoZo
                 // successive pairs build on earlier cuts.
                 for (int i = 0; i < refbrep.Length; i++)
                 {
-                    Brepbasisjsn.Add(refbrep[i].Geometry() as Brep);
+                    Brepbasisjsn.Add(refbrep[i].Brep());
                 }
 
                 //自動で作成するか判定
@@ -311,6 +311,12 @@ namespace AlvoZo
                                         if (str.Get() != GetResult.String)
                                         {
                                             RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
+                                            doc.Objects.Delete(id1, true);
+                                            doc.Objects.Delete(id2, true);
+                                            doc.Objects.Show(osu.ObjectId, true);
+                                            doc.Objects.Show(mesu.ObjectId, true);
+                                            if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
+                                            doc.Views.Redraw();
                                             return Result.Cancel;
                                         }
                                         if (str.StringResult() == "Yes" || str.StringResult() == "Y" || str.StringResult() == "yes" || str.StringResult() == "y")
@@ -392,10 +398,11 @@ namespace AlvoZo
                                             {
                                                 doc.Objects.UnselectAll();
                                                 doc.Views.Redraw();
-                                                sectionRef = go.Object(0);
-                                                if (sectionRef.ObjectId == id0 || sectionRef.ObjectId == id3 || sectionRef.ObjectId == id4)
+                                                ObjRef picked = go.Object(0);
+                                                if (picked.ObjectId == id0 || picked.ObjectId == id3 || picked.ObjectId == id4)
                                                 {
                                                     //続行を選んだとき
+                                                    sectionRef = picked;
                                                     break;
                                                 }
                                                 else
@@ -444,6 +451,12 @@ namespace AlvoZo
                                         if (str.Get() != GetResult.String)
                                         {
                                             RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
+                                            doc.Objects.Delete(id1, true);
+                                            doc.Objects.Delete(id2, true);
+                                            doc.Objects.Show(osu.ObjectId, true);
+                                            doc.Objects.Show(mesu.ObjectId, true);
+                                            if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
+                                            doc.Views.Redraw();
                                             return Result.Cancel;
                                         }
                                         if (str.StringResult() == "Yes" || str.StringResult() == "Y" || str.StringResult() == "yes" || str.StringResult() == "y")
@@ -496,8 +509,7 @@ namespace AlvoZo
                 {
                     doc.Objects.Replace(refbrep[i].ObjectId, Brepbasisjsn[i]);
                 }
-                // Not reached when the user cancels a prompt mid-loop, so the wireframe mode and
-                // hidden objects remain in that case.
+                // A prompt cancelled mid-loop restores the display mode and shows the originals itself.
                 if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
                 doc.Views.Redraw();
                 return Result.Success;
@@ -510,7 +522,7 @@ namespace AlvoZo
         /// </summary>
         ObjRef[] GetBreps(string prompt, RhinoDoc doc)
         {
-            GetObject breps = new GetObject();
+            using GetObject breps = new GetObject();
             breps.SetCommandPrompt(prompt);
             breps.GeometryFilter = ObjectType.PolysrfFilter;
             breps.GetMultiple(2, 0);
@@ -531,7 +543,7 @@ namespace AlvoZo
         /// </summary>
         double GetNumberInput(string prompt, double val)
         {
-            GetNumber inputval = new GetNumber();
+            using GetNumber inputval = new GetNumber();
             inputval.SetCommandPrompt(prompt);
             inputval.SetLowerLimit(0, true);
             inputval.SetDefaultNumber(val);
@@ -551,7 +563,7 @@ namespace AlvoZo
         /// </summary>
         Boolean GetBooleanInput(string prompt, double val)
         {
-            GetOption go = new GetOption();
+            using GetOption go = new GetOption();
             go.SetCommandPrompt(prompt);
 
             var yes = go.AddOption("Yes");

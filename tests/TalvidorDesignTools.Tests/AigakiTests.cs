@@ -21,18 +21,51 @@ namespace AlvoZo.Tests
     [Fact]
     public void ManualModeReportsNoCrossingThenCutsHalfLapsWithTheDefaultSection()
     {
-      string model = "[" + Cross + ",{\"type\":\"box\",\"name\":\"C\",\"min\":[400,0,0],\"max\":[418,300,100]}]";
+      // F, a board at 45 degrees, pokes its corner into A: a triangular overlap no box fits.
+      // D and E cross like A and B, as lightweight extrusions.
+      string model = "[" + Cross + ",{\"type\":\"box\",\"name\":\"C\",\"min\":[400,0,0],\"max\":[418,300,100]}," +
+        "{\"type\":\"prism\",\"name\":\"F\",\"points\":[[50,150],[106.5685425,206.5685425],[93.8406204,219.2964646],[37.2720779,162.7279221]],\"z0\":0,\"height\":100}," +
+        "{\"type\":\"extrusion\",\"name\":\"D\",\"points\":[[1000,141],[1300,141],[1300,159],[1000,159]],\"z0\":0,\"height\":100}," +
+        "{\"type\":\"extrusion\",\"name\":\"E\",\"points\":[[1141,0],[1159,0],[1159,300],[1141,300]],\"z0\":0,\"height\":100}]";
       string output = Host.Run(model,
         "emJointAigaki", "A C", "", "",
-        "emJointAigaki", "A B", "", "", "");
+        "emJointAigaki", "A F", "", "",
+        "emJointAigaki", "A B", "", "", "Cancel",
+        "emJointAigaki", "A B", "", "", "",
+        "emJointAigaki", "D E", "", "", "");
       Assert.Contains("No intersecting parts were found", output);
       Assert.Contains("emJointAigaki: Cancel", output);
       Assert.Contains("emJointAigaki: Success", output);
+      Assert.DoesNotContain("emJointAigaki: Failure", output);
       // Each notch is 18.2 wide (0.1 clearance each side), 18 through and 50.05 deep: 540000 - 16396.38.
       Assert.Contains("| (0,141,0)-(300,159,100) | volume=523603.62", output);
       Assert.Contains("| (141,0,0)-(159,300,100) | volume=523603.62", output);
+      Assert.Contains("| (1000,141,0)-(1300,159,100) | volume=523603.62", output);
+      Assert.Contains("| (1141,0,0)-(1159,300,100) | volume=523603.62", output);
       Assert.Contains("| (400,0,0)-(418,300,100) | volume=540000", output);
+      Assert.Contains("| (37.2721,150,0)-(106.5685,219.2965,100) | volume=144000", output);
+      // The cancelled run leaves neither its previews nor hidden originals behind.
       Assert.DoesNotContain("hidden", output);
+      Assert.DoesNotContain("(unnamed)", output);
+    }
+
+    [Fact]
+    public void ManualModeLeavesTheModelOnCancelAndKeepsTheDefaultSectionAfterAWrongPick()
+    {
+      // B's end stands against A's face, as in the next case; S is a surface that is none of the offered
+      // sections, picked once before three cancelled picks.
+      string model = "[{\"type\":\"box\",\"name\":\"A\",\"min\":[0,100,0],\"max\":[600,118,300]}," +
+        "{\"type\":\"box\",\"name\":\"B\",\"min\":[200,100,0],\"max\":[218,400,300]}," +
+        "{\"type\":\"surface\",\"name\":\"S\",\"points\":[[1000,0,0],[1100,0,0],[1100,100,0],[1000,100,0]]}]";
+      string output = Host.Run(model,
+        "emJointAigaki", "A B", "", "", "Cancel",
+        "emJointAigaki", "A B", "", "", "Yes", "S", "Cancel", "Cancel", "Cancel", "");
+      Assert.Contains("emJointAigaki: Cancel", output);
+      Assert.Contains("emJointAigaki: Success", output);
+      Assert.DoesNotContain("hidden", output);
+      Assert.DoesNotContain("(unnamed)", output);
+      Assert.Contains("| (0,100,0)-(600,118,300) | volume=3190843.62", output);
+      Assert.Contains("| (200,100,0)-(218,400,300) | volume=1571113.71", output);
     }
 
     [Fact]
