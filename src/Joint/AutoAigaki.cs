@@ -228,7 +228,12 @@ namespace AlvoZo.Joint
             // Only the count is used from both differences.
             Brep[] edgeOfBreps = Brep.CreateBooleanDifference(brepMesu, brepOsu, tolerance);
             Brep[] reverseBooleanCheckBrep = Brep.CreateBooleanDifference(brepOsu, brepMesu, tolerance);
-            // The difference returns null on failure, so Count() would throw in that case.
+            // The difference returns null on failure, and the boards are then left as they are.
+            if (edgeOfBreps == null)
+            {
+                unsolvableError = true;
+                return;
+            }
             if (edgeOfBreps.Count() > 1)
             {
                 osuMasterBrep = true;
@@ -295,8 +300,12 @@ namespace AlvoZo.Joint
                 Transform translation = Transform.Translation(mesuVector * 2 * mesuThickness);
                 extrusionCylinderCrv.Transform(translation);
                 Brep[] newMesu = Brep.CreateBooleanDifference(brepMesu, extrusionCylinderCrv.ToBrep(), tolerance);
-                // A null or empty result from the difference throws here, not setting
-                // unsolvableError.
+                // A null or empty result from the difference leaves the board as it is.
+                if (newMesu == null || newMesu.Length == 0)
+                {
+                    unsolvableError = true;
+                    return;
+                }
                 ResultBrepMesu = newMesu[0];
             }
             else
@@ -305,6 +314,11 @@ namespace AlvoZo.Joint
                 Transform translation = Transform.Translation(osuVector * 2 * osuThickness);
                 extrusionCylinderCrv.Transform(translation);
                 Brep[] newBrep = Brep.CreateBooleanDifference(brepOsu, extrusionCylinderCrv.ToBrep(), tolerance);
+                if (newBrep == null || newBrep.Length == 0)
+                {
+                    unsolvableError = true;
+                    return;
+                }
                 ResultBrepOsu = newBrep[0];
             }
 
@@ -363,7 +377,10 @@ namespace AlvoZo.Joint
             {
 
                 Brep[] newOsu = Brep.CreateBooleanDifference(brepOsu, osuExtrusion.ToBrep(), tolerance);
-                ResultBrepOsu = newOsu[0];
+                if (newOsu != null && newOsu.Length > 0)
+                {
+                    ResultBrepOsu = newOsu[0];
+                }
             }
 
             // The mesu notch is built from the osu cut, so it must follow the osu step even if the
@@ -373,7 +390,10 @@ namespace AlvoZo.Joint
             if (mesuExtrusion != null)
             {
                 Brep[] newMesu = Brep.CreateBooleanDifference(brepMesu, mesuExtrusion.ToBrep(), tolerance);
-                ResultBrepMesu = newMesu[0];
+                if (newMesu != null && newMesu.Length > 0)
+                {
+                    ResultBrepMesu = newMesu[0];
+                }
             }
 
 

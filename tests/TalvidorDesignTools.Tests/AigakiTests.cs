@@ -90,10 +90,11 @@ namespace AlvoZo.Tests
     [Fact]
     public void AutomaticModeCutsHalfLapsAndTheThroughHole()
     {
-      // Beside the cross, an 18 mm board passes through a 30 mm one.
+      // Beside the cross, an 18 mm board passes through a 30 mm one, which also holds a block inside it.
       string model = "[" + Cross + "," +
         "{\"type\":\"box\",\"name\":\"T\",\"min\":[1000,0,0],\"max\":[1400,200,30]}," +
-        "{\"type\":\"box\",\"name\":\"P\",\"min\":[1100,91,-50],\"max\":[1300,109,80]}]";
+        "{\"type\":\"box\",\"name\":\"P\",\"min\":[1100,91,-50],\"max\":[1300,109,80]}," +
+        "{\"type\":\"box\",\"name\":\"E\",\"min\":[1320,20,5],\"max\":[1380,60,25]}]";
       string output = Host.Run(model, "emJointAigaki", "all", "", "Yes");
       Assert.Contains("Run Normal", output);
       Assert.Contains("Run penetration", output);
@@ -103,6 +104,9 @@ namespace AlvoZo.Tests
       // Hole 200.2 x 18.2 through 30: 2400000 - 109309.2; the passing board stays whole.
       Assert.Contains("| (1000,0,0)-(1400,200,30) | volume=2290690.8", output);
       Assert.Contains("| (1100,91,-50)-(1300,109,80) | volume=468000", output);
+      // The block cannot be cut out of the board it lies in, and both stay as they are.
+      Assert.Contains("| (1320,20,5)-(1380,60,25) | volume=48000", output);
+      Assert.Contains("emJointAigaki: Success", output);
     }
 
     [Fact]
