@@ -111,9 +111,8 @@ namespace AlvoZo
             {
 
             }
-            // Any failure yields the world origin, not Unset, so callers cannot tell it from a
-            // real result at the origin.
-            return Point3d.Origin;
+            // Any failure yields Unset, so callers can tell it from a real result at the origin.
+            return Point3d.Unset;
         }
         /// <summary>
         /// Works on a duplicate so the caller's brep is untouched; unlike GetOppositeFace it does
@@ -159,8 +158,9 @@ namespace AlvoZo
         {
             if (curve == null) return false;
 
-            // Tolerance is unused here; Contains without a plane relies on the curve's own plane.
-            if (curve.Contains(point) == PointContainment.Coincident)
+            // The point is tested in the curve's own plane, within the tolerance.
+            Plane plane;
+            if (curve.TryGetPlane(out plane) && curve.Contains(point, plane, tolerance) == PointContainment.Coincident)
             {
                 return true;
             }
@@ -217,9 +217,8 @@ namespace AlvoZo
             Vector3d w = P - A;
             Vector3d z = P - B;
 
-            // |w x v| is distance times |AB|, so the tolerance scales with segment length; e.g. AB
-            // of length 10 and tolerance 0.01 allows a 0.001 offset.
-            if ((Vector3d.CrossProduct(w, v).Length > tolerance))
+            // |w x v| is distance times |AB|, so the tolerance is scaled by |AB| to stay a distance.
+            if ((Vector3d.CrossProduct(w, v).Length > tolerance * v.Length))
                 return false;
 
             double vw = w * v;
@@ -475,7 +474,11 @@ namespace AlvoZo
             Plane opPlane = Plane.WorldXY;
             try
             {
-                srf.FrameAt(0.5, 0.5, out opPlane);
+                if (!srf.FrameAt(0.5, 0.5, out opPlane))
+                {
+                    resultPlane = opPlane;
+                    return false;
+                }
             } catch (Exception)
             {
                 resultPlane = opPlane;
