@@ -7,9 +7,9 @@ namespace NotionServer
     /// <summary>
     /// Evaluates a Notion filter against a page's "properties" object, as far as the cost table's
     /// queries go: compound {"or":[..]} / {"and":[..]} (nested; an empty "or" places no condition),
-    /// and property filters {"property": NAME, KIND: {"equals": TEXT}} where KIND is "title" or
-    /// "rich_text" on text properties (title, rich_text). Null-valued fields are ignored, since
-    /// clients that serialise every field send them.
+    /// and property filters {"property": NAME, KIND: {"equals": TEXT}} where KIND is the text
+    /// property's own type, "title" or "rich_text". Null-valued fields are ignored, since clients
+    /// that serialise every field send them.
     /// </summary>
     public static class Filters
     {
@@ -21,10 +21,10 @@ namespace NotionServer
             if (NonNull(filter["and"]) is JArray and) return and.Cast<JObject>().All(s => Matches(properties, s));
 
             var property = properties[(string)filter["property"] ?? ""] as JObject;
-            var equals = TextKinds.Select(k => NonNull(NonNull(filter[k])?["equals"])).FirstOrDefault(e => e != null);
             string propertyType = (string)property?["type"];
-            if (equals == null || !TextKinds.Contains(propertyType))
-                throw new QueryException("body failed validation: only title or rich_text `equals` filters on text properties are served here.");
+            var equals = TextKinds.Contains(propertyType) ? NonNull(NonNull(filter[propertyType])?["equals"]) : null;
+            if (equals == null)
+                throw new QueryException("body failed validation: only `equals` filters of the text property's own type (title or rich_text) are served here.");
             return PlainText(property[propertyType]) == (string)equals;
         }
 
