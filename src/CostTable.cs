@@ -621,7 +621,7 @@ public class CostTable : Form
     }
 
     /// <summary>
-    /// Loads the names of material rows whose type title equals "材料費"; the list is cleared first,
+    /// Loads the names of material rows whose type text equals "材料費"; the list is cleared first,
     /// so a failed query leaves it empty and the Name cells show empty dropdowns.
     /// </summary>
     private async Task GetMaterialsFromDB()
@@ -632,7 +632,7 @@ public class CostTable : Form
         }
         try{
             materialList.Clear();
-            var typeFilter = new TitleFilter(DB_TypeName, "材料費");
+            var typeFilter = new RichTextFilter(DB_TypeName, "材料費");
             var query = new QueryDataSourceRequest{ DataSourceId = _zairyou_db_id, Filter = typeFilter};
             var dataBaseResult = await _notionClient.DataSources.QueryAsync(query);
             if (dataBaseResult.Results.Count > 0)
@@ -769,7 +769,7 @@ public class CostTable : Form
     }
     private void UpdateOriginalUnitPrice(Page pageObject, UnitCostItem matchingCostItem){
         if (pageObject.Properties.TryGetValue(DB_OriginalUnitPrice, out var originalUnitPricePropertyValue)) {
-            if (originalUnitPricePropertyValue is NumberPropertyValue numberPropertyValue){
+            if (originalUnitPricePropertyValue is NumberPropertyValue numberPropertyValue && numberPropertyValue.Number.HasValue){
                 matchingCostItem.OriginalUnitPrice = (double)numberPropertyValue.Number;
                 matchingCostItem.ReCalculate();
             }
@@ -874,6 +874,8 @@ public class CostTable : Form
     // - UpdateTable
     public void UpdateTable(CostTotal costTotal){ 
         _costTotal = costTotal;
+        // Until the first database query has built the table, InitializeAsync fills it from _costTotal.
+        if (_gridView == null) return;
         // Clearing raises CollectionChanged, which swaps the grid to a copied list on the UI
         // thread; the DataStore is then set back to the live collection below.
         _observableList.Clear();
@@ -909,6 +911,7 @@ public class CostTable : Form
             _profitRate.Text = (costTotal.GetProfitRate()*100).ToString() + "%";
         }
         catch(Exception ex){
+            RhinoApp.WriteLine("エラー: " + ex.Message);
         }
 
     }
@@ -983,7 +986,7 @@ public class CostTable : Form
             _instance.Show();
         }else{
             _instance._costTotal = costTotal;
-            _instance.UpdateTable(_costTotal);              
+            _instance.UpdateTable(costTotal);
             if (!_instance.Visible){                         
                 _instance.Show();
             }else{          

@@ -74,6 +74,11 @@ namespace AlvoZo.Tests
         // Painted area: A 403200, B 636800 (hole walls included), C 443200 mm².
         Assert.Equal(new[] { "3500", "1.48", "㎡", "5180" }, new[] { paint.UnitPrice, paint.Quantity, paint.Unit, paint.Total });
         Assert.Equal("13500", rows.Single(r => r.TypeName == "材料費").UnitPrice);
+        // The material is picked from the database's materials; the empty cost price of the
+        // management fee stops no other price.
+        var material = (DropDown)StandInEtoPlatform.GetCellControl(grid, rows.FindIndex(r => r.TypeName == "材料費"), 2);
+        Assert.Equal("4*8ecoシラベニヤ t24mm", material.Items.ElementAtOrDefault(material.SelectedIndex)?.Text);
+        Assert.DoesNotContain("emSettingsでNotionAPIきーを設定してください。", host.Output);
         // 60680 base (material, labour, outsourcing): +3% management 1820; +15% of its cost 34460 = 5169
         // overheads; site 68000, transport 25000.
         Assert.Equal("1820", rows.Single(r => r.Name == "製作管理費").Total);
