@@ -103,7 +103,7 @@ namespace AlvoZo.Gaisan
 				// Pocket floors are faces that are horizontal (normal within 60 degrees of Z, dot
 				// above 0.5) and lie neither on the top nor on the bottom level.
 				bool isNotBottomSurface = Math.Abs(bb.Min.Z - bbBrep.Center.Z) > 0.1;
-				bool isHorizontal = Math.Abs(Vector3d.Multiply(b.Surfaces[0].NormalAt(0.5,0.5),Vector3d.ZAxis)) > 0.5;
+				bool isHorizontal = Math.Abs(Vector3d.Multiply(b.Surfaces[0].NormalAt(b.Surfaces[0].Domain(0).Mid, b.Surfaces[0].Domain(1).Mid),Vector3d.ZAxis)) > 0.5;
 				bool isNotTopSurface = Math.Abs(bb.Max.Z - bbBrep.Center.Z) > 0.1;
 
 				if (isHorizontal && isNotTopSurface && isNotBottomSurface)
@@ -239,10 +239,11 @@ namespace AlvoZo.Gaisan
 			var lengthX = bb.Max.X - bb.Min.X;
 			var lengthY = bb.Max.Y - bb.Min.Y;
 
-			double horizontalLength = lengthX- (2 * (millSize/2));
-			// Counts the zigzag rows across the tool-shrunk height, e.g. height 50, tool 6.35,
-			// step 5.08 gives ceil(43.65/5.08)=9 rows.
-			int verticalMoveCount = (int)Math.Ceiling((lengthY - (2 * (millSize / 2))) / defaultStep);
+			// The caller has already offset the boundary in by the tool radius.
+			double horizontalLength = lengthX;
+			// Counts the zigzag rows across the tool path's height, e.g. a pocket 50 high gives a
+			// path 43.65 high with tool 6.35, and step 5.08 gives ceil(43.65/5.08)=9 rows.
+			int verticalMoveCount = (int)Math.Ceiling(lengthY / defaultStep);
 
 
 			double insideLength = verticalMoveCount * horizontalLength;
@@ -475,20 +476,24 @@ namespace AlvoZo.Gaisan
 				return curve.GetLength();
 			}
 
+			// A closed polyline repeats its first point at the end; that point is left out, as the
+			// indices wrap around anyway.
+			int pointCount = curve.IsClosed ? curve.PointCount - 1 : curve.PointCount;
+
 			// 曲線の2次元情報を取得
-			for (int i = 0; i < curve.PointCount; i++)
+			for (int i = 0; i < pointCount; i++)
 			{
 				int currentIndex = i;
 				// Indices wrap around, treating the polyline as a closed loop.
 				int nextIndex = (i + 1);
 				int prevIndex = (i - 1);
-				if (nextIndex >= curve.PointCount)
+				if (nextIndex >= pointCount)
 				{
 					nextIndex = 0;
 				}
 				if (prevIndex < 0)
 				{
-					prevIndex = curve.PointCount - 1;
+					prevIndex = pointCount - 1;
 				}
 
 				var vertex1 = curve.Point(currentIndex);

@@ -51,6 +51,7 @@ namespace Rhino.Geometry
     public Curve DuplicateCurve() => (Curve)Copy();
 
     internal bool Closed => P.Count > 3 && P[0].DistanceTo(P[P.Count - 1]) <= 1e-9;
+    public bool IsClosed => Closed;
     public Interval Domain => new Interval(0, Math.Max(P.Count - 1, 0));
     public Point3d PointAtStart => P.Count > 0 ? P[0] : Point3d.Unset;
     public Point3d PointAtEnd => P.Count > 0 ? P[P.Count - 1] : Point3d.Unset;

@@ -147,14 +147,17 @@ namespace AlvoZo.Tests
       Assert.Equal(24, t);
 
       // Four passes (24 / 6.35) plus one plunge of 24. A pass is its length, plus 100 per sharp corner
-      // and 50 per run of segments under 1 (doubled), the closing point counting as one such run.
-      // Outside: offset out by 3.175 with round corners, 1400 + twice the 19.95 of arcs + 8 x 50 + 50.
-      Assert.InRange(element.GetTotalOuterLength(6.35, t), 7582, 7585);
-      // Hole: offset in to a 93.65 square, 374.6 + 4 x 100 + 50.
-      Assert.Equal(4 * 824.6 + 24, element.GetTotalInnerLength(6.35, t), 6);
-      // Pocket 12 deep: two passes of zigzag over its 93.65 x 43.65 tool path: 8 rows of 87.3 and
-      // 7 moves of twice 5.08, plus the plunge of 12.
-      Assert.Equal(2 * (8 * 87.3 + 2 * 7 * 5.08) + 12, element.GetTotalPocketLength(6.35, t), 6);
+      // and 50 per run of segments under 1 (doubled).
+      // Outside: offset out by 3.175 with round corners, 1400 + twice the 19.95 of arcs + 8 x 50.
+      Assert.InRange(element.GetTotalOuterLength(6.35, t), 7382, 7385);
+      // Hole: offset in to a 93.65 square, 374.6 + 4 x 100.
+      Assert.Equal(4 * 774.6 + 24, element.GetTotalInnerLength(6.35, t), 6);
+      // Pocket 12 deep: two passes of zigzag over its 93.65 x 43.65 tool path: 9 rows of 93.65 and
+      // 8 moves of twice 5.08, plus the plunge of 12.
+      Assert.Equal(2 * (9 * 93.65 + 2 * 8 * 5.08) + 12, element.GetTotalPocketLength(6.35, t), 6);
+      // A 50 x 6 pocket, narrower than the tool, is measured on its edge: 2 rows of 50 and 1 move.
+      var slot = Brep.CreateBooleanDifference(new[] { Block(0, 0, 0, 400, 300, 24) }, new[] { Block(100, 100, 12, 150, 106, 25) }, 0.001).Single();
+      Assert.Equal(2 * (2 * 50 + 2 * 5.08) + 12, new BrepElement(slot).GetTotalPocketLength(6.35, t), 6);
       // Top 105000, bottom 110000, sides 33600, hole walls 9600, pocket walls 3600 and floor 5000.
       Assert.Equal(266800, element.GetTotalSurfaceArea(), 6);
     }
