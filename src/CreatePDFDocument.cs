@@ -11,8 +11,8 @@ using System.IO;
 using Rhino;
 
 /// <summary>
-/// Builds a one-page A4 quote as a fixed grid of 8 columns by 41 rows. Every section writes into
-/// cells addressed by row and column index.
+/// Builds an A4 quote as a grid of 8 columns by at least 41 rows, more when the items need them.
+/// Every section writes into cells addressed by row and column index.
 /// </summary>
 public class CreatePDFDocument
 {
@@ -106,7 +106,9 @@ public class CreatePDFDocument
             column.Format.Alignment = ParagraphAlignment.Center;
         }
 
-        // Define rows
+        // Define rows: the type and item rows start at row 8, then a blank row, the remarks label
+        // and the seven rows of the remark box.
+        totalRows = Math.Max(totalRows, dataStartRow + 10 + _costToal.TypeCostItems.Sum(t => 1 + t.UnitCostItems.Count));
         for (int i = 0; i < totalRows; i++)
         {
             Row row = table.AddRow();
@@ -186,9 +188,9 @@ public class CreatePDFDocument
     }
 
     /// <summary>
-    /// Writes one shaded row per type, then one row per item, starting at row 8. Together these can
-    /// take at most 24 rows: the remark box ends at remarkRow + 7 = 9 + rows + 7, and the table's
-    /// last row is 40. More rows index past the table.
+    /// Writes one shaded row per type, then one row per item, starting at row 8. The remark box
+    /// ends at remarkRow + 7 = 9 + rows + 7, so SetUpTable adds rows past 41 when there are more
+    /// than 24 of them.
     /// </summary>
     void AddDataTable(Table table)
     {
@@ -391,7 +393,7 @@ public class CreatePDFDocument
     // A4 dimensions with margins in cm
     private int totalColumns = 8;
     /// <summary>
-    /// The row count is fixed, so every row index, including remarkRow + 7, must stay below 41.
+    /// At least 41 rows; SetUpTable adds more so that remarkRow + 7 stays inside the table.
     /// </summary>
     private int totalRows = 41;
     private int dataStartRow = 7;

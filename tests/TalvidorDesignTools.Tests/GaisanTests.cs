@@ -91,6 +91,8 @@ namespace AlvoZo.Tests
         InProcess.Button(window, "Update").PerformClick();
         Assert.Equal(new[] { "￥187489", "￥206238", "￥96000" }, new[] { After(window, "お見積り金額："), Before(window, "（税込）"), After(window, "原価 :") });
 
+        // Eight new rows make 25 type and item rows, more than the first 41 rows of the PDF's table hold.
+        for (int i = 0; i < 8; i++) ((Button)StandInEtoPlatform.GetCellControl(grid, 0, 0)).PerformClick();
         // Written beside the model; a second PDF in the same start is written too.
         string pdf = Path.Combine(home, "概算見積もり.pdf");
         for (int i = 0; i < 2; i++)
