@@ -75,7 +75,7 @@ namespace AlvoZo.Gaisan
         public void AddUnitCostItem(UnitCostItem unitCostItem)
         {
             //今あるTypeのリストを調べる
-            var inTypeCostItem = TypeCostItems.Find(tci => tci.TypeName == unitCostItem.TypeName);
+            var inTypeCostItem = TypeCostItems.Find(tci => tci.TypeName == unitCostItem.TypeName || (tci.TypeName == "その他" && string.IsNullOrEmpty(unitCostItem.TypeName)));
             if (inTypeCostItem != null)
             {
                 //あれば、そのリストに入れる。
@@ -249,8 +249,8 @@ namespace AlvoZo.Gaisan
             this.CalculateOriginalTotal();
 
             TotalProfit = TotalWithoutTax - OriginalTotal;
-            // A zero total gives NaN or infinity, because no guard is in place.
-            ProfitRate = Math.Round(TotalProfit / TotalWithoutTax, 4);
+            // An estimate with no total has no profit rate; it is shown as 0.
+            ProfitRate = TotalWithoutTax == 0 ? 0 : Math.Round(TotalProfit / TotalWithoutTax, 4);
         }
 
         public double GetTotalWithoutTax()
@@ -441,6 +441,11 @@ namespace AlvoZo.Gaisan
             this.Unit = unitCostItem.Unit;
             this.Total = unitCostItem.Total;
             this.IsCalculatedSeparately = unitCostItem.IsCalculatedSeparately;
+            this.TypeName = unitCostItem.TypeName;
+            this.OriginalUnitPrice = unitCostItem.OriginalUnitPrice;
+            this.OriginalTotal = unitCostItem.OriginalTotal;
+            this.Profit = unitCostItem.Profit;
+            this.IsCustom = unitCostItem.IsCustom;
         }
 
         /// <summary>
