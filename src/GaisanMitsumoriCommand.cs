@@ -89,7 +89,7 @@ namespace AlvoZo
             // only catches the -1 cancel value.
             if (millSize <= 0) return Result.Cancel;
 
-            var align = true;
+            var align = false;
             var positiveY = false;
             using (var gs2 = new GetString())
             {
@@ -104,8 +104,9 @@ namespace AlvoZo
                 }
 
                 string response = gs2.StringResult();
-                // Only these four spellings count as yes. Any other string leaves positiveY false,
-                // and the parts are then moved in place.
+                // Only these four spellings count as yes. Any other string leaves align and
+                // positiveY false: the parts are packed as they lie, with no sheet outlines, and
+                // moved in place.
                 if (response == "Yes" || response == "Y" || response == "yes" || response == "y")
                 {
                     align = true;
@@ -124,7 +125,7 @@ namespace AlvoZo
 
             var resX = 0;
             var resY = 0;
-            var align2 = new AlignObjects(doc, breps, dots, textDots, binXValue, binYValue, 6.35, 33.65);
+            var align2 = new AlignObjects(doc, breps, dots, textDots, binXValue, binYValue, millSize, 33.65);
             if (align)
             {
                 align2.Run(bakeBoundary: true, rectPack: true, ref resX, ref resY);
