@@ -200,11 +200,12 @@ namespace AlvoZo
                             }
                         }
 
-                        // The mesh is grown outward by 20.01 and used only as an inside test. A 3D
-                        // curve is kept for this panel only when none of its points falls inside
-                        // the grown mesh.
-                        Mesh mesh = Mesh.CreateFromBrep(brep, MeshingParameters.Default)[0];
-                        mesh.Offset(20.01);
+                        // The meshes of all faces are joined into one closed mesh, grown outward by
+                        // 20.01 and used only as an inside test. A 3D curve is kept for this panel
+                        // only when none of its points falls inside the grown mesh.
+                        Mesh mesh = new Mesh();
+                        foreach (Mesh faceMesh in Mesh.CreateFromBrep(brep, MeshingParameters.Default)) mesh.Append(faceMesh);
+                        mesh = mesh.Offset(20.01);
 
                         // Iterates backwards because accepted curves are removed from crvs by
                         // index. Since crvs is the same list stored in crvsInSheets, a curve taken

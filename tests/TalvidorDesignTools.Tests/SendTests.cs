@@ -9,7 +9,7 @@ namespace AlvoZo.Tests
 {
   public class SendTests
   {
-    // Two 910 x 1820 sheets, three 18 mm parts inside them, a curve, tab, hole and screw points and a sheet label.
+    // Two 910 x 1820 sheets, three 18 mm parts inside them, two curves (one beside pA), tab, hole and screw points and a sheet label.
     static readonly string Sheets = Json(@"[
       {'type':'curve','name':'s0','points':[[0,0,0],[910,0,0],[910,1820,0],[0,1820,0]],'closed':true},
       {'type':'curve','name':'s1','points':[[1000,0,0],[1910,0,0],[1910,1820,0],[1000,1820,0]],'closed':true},
@@ -18,6 +18,7 @@ namespace AlvoZo.Tests
       {'type':'prism','name':'pC','points':[[1100,200],[1500,200],[1500,700],[1100,700]],'height':18},
       {'type':'prism','name':'pOut','points':[[2000,0],[2200,0],[2200,200],[2000,200]],'height':18},
       {'type':'curve','name':'c1','points':[[1600,1000,0],[1800,1200,0]]},
+      {'type':'curve','name':'c2','points':[[510,150,0],[510,350,0]]},
       {'type':'curve','name':'cOut','points':[[1800,1000,0],[2000,1200,0]]},
       {'type':'point','name':'t1','at':[300,100.5,0]},
       {'type':'point','name':'t2','at':[1100.4,450,0]},
@@ -39,7 +40,7 @@ namespace AlvoZo.Tests
       RunningHost.WaitForFreeCamPort();
       using (var s = new RunningHost(Host.NewHome(), Sheets))
       {
-        foreach (var line in new[] { "emSend", "s0 s1", "pA pB pC", "c1", "t1 t2", "h1", "sc1", "lb" }) s.Send(line);
+        foreach (var line in new[] { "emSend", "s0 s1", "pA pB pC", "c1 c2", "t1 t2", "h1", "sc1", "lb" }) s.Send(line);
         s.WaitFor("emSend: Success");
         var json = Served(o => o["paths"]?.Any(p => (string)p["name"] == "pC") == true).First();
         s.Finish();
@@ -50,6 +51,8 @@ namespace AlvoZo.Tests
         Assert.Equal("200,300 200,200 300,200 300,300", Coords(parts["pA"]["in_paths"][0]));
         Assert.Equal("100,200 100,700 500,700 500,200", Coords(parts["pC"]["ex_path"]));
         Assert.Equal("600,1000 800,1200", Coords(parts["pC"]["single_3d"][0]));
+        // c2 runs 10 mm beside pA, inside the 20.01 mm grown round the whole part, so pA does not take it.
+        Assert.Empty(parts["pA"]["single_3d"]);
         // Tabs snap onto the nearest outline of their sheet's part.
         Assert.Equal("300,100", Coords(parts["pA"]["tabs"]["result"]["exterior"]));
         Assert.Equal("100,450", Coords(parts["pC"]["tabs"]["result"]["exterior"]));
