@@ -119,9 +119,8 @@ namespace AlvoZo.Commands
                             edge.Unitize();
                             // For an axis-parallel edge one of the X or Y components is zero, so
                             // the product is about 0. A 45° edge gives 0.707 × 0.707 ≈ 0.5 and is
-                            // rejected. A negative product is not above the threshold, so some
-                            // slanted edges also pass.
-                            if (Vector3d.Multiply(edge, Vector3d.XAxis) * Vector3d.Multiply(edge, Vector3d.YAxis) > 0.0001)
+                            // rejected, whichever way it slants.
+                            if (Math.Abs(Vector3d.Multiply(edge, Vector3d.XAxis) * Vector3d.Multiply(edge, Vector3d.YAxis)) > 0.0001)
                             {
                                 isNotParallel = true;
                                 break;
