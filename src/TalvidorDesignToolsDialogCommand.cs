@@ -197,6 +197,9 @@ namespace AlvoZo
             doc.Views.Redraw();
 
             // Dialog画面を表示
+            // A dialog still open from an earlier run is closed first, restoring that run's parts,
+            // so the new dialog holds this run's parts and groove depth.
+            Form?.Close();
             if (Form == null)
             {
                 Form = new TalvidorDesignToolsDialogPanel(doc)

@@ -52,6 +52,7 @@ namespace AlvoZo.Tests
       string home = Host.NewHome(), file = Path.Combine(home, "order");
       using (var host = new InProcess(home, Boards))
       {
+        host.Run("talvidor", "b1", "No", "No"); // an earlier run's window, still open, gives way to the next run's
         var window = Open(host);
         Assert.Contains(window.Children.OfType<Label>(), l => l.Text == "Mill size: 6.35 mm");
         ClickDebug(window, file);
