@@ -539,15 +539,14 @@ namespace AlvoZo
     {
       var dlg = new Rhino.UI.SaveFileDialog()
       {
-        Filter = "*.json",
+        Filter = "JSON (*.json)|*.json",
         InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal)
       };
       if (dlg.ShowSaveDialog())
       {
         TalvidorDesignTools25D.debug = true;
-        // .json is always appended, so a name typed with the extension ends up as
-        // "name.json.json".
-        TalvidorDesignTools25D.debugPath = dlg.FileName + ".json";
+        // .json is appended unless the chosen name already ends with it.
+        TalvidorDesignTools25D.debugPath = dlg.FileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? dlg.FileName : dlg.FileName + ".json";
       }
       else
       {
