@@ -20,6 +20,8 @@ namespace AlvoZo.Functions.OAuth
         private static readonly string API_BASE_URL = Environment.GetEnvironmentVariable("AUTH_API_BASE_URL") ?? "https://library-api.service.example";
         private const int CALLBACK_PORT = 8081;
         private const string REDIRECT_URI = "http://localhost:8081/callback";
+        // How long the browser sign-in may take before the wait gives up and the port is released.
+        private static readonly TimeSpan CALLBACK_TIMEOUT = TimeSpan.FromMinutes(5);
 
         /// <summary>
         /// Shared by every instance and every call, so connections are reused. A request that
@@ -60,7 +62,12 @@ namespace AlvoZo.Functions.OAuth
                 RhinoApp.WriteLine("🔗 認証URL: " + authUrl);
 
                 // 4. コールバック待機
-                var (code, returnedState) = await _callbackCompletionSource!.Task.ConfigureAwait(false);
+                var callbackTask = _callbackCompletionSource!.Task;
+                if (await Task.WhenAny(callbackTask, Task.Delay(CALLBACK_TIMEOUT)).ConfigureAwait(false) != callbackTask)
+                {
+                    throw new TimeoutException("ブラウザでの認証が" + CALLBACK_TIMEOUT.TotalMinutes + "分以内に完了しませんでした。もう一度ログインしてください。");
+                }
+                var (code, returnedState) = await callbackTask.ConfigureAwait(false);
 
                 // 5. State検証
                 if (returnedState != state)
