@@ -233,10 +233,13 @@ namespace AlvoZo
             var topSurfaces = new List<Brep>();
             var bottomSurfaces = new List<Brep>();
             var XYFaces = new List<Brep>();
+            // Faces are extracted from a duplicate, as in GetBrepFaces, so the caller's brep is not
+            // changed.
+            var duplicatedBrep = brep.DuplicateBrep();
 
             for (int i = 0; i < brep.Faces.Count; i++)
             {
-                var face = brep.Faces.ExtractFace(brep.Faces[i].FaceIndex);
+                var face = duplicatedBrep.Faces.ExtractFace(brep.Faces[i].FaceIndex);
                 if (face == null)    //納まり部材でFace得ようとするとなぜかわからんけどNULL出す
                 {
                     face = brep.Faces[i].ToBrep();
