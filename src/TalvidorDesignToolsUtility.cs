@@ -1396,7 +1396,17 @@ namespace AlvoZo
         {
             var listener = new System.Net.HttpListener();
             listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Start();
+            try
+            {
+                listener.Start();
+            }
+            catch
+            {
+                // A port in use leaves the listener unstarted; it is closed before the caller
+                // tries the next port.
+                listener.Close();
+                throw;
+            }
 
             var stopped = false;
 
