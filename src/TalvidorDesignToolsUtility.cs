@@ -1597,8 +1597,9 @@ namespace AlvoZo
                         removalIndex.Add((i + 1) % polyline.Count);
                 }
 
-                // Indexes are removed from the end backwards so earlier indexes stay valid. The
-                // wrapped index 0 can be in the list out of order.
+                // Indexes are sorted and removed from the end backwards so earlier indexes stay
+                // valid; the wrapped index 0 is added last.
+                removalIndex.Sort();
                 for (int i = removalIndex.Count - 1; i >= 0; i--)
                 {
                     var index = removalIndex[i];
