@@ -156,9 +156,8 @@ namespace AlvoZo
                             moved_ply.Translate(move_vec);
                             paths.Add(moved_ply);
 
-                            // Width is taken from the last stroke only, not from all strokes of
-                            // the glyph.
-                            now_shift = _shift_size(tmp_ply);
+                            // Width is taken from all strokes of the glyph together.
+                            now_shift = _shift_size(new PolylineCurve(coords.SelectMany(stroke => stroke)));
                         }
 
                     shift_x += now_shift + space;
