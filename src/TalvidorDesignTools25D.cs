@@ -380,6 +380,8 @@ namespace AlvoZo
                 catch(Exception ex)
                 {
                     Dialogs.ShowMessage( "パスが作れませんでした。\n" + ex.ToString(), "エラー" );
+                    // The paths of this thickness are incomplete, so they are not sent.
+                    continue;
                 }
 
 
