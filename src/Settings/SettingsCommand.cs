@@ -481,7 +481,7 @@ namespace AlvoZo.Settings
       }
 
       // The resource is copied to a byte array and the Bitmap is built from those bytes.
-      var stream = assemb.GetManifestResourceStream(resourceName);
+      using var stream = assemb.GetManifestResourceStream(resourceName);
       byte[] streamToBytes;
       using (var memoryStream = new MemoryStream())
       {
