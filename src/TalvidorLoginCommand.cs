@@ -27,9 +27,9 @@ namespace AlvoZo
                 string assemblyTitle = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
 
                 // The title is compared exactly, so only an assembly titled
-                // "TalvidorDesignToolsLab" gets "emLabLogin"; any other title falls back to
-                // "emLogin".
-                return assemblyTitle == "TalvidorDesignToolsLab" ? "emLabLogin" : "emLogin";
+                // "TalvidorDesignToolsLab" gets "emLabLoginPage"; any other title falls back to
+                // "emLoginPage". Both differ from emLogin, which TalvidorOAuthLoginCommand holds.
+                return assemblyTitle == "TalvidorDesignToolsLab" ? "emLabLoginPage" : "emLoginPage";
             }
         }
 
