@@ -18,6 +18,11 @@ namespace AlvoZo.Tests
       "{\"type\":\"box\",\"name\":\"A\",\"min\":[0,141,0],\"max\":[300,159,100]}," +
       "{\"type\":\"box\",\"name\":\"B\",\"min\":[141,0,0],\"max\":[159,300,100]}";
 
+    // B's end stands against A's face over 18 x 18 x 300.
+    const string EndAgainstFace =
+      "{\"type\":\"box\",\"name\":\"A\",\"min\":[0,100,0],\"max\":[600,118,300]}," +
+      "{\"type\":\"box\",\"name\":\"B\",\"min\":[200,100,0],\"max\":[218,400,300]}";
+
     [Fact]
     public void ManualModeReportsNoCrossingThenCutsHalfLapsWithTheDefaultSection()
     {
@@ -52,10 +57,8 @@ namespace AlvoZo.Tests
     [Fact]
     public void ManualModeLeavesTheModelOnCancelAndKeepsTheDefaultSectionAfterAWrongPick()
     {
-      // B's end stands against A's face, as in the next case; S is a surface that is none of the offered
-      // sections, picked once before three cancelled picks.
-      string model = "[{\"type\":\"box\",\"name\":\"A\",\"min\":[0,100,0],\"max\":[600,118,300]}," +
-        "{\"type\":\"box\",\"name\":\"B\",\"min\":[200,100,0],\"max\":[218,400,300]}," +
+      // S is a surface that is none of the offered sections, picked once before three cancelled picks.
+      string model = "[" + EndAgainstFace + "," +
         "{\"type\":\"surface\",\"name\":\"S\",\"points\":[[1000,0,0],[1100,0,0],[1100,100,0],[1000,100,0]]}]";
       string output = Host.Run(model,
         "emJointAigaki", "A B", "", "", "Cancel",
@@ -71,9 +74,8 @@ namespace AlvoZo.Tests
     [Fact]
     public void ManualModeCutsHalfLapsWithAnotherSectionPickedByItsListedId()
     {
-      // B's end stands against A's face over 18 x 18 x 300; the other section halves the overlap across B.
-      string model = "[{\"type\":\"box\",\"name\":\"A\",\"min\":[0,100,0],\"max\":[600,118,300]}," +
-        "{\"type\":\"box\",\"name\":\"B\",\"min\":[200,100,0],\"max\":[218,400,300]}]";
+      // The other section halves the overlap across B.
+      string model = "[" + EndAgainstFace + "]";
       using (var host = new RunningHost(Host.NewHome(), model))
       {
         foreach (var line in new[] { "emJointAigaki", "A B", "", "", "Yes", "?" }) host.Send(line);
