@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using ObnoRex.ContainerPacking;
+using ObnoRex.ContainerPacking.Algorithms;
 using ObnoRex.ContainerPacking.Entities;
 using Rhino.FileIO;
 
@@ -64,7 +65,7 @@ namespace AlvoZo.Alignment
                 List<Item> items = new List<Item>();
                 List<int> algorithms = new List<int>();
 
-                algorithms.Add(1);
+                algorithms.Add((int)AlgorithmType.EB_AFIT);
 
                 List<ContainerPackingResult> PackingResults = new List<ContainerPackingResult>();
 

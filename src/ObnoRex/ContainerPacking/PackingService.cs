@@ -66,7 +66,7 @@ namespace ObnoRex.ContainerPacking
         {
             switch (algorithmTypeID)
             {
-                case 1: return new EB_AFIT();
+                case (int)AlgorithmType.EB_AFIT: return new EB_AFIT();
                 // Only ID 1 is known. Any other ID throws inside the parallel loop, so Pack fails
                 // with an AggregateException.
                 default: throw new Exception("Invalid algorithm type.");
