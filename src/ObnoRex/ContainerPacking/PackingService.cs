@@ -46,8 +46,8 @@ namespace ObnoRex.ContainerPacking
                     // A 10 × 10 × 10 container holding 250 of packed volume gives 25.00. A zero
                     // container volume, or no item volume at all, throws DivideByZeroException,
                     // which Pack surfaces inside an AggregateException.
-                    algorithmPackingResult.PercentContainerVolumePacked = Math.Round((packedItemsVolume / containerVolume * (decimal)100), 2);
-                    algorithmPackingResult.PercentItemVolumePacked = Math.Round((packedItemsVolume / (packedItemsVolume + unpackedItemsVolume) * (decimal)100), 2);
+                    algorithmPackingResult.PercentContainerVolumePacked = Math.Round((packedItemsVolume / containerVolume * 100), 2);
+                    algorithmPackingResult.PercentItemVolumePacked = Math.Round((packedItemsVolume / (packedItemsVolume + unpackedItemsVolume) * 100), 2);
 
                     lock (sync) { containerPackingResult.AlgorithmPackingResults.Add(algorithmPackingResult); }
                 });
