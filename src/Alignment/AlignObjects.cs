@@ -382,15 +382,15 @@ namespace AlvoZo.Alignment
         void OrientObject(bool debug = true)
         {
             int count = 0;
-            bool isSidePocketDetected = false;
+            bool bottomFound = false;
 
             Plane plane = Plane.WorldXY;
             Point3d point = new Point3d(0, 0, 0);
-            Transform tempTransform = Transform.Identity;
-            Transform tempTranslateTrans = Transform.Identity;
-            Plane tempPlane = Plane.WorldXY;
-            Point3d tempPoint = new Point3d(0, 0, 0);
-            Box tempWrapBox = new Box();
+            Transform firstTransform = Transform.Identity;
+            Transform firstTranslateTrans = Transform.Identity;
+            Plane firstPlane = Plane.WorldXY;
+            Point3d firstPoint = new Point3d(0, 0, 0);
+            Box firstWrapBox = new Box();
 
             // Tries the five largest faces as the bottom in turn. It keeps the first one that
             // leaves no side pocket and a planar bottom. If none qualifies, it falls back to the
@@ -421,38 +421,38 @@ namespace AlvoZo.Alignment
 
                 if (count == 0)
                 {
-                    tempTransform = orientTransform;
-                    tempTranslateTrans = translateTrans;
-                    tempPlane = plane;
-                    tempPoint = point;
-                    tempWrapBox = origWrapBox;
+                    firstTransform = orientTransform;
+                    firstTranslateTrans = translateTrans;
+                    firstPlane = plane;
+                    firstPoint = point;
+                    firstWrapBox = origWrapBox;
                 }
 
 
                 double tol = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
 
-                bool detectSidePocket = TalvidorDesignToolsUtility.HasSidePocketWithoutObjectRotating(duplicate, tol);
+                bool hasSidePocket = TalvidorDesignToolsUtility.HasSidePocketWithoutObjectRotating(duplicate, tol);
 
 
 
                 bool isPlanar = TalvidorDesignToolsUtility.IsBrepPlanarWRTBottomSurface(duplicate);
 
 
-                if (detectSidePocket == false && isPlanar)
+                if (hasSidePocket == false && isPlanar)
                 {
-                    isSidePocketDetected = true;
+                    bottomFound = true;
                     break;
                 }
 
             }
 
-            if (isSidePocketDetected == false)
+            if (bottomFound == false)
             {
-                translateTrans = tempTranslateTrans;
-                orientTransform = tempTransform;
-                point = tempPoint;
-                plane = tempPlane;
-                origWrapBox = tempWrapBox;
+                translateTrans = firstTranslateTrans;
+                orientTransform = firstTransform;
+                point = firstPoint;
+                plane = firstPlane;
+                origWrapBox = firstWrapBox;
             }
 
             this.obj.Transform(orientTransform);
