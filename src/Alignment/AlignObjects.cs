@@ -183,13 +183,13 @@ namespace AlvoZo.Alignment
                 }
 
                 //create boundary box
-                Layer currentLayer = doc.Layers.FindName("Layout Board");
+                Layer layoutLayer = doc.Layers.FindName("Layout Board");
 
                 int layoutLayerIndex = -1;
-                if (currentLayer == null)
+                if (layoutLayer == null)
                     layoutLayerIndex = doc.Layers.Add("Layout Board", System.Drawing.Color.Black);
                 else
-                    layoutLayerIndex = currentLayer.Index;
+                    layoutLayerIndex = layoutLayer.Index;
 
                 ObjectAttributes boardAttributes = doc.CreateDefaultAttributes();
                 boardAttributes.LayerIndex = layoutLayerIndex;
@@ -230,22 +230,22 @@ namespace AlvoZo.Alignment
                 double width = rect.width;
                 double length = rect.length;
                 int id = rect.id;
-                Box bin = boundingBoxes[id];
+                Box boundingBox = boundingBoxes[id];
                 bool rotated = rect.rot;
 
 
                 // Moves the part's bounding-box corner to the origin so the rotation and placement
                 // below act on a part at (0,0). Dots and curves follow the same path so they stay
                 // attached.
-                this.objs[id].Translate(- new Vector3d(bin.GetCorners()[0]));
+                this.objs[id].Translate(- new Vector3d(boundingBox.GetCorners()[0]));
 
                 if(this.textDots.Count > id && this.textDots[id] !=null)
-                    this.textDots[id].Translate(-new Vector3d(bin.GetCorners()[0]));
+                    this.textDots[id].Translate(-new Vector3d(boundingBox.GetCorners()[0]));
 
                 if(this.crvs.Count > id)
                 {
                     foreach (Curve crv in this.crvs[id])
-                        crv.Translate(- new Vector3d(bin.GetCorners()[0]));
+                        crv.Translate(- new Vector3d(boundingBox.GetCorners()[0]));
                 }
 
                 if (rotated)
