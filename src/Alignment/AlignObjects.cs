@@ -47,7 +47,7 @@ namespace AlvoZo.Alignment
             }
 
             // Parts are visited smallest area first. The candidate list is then re-sorted largest
-            // first at line 114 before packing.
+            // first below before packing.
             myCustomBoxes = myCustomBoxes.OrderBy(cbox => cbox.box.Area).ToList();
 
             // Every sheet handles at least one id, either packed or dropped. The loop ends once
@@ -128,8 +128,8 @@ namespace AlvoZo.Alignment
                         return packingRects;
                     }
 
-                    // Largest items go first. Line 148 relies on this order when it drops
-                    // items[0].
+                    // Largest items go first. The retry below relies on this order when it
+                    // drops items[0].
                     items = items.OrderBy(item => item.Dim1 * item.Dim2).Reverse().ToList();
                     PackingResults = PackingService.Pack(containers, items, algorithms);
 
@@ -195,7 +195,7 @@ namespace AlvoZo.Alignment
                 boardAttributes.LayerIndex = layoutLayerIndex;
 
                 // The outline spans the full board height for board number count, matching the Y
-                // offset used in line 136.
+                // offset used for the packed rectangles above.
                 NurbsCurve boundaryCrv = new Rectangle3d(Plane.WorldXY, new Interval(0, bin.X), new Interval(bin.Y * count, bin.Y * (count + 1))).ToNurbsCurve();
 
                 if (bakeBoundary)
