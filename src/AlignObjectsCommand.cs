@@ -56,16 +56,16 @@ namespace AlvoZo
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             // オブジェクトを事前に選択させる場合はPreselectを追加
-            var oDialog = new GetObject();
-            oDialog.SetCommandPrompt(TalvidorToolsPlugin.GetLocalizedString("AlignSelectObjectsPrompt"));
+            var oGetBrep = new GetObject();
+            oGetBrep.SetCommandPrompt(TalvidorToolsPlugin.GetLocalizedString("AlignSelectObjectsPrompt"));
 
-            oDialog.EnablePreSelect(true, true);
-            oDialog.GeometryFilter = Rhino.DocObjects.ObjectType.Brep;
+            oGetBrep.EnablePreSelect(true, true);
+            oGetBrep.GeometryFilter = Rhino.DocObjects.ObjectType.Brep;
             // At least one Brep is required and there is no upper limit; pre-selected objects are
             // accepted too.
-            oDialog.GetMultiple(1, 0);
+            oGetBrep.GetMultiple(1, 0);
 
-            if (oDialog.CommandResult() != Result.Success)
+            if (oGetBrep.CommandResult() != Result.Success)
             {
                 return Result.Cancel;
             }
@@ -74,7 +74,7 @@ namespace AlvoZo
             // instead of including the parts.
             doc.Objects.UnselectAll();
             doc.Views.Redraw();
-            var objRef_Brep = oDialog.Objects();
+            var objRef_Brep = oGetBrep.Objects();
 
             var objRef_Groovs = new Rhino.DocObjects.ObjRef[0];
             var objRef_Labels = new Rhino.DocObjects.ObjRef[0];
@@ -195,13 +195,13 @@ namespace AlvoZo
             TalvidorDesignToolsUtility.GetAttachedObjects(objRef_Brep, objRef_Groovs, objRef_Labels, out breps, out crvs, out dots, out objRef_pCrvsList, out objRef_Dots, out objRefToBrepDict);
 
             var countNG = 0;
-            var langateCount = 0;
+            var sheetCount = 0;
             // Layout runs on the sheet size read above; the two fixed values 6.35 and 33.65 are
             // passed through unchanged.
             var aligner = new Alignment.AlignObjects(doc, breps, crvs, dots, binXValue, binYValue, 6.35, 33.65);
             // countNG receives how many parts could not be aligned; a nonzero count only logs a
             // message and does not stop the write-back.
-            aligner.Run(true, true, ref countNG, ref langateCount);
+            aligner.Run(true, true, ref countNG, ref sheetCount);
             if (countNG > 0)
             {
                 RhinoApp.WriteLine("emAlign出来ないパーツ" + countNG.ToString() + "個ありました。");
