@@ -67,7 +67,7 @@ namespace AlvoZo.Alignment
 
                 algorithms.Add((int)AlgorithmType.EB_AFIT);
 
-                List<ContainerPackingResult> PackingResults = new List<ContainerPackingResult>();
+                List<ContainerPackingResult> packingResults = new List<ContainerPackingResult>();
 
                 int packingResultCount = 0;
 
@@ -131,13 +131,13 @@ namespace AlvoZo.Alignment
                     // Largest items go first. The retry below relies on this order when it
                     // drops items[0].
                     items = items.OrderBy(item => item.Dim1 * item.Dim2).Reverse().ToList();
-                    PackingResults = PackingService.Pack(containers, items, algorithms);
+                    packingResults = PackingService.Pack(containers, items, algorithms);
 
-                    foreach (var ContainerPackingResult in PackingResults)
+                    foreach (var containerResult in packingResults)
                     {
-                        foreach (var AlgorithmPackingResult in ContainerPackingResult.AlgorithmPackingResults)
+                        foreach (var algorithmResult in containerResult.AlgorithmPackingResults)
                         {
-                            foreach (var packedItem in AlgorithmPackingResult.PackedItems)
+                            foreach (var packedItem in algorithmResult.PackedItems)
                             {
                                 decimal itemRectX = packedItem.CoordX;
                                 decimal itemRectY = packedItem.CoordZ;
