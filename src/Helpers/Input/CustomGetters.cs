@@ -297,20 +297,20 @@ namespace AlvoZo.Helpers.Input
                 getOption.AddOption(buttons[i].Key);
             }
 
-            bool hoge = true;
-            while (hoge)
+            bool keepAsking = true;
+            while (keepAsking)
             {
                 GetResult result = getOption.Get();
 
                 if (getOption.CommandResult() != Rhino.Commands.Result.Success)
                 {
-                    hoge = false;
+                    keepAsking = false;
                     return getOption.CommandResult();
                 }
 
                 if (result == GetResult.Nothing)
                 {
-                    hoge = false;
+                    keepAsking = false;
                     break;
                 }
                 else if (result == GetResult.Option)
@@ -359,20 +359,20 @@ namespace AlvoZo.Helpers.Input
                 opt.AddToHost(go);
 
             // 入力ループ
-            bool value = true;
-            while (value)
+            bool keepAsking = true;
+            while (keepAsking)
             {
                 GetResult result = go.Get();
 
                 if (go.CommandResult() != Rhino.Commands.Result.Success)
                 {
-                    value = false;
+                    keepAsking = false;
                     return go.CommandResult();
                 }
 
                 if (result == GetResult.Nothing)
                 {
-                    value = false;
+                    keepAsking = false;
                     break; // OK
                 }
                 else if (result == GetResult.Option)
@@ -382,9 +382,9 @@ namespace AlvoZo.Helpers.Input
                     var selected = options.FirstOrDefault(x => x.GetIndex() == go.OptionIndex());
                     if (selected is CustomButton btn)
                     {
-                        var r = btn.OnClick();
-                        if (r != Rhino.Commands.Result.Success)
-                            return r;
+                        var clickResult = btn.OnClick();
+                        if (clickResult != Rhino.Commands.Result.Success)
+                            return clickResult;
                     }
                     else if (selected is CustomDoubleOption dblOpt)
                         dblOpt.OnValueChanged(dblOpt.GetCurrentValue());
@@ -465,7 +465,7 @@ namespace AlvoZo.Helpers.Input
         /// <summary>
         /// Passed by ref to AddOptionInteger, so it cannot be readonly.
         /// </summary>
-        private OptionInteger optioinInteger;
+        private OptionInteger optionInteger;
         private int index = -1;
         private readonly string label;
 
@@ -473,25 +473,25 @@ namespace AlvoZo.Helpers.Input
 
         public CustomIntegerOption(string label, int minValue, int maxValue, int defaultValue)
         {
-            this.optioinInteger = new OptionInteger(defaultValue, minValue, maxValue);
+            this.optionInteger = new OptionInteger(defaultValue, minValue, maxValue);
             this.label = label;
         }
 
         public CustomIntegerOption(string label, int defaultValue)
         {
-            this.optioinInteger = new OptionInteger(defaultValue);
+            this.optionInteger = new OptionInteger(defaultValue);
             this.label = label;
         }
 
         public void AddToHost(GetOption go)
         {
             // The index identifies this option among all options on the same GetOption.
-            index = go.AddOptionInteger(label, ref optioinInteger);
+            index = go.AddOptionInteger(label, ref optionInteger);
         }
 
         public int GetCurrentValue()
         {
-            return optioinInteger.CurrentValue;
+            return optionInteger.CurrentValue;
         }
 
         public int GetIndex() => index;
