@@ -14,16 +14,16 @@ namespace AlvoZo.Helpers.Text
         {
             // Bijective base 26: 0→A, 25→Z, 26→AA, 701→ZZ, 702→AAA. Negative input returns an
             // empty string.
-            int l = index;
-            string sl = string.Empty;
-            while (l >= 0)
+            int remaining = index;
+            string label = string.Empty;
+            while (remaining >= 0)
             {
-                int n = l % 26;
-                sl = Convert.ToChar(65 + n).ToString() + sl;
-                l = (l / 26) - 1;
-                if (l == -1) break;
+                int letter = remaining % 26;
+                label = Convert.ToChar(65 + letter).ToString() + label;
+                remaining = (remaining / 26) - 1;
+                if (remaining == -1) break;
             }
-            return sl;
+            return label;
         }
     }
 }
