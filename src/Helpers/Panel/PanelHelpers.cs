@@ -20,9 +20,7 @@ namespace AlvoZo.Helpers.Panel
             // tilted extent.
             var process = new CancelObjectRotation(brep, null, null, RhinoDoc.ActiveDoc);
             process.Run();
-            double thickness = TalvidorDesignToolsUtility.GetBrepHeight(brep, false);
-
-            return thickness;
+            return TalvidorDesignToolsUtility.GetBrepHeight(brep, false);
         }
 
         /// <summary>
