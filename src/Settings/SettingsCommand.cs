@@ -469,11 +469,11 @@ namespace AlvoZo.Settings
     // ResourceのファイルからBitmapを作成
     private Bitmap GetBitmapFromName(string imageName)
     {
-      var assemb = Assembly.GetExecutingAssembly();
+      var assembly = Assembly.GetExecutingAssembly();
 
       // Matches by substring and takes the first hit, so any resource name containing imageName
       // qualifies. No match throws, and the settings window then fails to open.
-      var resourceName = assemb.GetManifestResourceNames()
+      var resourceName = assembly.GetManifestResourceNames()
                                 .FirstOrDefault(x => x.Contains(imageName));
       if (resourceName == null)
       {
@@ -481,15 +481,15 @@ namespace AlvoZo.Settings
       }
 
       // The resource is copied to a byte array and the Bitmap is built from those bytes.
-      using var stream = assemb.GetManifestResourceStream(resourceName);
-      byte[] streamToBytes;
+      using var stream = assembly.GetManifestResourceStream(resourceName);
+      byte[] imageBytes;
       using (var memoryStream = new MemoryStream())
       {
         stream.CopyTo(memoryStream);
-        streamToBytes = memoryStream.ToArray();
+        imageBytes = memoryStream.ToArray();
       }
 
-      return new Bitmap(streamToBytes);
+      return new Bitmap(imageBytes);
     }
 
     private void OnDefaultButtonClick(object sender, EventArgs e)
