@@ -148,7 +148,7 @@ namespace AlvoZo
 
                 if (copyObjects)
                 {
-                    //————— (A) AddBrep でも作られなかったら duplicate＋Replace フォールバック —————
+                    //————— AddBrep でも作られなかったら duplicate＋Replace フォールバック —————
                     var newPartID = doc.Objects.AddBrep(replacedPart);
                     // AddBrep returns Guid.Empty on failure. In that case a duplicate of the
                     // original is added and its geometry is then replaced with the laid-out Brep.
@@ -177,7 +177,7 @@ namespace AlvoZo
                     doc.Objects.Replace(objPart, replacedPart);
                     outputObjects.Add(objPart.ObjectId);
                 }
-                // 5-2) テキストドットを AddTextDot で作成
+                // テキストドットを AddTextDot で作成
                 if (textDot != null)
                 {
                     if (copyObjects)
