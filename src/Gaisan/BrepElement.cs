@@ -454,10 +454,10 @@ namespace AlvoZo.Gaisan
 		public double CalculateTotalLengthIncludingCornerPoints(PolylineCurve curve)
 		{
 			// Path length as a time proxy: segments under 1 are doubled, and each corner or run of
-			// short segments adds a fixed penalty of m or m/2 for slowing down.
-			double m = 100;
+			// short segments adds a fixed penalty of cornerPenalty or cornerPenalty/2 for slowing down.
+			double cornerPenalty = 100;
 			double smallThreshold = 1.0;
-			double largeThreshold = 2.0;
+			double shortSegmentFactor = 2.0;
 			double totalLengthBetweenCorners = 0;
 			double totalDistanceBetweenCornersAndStraight = 0;
 			int intersectionCount = 0;
@@ -538,7 +538,7 @@ namespace AlvoZo.Gaisan
 
 			}
 			//全長を計算
-			var totalLength = totalLengthBetweenCorners * largeThreshold + totalDistanceBetweenCornersAndStraight + cornerRadiusCount * m + intersectionCount * m / 2;
+			var totalLength = totalLengthBetweenCorners * shortSegmentFactor + totalDistanceBetweenCornersAndStraight + cornerRadiusCount * cornerPenalty + intersectionCount * cornerPenalty / 2;
 
 			return totalLength;
 		}
