@@ -929,11 +929,11 @@ public class CostTable : Form
             // The PDF is written next to the active document; when that folder does not exist, as
             // for an unsaved document, it falls back to Downloads, and an existing file with the
             // same name in that folder is targeted again.
-            string _3mpath =  Path.GetDirectoryName(RhinoDoc.ActiveDoc.Path);
-            if(!Directory.Exists(_3mpath)){
-                _3mpath = GetDownloadFolderPath();
+            string folderPath =  Path.GetDirectoryName(RhinoDoc.ActiveDoc.Path);
+            if(!Directory.Exists(folderPath)){
+                folderPath = GetDownloadFolderPath();
             }
-            SavePath =_3mpath;
+            SavePath =folderPath;
             SavePath = Path.Combine(SavePath, "概算見積もり.pdf");
             writePDF.CreateCostPDF(_costTotal, ankenDictionary, SavePath);
         }
