@@ -141,18 +141,18 @@ public class CreatePDFDocument
             headerJobNumber.Format.Font.Size = regularFontSize;
             headerJobNumber.Format.Font.Name = "NotoSansJP";
             headerJobNumber.Format.Font.Bold = true;
-            Paragraph estimateNumber = table.Rows[titleRow+3].Cells[0].AddParagraph("お見積り金額：");
-            estimateNumber.Format.Font.Size = regularFontSize;
-            estimateNumber.Format.Font.Name = "NotoSansJP";
-            estimateNumber.Format.Font.Bold = true;
-            Paragraph taxObsolete = table.Rows[titleRow+3].Cells[totalColumns-2].AddParagraph("（税別）");
-            taxObsolete.Format.Font.Size = regularFontSize;
-            taxObsolete.Format.Font.Name = "NotoSansJP";
-            taxObsolete.Format.Font.Bold = true;
-            Paragraph tax = table.Rows[titleRow + 4].Cells[totalColumns - 2].AddParagraph("（税込）");
-            tax.Format.Font.Size = regularFontSize;
-            tax.Format.Font.Name = "NotoSansJP";
-            tax.Format.Font.Bold = true;
+            Paragraph estimateAmount = table.Rows[titleRow+3].Cells[0].AddParagraph("お見積り金額：");
+            estimateAmount.Format.Font.Size = regularFontSize;
+            estimateAmount.Format.Font.Name = "NotoSansJP";
+            estimateAmount.Format.Font.Bold = true;
+            Paragraph taxExcluded = table.Rows[titleRow+3].Cells[totalColumns-2].AddParagraph("（税別）");
+            taxExcluded.Format.Font.Size = regularFontSize;
+            taxExcluded.Format.Font.Name = "NotoSansJP";
+            taxExcluded.Format.Font.Bold = true;
+            Paragraph taxIncluded = table.Rows[titleRow + 4].Cells[totalColumns - 2].AddParagraph("（税込）");
+            taxIncluded.Format.Font.Size = regularFontSize;
+            taxIncluded.Format.Font.Name = "NotoSansJP";
+            taxIncluded.Format.Font.Bold = true;
 
             //見出し
             //カラム:種別,部品名,単価,数量,単位,価格 
