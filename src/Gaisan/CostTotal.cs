@@ -329,8 +329,7 @@ namespace AlvoZo.Gaisan
         /// <returns></returns>
         public Object Clone()
         {
-            var ret = new CostTotal(this);
-            return ret;
+            return new CostTotal(this);
         }
     }
 
@@ -479,8 +478,7 @@ namespace AlvoZo.Gaisan
         /// <returns></returns>
         public Object Clone()
         {
-            var ret = new UnitCostItem(this);
-            return ret;
+            return new UnitCostItem(this);
         }
     }
 }
