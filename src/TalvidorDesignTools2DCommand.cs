@@ -18,7 +18,7 @@ public class TalvidorDesignTools2DCommand : Command
     /// <summary>
     /// 最後に使った厚み(mm)のインデックス（厚みプロンプトの既定値）。
     /// </summary>
-    private int thicknessValue;
+    private int thicknessIndex;
 
     #region 初期化
 
@@ -72,27 +72,27 @@ public class TalvidorDesignTools2DCommand : Command
             // 手動ループの代わりに列挙子配列を使用（追加の区切り文字は無し）
             var thicknesses = new[] { 12, 15, 18, 21, 24, 25, 30, 36 };
 
-            var speeds = new string[thicknesses.Length];
+            var thicknessLabels = new string[thicknesses.Length];
             for (var i = 0; i < thicknesses.Length; ++i)
             {
-                speeds[i] = thicknesses[i].ToString() + "mm";   // ← 単位文字を付加
+                thicknessLabels[i] = thicknesses[i].ToString() + "mm";   // ← 単位文字を付加
             }
 
             gi.SetCommandPrompt(TalvidorToolsPlugin.GetLocalizedString("Cmd2DThicknessPrompt"));
-            gi.SetDefaultInteger(thicknessValue);
+            gi.SetDefaultInteger(thicknessIndex);
             // The limits are 0 through 7, one for each table entry, so the number entered is an
             // index, for example 3 for 21 mm.
             gi.SetLowerLimit(0, false);
-            gi.SetUpperLimit(speeds.Length - 1, false);
+            gi.SetUpperLimit(thicknessLabels.Length - 1, false);
             gi.Get();                       // ← 先に取得
             if (gi.CommandResult() == Result.Cancel)
             {
                 RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
                 return gi.CommandResult();
             } // ユーザーがキャンセルした場合は終了
-            thicknessValue = gi.Number();      // ← 取得した値を適用
+            thicknessIndex = gi.Number();      // ← 取得した値を適用
             // This is safe because the limits above keep the index inside the table.
-            thicknessMm = thicknesses[thicknessValue];
+            thicknessMm = thicknesses[thicknessIndex];
         }
 
         var binItems = new System.Collections.Generic.List<TalvidorBin>();
@@ -112,41 +112,41 @@ public class TalvidorDesignTools2DCommand : Command
 
         foreach (var brep in breps)
         {
-            // Naked edges are split into interior and exterior loops; sideCurves[0] becomes the
-            // outline and each outCurve becomes a hole.
-            var sideCurves = Rhino.Geometry.Curve.JoinCurves(brep.DuplicateNakedEdgeCurves(true, false));
-            var outCurves = Rhino.Geometry.Curve.JoinCurves(brep.DuplicateNakedEdgeCurves(false, true));
+            // Naked edges are split into interior and exterior loops; outerCurves[0] becomes the
+            // outline and each inner curve becomes a hole.
+            var outerCurves = Rhino.Geometry.Curve.JoinCurves(brep.DuplicateNakedEdgeCurves(true, false));
+            var innerCurves = Rhino.Geometry.Curve.JoinCurves(brep.DuplicateNakedEdgeCurves(false, true));
             // A single surface with no interior naked loop fails the whole command, and any
             // outlines already built are not sent.
-            if (sideCurves.Length < 1) { return Result.Failure; }
+            if (outerCurves.Length < 1) { return Result.Failure; }
 
             var pathItem = new TalvidorPathItem("", "", 1, new double[3], 70.0, 0.0);
 
-            var centerCrv = sideCurves[0];
-            var centerPl = centerCrv.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 1.0, 1000.0);
+            var outerCrv = outerCurves[0];
+            var outerPl = outerCrv.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 1.0, 1000.0);
 
-            for (var j = 0; j < centerPl.PointCount; j++)
+            for (var j = 0; j < outerPl.PointCount; j++)
             {
-                var pt = centerPl.Point(j);
+                var pt = outerPl.Point(j);
                 TalvidorCoord v = new(pt.X, pt.Y);
                 // Points within 0.1 of the first point are skipped so that closed loops do not
                 // repeat their start point; only X and Y are kept.
-                if (j == 0 || !(pt.DistanceTo(centerPl.Point(0)) < 0.1))
+                if (j == 0 || !(pt.DistanceTo(outerPl.Point(0)) < 0.1))
                 {
                     pathItem.ex_path.Add(v);
                 }
             }
 
-            for (var j = 0; j < outCurves.Length; j++)
+            for (var j = 0; j < innerCurves.Length; j++)
             {
-                var s = outCurves[j];
-                var pl = s.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 1.0, 1000.0);
+                var innerCrv = innerCurves[j];
+                var innerPl = innerCrv.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 1.0, 1000.0);
                 pathItem.in_paths.Add([]);
-                for (var k = 0; k < pl.PointCount; k++)
+                for (var k = 0; k < innerPl.PointCount; k++)
                 {
-                    var pt = pl.Point(k);
+                    var pt = innerPl.Point(k);
                     TalvidorCoord v = new(pt.X, pt.Y);
-                    if (k == 0 || !(pt.DistanceTo(pl.Point(0)) < 0.1))
+                    if (k == 0 || !(pt.DistanceTo(innerPl.Point(0)) < 0.1))
                     {
                         pathItem.in_paths[pathItem.in_paths.Count - 1].Add(v);
                     }
