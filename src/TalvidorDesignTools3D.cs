@@ -79,18 +79,18 @@ namespace AlvoZo
 
             // Batches follow the order of thicknessList, and only thicknesses in that list are
             // sent.
-            foreach(var keys in TalvidorDesignToolsUtility.thicknessList)
+            foreach(var thickness in TalvidorDesignToolsUtility.thicknessList)
             {
                 var breps = new List<Brep>();
-                if(brepHeights.ContainsKey( keys ))
+                if(brepHeights.ContainsKey( thickness ))
                 {
-                    breps = brepHeights[keys];
+                    breps = brepHeights[thickness];
                 }
 
                 var meshes = new List<Mesh>();
-                if(meshHeights.ContainsKey( keys ))
+                if(meshHeights.ContainsKey( thickness ))
                 {
-                    meshes = meshHeights[keys];
+                    meshes = meshHeights[thickness];
                 }
 
                 List<TalvidorBin> bins = new List<TalvidorBin>();
@@ -98,7 +98,7 @@ namespace AlvoZo
                 bins.Add( talvidorBin );
 
                 string json = "";
-                TalvidorPath talvidorPath = new TalvidorPath( new List<TalvidorPathItem>(), bins, talvidorBin, keys );
+                TalvidorPath talvidorPath = new TalvidorPath( new List<TalvidorPathItem>(), bins, talvidorBin, thickness );
 
                 for(int i = 0; i < breps.Count; i++)//required panel count for the specific panel thickness
                 {
@@ -153,17 +153,17 @@ namespace AlvoZo
 
                         // The temp file name depends only on the thickness, so every mesh in a
                         // batch overwrites the same file before it is read back.
-                        string path = Path.Combine( Path.GetTempPath(), "tempfile" + keys.ToString() + ".stl" );
+                        string path = Path.Combine( Path.GetTempPath(), "tempfile" + thickness.ToString() + ".stl" );
                         RhinoApp.RunScript( "_-Export \"" + path + "\" _Enter", false );
 
                         doc.Objects.Delete( id, true );
 
                         // The STL is base64-encoded so it can travel inside the JSON string.
-                        string binary64 = Convert.ToBase64String( File.ReadAllBytes( path ) );
+                        string stlBase64 = Convert.ToBase64String( File.ReadAllBytes( path ) );
 
                         // The STL index is the mesh's position within this thickness batch,
                         // starting at 0.
-                        talvidorPathItem.stl.Add( new TalvidorSTL( i, binary64 ) );
+                        talvidorPathItem.stl.Add( new TalvidorSTL( i, stlBase64 ) );
                         talvidorPath.paths.Add( talvidorPathItem );
 
                     }

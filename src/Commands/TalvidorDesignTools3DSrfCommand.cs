@@ -78,9 +78,9 @@ namespace AlvoZo.Commands
       }
 
 
-      // The cutter size is fixed and is never asked of the user.
-      int cutterDia = 1820;
-      int cutterHeight = 910;
+      // The sheet size is fixed and is never asked of the user.
+      int xBound = 1820;
+      int yBound = 910;
       double stlResolution = 1.0;
       // The resolution is asked for only when breps are present. With meshes only it stays 1.0.
       if (brepList.Count > 0)
@@ -108,8 +108,8 @@ namespace AlvoZo.Commands
 
 
 
-      var cmd = new AlvoZo.TalvidorDesignTools3D(doc, brepList, meshList, cutterDia, cutterHeight, stlResolution);
-      cmd.Run();
+      var tool = new AlvoZo.TalvidorDesignTools3D(doc, brepList, meshList, xBound, yBound, stlResolution);
+      tool.Run();
 
       return Result.Success;
     }
