@@ -85,9 +85,9 @@ namespace AlvoZo
                     hasGrooving = true;
                 }
             }
-            // Serves as the default groove depth in the prompt and is passed on as the thickness
+            // Serves as the default in the groove depth prompt and is passed on as the depth
             // argument to the sender; without grooving it stays 4.
-            double thickness = 4;
+            double grooveDepth = 4;
             if (hasGrooving)
             {
                 using (GetObject go = new GetObject())
@@ -111,14 +111,14 @@ namespace AlvoZo
                     // Strict lower limit: the depth must be at least 0.01, so zero or negative
                     // depths are rejected.
                     gn.SetLowerLimit(0.01, true);
-                    gn.SetDefaultNumber(thickness);
+                    gn.SetDefaultNumber(grooveDepth);
                     gn.SetCommandPrompt(TalvidorToolsPlugin.GetLocalizedString("CmdGrooveDepthPrompt"));
                     if (gn.Get() == GetResult.Cancel)
                     {
                         RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
                         return Result.Cancel;
                     }
-                    thickness = gn.Number();
+                    grooveDepth = gn.Number();
                 }
             }
 
@@ -168,10 +168,10 @@ namespace AlvoZo
 
             List<List<ObjRef>> allAttachedCrvObjRefs = new List<List<ObjRef>>();
             List<ObjRef> usedCrvObjRefs = new List<ObjRef>();
-            Dictionary<Brep, ObjRef> arrAttachedTextObjs = new Dictionary<Brep, ObjRef>();
+            Dictionary<Brep, ObjRef> brepToObjRef = new Dictionary<Brep, ObjRef>();
             // Pairs each solid with the groove curves and labels that belong to it; every later
             // step uses these outputs rather than the raw picks.
-            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out usedCrvObjRefs, out arrAttachedTextObjs);
+            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out usedCrvObjRefs, out brepToObjRef);
 
             // チェック
 
@@ -205,13 +205,13 @@ namespace AlvoZo
 
             // サイドポケットなしチェック
             RhinoApp.WriteLine("チェックを実行中。。。サイドポケット");
-            int count = objRefs.Length;
-            int num = 0;
+            int partCount = objRefs.Length;
+            int partNum = 0;
             // Iterates the original picks rather than the breps list, re-reading each solid from
             // its reference.
             foreach (ObjRef objRef in objRefs)
             {
-                num++;
+                partNum++;
                 Brep brep = objRef.Brep();
                 var brepSize = TalvidorDesignToolsUtility.GetBrepSize(brep);
 
@@ -227,16 +227,16 @@ namespace AlvoZo
                 }
                 // Progress is logged for the first part and every fifth, e.g. 1, 5, 10 of 12, to
                 // keep the command line short.
-                if ((num == 1) || (num % 5 == 0))
+                if ((partNum == 1) || (partNum % 5 == 0))
                 {
-                    RhinoApp.WriteLine("チェックを実行中。。。サイドポケット [" + num.ToString() + "/" + count.ToString() + "]");
+                    RhinoApp.WriteLine("チェックを実行中。。。サイドポケット [" + partNum.ToString() + "/" + partCount.ToString() + "]");
                 }
             }
 
             // 送信
 
             RhinoApp.WriteLine("Emarfに送信中。。。");
-            TalvidorDesignTools25D tool = new TalvidorDesignTools25D(doc, breps, grooveCrvs, texts, xBound, yBound, thickness, arrAttachedTextObjs);
+            TalvidorDesignTools25D tool = new TalvidorDesignTools25D(doc, breps, grooveCrvs, texts, xBound, yBound, grooveDepth, brepToObjRef);
             tool.Run();
 
             return Result.Success;
