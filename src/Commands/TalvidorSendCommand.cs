@@ -189,18 +189,18 @@ namespace AlvoZo.Commands
                 go.SetCommandPrompt(TalvidorToolsPlugin.GetLocalizedString("SendCmdSelectPartsPrompt"));
                 go.AddOptionDouble(TalvidorToolsPlugin.GetLocalizedString("ToleranceText"), ref optTolerance);
 
-                bool bOptions = false;
+                bool partsPicked = false;
 
                 // Choosing the tolerance option returns Option and asks again. Only an actual
                 // object pick leaves the loop.
-                while (!bOptions)
+                while (!partsPicked)
                 {
                     GetResult res = go.GetMultiple(1,0);
 
                     if (res == GetResult.Option) { continue; }
                     else if (res == GetResult.Object)
                     {
-                        bOptions = true;
+                        partsPicked = true;
                         partObjs = go.Objects();
                         break;
                     }
@@ -269,7 +269,7 @@ namespace AlvoZo.Commands
             }
 
             // 板厚が一定であるかのチェック
-            if (!TalvidorDesignToolsUtility.ValidateBrepsDifferentThickness(partBreps, out double thicknessB))
+            if (!TalvidorDesignToolsUtility.ValidateBrepsDifferentThickness(partBreps, out double thickness))
             {
                 Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("CmdDifferentThicknessError"), 
                     TalvidorToolsPlugin.GetLocalizedString("ErrorMessage"));
@@ -550,7 +550,7 @@ namespace AlvoZo.Commands
                 holesByThisSheetNum,
                 curvesByThisSheetNum,
                 sheets,
-                thicknessB,
+                thickness,
                 brepToObjRef,
                 sheetNameDic);
             talvidorSend.Run();
