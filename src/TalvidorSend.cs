@@ -30,19 +30,19 @@ namespace AlvoZo
 
         Dictionary<int, List<Brep>> brepsInSheets = new Dictionary<int, List<Brep>>();
         Dictionary<int, List<Point>> tabsInSheets = new Dictionary<int, List<Point>>();
-        Dictionary<int, List<Point>> ptsInSheets = new Dictionary<int, List<Point>>();
+        Dictionary<int, List<Point>> screwPtsInSheets = new Dictionary<int, List<Point>>();
         Dictionary<int, List<Point>> holePtsInSheets = new Dictionary<int, List<Point>>();
         Dictionary<int, List<Curve>> crvsInSheets = new Dictionary<int, List<Curve>>();
         double thickness;
         Dictionary<Brep, ObjRef> brepAndObjRef = new Dictionary<Brep, ObjRef>();
         Dictionary<int, string> sheetAndLabel = new Dictionary<int, string>();
 
-        public TalvidorSend(RhinoDoc _doc, Dictionary<int, List<Brep>> _brepsInSheets, Dictionary<int, List<Point>> _tabsInSheets, Dictionary<int, List<Point>> _ptsInSheets, Dictionary<int, List<Point>> _holePtsInSheets, Dictionary<int, List<Curve>> _crvsInSheets, Sheets _sheets, double _thickness, Dictionary<Brep, ObjRef> _brepAndObjRef, Dictionary<int, string> _sheetAndLabel)
+        public TalvidorSend(RhinoDoc _doc, Dictionary<int, List<Brep>> _brepsInSheets, Dictionary<int, List<Point>> _tabsInSheets, Dictionary<int, List<Point>> _screwPtsInSheets, Dictionary<int, List<Point>> _holePtsInSheets, Dictionary<int, List<Curve>> _crvsInSheets, Sheets _sheets, double _thickness, Dictionary<Brep, ObjRef> _brepAndObjRef, Dictionary<int, string> _sheetAndLabel)
         {
             doc = _doc;
             brepsInSheets = _brepsInSheets;
             tabsInSheets = _tabsInSheets;
-            ptsInSheets = _ptsInSheets;
+            screwPtsInSheets = _screwPtsInSheets;
             holePtsInSheets = _holePtsInSheets;
             crvsInSheets = _crvsInSheets;
             sheets = _sheets;
@@ -83,15 +83,15 @@ namespace AlvoZo
                 {
                     List<Brep> topArea = new List<Brep>();
                     List<double> topAreaDepth = new List<double>();
-                    Brep topBrep = TalvidorDesignToolsUtility.GetBottomSurface(doc, brep, out topArea, out topAreaDepth);
+                    Brep bottomBrep = TalvidorDesignToolsUtility.GetBottomSurface(doc, brep, out topArea, out topAreaDepth);
 
-                    if (topBrep != null)
+                    if (bottomBrep != null)
                     {
-                        List<PolylineCurve> bottomOutline = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(topBrep, true, true);
+                        List<PolylineCurve> bottomOutline = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(bottomBrep, true, true);
                         Brep.CreatePlanarBreps(bottomOutline, 0.01);
                         
-                        List<PolylineCurve> exterior = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(topBrep, false, true);
-                        List<PolylineCurve> interior = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(topBrep, false, false);
+                        List<PolylineCurve> exterior = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(bottomBrep, false, true);
+                        List<PolylineCurve> interior = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(bottomBrep, false, false);
                         
                         if (exterior.Count < 1)
                         {
@@ -103,7 +103,7 @@ namespace AlvoZo
 
                         string panelName = "";
                         string panelLayer = "";
-                        string panelLog = "";
+                        string panelMaterialAndLayer = "";
                         Color panelClr = Color.White;
                         if (brepAndObjRef.ContainsKey(brep))
                         {
@@ -115,14 +115,14 @@ namespace AlvoZo
                         }
 
                         // When no properties were found, the colour stays White, whose Name is
-                        // non-empty. In that case the log becomes the empty layer followed by
+                        // non-empty. In that case the label becomes the empty layer followed by
                         // ",#White".
                         if (!string.IsNullOrEmpty(panelClr.Name))
                         {
-                            panelLog = panelLayer + ",#" + panelClr.Name.ToString();
+                            panelMaterialAndLayer = panelLayer + ",#" + panelClr.Name.ToString();
                         }
 
-                        TalvidorPathItem2 talvidorPath = new TalvidorPathItem2(panelName, panelLog, 1, new double[3] { 0, 0, 0 }, 70, 0, keyValue.Key);
+                        TalvidorPathItem2 talvidorPathItem = new TalvidorPathItem2(panelName, panelMaterialAndLayer, 1, new double[3] { 0, 0, 0 }, 70, 0, keyValue.Key);
 
                         PolylineCurve exteriorCrv = exterior[0];
                         for (int i = 0; i < exteriorCrv.PointCount; i++)
@@ -138,20 +138,20 @@ namespace AlvoZo
                             // vertex is compared, not neighbouring vertices.
                             if (i == 0 || (pt.DistanceTo(exteriorCrv.Point(0)) >= 0.1))
                             {
-                                talvidorPath.ex_path.Add(coord);
+                                talvidorPathItem.ex_path.Add(coord);
                             }
                         }
                         for (int i = 0; i < interior.Count; i++)
                         {
                             PolylineCurve interiorCrv = interior[i];
-                            talvidorPath.in_paths.Add(new List<TalvidorCoord>());
+                            talvidorPathItem.in_paths.Add(new List<TalvidorCoord>());
                             for (int j = 0; j < interiorCrv.PointCount; j++)
                             {
                                 Point3d pt = interiorCrv.Point(j);
                                 TalvidorCoord coord = new TalvidorCoord(pt.X - position.X, pt.Y - position.Y);
                                 if (j == 0 || (pt.DistanceTo(interiorCrv.Point(0)) >= 0.1))
                                 {
-                                    talvidorPath.in_paths[talvidorPath.in_paths.Count - 1].Add(coord);
+                                    talvidorPathItem.in_paths[talvidorPathItem.in_paths.Count - 1].Add(coord);
                                 }
                             }
                         }
@@ -167,7 +167,7 @@ namespace AlvoZo
                                 List<PolylineCurve> pocketExterior = TalvidorDesignToolsUtility.GetPolylineCurvesFromBrep(area, false, true);
                                 if (pocketExterior.Count >= 1)
                                 {
-                                    talvidorPath.po_deepness.Add(depth);
+                                    talvidorPathItem.po_deepness.Add(depth);
                                     PolylineCurve pocket = pocketExterior[0];
                                     TalvidorPocketPath pocketPath = new TalvidorPocketPath();
                                     for (int j = 0; j < pocket.PointCount; j++)
@@ -195,7 +195,7 @@ namespace AlvoZo
                                             }
                                         }
                                     }
-                                    talvidorPath.pocket.Add(pocketPath);
+                                    talvidorPathItem.pocket.Add(pocketPath);
                                 }
                             }
                         }
@@ -213,30 +213,30 @@ namespace AlvoZo
                         // removal persists after Run returns.
                         for (int i = crvs.Count - 1; i >= 0; i--)
                         {
-                            PolylineCurve aCrv = TalvidorDesignToolsUtility.ConvertToPolyline(crvs[i]);
+                            PolylineCurve crvPolyline = TalvidorDesignToolsUtility.ConvertToPolyline(crvs[i]);
                             List<TalvidorCoord3> singleCrvCoords = new List<TalvidorCoord3>();
-                            bool checker = true;
-                            for (int j = 0; j < aCrv.PointCount; j++)
+                            bool isOutside = true;
+                            for (int j = 0; j < crvPolyline.PointCount; j++)
                             {
-                                Point3d pt = aCrv.Point(j);
+                                Point3d pt = crvPolyline.Point(j);
                                 if (mesh.IsPointInside(pt, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, false))
                                 {
-                                    checker = false;
+                                    isOutside = false;
                                     break;
                                 }
                                 TalvidorCoord3 coord = new TalvidorCoord3(pt.X - position.X, pt.Y - position.Y, pt.Z);
                                 singleCrvCoords.Add(coord);
                             }
-                            if (checker)
+                            if (isOutside)
                             {
-                                talvidorPath.single_3d.Add(singleCrvCoords);
+                                talvidorPathItem.single_3d.Add(singleCrvCoords);
                                 crvs.RemoveAt(i);
                             }
                         }
                         // Orders the kept 3D curves by their lowest Z, highest first. A curve with
                         // no points would make Min throw, so every converted curve must have at
                         // least one point.
-                        talvidorPath.single_3d = talvidorPath.single_3d.OrderByDescending(list => list.Min(coord => coord.z)).ToList();
+                        talvidorPathItem.single_3d = talvidorPathItem.single_3d.OrderByDescending(list => list.Min(coord => coord.z)).ToList();
 
                         // Creates one interior tab list per interior loop so that
                         // tabs.result.interior[j] lines up with interior[j]. The lists are created
@@ -246,7 +246,7 @@ namespace AlvoZo
                             for (int i = 0; i < interior.Count; i++)
                             {
                                 List<TalvidorTab> interiorList = new List<TalvidorTab>();
-                                talvidorPath.tabs.result.interior.Add(interiorList);
+                                talvidorPathItem.tabs.result.interior.Add(interiorList);
                             }
                         }
                         double threshold = 1.0;
@@ -265,7 +265,7 @@ namespace AlvoZo
                                 if (closestEx.DistanceTo(pt) <= threshold)
                                 {
                                     TalvidorTab tab = new TalvidorTab("", closestEx.X - position.X, closestEx.Y - position.Y);
-                                    talvidorPath.tabs.result.exterior.Add(tab);
+                                    talvidorPathItem.tabs.result.exterior.Add(tab);
                                     tabs.RemoveAt(i);
                                     continue;
                                 }
@@ -282,7 +282,7 @@ namespace AlvoZo
                                     if (closestIn.DistanceTo(pt) <= threshold)
                                     {
                                         TalvidorTab tab = new TalvidorTab("", closestIn.X - position.X, closestIn.Y - position.Y);
-                                        talvidorPath.tabs.result.interior[j].Add(tab);
+                                        talvidorPathItem.tabs.result.interior[j].Add(tab);
                                         tabs.RemoveAt(i);
                                         break;
                                     }
@@ -290,17 +290,17 @@ namespace AlvoZo
                             }
                         }
 
-                        talvidorPathList.Add(talvidorPath);
+                        talvidorPathList.Add(talvidorPathItem);
                     }
                 }
             }
 
-            List<TalvidorScrew> pts = new List<TalvidorScrew>();
-            foreach (KeyValuePair<int, List<Point>> ptInSheet in ptsInSheets)
+            List<TalvidorScrew> screws = new List<TalvidorScrew>();
+            foreach (KeyValuePair<int, List<Point>> ptInSheet in screwPtsInSheets)
             {
                 Point3d sheetPos = sheets.positions[ptInSheet.Key];
-                TalvidorScrew screws = new TalvidorScrew(ptInSheet.Key, ptInSheet.Value.Select(pt => new TalvidorCoord(pt.Location.X - sheetPos.X, pt.Location.Y - sheetPos.Y)).ToList());
-                pts.Add(screws);
+                TalvidorScrew screw = new TalvidorScrew(ptInSheet.Key, ptInSheet.Value.Select(pt => new TalvidorCoord(pt.Location.X - sheetPos.X, pt.Location.Y - sheetPos.Y)).ToList());
+                screws.Add(screw);
             }
 
             List<TalvidorHolePoint> holes = new List<TalvidorHolePoint>();
@@ -320,13 +320,13 @@ namespace AlvoZo
 
             TalvidorFinish talvidorFinish = new TalvidorFinish(true, true);
 
-            bool lead = false;
+            bool nesting = false;
             // These flags are true when no screw points or no tabs exist at all. They are not set
             // per sheet.
-            bool screw = ptsInSheets.Count == 0;
+            bool noScrews = screwPtsInSheets.Count == 0;
             bool noTabs = tabsInSheets.Count == 0;
             string json = "";
-            json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, pts, holes, labels, talvidorFinish, lead, screw, noTabs, true));
+            json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, screws, holes, labels, talvidorFinish, nesting, noScrews, noTabs, true));
             // In debug mode the job is also written to debugPath, replacing any existing file,
             // before it is sent.
             if (debug)
