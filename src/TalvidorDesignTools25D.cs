@@ -178,7 +178,7 @@ namespace AlvoZo
                         // becomes "ffffffff".
                         if(!string.IsNullOrEmpty( panel_color.Name ) && panel_color.Name != "0")
                         {
-                            panel_colorStr = panel_color.Name.ToString();
+                            panel_colorStr = panel_color.Name;
                         }
                         else
                         {

@@ -119,7 +119,7 @@ namespace AlvoZo
                         // ",#White".
                         if (!string.IsNullOrEmpty(panelClr.Name))
                         {
-                            panelMaterialAndLayer = panelLayer + ",#" + panelClr.Name.ToString();
+                            panelMaterialAndLayer = panelLayer + ",#" + panelClr.Name;
                         }
 
                         TalvidorPathItem2 talvidorPathItem = new TalvidorPathItem2(panelName, panelMaterialAndLayer, 1, new double[3] { 0, 0, 0 }, 70, 0, keyValue.Key);
@@ -325,8 +325,7 @@ namespace AlvoZo
             // per sheet.
             bool noScrews = screwPtsInSheets.Count == 0;
             bool noTabs = tabsInSheets.Count == 0;
-            string json = "";
-            json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, screws, holes, labels, talvidorFinish, nesting, noScrews, noTabs, true));
+            string json = JsonConvert.SerializeObject(new TalvidorPath2(talvidorPathList, bins, talvidorMaterial, thickness, screws, holes, labels, talvidorFinish, nesting, noScrews, noTabs, true));
             // In debug mode the job is also written to debugPath, replacing any existing file,
             // before it is sent.
             if (debug)
