@@ -125,8 +125,6 @@ namespace AlvoZo
                     {
 
 
-                        ObjRef osu = refbrep[pair[0]];
-                        ObjRef mesu = refbrep[pair[1]];
                         Brep brepOsu = Brepbasisjsn[pair[0]];
                         Brep brepMesu = Brepbasisjsn[pair[1]];
                         RhinoApp.WriteLine("Creating all Aigaki");
@@ -282,13 +280,10 @@ namespace AlvoZo
                             {
 
                                 jsn.MakeDialogObjects(brepintersect, boundingbox, interUnitVectors, out Brep sectionPlane1, out List<Brep> section2List);
-                                // The first preview uses the default section; sectionPlane1 is
-                                // kept separately so the flip step can reuse whichever section the
-                                // user finally chose.
-                                Brep sectionPlane2 = sectionPlane1;
-                                bool changeSectionLine = false;
+                                // The first preview uses the default section; the flip step
+                                // reuses whichever section the user finally chose.
                                 bool isPartial;
-                                jsn.Run(brepOsu, brepMesu, brepintersect, boundingbox, sectionPlane2, reverseDirectionFlag, interUnitVectors, offsetValue, out brepOsuCopy, out brepMesuCopy, out isPartial);
+                                jsn.Run(brepOsu, brepMesu, brepintersect, boundingbox, sectionPlane1, reverseDirectionFlag, interUnitVectors, offsetValue, out brepOsuCopy, out brepMesuCopy, out isPartial);
 
                                 // The originals are hidden while coloured previews are shown, so
                                 // the preview cut is visible without the uncut parts overlapping
@@ -578,7 +573,6 @@ namespace AlvoZo
                 }
                 else
                 {
-                    var optionIndex = go.OptionIndex();
                     return false;
                 }
             }
