@@ -36,8 +36,8 @@ namespace AlvoZo
             {
                 // The command name depends on the assembly title, so a lab build registers under a
                 // different name and both builds can be loaded side by side.
-                var version = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyTitleAttribute>();
-                if (version.Title == "TalvidorDesignToolsLab")
+                var titleAttribute = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyTitleAttribute>();
+                if (titleAttribute.Title == "TalvidorDesignToolsLab")
                 {
                     return "emLabJointAigaki";
                 }
@@ -97,54 +97,54 @@ namespace AlvoZo
                 }
             }
 
-            // Pair indices returned by RunFindPairs index into refbrep and Brepbasisjsn, which
+            // Pair indices returned by RunFindPairs index into refbrep and workingBreps, which
             // share the selection order.
-            var jsn = new Joint.Aigaki(refbrep, offsetValue, doc);
+            var aigaki = new Joint.Aigaki(refbrep, offsetValue, doc);
 
-            jsn.RunFindPairs();
+            aigaki.RunFindPairs();
 
-            if (jsn.pairs.Count == 0)
+            if (aigaki.pairs.Count == 0)
             {
                 Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("AigakiNoIntersectionError"), "Error");
                 return Result.Cancel;
             }
             else
             {
-                var Brepbasisjsn = new List<Brep>();
+                var workingBreps = new List<Brep>();
                 // Working copies of the selected geometry; every cut reads and writes this list so
                 // successive pairs build on earlier cuts.
                 for (int i = 0; i < refbrep.Length; i++)
                 {
-                    Brepbasisjsn.Add(refbrep[i].Brep());
+                    workingBreps.Add(refbrep[i].Brep());
                 }
 
                 //自動で作成するか判定
                 if (autoCreate)
                 {
-                    foreach (List<int> pair in jsn.pairs)
+                    foreach (List<int> pair in aigaki.pairs)
                     {
 
 
-                        Brep brepOsu = Brepbasisjsn[pair[0]];
-                        Brep brepMesu = Brepbasisjsn[pair[1]];
+                        Brep brepOsu = workingBreps[pair[0]];
+                        Brep brepMesu = workingBreps[pair[1]];
                         RhinoApp.WriteLine("Creating all Aigaki");
                         // The final argument is a fixed tolerance passed to AutoAigaki, separate
-                        // from jsn.tolerance used for the boolean intersection.
+                        // from aigaki.tolerance used for the boolean intersection.
                         var autoAigaki = new AutoAigaki(doc, brepOsu, brepMesu, null, offsetValue, 0.0001);
 
                         if (!autoAigaki.HasError())
                         {
-                            Brep rbosu = autoAigaki.GetRebuiltOsu();
-                            Brep rbmesu = autoAigaki.GetRebuiltMesu();
+                            Brep rebuiltOsu = autoAigaki.GetRebuiltOsu();
+                            Brep rebuiltMesu = autoAigaki.GetRebuiltMesu();
 
                             //接合部品を作成
-                            Brep[] broplist = Brep.CreateBooleanIntersection(rbosu, rbmesu, jsn.tolerance);
+                            Brep[] intersections = Brep.CreateBooleanIntersection(rebuiltOsu, rebuiltMesu, aigaki.tolerance);
                             // A null result means the boolean intersection failed, and this pair
                             // is skipped without changing the document.
-                            if (broplist != null)
+                            if (intersections != null)
                             {
-                                RhinoApp.WriteLine("IntersectParts: " + broplist.Length);
-                                foreach (Brep brepintersect in broplist)
+                                RhinoApp.WriteLine("IntersectParts: " + intersections.Length);
+                                foreach (Brep brepintersect in intersections)
                                 {
                                     autoAigaki.intersectPart = brepintersect; // 接合部品として使用するbrepを設定
                                     bool isPartial = false;
@@ -160,11 +160,11 @@ namespace AlvoZo
                                         }
                                         RhinoApp.WriteLine("Creating all Aigaki 2");
                                         // The penetration test also sets
-                                        // jsn.autoAigakiCannotProceed, so it must run before that
+                                        // aigaki.autoAigakiCannotProceed, so it must run before that
                                         // flag is read on the next line.
-                                        bool isPenetration = jsn.IsPenetrationPair(brepintersect, brepOsu, brepMesu, out Box boundingbox, out List<Vector3d> interUnitVectors);
+                                        bool isPenetration = aigaki.IsPenetrationPair(brepintersect, brepOsu, brepMesu, out Box boundingbox, out List<Vector3d> interUnitVectors);
 
-                                        if (jsn.autoAigakiCannotProceed)
+                                        if (aigaki.autoAigakiCannotProceed)
                                         {
                                             RhinoApp.WriteLine("Cannot Proceed");
                                         }
@@ -193,14 +193,14 @@ namespace AlvoZo
                                             // The joint results are written back per index so a
                                             // later pair sharing a part starts from the
                                             // already-cut geometry, not the original selection.
-                                            Brepbasisjsn[pair[0]]=autoAigaki.ResultBrepOsu;
-                                            Brepbasisjsn[pair[1]]=autoAigaki.ResultBrepMesu;
+                                            workingBreps[pair[0]]=autoAigaki.ResultBrepOsu;
+                                            workingBreps[pair[1]]=autoAigaki.ResultBrepMesu;
                                                                                             
                                             // When one pair yields several intersection pieces,
                                             // each following piece must be cut into the result of
                                             // the previous one, so the working breps are advanced
                                             // here; with a single piece this is skipped.
-                                            if (broplist.Length > 1)
+                                            if (intersections.Length > 1)
                                             {
                                                 autoAigaki.SetOsuBrep(autoAigaki.ResultBrepOsu);
                                                 autoAigaki.SetMesuBrep(autoAigaki.ResultBrepMesu);
@@ -214,7 +214,7 @@ namespace AlvoZo
                                 // geometry.
                                 for (int i = 0; i < refbrep.Length; i++)
                                 {
-                                    doc.Objects.Replace(refbrep[i].ObjectId, Brepbasisjsn[i]);
+                                    doc.Objects.Replace(refbrep[i].ObjectId, workingBreps[i]);
                                 }
                             }
                         }
@@ -249,41 +249,41 @@ namespace AlvoZo
 
 
                 
-                foreach (List<int> pair in jsn.pairs)
+                foreach (List<int> pair in aigaki.pairs)
                 {
 
 
                     ObjRef osu = refbrep[pair[0]];
                     ObjRef mesu = refbrep[pair[1]];
-                    Brep brepOsu = Brepbasisjsn[pair[0]];
-                    Brep brepMesu = Brepbasisjsn[pair[1]];
+                    Brep brepOsu = workingBreps[pair[0]];
+                    Brep brepMesu = workingBreps[pair[1]];
 
                     // These start as the uncut breps so that, if RunDirection fails for every
                     // piece, the working list keeps the previous geometry.
-                    Brep brepOsuCopy = brepOsu;
-                    Brep brepMesuCopy = brepMesu;
+                    Brep cutOsu = brepOsu;
+                    Brep cutMesu = brepMesu;
 
-                    Brep[] broplist = Brep.CreateBooleanIntersection(brepOsu, brepMesu, jsn.tolerance);
-                    if (broplist == null)
+                    Brep[] intersections = Brep.CreateBooleanIntersection(brepOsu, brepMesu, aigaki.tolerance);
+                    if (intersections == null)
                     {
                         continue;
                     }
 
-                    foreach (Brep brepintersect in broplist)
+                    foreach (Brep brepintersect in intersections)
                     {
                         if (brepintersect != null)
                         {
-                            bool dialogObjectsFlag = false;
+                            bool changeSection = false;
                             bool reverseDirectionFlag = false;
 
-                            if (jsn.RunDirection(brepintersect, brepOsu, brepMesu, out Box boundingbox, out List<Vector3d> interUnitVectors))
+                            if (aigaki.RunDirection(brepintersect, brepOsu, brepMesu, out Box boundingbox, out List<Vector3d> interUnitVectors))
                             {
 
-                                jsn.MakeDialogObjects(brepintersect, boundingbox, interUnitVectors, out Brep sectionPlane1, out List<Brep> section2List);
+                                aigaki.MakeDialogObjects(brepintersect, boundingbox, interUnitVectors, out Brep section, out List<Brep> otherSections);
                                 // The first preview uses the default section; the flip step
                                 // reuses whichever section the user finally chose.
                                 bool isPartial;
-                                jsn.Run(brepOsu, brepMesu, brepintersect, boundingbox, sectionPlane1, reverseDirectionFlag, interUnitVectors, offsetValue, out brepOsuCopy, out brepMesuCopy, out isPartial);
+                                aigaki.Run(brepOsu, brepMesu, brepintersect, boundingbox, section, reverseDirectionFlag, interUnitVectors, offsetValue, out cutOsu, out cutMesu, out isPartial);
 
                                 // The originals are hidden while coloured previews are shown, so
                                 // the preview cut is visible without the uncut parts overlapping
@@ -291,12 +291,12 @@ namespace AlvoZo
                                 doc.Objects.Hide(osu.ObjectId, true);
                                 doc.Objects.Hide(mesu.ObjectId, true);
 
-                                var id1 = doc.Objects.AddBrep(brepOsuCopy, attOsu);
-                                var id2 = doc.Objects.AddBrep(brepMesuCopy, attMesu);
+                                var previewOsuId = doc.Objects.AddBrep(cutOsu, attOsu);
+                                var previewMesuId = doc.Objects.AddBrep(cutMesu, attMesu);
                                 doc.Views.Redraw();
                                 // The change-section question is only asked when alternative
                                 // sections exist; otherwise the default section is final.
-                                if (section2List.Count > 0)
+                                if (otherSections.Count > 0)
                                 {
                                     using (GetString str = new GetString())
                                     {
@@ -306,8 +306,8 @@ namespace AlvoZo
                                         if (str.Get() != GetResult.String)
                                         {
                                             RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
-                                            doc.Objects.Delete(id1, true);
-                                            doc.Objects.Delete(id2, true);
+                                            doc.Objects.Delete(previewOsuId, true);
+                                            doc.Objects.Delete(previewMesuId, true);
                                             doc.Objects.Show(osu.ObjectId, true);
                                             doc.Objects.Show(mesu.ObjectId, true);
                                             if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
@@ -316,40 +316,40 @@ namespace AlvoZo
                                         }
                                         if (str.StringResult() == "Yes" || str.StringResult() == "Y" || str.StringResult() == "yes" || str.StringResult() == "y")
                                         {
-                                            dialogObjectsFlag = true;
+                                            changeSection = true;
                                         }
                                     }
                                 }
 
                                 //あいかきの線を変更する必要があるとき
-                                if (dialogObjectsFlag)
+                                if (changeSection)
                                 {
 
                                     // The previews are removed and the originals shown again so
                                     // the candidate section surfaces can be picked against the
                                     // uncut parts.
-                                    doc.Objects.Delete(id1, true);
-                                    doc.Objects.Delete(id2, true);
+                                    doc.Objects.Delete(previewOsuId, true);
+                                    doc.Objects.Delete(previewMesuId, true);
                                     doc.Objects.Show(osu.ObjectId, true);
                                     doc.Objects.Show(mesu.ObjectId, true);
                                     doc.Views.Redraw();
 
 
 
-                                    var id0 = doc.Objects.AddBrep(sectionPlane1, attOsu);
-                                    ObjRef sectionRef = new ObjRef(id0);
+                                    var defaultSectionId = doc.Objects.AddBrep(section, attOsu);
+                                    ObjRef sectionRef = new ObjRef(defaultSectionId);
                                     // An empty Guid stands in when fewer than two alternative
                                     // sections exist, so the match test below never succeeds
                                     // through an unused slot.
-                                    var id3 = new Guid();
-                                    var id4 = new Guid();
-                                    if (section2List.Count > 0)
+                                    var firstOtherSectionId = new Guid();
+                                    var secondOtherSectionId = new Guid();
+                                    if (otherSections.Count > 0)
                                     {
-                                        id3 = doc.Objects.AddBrep(section2List[0], attMesu);
+                                        firstOtherSectionId = doc.Objects.AddBrep(otherSections[0], attMesu);
                                     }
-                                    if (section2List.Count > 1)
+                                    if (otherSections.Count > 1)
                                     {
-                                        id4 = doc.Objects.AddBrep(section2List[1], attSection);
+                                        secondOtherSectionId = doc.Objects.AddBrep(otherSections[1], attSection);
                                     }
                                     doc.Views.Redraw();
 
@@ -371,7 +371,7 @@ namespace AlvoZo
                                         // pick; picking a wrong object leaves it unchanged, so the
                                         // loop repeats until a valid pick or three failed
                                         // attempts. After three failures sectionRef stays at the
-                                        // default section id0.
+                                        // default section.
                                         for (int i = 0; i < 3;)
                                         {
                                             //ゲットして、エラーがあれば初期値でやり直し
@@ -394,7 +394,7 @@ namespace AlvoZo
                                                 doc.Objects.UnselectAll();
                                                 doc.Views.Redraw();
                                                 ObjRef picked = go.Object(0);
-                                                if (picked.ObjectId == id0 || picked.ObjectId == id3 || picked.ObjectId == id4)
+                                                if (picked.ObjectId == defaultSectionId || picked.ObjectId == firstOtherSectionId || picked.ObjectId == secondOtherSectionId)
                                                 {
                                                     //続行を選んだとき
                                                     sectionRef = picked;
@@ -409,27 +409,27 @@ namespace AlvoZo
                                         // The candidate surfaces are deleted after selection, but
                                         // sectionRef still refers to the picked object; its
                                         // geometry is read below from the deleted object.
-                                        doc.Objects.Delete(id0, true);
-                                        if (section2List.Count > 0)
+                                        doc.Objects.Delete(defaultSectionId, true);
+                                        if (otherSections.Count > 0)
                                         {
-                                            doc.Objects.Delete(id3, true);
+                                            doc.Objects.Delete(firstOtherSectionId, true);
                                         }
-                                        if (section2List.Count > 1)
+                                        if (otherSections.Count > 1)
                                         {
-                                            doc.Objects.Delete(id4, true);
+                                            doc.Objects.Delete(secondOtherSectionId, true);
                                         }
                                         doc.Views.Redraw();
                                     }
 
-                                    sectionPlane1 = sectionRef.Geometry() as Brep;
+                                    section = sectionRef.Geometry() as Brep;
 
 
-                                    jsn.Run(brepOsu, brepMesu, brepintersect, boundingbox, sectionPlane1, reverseDirectionFlag, interUnitVectors, offsetValue, out brepOsuCopy, out brepMesuCopy, out isPartial);
+                                    aigaki.Run(brepOsu, brepMesu, brepintersect, boundingbox, section, reverseDirectionFlag, interUnitVectors, offsetValue, out cutOsu, out cutMesu, out isPartial);
                                     doc.Objects.Hide(osu.ObjectId, true);
                                     doc.Objects.Hide(mesu.ObjectId, true);
 
-                                    id1 = doc.Objects.AddBrep(brepOsuCopy, attOsu);
-                                    id2 = doc.Objects.AddBrep(brepMesuCopy, attMesu);
+                                    previewOsuId = doc.Objects.AddBrep(cutOsu, attOsu);
+                                    previewMesuId = doc.Objects.AddBrep(cutMesu, attMesu);
 
                                     doc.Views.Redraw();
                                 }
@@ -446,8 +446,8 @@ namespace AlvoZo
                                         if (str.Get() != GetResult.String)
                                         {
                                             RhinoApp.WriteLine(TalvidorToolsPlugin.GetLocalizedString("CommandCanceled"));
-                                            doc.Objects.Delete(id1, true);
-                                            doc.Objects.Delete(id2, true);
+                                            doc.Objects.Delete(previewOsuId, true);
+                                            doc.Objects.Delete(previewMesuId, true);
                                             doc.Objects.Show(osu.ObjectId, true);
                                             doc.Objects.Show(mesu.ObjectId, true);
                                             if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
@@ -462,7 +462,7 @@ namespace AlvoZo
 
                                     if (reverseDirectionFlag)
                                     {
-                                        jsn.Run(brepOsu, brepMesu, brepintersect, boundingbox, sectionPlane1, reverseDirectionFlag, interUnitVectors, offsetValue, out brepOsuCopy, out brepMesuCopy, out isPartial);
+                                        aigaki.Run(brepOsu, brepMesu, brepintersect, boundingbox, section, reverseDirectionFlag, interUnitVectors, offsetValue, out cutOsu, out cutMesu, out isPartial);
                                     }
 
                                 }
@@ -471,22 +471,22 @@ namespace AlvoZo
                                 // Previews are removed and originals shown before replacement, so
                                 // the hidden state is not left on objects that are replaced at the
                                 // end.
-                                doc.Objects.Delete(id1, true);
-                                doc.Objects.Delete(id2, true);
+                                doc.Objects.Delete(previewOsuId, true);
+                                doc.Objects.Delete(previewMesuId, true);
                                 doc.Objects.Show(osu.ObjectId, true);
                                 doc.Objects.Show(mesu.ObjectId, true);
 
                                 //Breps置き換えの準備
-                                Brepbasisjsn[pair[0]] = brepOsuCopy;
-                                Brepbasisjsn[pair[1]] = brepMesuCopy;
+                                workingBreps[pair[0]] = cutOsu;
+                                workingBreps[pair[1]] = cutMesu;
 
-                                if (broplist.Length > 1)
+                                if (intersections.Length > 1)
                                 {
                                     // Reassigning the locals lets the next piece of the same pair
                                     // cut into the already-cut breps; the foreach still iterates
-                                    // the broplist computed from the originals.
-                                    brepOsu = brepOsuCopy;
-                                    brepMesu = brepMesuCopy;
+                                    // the intersections computed from the originals.
+                                    brepOsu = cutOsu;
+                                    brepMesu = cutMesu;
                                 }
 
                             }
@@ -502,7 +502,7 @@ namespace AlvoZo
 
                 for (int i = 0; i < refbrep.Length; i++)
                 {
-                    doc.Objects.Replace(refbrep[i].ObjectId, Brepbasisjsn[i]);
+                    doc.Objects.Replace(refbrep[i].ObjectId, workingBreps[i]);
                 }
                 // A prompt cancelled mid-loop restores the display mode and shows the originals itself.
                 if (view != null) { view.ActiveViewport.DisplayMode = displayModeToRestore; }
