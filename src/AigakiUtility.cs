@@ -322,8 +322,7 @@ namespace AlvoZo
         /// </summary>
         public static Point3d Lerp(Point3d a, Point3d b, double t)
         {
-            Point3d point3D = new Point3d(a.X + t * (b.X - a.X), a.Y + t * (b.Y - a.Y), a.Z + t * (b.Z - a.Z));
-            return point3D;
+            return new Point3d(a.X + t * (b.X - a.X), a.Y + t * (b.Y - a.Y), a.Z + t * (b.Z - a.Z));
         }
         public static bool IsPointInOrOnCurve(Point3d point, Curve[] curves, Plane plane, double tolerance)
         {
@@ -438,8 +437,7 @@ namespace AlvoZo
 
                 foreach (Curve c in nakedCurves)
                 {
-                    PolylineCurve plc = ConvertToPolyline(c);
-                    curvesList.Add(plc);
+                    curvesList.Add(ConvertToPolyline(c));
                 }
 
                 Curve[] joined = Curve.JoinCurves(curvesList);
@@ -533,8 +531,7 @@ namespace AlvoZo
                 List<PolylineCurve> polylines = new List<PolylineCurve>();
                 foreach (Curve continuousCurve in curveList)
                 {
-                    PolylineCurve polyline = continuousCurve.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 0.1, 1000);
-                    polylines.Add(polyline);
+                    polylines.Add(continuousCurve.ToPolyline(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians, 0.1, 1000));
                 }
                 var joined = Curve.JoinCurves(polylines);
                 polylines = new List<PolylineCurve>();

@@ -733,13 +733,11 @@ namespace AlvoZo.Joint
             Brep section, Point3d iPt, Point3d cenPt, double offsetValue
         )
         {
-            Brep brep = new Brep();
             double extDist = cenPt.DistanceTo( iPt );
 
             Curve owCrv = Curve.JoinCurves( section.DuplicateEdgeCurves(true), 0.01 )[0];  // outer wall curve
-            Vector3d tempVec = new Vector3d(new Vector3d(iPt) - new Vector3d(cenPt));
-            tempVec.Unitize();
-            Vector3d vec = tempVec;
+            Vector3d vec = new Vector3d(iPt) - new Vector3d(cenPt);
+            vec.Unitize();
             
             Point3d linEndPt = section.DuplicateEdgeCurves().ToList()[0].PointAtStart;
             Point3d linPt = new Point3d(
@@ -780,13 +778,11 @@ namespace AlvoZo.Joint
         /// </summary>
         Brep MakeBooleanObjects(Brep section, Point3d iPt, Point3d cenPt, double offsetValue)
         {
-            Brep brep = new Brep();
             double extDist = cenPt.DistanceTo( iPt );
 
             Curve owCrv = Curve.JoinCurves( section.DuplicateEdgeCurves(true), 0.01 )[0];  // outer wall curve
-            Vector3d tempVec = new Vector3d(new Vector3d(iPt) - new Vector3d(cenPt));
-            tempVec.Unitize();
-            Vector3d vec = tempVec;
+            Vector3d vec = new Vector3d(iPt) - new Vector3d(cenPt);
+            vec.Unitize();
             
             // This point is taken beyond the first edge's start, at twice its distance from the
             // centre. It tells Offset which side is outward, so the outline grows rather than

@@ -119,13 +119,11 @@ namespace AlvoZo.Joint
 
             Curve outerCrv = joinedCrvs[0];
             
-            Curve[] innerCrv = osuBaseCurveInner;
-
             List<Curve> crvs = new List<Curve> { outerCrv };
 
             // The inner loops are taken as extracted, without joining. A hole made of several
             // segments may fail CreatePlanarBreps, and the original brep is then returned.
-            foreach (Curve curve in innerCrv)
+            foreach (Curve curve in osuBaseCurveInner)
             {
                 crvs.Add(curve);
             }
@@ -176,11 +174,9 @@ namespace AlvoZo.Joint
 
             Curve outerCrv = joinedCrvs[0];
 
-            Curve[] innerCrv = mesuBaseCurveInner;
-
             List<Curve> crvs = new List<Curve> { outerCrv };
 
-            foreach (Curve curve in innerCrv)
+            foreach (Curve curve in mesuBaseCurveInner)
             {
                 crvs.Add(curve);
             }
@@ -269,7 +265,6 @@ namespace AlvoZo.Joint
             // The first hull point is appended to close the polyline. This assumes the hull
             // returned at least one point.
             newPointList2.Add(newPointList2[0]);
-            PolylineCurve plineConvex5 = new PolylineCurve(newPointList2);
 
             List<Point3d> convOfHeight0 = new List<Point3d>();
             Transform o = Transform.Identity;
@@ -447,7 +442,6 @@ namespace AlvoZo.Joint
             // A factor of 4 extrapolates past pointA, to 3 edge lengths beyond it, so the cut
             // overshoots the board edge.
             var mixedPointMesu = AigakiUtility.Lerp(pointB, pointA, 4);
-            Transform cylinderTransformation = Transform.Translation(osuVector * osuThickness);
 
             var shortCutPointOsu = osuBasePlane.ClosestPoint(mixedPointOsu);
             var shortCutPointMesu = osuBasePlane.ClosestPoint(mixedPointMesu);
@@ -530,8 +524,7 @@ namespace AlvoZo.Joint
             Point3d ribTop = closestBottom + 2 * osuMoveLength * osuMoveDirection;
             Point3d ribBottom = closestTop + 2 * osuMoveLength * osuMoveDirection;
 
-            Point3d[] mesuBooleanPoints = new Point3d[] { closestTop, closestBottom, ribTop, ribBottom, closestTop };
-            return mesuBooleanPoints;
+            return new Point3d[] { closestTop, closestBottom, ribTop, ribBottom, closestTop };
         }
 
         private List<(Point3d, Point3d)> GetTwoPairsOfPoints(
@@ -545,7 +538,6 @@ namespace AlvoZo.Joint
             // tolerance.
             double pointTolerance = 0.0001;
             List<(Point3d, Point3d)> combinedPoints = new List<(Point3d, Point3d)>();
-            Surface baseSurface = intersectionFace.Faces[0];
             //点が存在しない時は結果なしという判定を出す。
             List<Point3d> pointlist = new List<Point3d>();
             foreach (var v in intersectionFace.Vertices)
@@ -704,11 +696,9 @@ namespace AlvoZo.Joint
             }
 
 
-            var coefficient = -1;
-
             // The base face normal points out of the solid, so it is negated to point into the
             // board.
-            Vector3d upVector = coefficient * baseSurfacePlane.Normal; //下面と地面が接しているので-1を掛けている
+            Vector3d upVector = -1 * baseSurfacePlane.Normal; //下面と地面が接しているので-1を掛けている
             upVector.Unitize();
             Box boundingBox;
             if (!AigakiUtility.GetBoundingBox(brep, baseSurfacePlane, out boundingBox))
