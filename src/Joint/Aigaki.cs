@@ -140,8 +140,8 @@ namespace AlvoZo.Joint
                             continue;
                         Vector3d normal1 = face1.Surfaces[0].NormalAt( 0.5, 0.5 );
 
-                        double angle = normal0.IsParallelTo( normal1, 0.1 );
-                        if (angle != 0)
+                        double parallel = normal0.IsParallelTo( normal1, 0.1 );
+                        if (parallel != 0)
                         {
                             faceIndexPairs.Add(
                                 new List<int>{i, j}
@@ -272,18 +272,18 @@ namespace AlvoZo.Joint
             isPenetrate = true;
             for (int i = 0; i < dirList.Count; i++)
             {
-                bool pair = false;
+                bool oneBoardRunsPast = false;
                 
                 if (dict0[i][0] == 1 && dict0[i][1] == 1 && dict1[i][0] == 0 && dict1[i][1] == 0)
                 {
-                    pair = true;
+                    oneBoardRunsPast = true;
                 }
                 if (dict1[i][0] == 1 && dict1[i][1] == 1 && dict0[i][0] == 0 && dict0[i][1] == 0)
                 {
-                    pair = true;
+                    oneBoardRunsPast = true;
                 }
 
-                if (pair == false)
+                if (oneBoardRunsPast == false)
                     isPenetrate = false;
             }
             if (isPenetrate)
@@ -311,8 +311,8 @@ namespace AlvoZo.Joint
 
             for (int i = 0; i < dirList.Count; i++)
             {
-                bool a = true;
-                bool b = true;
+                bool brep0RunsThrough = true;
+                bool brep1RunsThrough = true;
 
                 if ( dict0[i][0] == 0 && dict0[i][1] == 0 )
                 {
@@ -323,11 +323,11 @@ namespace AlvoZo.Joint
                             // Any other axis where the board is present on at least one side means
                             // the board does not pass only along i.
                             if (dict0[j][0] == 0 || dict0[j][1] == 0)
-                                a = false;
+                                brep0RunsThrough = false;
                         }
                     }
                 }
-                else a = false;
+                else brep0RunsThrough = false;
 
                 if ( dict1[i][0] == 0 && dict1[i][1] == 0 )
                 {
@@ -336,14 +336,14 @@ namespace AlvoZo.Joint
                         if (j != i)
                         {
                             if (dict1[j][0] == 0 || dict1[j][1] == 0)
-                                b = false;
+                                brep1RunsThrough = false;
                         }
                     }
                 }
-                else b = false;
+                else brep1RunsThrough = false;
                 
                 // Only directions that neither board passes through alone are offered.
-                if (!a && !b)
+                if (!brep0RunsThrough && !brep1RunsThrough)
                     validDirList.Add(dirList[i]);
             }
         }
@@ -508,17 +508,17 @@ namespace AlvoZo.Joint
                             // Contouring the box at a plane through its centroid gives the
                             // mid-height outline. Its planar Brep is the section that later splits
                             // the notch.
-                            Brep selectedSurf = Brep.CreatePlanarBreps( 
+                            Brep sectionSurf = Brep.CreatePlanarBreps( 
                                 Brep.CreateContourCurves( box, plane )[0] 
                                , tolerance
                             )[0];
                             
                             if ( i == 0 )
                             {
-                                selectSurf = selectedSurf;
+                                selectSurf = sectionSurf;
                                 continue;
                             }
-                            otherSurfs.Add(selectedSurf);
+                            otherSurfs.Add(sectionSurf);
                             continue;
                         }
                     }
@@ -925,8 +925,8 @@ namespace AlvoZo.Joint
                             continue;
                         Vector3d normal1 = face1.Surfaces[0].NormalAt( 0.5, 0.5 );
 
-                        double angle = normal0.IsParallelTo( normal1, 0.1 );
-                        if (angle != 0)
+                        double parallel = normal0.IsParallelTo( normal1, 0.1 );
+                        if (parallel != 0)
                         {
                             faceIndexPairs.Add(
                                 new List<int>{i, j}
@@ -1001,22 +1001,22 @@ namespace AlvoZo.Joint
             isPenetrate = true;
             for (int i = 0; i < dirList.Count; i++)
             {
-                bool pair = false;
+                bool oneBoardRunsPast = false;
 
                 if (dict0.ContainsKey(i) && dict1.ContainsKey(i)
                     && dict0[i].Count > 1 && dict1[i].Count > 1)
                     {
                         if (dict0[i][0] == 1 && dict0[i][1] == 1 && dict1[i][0] == 0 && dict1[i][1] == 0)
                         {
-                            pair = true;
+                            oneBoardRunsPast = true;
                         }
                         if (dict1[i][0] == 1 && dict1[i][1] == 1 && dict0[i][0] == 0 && dict0[i][1] == 0)
                         {
-                            pair = true;
+                            oneBoardRunsPast = true;
                         }
                     }
 
-                if (pair == false)
+                if (oneBoardRunsPast == false)
                     isPenetrate = false;
             }
             
