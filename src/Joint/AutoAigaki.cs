@@ -222,67 +222,67 @@ namespace AlvoZo.Joint
             // A difference that splits the mesu board into more than one piece means the osu board
             // passes fully through it. In that case the osu board is the one that gets the hole.
             // Only the count is used from both differences.
-            Brep[] edgeOfBreps = Brep.CreateBooleanDifference(brepMesu, brepOsu, tolerance);
+            Brep[] mesuPieces = Brep.CreateBooleanDifference(brepMesu, brepOsu, tolerance);
             Brep[] reverseBooleanCheckBrep = Brep.CreateBooleanDifference(brepOsu, brepMesu, tolerance);
             // The difference returns null on failure, and the boards are then left as they are.
-            if (edgeOfBreps == null)
+            if (mesuPieces == null)
             {
                 unsolvableError = true;
                 return;
             }
-            if (edgeOfBreps.Count() > 1)
+            if (mesuPieces.Count() > 1)
             {
                 osuMasterBrep = true;
             }
-            List<Point3d> pointlist0 = intersectPart.Vertices.Select(v => v.Location).ToList(); // 各頂点抽出
-            List<Point3d> newPointlist = new List<Point3d>();
-            foreach (Point3d p in pointlist0) {
+            List<Point3d> vertices = intersectPart.Vertices.Select(v => v.Location).ToList(); // 各頂点抽出
+            List<Point3d> footprintPoints = new List<Point3d>();
+            foreach (Point3d p in vertices) {
                 if (!osuMasterBrep)
                 {
                     // The overlap vertices are flattened onto the base plane of the board that
                     // will be cut, so the hull below is the footprint of the crossing.
-                    newPointlist.Add(mesuBasePlane.ClosestPoint(p)); //メスの床面上に作る
+                    footprintPoints.Add(mesuBasePlane.ClosestPoint(p)); //メスの床面上に作る
                 }
                 else
                 {
-                    newPointlist.Add(osuBasePlane.ClosestPoint(p)); //オスの床面上に作る
+                    footprintPoints.Add(osuBasePlane.ClosestPoint(p)); //オスの床面上に作る
                 }
             }
-            List<Point3d> height0List= new List<Point3d>();
+            List<Point3d> pointsOnWorldXY= new List<Point3d>();
             // The footprint is moved to WorldXY so that a 2D convex hull can be taken. The inverse
             // transform later returns the hull to the board's plane.
-            Transform t = Transform.PlaneToPlane(mesuBasePlane, Plane.WorldXY);
-            if (osuMasterBrep) { t = Transform.PlaneToPlane(osuBasePlane, Plane.WorldXY); }
-            foreach (Point3d p in newPointlist)
+            Transform toWorldXY = Transform.PlaneToPlane(mesuBasePlane, Plane.WorldXY);
+            if (osuMasterBrep) { toWorldXY = Transform.PlaneToPlane(osuBasePlane, Plane.WorldXY); }
+            foreach (Point3d p in footprintPoints)
             {
                 Point3d transformed = p;
-                transformed.Transform(t);
-                height0List.Add(transformed);
+                transformed.Transform(toWorldXY);
+                pointsOnWorldXY.Add(transformed);
             }
 
-            List<Point2d> conv2dList = height0List.Select(p => AigakiUtility.ConvertFromPoint3d(p)).ToList();
-            List<Point3d> newPointList2 = ConvexHull.ComputeConvexHull(conv2dList).Select(p => AigakiUtility.ConvertFromPoint2d(p)).ToList();
+            List<Point2d> points2d = pointsOnWorldXY.Select(p => AigakiUtility.ConvertFromPoint3d(p)).ToList();
+            List<Point3d> hullPoints = ConvexHull.ComputeConvexHull(points2d).Select(p => AigakiUtility.ConvertFromPoint2d(p)).ToList();
             // The first hull point is appended to close the polyline. This assumes the hull
             // returned at least one point.
-            newPointList2.Add(newPointList2[0]);
+            hullPoints.Add(hullPoints[0]);
 
-            List<Point3d> convOfHeight0 = new List<Point3d>();
-            Transform o = Transform.Identity;
+            List<Point3d> hullOnBoardPlane = new List<Point3d>();
+            Transform fromWorldXY = Transform.Identity;
             // A plane-to-plane transform is always invertible, so the inverse is used without
             // checking the return value.
-            t.TryGetInverse(out o);
-            foreach(Point3d p in newPointList2)
+            toWorldXY.TryGetInverse(out fromWorldXY);
+            foreach(Point3d p in hullPoints)
             {
                 Point3d transformed = p;
-                transformed.Transform(o);
-                convOfHeight0.Add(transformed);
+                transformed.Transform(fromWorldXY);
+                hullOnBoardPlane.Add(transformed);
             }
-            PolylineCurve plineConvexInvert = new PolylineCurve(convOfHeight0);
+            PolylineCurve hullPolyline = new PolylineCurve(hullOnBoardPlane);
             // The closed hull is offset by the clearance to give the hole some play. The sign of
             // offset together with the orientation of the hull decides whether the hole grows or
             // shrinks.
-            Curve[] offsetedCurves = plineConvexInvert.Offset(mesuBasePlane, offset, tolerance, CurveOffsetCornerStyle.Sharp);
-            if (osuMasterBrep) {offsetedCurves= plineConvexInvert.Offset(osuBasePlane, offset, tolerance, CurveOffsetCornerStyle.Sharp); }
+            Curve[] offsetedCurves = hullPolyline.Offset(mesuBasePlane, offset, tolerance, CurveOffsetCornerStyle.Sharp);
+            if (osuMasterBrep) {offsetedCurves= hullPolyline.Offset(osuBasePlane, offset, tolerance, CurveOffsetCornerStyle.Sharp); }
             if (offsetedCurves == null || offsetedCurves.Length == 0) {
                 unsolvableError = true;
                 return; }
@@ -291,10 +291,10 @@ namespace AlvoZo.Joint
                 // The cutter is extruded to 4 times the thickness and then moved 2 thicknesses
                 // along the board vector. This makes it reach well past both faces of the board
                 // whatever the extrusion direction is, so the hole goes all the way through.
-                Extrusion extrusionCylinderCrv = Rhino.Geometry.Extrusion.Create(offsetedCurves[0], mesuThickness*4, cap: true);
+                Extrusion holeCutter = Rhino.Geometry.Extrusion.Create(offsetedCurves[0], mesuThickness*4, cap: true);
                 Transform translation = Transform.Translation(mesuVector * 2 * mesuThickness);
-                extrusionCylinderCrv.Transform(translation);
-                Brep[] newMesu = Brep.CreateBooleanDifference(brepMesu, extrusionCylinderCrv.ToBrep(), tolerance);
+                holeCutter.Transform(translation);
+                Brep[] newMesu = Brep.CreateBooleanDifference(brepMesu, holeCutter.ToBrep(), tolerance);
                 // A null or empty result from the difference leaves the board as it is.
                 if (newMesu == null || newMesu.Length == 0)
                 {
@@ -305,10 +305,10 @@ namespace AlvoZo.Joint
             }
             else
             {
-                Extrusion extrusionCylinderCrv = Rhino.Geometry.Extrusion.Create(offsetedCurves[0], osuThickness*4, cap: true);
+                Extrusion holeCutter = Rhino.Geometry.Extrusion.Create(offsetedCurves[0], osuThickness*4, cap: true);
                 Transform translation = Transform.Translation(osuVector * 2 * osuThickness);
-                extrusionCylinderCrv.Transform(translation);
-                Brep[] newBrep = Brep.CreateBooleanDifference(brepOsu, extrusionCylinderCrv.ToBrep(), tolerance);
+                holeCutter.Transform(translation);
+                Brep[] newBrep = Brep.CreateBooleanDifference(brepOsu, holeCutter.ToBrep(), tolerance);
                 if (newBrep == null || newBrep.Length == 0)
                 {
                     unsolvableError = true;
@@ -411,10 +411,10 @@ namespace AlvoZo.Joint
 
             // Each pair's first point lies on the outline. The two farthest-apart first points
             // give the two side walls of the notch.
-            var pointlist0 = combinedPoints.Select(pointTuple => pointTuple.Item1).ToList(); // タプルの最初の点のみを抽出
-            List<Point3d> newPointlist = new List<Point3d>();
-            foreach (var p in pointlist0) { newPointlist.Add(osuBasePlane.ClosestPoint(p)); }
-            (Point3d, Point3d) longestPair = AigakiUtility.GetLongestPointPair(newPointlist);
+            var outerPoints = combinedPoints.Select(pointTuple => pointTuple.Item1).ToList(); // タプルの最初の点のみを抽出
+            List<Point3d> outerPointsOnBase = new List<Point3d>();
+            foreach (var p in outerPoints) { outerPointsOnBase.Add(osuBasePlane.ClosestPoint(p)); }
+            (Point3d, Point3d) longestPair = AigakiUtility.GetLongestPointPair(outerPointsOnBase);
             if (longestPair.Item1 == Point3d.Unset || longestPair.Item2 == Point3d.Unset)
             {
                 unsolvableError = true;
@@ -502,18 +502,18 @@ namespace AlvoZo.Joint
             Transform t = Transform.Translation(osuVector * osuThickness);
             osuPointList.Add(pA);
             osuPointList.Add(pB);
-            Point3d p2 = pA;
-            p2.Transform(t);
-            Point3d p3 = pB;
-            p3.Transform(t);
-            osuPointList.Add(p3);
-            osuPointList.Add(p2);
-            List<Point3d> newPointList = new List<Point3d>();
+            Point3d pATop = pA;
+            pATop.Transform(t);
+            Point3d pBTop = pB;
+            pBTop.Transform(t);
+            osuPointList.Add(pBTop);
+            osuPointList.Add(pATop);
+            List<Point3d> pointsOnMesuBase = new List<Point3d>();
             foreach (Point3d p in osuPointList)
             {
-                newPointList.Add(mesuBasePlane.ClosestPoint(p)); //メスの床面上に作る
+                pointsOnMesuBase.Add(mesuBasePlane.ClosestPoint(p)); //メスの床面上に作る
             }
-            (Point3d, Point3d) longestPair = AigakiUtility.GetLongestPointPair(newPointList);
+            (Point3d, Point3d) longestPair = AigakiUtility.GetLongestPointPair(pointsOnMesuBase);
             Point3d top = longestPair.Item1;
             Point3d bottom = longestPair.Item2;
             Point3d closestTop = mesuBasePlane.ClosestPoint(top);
@@ -679,7 +679,7 @@ namespace AlvoZo.Joint
             // Outer naked edges become the outline, and inner ones are kept as holes for the
             // rebuild.
             Curve[] baseCurve = surfaceBrep.DuplicateNakedEdgeCurves(true, false);
-            Curve[] baseCrvCurve = surfaceBrep.DuplicateNakedEdgeCurves(false, true);
+            Curve[] baseCurveInner = surfaceBrep.DuplicateNakedEdgeCurves(false, true);
 
             if (!AigakiUtility.GetSurfacePlane(baseSurface, out baseSurfacePlane))
             {
@@ -736,7 +736,7 @@ namespace AlvoZo.Joint
                 osuBaseSurfae = baseSurface;
                 osuBaseCurve = baseCurve;
                 osuTopCurve = topCurve;
-                osuBaseCurveInner = baseCrvCurve;
+                osuBaseCurveInner = baseCurveInner;
                 return;
             }
             else
@@ -749,7 +749,7 @@ namespace AlvoZo.Joint
                 mesuBaseSurfae = baseSurface;
                 mesuBaseCurve = baseCurve;
                 mesuTopCurve = topCurve;
-                mesuBaseCurveInner = baseCrvCurve;
+                mesuBaseCurveInner = baseCurveInner;
             }
         }
 
