@@ -43,10 +43,10 @@ namespace AlvoZo
             }
         }
         /// <summary>
-        /// Despite the name, returns the largest planar face whose normal at the middle of its
-        /// domain matches the given vector within 0.0001; the vector must be unit length to match.
+        /// Returns the largest planar face whose normal at the middle of its domain matches the
+        /// given vector within 0.0001; the vector must be unit length to match.
         /// </summary>
-        public static Brep GetOppositeFace(Brep inputBrep, Vector3d normal)
+        public static Brep GetBiggestFaceWithNormal(Brep inputBrep, Vector3d normal)
         {
             try
             {
@@ -96,11 +96,11 @@ namespace AlvoZo
                 Rhino.Geometry.Intersect.Intersection.BrepPlane(surf, boundingBoxXZPlane, 0.01, out Curve[] crvs, out _);
                 // Longest intersection curve first; with no curve the bounding-box centre is used
                 // instead.
-                var midPtList = crvs.OrderBy(crv => crv.GetLength()).Reverse().FirstOrDefault();
+                var longestCurve = crvs.OrderBy(crv => crv.GetLength()).Reverse().FirstOrDefault();
                 Point3d faceCenter = new Point3d();
-                if (midPtList != null)
+                if (longestCurve != null)
                 {
-                    faceCenter = midPtList.PointAtNormalizedLength(0.5);
+                    faceCenter = longestCurve.PointAtNormalizedLength(0.5);
                 }
                 else
                 {
@@ -115,8 +115,8 @@ namespace AlvoZo
             return Point3d.Unset;
         }
         /// <summary>
-        /// Works on a duplicate so the caller's brep is untouched; unlike GetOppositeFace it does
-        /// not merge coplanar faces and returns the first match, not the largest.
+        /// Works on a duplicate so the caller's brep is untouched; unlike GetBiggestFaceWithNormal it
+        /// does not merge coplanar faces and returns the first match, not the largest.
         /// </summary>
         public static Brep GetFaceUsingNormalVector(Brep inputBrep, Vector3d normal)
         {
@@ -329,8 +329,8 @@ namespace AlvoZo
             if (curves == null || curves.Length == 0) return false;
 
             Curve curve = Curve.JoinCurves(curves)[0];
-            PointContainment ptr = curve.Contains(point, plane, tolerance);
-            if (ptr == PointContainment.Inside || ptr == PointContainment.Coincident)
+            PointContainment containment = curve.Contains(point, plane, tolerance);
+            if (containment == PointContainment.Inside || containment == PointContainment.Coincident)
             {
                 return true;
             }
