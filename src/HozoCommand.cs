@@ -86,7 +86,7 @@ namespace AlvoZo
 
                         string prompt = TalvidorToolsPlugin.GetLocalizedString("ConfirmPrompt");
 
-                        var customButton = new CustomButton(TalvidorToolsPlugin.GetLocalizedString("HozoOptionText_DetailSetting"), () =>
+                        var detailButton = new CustomButton(TalvidorToolsPlugin.GetLocalizedString("HozoOptionText_DetailSetting"), () =>
                         {
                             // The detail dialog assigns the captured generatedBreps, so a later
                             // Enter applies the tuned geometry and not the first preview.
@@ -95,8 +95,8 @@ namespace AlvoZo
 
                         // The offset slider is limited to 0..1, and moving it applies the value to
                         // every joint at once.
-                        var customDoubleOption = new CustomDoubleOption(OffsetOptionName, 0, 1, payloads.GetOffset());
-                        customDoubleOption.ValueChanged += (value) =>
+                        var offsetOption = new CustomDoubleOption(OffsetOptionName, 0, 1, payloads.GetOffset());
+                        offsetOption.ValueChanged += (value) =>
                         {
                             payloads.UpdateAllOffset(value);
                             // Every change regenerates all joints, so the preview always matches
@@ -105,8 +105,8 @@ namespace AlvoZo
                             SetHozoPreview(generatedBreps, conduit);
                         };
 
-                        var optionsList2 = new List<ICustomOption> { customDoubleOption, customButton };
-                        var continueGetting = CustomGetters.GetCustomOptions(prompt, optionsList2);
+                        var options = new List<ICustomOption> { offsetOption, detailButton };
+                        var continueGetting = CustomGetters.GetCustomOptions(prompt, options);
                         if (continueGetting == Result.Cancel)
                         {
                             return Result.Cancel;
@@ -225,22 +225,22 @@ namespace AlvoZo
                 generatedBreps = GenerateMultiHozo(payloads, conduit);
                 SetHozoPreview(generatedBreps, conduit);
 
-                var go2 = new GetObject();
-                go2.SetCommandPrompt(SelectHozoPrompt);
-                go2.GeometryFilter = ObjectType.TextDot;
+                var getLabel = new GetObject();
+                getLabel.SetCommandPrompt(SelectHozoPrompt);
+                getLabel.GeometryFilter = ObjectType.TextDot;
                 // Accepting nothing makes Enter return GetResult.Nothing, which finishes the
                 // dialog.
-                go2.AcceptNothing(true);
-                go2.EnablePreSelect(false, true);
+                getLabel.AcceptNothing(true);
+                getLabel.EnablePreSelect(false, true);
 
-                go2.SetCustomGeometryFilter((rhinoObject, geometry, componentIndex) =>
+                getLabel.SetCustomGeometryFilter((rhinoObject, geometry, componentIndex) =>
                 {
                     // Only dots created by this manager can be picked, not other text dots in the
                     // model.
                     return textDotManager.Contains(rhinoObject.Id);
                 });
 
-                var getObjectResult = go2.Get();
+                var getObjectResult = getLabel.Get();
 
                 //Enterだったら、処理抜ける
                 if (getObjectResult == GetResult.Nothing)
@@ -255,9 +255,9 @@ namespace AlvoZo
                     return false;
                 }
 
-                if (go2.ObjectCount > 0)
+                if (getLabel.ObjectCount > 0)
                 {
-                    var objRef = go2.Object(0);
+                    var objRef = getLabel.Object(0);
 
                     //対応するhozoPayload, osuHozoSurfaces のindex を思い出す
                     var hozoIndex = textDotIDToIndexDictionary[objRef.ObjectId].Item1;
@@ -277,7 +277,7 @@ namespace AlvoZo
                         };
 
                         // Finger length is capped at mesuThickness.
-                        var fingerLengthOption = new CustomDoubleOption(FingerLengthOptionName, MinimumOffset, hozoPayload.mesuThickness, hozoPayload.fingerLengthList[surfaceIndex]);
+                        var fingerLengthOption = new CustomDoubleOption(FingerLengthOptionName, MinimumFingerLength, hozoPayload.mesuThickness, hozoPayload.fingerLengthList[surfaceIndex]);
                         fingerLengthOption.ValueChanged += (value) =>
                         {
                             hozoPayload.SetFingerLength(surfaceIndex, value);
@@ -286,8 +286,8 @@ namespace AlvoZo
                         };
 
                         //ほぞ数と長さを変更するオプションを表示
-                        var optionsList2 = new List<ICustomOption> { fingerNumOption, fingerLengthOption };
-                        var continueGetting = CustomGetters.GetCustomOptions(HozoOptionText_DetailSetting, optionsList2);
+                        var options = new List<ICustomOption> { fingerNumOption, fingerLengthOption };
+                        var continueGetting = CustomGetters.GetCustomOptions(HozoOptionText_DetailSetting, options);
 
                         //キャンセルとか、Enterが押されたら、処理終了
                         if (continueGetting != Result.Success)
@@ -326,9 +326,7 @@ namespace AlvoZo
         {
             // The conduit argument is not used here. Generation depends only on the payloads.
             var hozoGenerator = new MultiHozoGenerator();
-            var generatedBreps = hozoGenerator.GenerateHozo(payloads);
-
-            return generatedBreps;
+            return hozoGenerator.GenerateHozo(payloads);
         }
 
         private void SetHozoPreview(Dictionary<int, Brep> generatedBreps, MultiHozoDisplayConduit conduit)
@@ -356,7 +354,7 @@ namespace AlvoZo
         /// <summary>
         /// Lower bound of the finger length option.
         /// </summary>
-        private const double MinimumOffset = 0;
+        private const double MinimumFingerLength = 0;
         /// <summary>
         /// Zero fingers is allowed.
         /// </summary>
