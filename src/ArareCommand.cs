@@ -66,9 +66,9 @@ namespace AlvoZo
             var meEdgeId = 0;
 
             // The edge index is always 0 here, so the step is always cut at the same mesu edge.
-            var h = new Classes.Hozo.ArarePayload(osuPart.Brep(), mesuPart.Brep(), offsetValue, meEdgeId, doc.ModelAbsoluteTolerance);
+            var payload = new Classes.Hozo.ArarePayload(osuPart.Brep(), mesuPart.Brep(), offsetValue, meEdgeId, doc.ModelAbsoluteTolerance);
 
-            var arare = new AlvoZo.Joint.Arare(h);
+            var arare = new AlvoZo.Joint.Arare(payload);
             var fingerredBreps = arare.Run();
 
             // Both parts are replaced together, or neither is when Arare returns null.
