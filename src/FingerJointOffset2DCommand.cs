@@ -8,8 +8,8 @@ namespace AlvoZo
     using System.Reflection;
 
     /// <summary>
-    /// Applies FingerJointOffset to each selected surface with the fixed mill size 6.35 and degree
-    /// 36. The first result replaces the original.
+    /// Applies FingerJointOffset to each selected surface with the fixed mill size 6.35 and 36
+    /// segments. The first result replaces the original.
     /// </summary>
     public class FingerJointOffset2DCommand : Command
     {
@@ -31,8 +31,7 @@ namespace AlvoZo
             get
             {
                 string productName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
-                string name = (productName == "TalvidorDesignToolsLab") ? "emLabFingerJointOffset2D" : "emFingerJointOffset2D";
-                return name;
+                return (productName == "TalvidorDesignToolsLab") ? "emLabFingerJointOffset2D" : "emFingerJointOffset2D";
             }
         }
 
@@ -47,7 +46,7 @@ namespace AlvoZo
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
             double millSize = 6.35;
-            int degree = 36;
+            int segments = 36;
 
             var brepRefs = GetSurfaces(TalvidorToolsPlugin.GetLocalizedString("FJOffset2DSelectSurfacesPrompt"), doc);
             if (brepRefs == null) return Rhino.Commands.Result.Cancel;
@@ -65,7 +64,7 @@ namespace AlvoZo
             foreach (var brepRef in brepRefs)
             {
                 // true selects the flat handling; the 3D command passes false.
-                FingerJointOffset fab = new FingerJointOffset(brepRef.Geometry() as Brep, millSize, degree, thicknessValue, offsetValue, doc, true);
+                FingerJointOffset fab = new FingerJointOffset(brepRef.Geometry() as Brep, millSize, segments, thicknessValue, offsetValue, doc, true);
                 var fabBreps = fab.RunFingerJointOffset();
                 // An empty result leaves the object unchanged, and results after the first are
                 // dropped.
@@ -79,14 +78,14 @@ namespace AlvoZo
 
         private double GetDoubleVal(string prompt, double val)
         {
-            var _GetNumber = new GetNumber();
-            _GetNumber.SetCommandPrompt(prompt);
+            var getNumber = new GetNumber();
+            getNumber.SetCommandPrompt(prompt);
             // No limits are set, so any value, including negatives, can come back on success.
-            _GetNumber.SetDefaultNumber(val);
-            _GetNumber.Get();
+            getNumber.SetDefaultNumber(val);
+            getNumber.Get();
 
-            if (_GetNumber.CommandResult() != Rhino.Commands.Result.Success) return -1;
-            return _GetNumber.Number();
+            if (getNumber.CommandResult() != Rhino.Commands.Result.Success) return -1;
+            return getNumber.Number();
         }
 
         private ObjRef[] GetSurfaces(string prompt, Rhino.RhinoDoc doc)

@@ -30,9 +30,7 @@ namespace AlvoZo
             get
             {
                 string productName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
-                string name = (productName == "TalvidorDesignToolsLab") ? "emLabFingerJointOffset3D" : "emFingerJointOffset3D";
-
-                return name;
+                return (productName == "TalvidorDesignToolsLab") ? "emLabFingerJointOffset3D" : "emFingerJointOffset3D";
             }
         }
 
@@ -43,7 +41,7 @@ namespace AlvoZo
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
             double millSize = 6.35;
-            int degree = 36;
+            int segments = 36;
 
             var brepRefs = GetSurfaces(TalvidorToolsPlugin.GetLocalizedString("FJOffset3DSelectSurfacesPrompt"), doc);
             if (brepRefs == null) return Rhino.Commands.Result.Cancel;
@@ -63,7 +61,7 @@ namespace AlvoZo
             foreach (var brepRef in brepRefs)
             {
                 // false selects the solid handling; the 2D command passes true.
-                FingerJointOffset fab = new FingerJointOffset(brepRef.Geometry() as Rhino.Geometry.Brep, millSize, degree, thicknessValue, offsetValue, doc, false);
+                FingerJointOffset fab = new FingerJointOffset(brepRef.Geometry() as Rhino.Geometry.Brep, millSize, segments, thicknessValue, offsetValue, doc, false);
                 var fabBreps = fab.RunFingerJointOffset();
                 // An empty result leaves the object unchanged, and results after the first are
                 // dropped.
@@ -77,13 +75,13 @@ namespace AlvoZo
 
         private double GetDoubleVal(string prompt, double val)
         {
-            var _GetNumber = new GetNumber();
-            _GetNumber.SetCommandPrompt(prompt);
-            _GetNumber.SetDefaultNumber(val);
-            _GetNumber.Get();
+            var getNumber = new GetNumber();
+            getNumber.SetCommandPrompt(prompt);
+            getNumber.SetDefaultNumber(val);
+            getNumber.Get();
 
-            if (_GetNumber.CommandResult() != Rhino.Commands.Result.Success) return -1;
-            return _GetNumber.Number();
+            if (getNumber.CommandResult() != Rhino.Commands.Result.Success) return -1;
+            return getNumber.Number();
         }
 
         private ObjRef[] GetSurfaces(string prompt, Rhino.RhinoDoc doc)
