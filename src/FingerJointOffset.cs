@@ -218,9 +218,7 @@ namespace AlvoZo
 
                 // Example: square (0,0)->(1,0)->(1,1)->(0,1)->(0,0) sums to -2, so
                 // counter-clockwise, result 1.
-                double tmp = (pt1.X - pt0.X) * (pt1.Y + pt0.Y);
-
-                total += tmp;
+                total += (pt1.X - pt0.X) * (pt1.Y + pt0.Y);
 
             }
 
@@ -416,7 +414,7 @@ namespace AlvoZo
 
             for (int i = 0; i < pointsList.Count; i++)
             {
-                List<List<Point3d>> index = new List<List<Point3d>> { };
+                List<List<Point3d>> outlinePoints = new List<List<Point3d>> { };
 
                 // Only outlines coded 0 with more than five points (four unique corners plus the
                 // closing repeat) are changed; the rest stay as they are.
@@ -468,10 +466,9 @@ namespace AlvoZo
                             tmpIndexSum.AddRange(tmp);
                         }
 
-                        Vector3d[] __vecs = new Vector3d[0];
                         // Angle at point j+1 between its neighbours j and j+2 along the outline.
-                        __vecs = Pt2VecAngle(tmpPointList[tmpIndexSum[3]], tmpPointList[tmpIndexSum[2]], tmpPointList[tmpIndexSum[4]]);
-                        double checkAngle = CheckAngle(__vecs[0], __vecs[1]);
+                        Vector3d[] cornerVectors = Pt2VecAngle(tmpPointList[tmpIndexSum[3]], tmpPointList[tmpIndexSum[2]], tmpPointList[tmpIndexSum[4]]);
+                        double checkAngle = CheckAngle(cornerVectors[0], cornerVectors[1]);
 
                         List<int> tmpDezumiirizumiList = new List<int> { };
                         tmpDezumiirizumiList.Add(dezumiirizumiList[i][tmpIndexSum[0]]);
@@ -518,13 +515,13 @@ namespace AlvoZo
 
                             rotateVec.Unitize();
 
-                            Point3d _point1 = new Point3d(tmpPointList[tmpIndexSum[2]] + rotateVec * offsetLength);
-                            Point3d _point2 = new Point3d(tmpPointList[tmpIndexSum[3]] + rotateVec * offsetLength);
+                            Point3d shiftedStart = new Point3d(tmpPointList[tmpIndexSum[2]] + rotateVec * offsetLength);
+                            Point3d shiftedEnd = new Point3d(tmpPointList[tmpIndexSum[3]] + rotateVec * offsetLength);
 
                             // The shifted edge is cut back where it meets the neighbouring edges
                             // so the outline stays connected.
-                            Point3d movePt1 = CrossPoint(tmpPointList[tmpIndexSum[1]], _point1, tmpPointList[tmpIndexSum[2]], _point2);
-                            Point3d movePt2 = CrossPoint(_point1, tmpPointList[tmpIndexSum[3]], _point2, tmpPointList[tmpIndexSum[4]]);
+                            Point3d movePt1 = CrossPoint(tmpPointList[tmpIndexSum[1]], shiftedStart, tmpPointList[tmpIndexSum[2]], shiftedEnd);
+                            Point3d movePt2 = CrossPoint(shiftedStart, tmpPointList[tmpIndexSum[3]], shiftedEnd, tmpPointList[tmpIndexSum[4]]);
 
                             tmpPointList[tmpIndexSum[2]] = movePt1;
 
@@ -538,7 +535,7 @@ namespace AlvoZo
                     // not close.
                     tmpPointList[tmpPointList.Count() - 1] = tmpPointList[0];
 
-                    index.Add(tmpPointList);
+                    outlinePoints.Add(tmpPointList);
 
                     // Curveに変換して配列に収める。
                     Polyline tmpPolyline = new Polyline(tmpPointList);
@@ -548,8 +545,8 @@ namespace AlvoZo
 
                 else
                 {
-                    // dezumiirizumiの影響を受けない配列は元の配列をindex番目に収める。
-                    index.Add(pointsList[i]);
+                    // dezumiirizumiの影響を受けない配列は元の配列をoutlinePointsに収める。
+                    outlinePoints.Add(pointsList[i]);
 
                     Polyline tmpPolyline = new Polyline(pointsList[i]);
                     NurbsCurve tmpCurve = tmpPolyline.ToNurbsCurve();
