@@ -396,14 +396,14 @@ namespace AlvoZo.Classes.Hozo
                         outline => outline.GetLength()).ToList().Reverse<Curve>().ToList();
                 // Moving the start point of the longest edge to the origin and turning the edge
                 // onto +X puts that edge on the X axis.
-                Vector3d result_normalVector
+                Vector3d result_toOrigin
                     = new Vector3d(-result_sortResult[0].PointAtStart);
-                Vector3d result_normalVector_reference
+                Vector3d result_longEdgeDirection
                     = new Vector3d(result_sortResult[0].PointAtEnd - result_sortResult[0].PointAtStart);
 
                 // 外輪郭面のサーフェスをXY平面と平行にする (長辺がX軸に平行)
                 Transform result_planeToPlaneTransformation = Transform.Rotation(
-                    result_normalVector_reference, Vector3d.XAxis, Point3d.Origin);
+                    result_longEdgeDirection, Vector3d.XAxis, Point3d.Origin);
                 // Clearing M12 and M21 and setting M22 to 1 keeps only the XY block of the
                 // rotation, so Z is left unchanged; this is exact only because the face already
                 // lies in a plane of constant Z.
@@ -411,7 +411,7 @@ namespace AlvoZo.Classes.Hozo
                 result_planeToPlaneTransformation.M21 = 0;
                 result_planeToPlaneTransformation.M22 = 1;
 
-                resultBrep.Translate(result_normalVector);
+                resultBrep.Translate(result_toOrigin);
                 resultBrep.Transform(result_planeToPlaneTransformation);
 
                 // 新しくできたBREPの重心の座標
@@ -573,13 +573,13 @@ namespace AlvoZo.Classes.Hozo
                 #endregion YsmallLinesを、YBigLinesを参照して、新しく分割し、各単位毎にBrepを作成する
 
                 // 移動
-                Vector3d result_reverse_normalVector
+                Vector3d result_fromOrigin
                     = new Vector3d(result_sortResult[0].PointAtStart);
 
                 // サーフェスのtransofrmの逆の処理を行う
                 Rhino.Geometry.Transform inverseMatrix
                     = Rhino.Geometry.Transform.Rotation(
-                        new Vector3d(1, 0, 0), result_normalVector_reference, new Point3d(0, 0, 0));
+                        new Vector3d(1, 0, 0), result_longEdgeDirection, new Point3d(0, 0, 0));
                 inverseMatrix.M12 = 0;
                 inverseMatrix.M21 = 0;
                 inverseMatrix.M22 = 1;
@@ -599,7 +599,7 @@ namespace AlvoZo.Classes.Hozo
                             brep.Transform(mirror);
                         }
                         brep.Transform(inverseMatrix);
-                        brep.Translate(result_reverse_normalVector);
+                        brep.Translate(result_fromOrigin);
                         brep.Transform(result_matrix[1]);
                         result.Add(brep);
                     }

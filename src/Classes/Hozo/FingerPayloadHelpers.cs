@@ -65,7 +65,7 @@ namespace AlvoZo.Classes.Hozo
 
             for (int i = 0; i < osuContactSurfaces.Count; i++)
             {
-                var i_mesuContactSurfaces = new List<Brep>();
+                var touchingMesuFaces = new List<Brep>();
                 var osuCurrentInputSurface
                     = Brep.CreateFromOffsetFace(
                         osuContactSurfaces[i].Faces[0], tolerance, 0.0, false, true);
@@ -87,30 +87,30 @@ namespace AlvoZo.Classes.Hozo
                         {
                             if (checkCont.Length != 0)
                             {
-                                i_mesuContactSurfaces.Add(currentSurface);
+                                touchingMesuFaces.Add(currentSurface);
                             }
                         }
                     }
                 }
 
-                foreach (var checkedmesuFace in i_mesuContactSurfaces)
+                foreach (var checkedMesuFace in touchingMesuFaces)
                 {
                     //  選択された面の法線ベクトルを計算する
-                    Vector3d chemesuCurrentSurfaceVector
-                        = checkedmesuFace.Surfaces[0].NormalAt(0.5, 0.5);
+                    Vector3d mesuFaceNormal
+                        = checkedMesuFace.Surfaces[0].NormalAt(0.5, 0.5);
 
                     // 求めた法線ベクトルとの内積の絶対値が、許容角度の余弦以上か
-                    double osuCurSurVecMulmesuCurSurVec
+                    double normalsDotProduct
                         = System.Math.Abs(Vector3d.Multiply(
                             osuContactSurfaces[i].Surfaces[0].NormalAt(0.5, 0.5),
-                            chemesuCurrentSurfaceVector));
+                            mesuFaceNormal));
                     // A dot product of ≥ cos(angle) between the two normals, in either sign, means
                     // the 目 face is parallel to the 穂 face within tolerance_angle degrees; for
                     // example, 0.1° gives about 0.9999985.
-                    if (osuCurSurVecMulmesuCurSurVec
+                    if (normalsDotProduct
                         >= System.Math.Cos(System.Math.PI * tolerance_angle / 180))
                     {
-                        mesuContactSurfaces.Add(checkedmesuFace);
+                        mesuContactSurfaces.Add(checkedMesuFace);
                     }
                 }
             }
@@ -149,13 +149,13 @@ namespace AlvoZo.Classes.Hozo
         /// 法線ベクトルの修正
         /// </summary>
         public static Vector3d ModifyVectorDirection(
-            Vector3d normalVector, Brep contactSrface, Brep sheet, double toleracne)
+            Vector3d normalVector, Brep contactSurface, Brep sheet, double tolerance)
         {
             // A point one normal length out from the centroid is tested; when it lies inside the
             // panel, the normal faced inward and is flipped. This relies on the normal being
             // longer than tolerance and shorter than the panel thickness.
-            Point3d testPoint = AreaMassProperties.Compute(contactSrface).Centroid + normalVector;
-            if (sheet.IsPointInside(testPoint, toleracne, true))
+            Point3d testPoint = AreaMassProperties.Compute(contactSurface).Centroid + normalVector;
+            if (sheet.IsPointInside(testPoint, tolerance, true))
             {
                 normalVector *= -1;
             }
@@ -169,13 +169,13 @@ namespace AlvoZo.Classes.Hozo
         {
             List<Transform> result = new List<Transform>();
             Rhino.Geometry.Brep copyBrep = input_brep.Duplicate() as Brep;
-            Rhino.Geometry.Curve[] divisionSrcVertexList
+            Rhino.Geometry.Curve[] nakedEdges
                 = copyBrep.DuplicateNakedEdgeCurves(true, false);
             Rhino.Geometry.Vector3d maxLocalXVector = Rhino.Geometry.Vector3d.Zero;
             double maxSize = -1;
 
 
-            foreach (var edge in divisionSrcVertexList)
+            foreach (var edge in nakedEdges)
             {
                 // The longest polyline segment is found, but maxLocalXVector is not used in what
                 // follows.
