@@ -23,16 +23,16 @@ namespace AlvoZo.Classes.Hozo
 
         protected override List<double> CulcFingerWidthList()
         {
-            List<double> _fingerWidthList = new List<double>();
+            List<double> result = new List<double>();
             for (int i = 0; i < osuWidthList.Count; i++)
             {
                 // There are 2n+1 equal widths after 4n mill allowances are removed. For example,
                 // width 100, n=2, mill 3 gives (100-24)/5 = 15.2. A count of 0 gives the full
                 // width.
-                _fingerWidthList.Add((osuWidthList[i] - 4 * fingerNumList[i] * mill) / (2 * fingerNumList[i] + 1));
+                result.Add((osuWidthList[i] - 4 * fingerNumList[i] * mill) / (2 * fingerNumList[i] + 1));
             }
 
-            return _fingerWidthList;
+            return result;
         }
 
 

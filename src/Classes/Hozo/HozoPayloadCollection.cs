@@ -36,16 +36,16 @@ namespace AlvoZo.Classes.Hozo
         static public HozoPayloadCollection NewWithDetection(List<Brep> breps, double tolerance)
         {
             var detector = new HozoDetector();
-            var res = detector.DetectHozo(breps, tolerance);
+            var detected = detector.DetectHozo(breps, tolerance);
             // No detected joints counts as a failure; the first captured detector exception is
             // reported, otherwise a generic message.
-            if (res.Count == 0)
+            if (detected.Count == 0)
             {
-                var exp = detector.GetExceptions();
-                if (exp.Count == 0) { throw new Exception("unknown error"); }
-                else { throw new Exception(exp.First().Message + "\n" + exp.First().StackTrace); }
+                var exceptions = detector.GetExceptions();
+                if (exceptions.Count == 0) { throw new Exception("unknown error"); }
+                else { throw new Exception(exceptions.First().Message + "\n" + exceptions.First().StackTrace); }
             }
-            return new HozoPayloadCollection(res);
+            return new HozoPayloadCollection(detected);
         }
 
         public IEnumerator<HozoPayloadCollectionItem> GetEnumerator() { return _payloads.GetEnumerator(); }
