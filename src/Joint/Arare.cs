@@ -91,10 +91,8 @@ namespace AlvoZo.Joint
         /// </summary>
         private List<Brep> MakeFingers(Point3d osuReferencePoint, int fingerNum, double fingerWidth, double osuDepth, Vector3d osuWidthVector, Vector3d osuDepthVector)
         {
-            List<Brep> tempList = new List<Brep>();
+            List<Brep> fingers = new List<Brep>();
 
-            Point3d vectorP0 = osuReferencePoint;
-            Vector3d vectorD = osuWidthVector;
             double shift = 0;
             for (int i = 0; i < fingerNum; i++)
             {
@@ -106,10 +104,10 @@ namespace AlvoZo.Joint
                 {
                     shift += 2 * fingerWidth;
                 }
-                Point3d point = vectorP0 + vectorD * shift;
-                tempList.Add(MakeFingerSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
+                Point3d point = osuReferencePoint + osuWidthVector * shift;
+                fingers.Add(MakeFingerSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
             }
-            return tempList;
+            return fingers;
         }
 
         /// <summary>
@@ -118,10 +116,8 @@ namespace AlvoZo.Joint
         /// </summary>
         private List<Brep> MakeHoles(Point3d osuReferencePoint, int fingerNum, double fingerWidth, double osuDepth, Vector3d osuWidthVector, Vector3d osuDepthVector)
         {
-            List<Brep> tempList = new List<Brep>();
+            List<Brep> holes = new List<Brep>();
 
-            Point3d vectorP0 = osuReferencePoint;
-            Vector3d vectorD = osuWidthVector;
             double shift = 0;
             for (int i = 0; i < fingerNum; i++)
             {
@@ -133,10 +129,10 @@ namespace AlvoZo.Joint
                 {
                     shift += 2 * fingerWidth;
                 }
-                Point3d point = vectorP0 + vectorD * shift;
-                tempList.Add(MakeHoleSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
+                Point3d point = osuReferencePoint + osuWidthVector * shift;
+                holes.Add(MakeHoleSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
             }
-            return tempList;
+            return holes;
         }
 
         public Tuple<Brep, Brep> Run()

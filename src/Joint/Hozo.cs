@@ -118,8 +118,6 @@ namespace AlvoZo.Joint
         private List<Brep> MakeFingers(Point3d osuReferencePoint, int fingerNum, double fingerWidth, double osuDepth, Vector3d osuWidthVector, Vector3d osuDepthVector)
         {
             var fingers = new List<Brep>();
-            var p0 = osuReferencePoint;
-            var normalVector = osuWidthVector;
             var length = 0.0;
             for (int i = 0; i < fingerNum; i++)
             {
@@ -133,7 +131,7 @@ namespace AlvoZo.Joint
                     // 5 and so on from the reference point.
                     length += 2.0 * fingerWidth;
                 }
-                var point = p0 + normalVector * length;
+                var point = osuReferencePoint + osuWidthVector * length;
                 fingers.Add(MakeFingerSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
             }
 
@@ -143,8 +141,6 @@ namespace AlvoZo.Joint
         private List<Brep> MakeHoles(Point3d osuReferencePoint, int fingerNum, double fingerWidth, double osuDepth, Vector3d osuWidthVector, Vector3d osuDepthVector)
         {
             var holes = new List<Brep>();
-            var p0 = osuReferencePoint;
-            var normalVector = osuWidthVector;
             var length = 0.0;
             // Uses the same spacing as MakeFingers so each hole lines up with its tenon.
             for (int i = 0; i < fingerNum; i++)
@@ -157,7 +153,7 @@ namespace AlvoZo.Joint
                 {
                     length += 2.0 * fingerWidth;
                 }
-                var point = p0 + normalVector * length;
+                var point = osuReferencePoint + osuWidthVector * length;
                 holes.Add(MakeHoleSupportObject(point, fingerWidth, osuDepth, osuWidthVector, osuDepthVector));
             }
 
@@ -185,9 +181,9 @@ namespace AlvoZo.Joint
                 fingerSupports.Add(osu);
 
                 var unionedOsu = Brep.CreateBooleanUnion(fingerSupports.ToArray(), 0.01);
-                var trimedMesu = Brep.CreateBooleanDifference(new Brep[] { mesu }, holeSupports.ToArray(), 1e-3);
+                var trimmedMesu = Brep.CreateBooleanDifference(new Brep[] { mesu }, holeSupports.ToArray(), 1e-3);
                 // When either boolean fails, neither part is changed.
-                if (unionedOsu == null || unionedOsu.Length == 0 || trimedMesu == null || trimedMesu.Length == 0)
+                if (unionedOsu == null || unionedOsu.Length == 0 || trimmedMesu == null || trimmedMesu.Length == 0)
                     return false;
                 unionedOsu[0].MergeCoplanarFaces(tolerance);
 
@@ -196,11 +192,11 @@ namespace AlvoZo.Joint
                     doc.Objects.Replace(osuRef, unionedOsu[0]);
                 generatedOsu = unionedOsu[0];
 
-                trimedMesu[0].MergeCoplanarFaces(tolerance);
+                trimmedMesu[0].MergeCoplanarFaces(tolerance);
 
                 if (doc != null)
-                    doc.Objects.Replace(mesuRef, trimedMesu[0]);
-                generatedMesu = trimedMesu[0];
+                    doc.Objects.Replace(mesuRef, trimmedMesu[0]);
+                generatedMesu = trimmedMesu[0];
 
                 if(doc != null)
                     doc.Views.Redraw();

@@ -45,8 +45,7 @@ namespace AlvoZo.Joint
             Vector3d osuDepthVector,
             HozoPayload payload)
         {
-            var tempList = new List<Brep>();
-            var vectorP0 = osuReferencePoint;
+            var fingers = new List<Brep>();
             var shift = 0.0;
 
             for (int i = 0; i < fingerNum; i++)
@@ -54,11 +53,11 @@ namespace AlvoZo.Joint
                 // The first finger starts one width in, and every later one starts two widths
                 // after the previous. With width 8 the starts are 8, 24, 40.
                 shift = i == 0 ? fingerWidth : shift + 2 * fingerWidth;
-                var point = vectorP0 + (osuWidthVector * shift);
-                tempList.Add(MakeFingerSupportObject(point, fingerWidth, fingerLength, osuDepth, osuWidthVector, osuDepthVector, payload));
+                var point = osuReferencePoint + (osuWidthVector * shift);
+                fingers.Add(MakeFingerSupportObject(point, fingerWidth, fingerLength, osuDepth, osuWidthVector, osuDepthVector, payload));
             }
 
-            return tempList;
+            return fingers;
         }
 
         /// <summary>

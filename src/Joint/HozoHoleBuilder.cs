@@ -45,8 +45,7 @@ namespace AlvoZo.Joint
             Vector3d osuDepthVector,
             HozoPayload payload)
         {
-            var tempList = new List<Brep>();
-            var vectorP0 = osuReferencePoint;
+            var holes = new List<Brep>();
             var shift = 0.0;
 
             for (int i = 0; i < fingerNum; i++)
@@ -54,11 +53,11 @@ namespace AlvoZo.Joint
                 // The starts use the same spacing as the fingers, so each hole lines up with its
                 // finger.
                 shift = i == 0 ? fingerWidth : shift + 2 * fingerWidth;
-                var point = vectorP0 + (osuWidthVector * shift);
-                tempList.Add(MakeHoleSupportObject(point, fingerWidth, fingerLength, osuDepth, osuWidthVector, osuDepthVector, payload));
+                var point = osuReferencePoint + (osuWidthVector * shift);
+                holes.Add(MakeHoleSupportObject(point, fingerWidth, fingerLength, osuDepth, osuWidthVector, osuDepthVector, payload));
             }
 
-            return tempList;
+            return holes;
         }
 
         private Brep MakeHoleSupportObject(

@@ -30,11 +30,11 @@ namespace AlvoZo.Joint
             var subtractionsMap = new Dictionary<int, List<Brep>>();
 
             // Payloads are processed in the order the collection enumerates them.
-            foreach (var palize in payloads)
+            foreach (var item in payloads)
             {
-                HozoPayload payload = palize.Payload;
-                int osuIndex = palize.Identity.OsuIndex;
-                int mesuIndex = palize.Identity.MesuIndex;
+                HozoPayload payload = item.Payload;
+                int osuIndex = item.Identity.OsuIndex;
+                int mesuIndex = item.Identity.MesuIndex;
 
                 // 今回のPayloadから生成したフィンガー（オス部品側の加算用）と穴（メス部品側の減算用）
                 List<Brep> fingers = _fingerBuilder.BuildFingers(payload);
