@@ -129,13 +129,13 @@ namespace AlvoZo.Joint
             // 戻り値
             List<Transform> TransformList = new List<Transform>();
 
-            Brep b = input_brep.Duplicate() as Brep;
-            Curve[] edges = b.DuplicateNakedEdgeCurves(true, false);
+            Brep copy = input_brep.Duplicate() as Brep;
+            Curve[] edges = copy.DuplicateNakedEdgeCurves(true, false);
 
             // 回転方向
-            Vector3d vecLong1 = Vector3d.Zero;
-            Vector3d vecLong2 = Vector3d.Zero;
-            double length = -1; // 一番長いエッジを保存
+            Vector3d longestDirection = Vector3d.Zero;
+            Vector3d longestStart = Vector3d.Zero;
+            double longestLength = -1; // 一番長いエッジを保存
 
             foreach (Curve crv in edges)
             {
@@ -146,47 +146,47 @@ namespace AlvoZo.Joint
                 {
                     Point3d pt1 = plCrv.Point(j);
                     Point3d pt2 = plCrv.Point(j + 1);
-                    double l = pt1.DistanceTo(pt2);
-                    if (length < l)
+                    double segmentLength = pt1.DistanceTo(pt2);
+                    if (longestLength < segmentLength)
                     {
-                        length = l;
-                        vecLong1 = new Vector3d(pt2 - pt1);
-                        vecLong1.Unitize();
-                        vecLong2 = new Vector3d(pt1);
+                        longestLength = segmentLength;
+                        longestDirection = new Vector3d(pt2 - pt1);
+                        longestDirection.Unitize();
+                        longestStart = new Vector3d(pt1);
                     }
                 }
             }
 
             // The normal of the first surface is taken as the plane normal, so the brep is assumed
             // planar.
-            Vector3d normal = b.Surfaces[0].NormalAt(.5, .5);
+            Vector3d normal = copy.Surfaces[0].NormalAt(.5, .5);
             normal.Unitize(); // お作法です
 
             //オブジェクトの回転方向と法線ベクトルの外積を計算
-            Vector3d rotationVec = Vector3d.CrossProduct(normal, vecLong1);
+            Vector3d rotationVec = Vector3d.CrossProduct(normal, longestDirection);
             rotationVec.Unitize(); // 単位ベクトルへ変換
 
             //オブジェクトの重心を計算
-            Point3d origenPoint = AreaMassProperties.Compute(b).Centroid;
+            Point3d centroid = AreaMassProperties.Compute(copy).Centroid;
 
             //平面の定義
-            Plane plane = new Plane(origenPoint, normal);
+            Plane plane = new Plane(centroid, normal);
 
             //オリジン平面
-            Point3d origenPlanePoint = new Point3d(origenPoint.X, origenPoint.Y, 0);
+            Point3d flatOrigin = new Point3d(centroid.X, centroid.Y, 0);
             // The plane is first mapped to the world XY plane through the centroid's X and Y, with
             // Z set to 0.
             Transform[] matrix = new Transform[2];
             matrix[0] =
-                Transform.PlaneToPlane(plane, new Plane(origenPlanePoint, Vector3d.XAxis, Vector3d.YAxis));
+                Transform.PlaneToPlane(plane, new Plane(flatOrigin, Vector3d.XAxis, Vector3d.YAxis));
 
-            b.Transform(matrix[0]);
+            copy.Transform(matrix[0]);
 
-            Box box = TalvidorDesignToolsUtility.WrapBoundingBox(b);
+            Box box = TalvidorDesignToolsUtility.WrapBoundingBox(copy);
 
             // 逆変換用
             matrix[1] =
-                Transform.PlaneToPlane(new Plane(origenPlanePoint, Vector3d.XAxis, Vector3d.YAxis), plane) *
+                Transform.PlaneToPlane(new Plane(flatOrigin, Vector3d.XAxis, Vector3d.YAxis), plane) *
                 Transform.Translation(new Vector3d(box.GetCorners()[0]));
             // Shifting by the first bounding box corner moves that corner to the origin; [1]
             // shifts back by the same amount before undoing the plane mapping.
@@ -266,7 +266,7 @@ namespace AlvoZo.Joint
             {
                 List<Brep> contactSurfaces = new List<Brep>();
                 // osu_contact_surface を 0.1 mm offset
-                Brep mt = Brep.CreateFromOffsetFace(osuContactSurfaces[i].Faces[0], tolerance, 0, false, true);
+                Brep offsetOsuFace = Brep.CreateFromOffsetFace(osuContactSurfaces[i].Faces[0], tolerance, 0, false, true);
 
                 // 下側の板の集合を取得
                 BrepFaceList faces_mesu = (mesu.Duplicate() as Brep).Faces;
@@ -277,8 +277,8 @@ namespace AlvoZo.Joint
                     Brep surface_mesu = faces_mesu.ExtractFace(face_mesu.FaceIndex);
                     if (surface_mesu == null) surface_mesu = face_mesu.ToBrep();
 
-                    // mtと下側の分割したsurfaceが干渉するならば接触面として追加
-                    Brep[] split_solid = Brep.CreateBooleanIntersection(mt, surface_mesu, tolerance);
+                    // offsetOsuFaceと下側の分割したsurfaceが干渉するならば接触面として追加
+                    Brep[] split_solid = Brep.CreateBooleanIntersection(offsetOsuFace, surface_mesu, tolerance);
                     if (split_solid != null && split_solid.Length != 0)
                     {
                         contactSurfaces.Add(surface_mesu);
@@ -298,13 +298,13 @@ namespace AlvoZo.Joint
                 }
             }
 
-            // 最も面積の大きいものをmeshu_contact_surfaceとしておく
-            var meshu_contact_surface = outputBrepList.OrderBy(brep => brep.GetArea()).Reverse().FirstOrDefault();
+            // 最も面積の大きいものをmesuContactSurfaceとしておく
+            var mesuContactSurface = outputBrepList.OrderBy(brep => brep.GetArea()).Reverse().FirstOrDefault();
 
             // もし返り値が空だったらエラー
-            if (meshu_contact_surface == null) { errorCode = 2; return meshu_contact_surface; }
+            if (mesuContactSurface == null) { errorCode = 2; return mesuContactSurface; }
 
-            return meshu_contact_surface;
+            return mesuContactSurface;
         }
 
         // osu側の外する部分のsurfaceを作る
@@ -335,8 +335,8 @@ namespace AlvoZo.Joint
                     {
                         if (joinedCurve.MakeClosed(tolerance))
                         {
-                            Brep[] geo2 = Brep.CreatePlanarBreps(joinedCurve, tolerance);
-                            outputBrepList.AddRange(geo2);
+                            Brep[] planarBreps = Brep.CreatePlanarBreps(joinedCurve, tolerance);
+                            outputBrepList.AddRange(planarBreps);
                         }
                     }
                 }
@@ -359,9 +359,9 @@ namespace AlvoZo.Joint
                 List<Transform> matrixList = OrientSurface(thisSrf);
                 thisSrf.Transform(matrixList[0]); // 平行・水平に設置
                 // 最も長い辺をX軸に合わせる
-                var bDict = thisSrf.DuplicateNakedEdgeCurves(true, false).OrderBy(outline => outline.GetLength()).Reverse().ToList();
-                Vector3d locateToZero = new Vector3d(-(bDict[0].PointAtStart));
-                Vector3d rotateTheLine = new Vector3d(bDict[0].PointAtEnd - bDict[0].PointAtStart);
+                var sortedEdges = thisSrf.DuplicateNakedEdgeCurves(true, false).OrderBy(outline => outline.GetLength()).Reverse().ToList();
+                Vector3d locateToZero = new Vector3d(-(sortedEdges[0].PointAtStart));
+                Vector3d rotateTheLine = new Vector3d(sortedEdges[0].PointAtEnd - sortedEdges[0].PointAtStart);
                 Transform transformation = Transform.Rotation(
                     rotateTheLine, new Vector3d(1.0, 0.0, 0.0), new Point3d(0, 0, 0)
                     );
@@ -397,12 +397,11 @@ namespace AlvoZo.Joint
                 Curve[] edgesAndOutlines = thisSrf.DuplicateNakedEdgeCurves(true, false);
 
                 // 辺か外周に分ける
-                List<Curve> xAxisCurve = new List<Curve>();
-                List<Curve> yAxisCurve = new List<Curve>();
+                List<Curve> baseEdges = new List<Curve>();
+                List<Curve> upperEdges = new List<Curve>();
 
                 foreach (var tmp_edge in edgesAndOutlines)
                 {
-                    var temp_delta = Math.Abs(tmp_edge.PointAtStart.Y - tmp_edge.PointAtEnd.Y);
                     // Only edges parallel to X are kept: those on Y=0 form the base, all others
                     // form upper edges; each is turned to run in +X.
                     if (Math.Abs(tmp_edge.PointAtStart.Y - tmp_edge.PointAtEnd.Y) < modelAbsoluteTolerance)
@@ -413,7 +412,7 @@ namespace AlvoZo.Joint
                             if (tmp_edge.PointAtStart.X > tmp_edge.PointAtEnd.X)
                             { tmp_edge.Reverse(); }
 
-                            xAxisCurve.Add(tmp_edge);
+                            baseEdges.Add(tmp_edge);
 
                         }
                         else
@@ -422,117 +421,117 @@ namespace AlvoZo.Joint
                             if (tmp_edge.PointAtStart.X > tmp_edge.PointAtEnd.X)
                             { tmp_edge.Reverse(); }
 
-                            yAxisCurve.Add(tmp_edge);
+                            upperEdges.Add(tmp_edge);
                         }
 
                     }
                 }
 
-                if(xAxisCurve.Count==0 || yAxisCurve.Count == 0) {
+                if(baseEdges.Count==0 || upperEdges.Count == 0) {
                     Dialogs.ShowMessage(TalvidorToolsPlugin.GetLocalizedString("FingerGetContactSurfaceError"),
                     TalvidorToolsPlugin.GetLocalizedString("ErrorMessage"));
                     return null;
                 }
 
-                xAxisCurve = xAxisCurve.OrderBy(c => c.PointAtStart.X).ToList();
-                yAxisCurve = yAxisCurve.OrderBy(c => c.PointAtStart.X).ToList();
+                baseEdges = baseEdges.OrderBy(c => c.PointAtStart.X).ToList();
+                upperEdges = upperEdges.OrderBy(c => c.PointAtStart.X).ToList();
 
 
 
 
                 // 交差検査
-                List<Brep> contact_srv_list_tmp = new List<Brep>();
-                for (int j = 0; j < xAxisCurve.Count; j++)
+                List<Brep> tabSurfaces = new List<Brep>();
+                for (int j = 0; j < baseEdges.Count; j++)
                 {
                     // x方向の範囲を取得
-                    double x_min = xAxisCurve[j].PointAtStart.X;
-                    double x_max = xAxisCurve[j].PointAtEnd.X;
+                    double baseStart = baseEdges[j].PointAtStart.X;
+                    double baseEnd = baseEdges[j].PointAtEnd.X;
 
-                    for (int k = 0; k < yAxisCurve.Count; k++)
+                    for (int k = 0; k < upperEdges.Count; k++)
                     {
                         // Upper edges lying entirely below the board thickness are skipped, so
                         // only edges at full thickness bound a tab.
-                        if (yAxisCurve[k].PointAtStart.Y < osuThickness - modelAbsoluteTolerance &&
-                            yAxisCurve[k].PointAtEnd.Y < osuThickness - modelAbsoluteTolerance)
+                        if (upperEdges[k].PointAtStart.Y < osuThickness - modelAbsoluteTolerance &&
+                            upperEdges[k].PointAtEnd.Y < osuThickness - modelAbsoluteTolerance)
                         {
                             continue;
                         }
 
-                        // y方向の範囲を取得
-                        double y_min = yAxisCurve[k].PointAtStart.X;
-                        double y_max = yAxisCurve[k].PointAtEnd.X;
+                        // 上辺のx方向の範囲を取得
+                        double upperStart = upperEdges[k].PointAtStart.X;
+                        double upperEnd = upperEdges[k].PointAtEnd.X;
 
                         // A base edge and an upper edge that do not overlap in X, or only touch
                         // at one point, bound no tab area.
-                        if (Math.Min(x_max, y_max) - Math.Max(x_min, y_min) <= modelAbsoluteTolerance) continue;
+                        if (Math.Min(baseEnd, upperEnd) - Math.Max(baseStart, upperStart) <= modelAbsoluteTolerance) continue;
 
                         // 交差判定
-                        if (x_min <= y_min && x_max <= y_max)
+                        if (baseStart <= upperStart && baseEnd <= upperEnd)
                         {
-                            Rectangle3d tmp = new Rectangle3d(
+                            Rectangle3d rect = new Rectangle3d(
                                 new Plane(
-                                    new Point3d(y_min, 0, 0),
+                                    new Point3d(upperStart, 0, 0),
                                     new Vector3d(1, 0, 0),
                                     new Vector3d(0, 1, 0)),
-                                x_max - y_min,
+                                baseEnd - upperStart,
                                 osuThickness
                                 );
 
-                            contact_srv_list_tmp.Add(
+                            tabSurfaces.Add(
                                 Brep.CreatePlanarBreps(
-                                    tmp.ToPolyline().ToPolylineCurve(),
+                                    rect.ToPolyline().ToPolylineCurve(),
                                     tolerance
                                 )[0]
                             );
                         }
-                        else if (x_min <= y_min && x_max > y_max)
+                        else if (baseStart <= upperStart && baseEnd > upperEnd)
                         {
-                            Rectangle3d tmp = new Rectangle3d(
+                            Rectangle3d rect = new Rectangle3d(
                                 new Plane(
-                                    new Point3d(y_min, 0, 0),
+                                    new Point3d(upperStart, 0, 0),
                                     new Vector3d(1, 0, 0),
                                     new Vector3d(0, 1, 0)),
-                                y_max - y_min,
+                                upperEnd - upperStart,
                                 osuThickness
                                 );
-                            contact_srv_list_tmp.Add(
+                            tabSurfaces.Add(
                                 Brep.CreatePlanarBreps(
-                                    tmp.ToPolyline().ToPolylineCurve(),
+                                    rect.ToPolyline().ToPolylineCurve(),
                                     tolerance
                                 )[0]
                                 );
                         }
-                        else if (x_min > y_min && x_max <= y_max)
+                        else if (baseStart > upperStart && baseEnd <= upperEnd)
                         {
-                            Rectangle3d tmp = new Rectangle3d(
+                            Rectangle3d rect = new Rectangle3d(
                                 new Plane(
-                                    new Point3d(x_min, 0, 0),
+                                    new Point3d(baseStart, 0, 0),
                                     new Vector3d(1, 0, 0),
                                     new Vector3d(0, 1, 0)),
-                                x_max - x_min,
+                                baseEnd - baseStart,
                                 osuThickness
                                 );
-                            contact_srv_list_tmp.Add(
+                            tabSurfaces.Add(
                                 Brep.CreatePlanarBreps(
-                                    tmp.ToPolyline().ToPolylineCurve(),
+                                    rect.ToPolyline().ToPolylineCurve(),
                                     tolerance
                                     )[0]
                                 );
                         }
-                        else if (x_min > y_min && x_max > y_max)
+                        else if (baseStart > upperStart && baseEnd > upperEnd)
                         {
-                            Rectangle3d tmp = new Rectangle3d(
+                            Rectangle3d rect = new Rectangle3d(
                                 new Plane(
-                                    new Point3d(x_min, 0, 0),
+                                    new Point3d(baseStart, 0, 0),
                                     new Vector3d(1, 0, 0),
                                     new Vector3d(0, 1, 0)),
-                                y_max - x_min,
+                                upperEnd - baseStart,
                                 osuThickness
                                 );
 
-                            contact_srv_list_tmp.Add(
+                            tabSurfaces.Add(
                                 Brep.CreatePlanarBreps(
-                                    tmp.ToPolyline().ToPolylineCurve(),
+                                    rect.ToPolyline().ToPolylineCurve(),
                                     tolerance
                                 )[0]
                             );
@@ -542,15 +541,15 @@ namespace AlvoZo.Joint
                 }
                 // The reverse steps run in the opposite order to the forward ones: mirror, rotate
                 // back, move to the edge start, then undo the flattening.
-                Vector3d NormalizeStart = new Vector3d(bDict[0].PointAtStart);
-                Transform ratate_reverse = Transform.Rotation(
+                Vector3d locateBack = new Vector3d(sortedEdges[0].PointAtStart);
+                Transform rotateBack = Transform.Rotation(
                     new Vector3d(1.0, 0.0, 0.0), rotateTheLine, new Point3d(0, 0, 0)
                     );
-                ratate_reverse.M12 = 0;
-                ratate_reverse.M21 = 0;
-                ratate_reverse.M22 = 1;
+                rotateBack.M12 = 0;
+                rotateBack.M21 = 0;
+                rotateBack.M22 = 1;
 
-                foreach (var srf in contact_srv_list_tmp)
+                foreach (var srf in tabSurfaces)
                 {
                     if (srf != null)
                     {
@@ -563,18 +562,15 @@ namespace AlvoZo.Joint
                         }
                         // This reverse rotation gets the same XY-only cleanup as the forward
                         // rotation.
-                        srf.Transform(ratate_reverse);
-                        srf.Translate(NormalizeStart);
+                        srf.Transform(rotateBack);
+                        srf.Translate(locateBack);
                         srf.Transform(matrixList[1]);// 最初においた時の姿勢に戻す
 
                         contactSurfaces.Add(srf);
                     }
                 }
             }
-            outputBrepList = contactSurfaces;
-
-
-            return outputBrepList;
+            return contactSurfaces;
         }
 
         // osu_surfaceから、突起数と突起そのものを算出する
@@ -777,8 +773,8 @@ namespace AlvoZo.Joint
         // Util
         private Brep scaleSrf(Brep surface)
         {
-            AreaMassProperties centroid = AreaMassProperties.Compute(surface);
-            Point3d centroidPoint = centroid.Centroid;
+            AreaMassProperties massProperties = AreaMassProperties.Compute(surface);
+            Point3d centroidPoint = massProperties.Centroid;
             Vector3d surfaceNormal = surface.Surfaces[0].NormalAt(0.5, 0.5);
 
             // Scales 1.01 in the surface plane and leaves the normal direction unchanged.
