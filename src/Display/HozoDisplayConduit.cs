@@ -13,10 +13,10 @@ namespace AlvoZo.Display
         /// <summary>
         /// The first color is used for the osu preview and the second for the mesu preview.
         /// </summary>
-        public HozoDisplayConduit(Color color1, Color color2)
+        public HozoDisplayConduit(Color osuColor, Color mesuColor)
         {
             _preview = null;
-            _colors = new Tuple<Color, Color>(color1, color2);
+            _colors = new Tuple<Color, Color>(osuColor, mesuColor);
         }
 
         public void SetPreview(Tuple<Brep, Brep> preview)
