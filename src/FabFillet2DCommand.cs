@@ -9,7 +9,7 @@ namespace AlvoZo
 
     /// <summary>
     /// Replaces each selected surface with the first Brep that FabFillet returns. The mill size is
-    /// fixed at 6.35 and the degree at 36.
+    /// fixed at 6.35 and the relief circle's segment count at 36.
     /// </summary>
     public class FabFillet2DCommand : Command
     {
@@ -53,11 +53,11 @@ namespace AlvoZo
             if (filletTypeValue < 0) return Rhino.Commands.Result.Cancel;
 
             double millSize = 6.35;
-            int degree = 36;
+            int segments = 36;
 
             foreach (var brepRef in brepRefs)
             {
-                FabFillet fab = new FabFillet(brepRef.Geometry() as Brep, millSize, degree, (FilletType)filletTypeValue, doc, true);
+                FabFillet fab = new FabFillet(brepRef.Geometry() as Brep, millSize, segments, (FilletType)filletTypeValue, doc, true);
                 var fabBreps = fab.GetFabFillet();
                 // Only the first result replaces the original and any others are dropped. An empty
                 // result leaves the object unchanged.
@@ -71,17 +71,17 @@ namespace AlvoZo
 
         private int GetIntInput(string prompt, int val, int max)
         {
-            var _GetInteger = new GetInteger();
-            _GetInteger.SetCommandPrompt(prompt);
+            var getInteger = new GetInteger();
+            getInteger.SetCommandPrompt(prompt);
             // Both limits are inclusive because the strict flag is false, so 0 and max are
             // accepted.
-            _GetInteger.SetLowerLimit(0, false);
-            _GetInteger.SetUpperLimit(max, false);
-            _GetInteger.SetDefaultNumber(val);
-            _GetInteger.Get();
+            getInteger.SetLowerLimit(0, false);
+            getInteger.SetUpperLimit(max, false);
+            getInteger.SetDefaultNumber(val);
+            getInteger.Get();
 
-            if (_GetInteger.CommandResult() != Rhino.Commands.Result.Success) return -1;
-            return _GetInteger.Number();
+            if (getInteger.CommandResult() != Rhino.Commands.Result.Success) return -1;
+            return getInteger.Number();
         }
 
         private ObjRef[] GetSurfaces(string prompt, Rhino.RhinoDoc doc)

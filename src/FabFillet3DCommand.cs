@@ -42,14 +42,14 @@ namespace AlvoZo
 
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
-            var brepRefs = GetSurfaces(TalvidorToolsPlugin.GetLocalizedString("Fillet3DSelectPolysurfacesPrompt"), doc);
+            var brepRefs = GetPolysurfaces(TalvidorToolsPlugin.GetLocalizedString("Fillet3DSelectPolysurfacesPrompt"), doc);
             if (brepRefs == null) return Rhino.Commands.Result.Cancel;
 
             filletTypeValue = GetIntInput(TalvidorToolsPlugin.GetLocalizedString("Fillet3DFilletTypePrompt"), filletTypeValue, 4);
             if (filletTypeValue < 0) return Rhino.Commands.Result.Cancel;
 
             double millSize = 6.35;
-            int degree = 36;
+            int segments = 36;
 
             foreach (var brepRef in brepRefs)
             {
@@ -63,7 +63,7 @@ namespace AlvoZo
                 }
 
                 // false selects the solid handling; the 2D command passes true.
-                FabFillet fab = new FabFillet(brepRef.Brep(), millSize, degree, (FilletType)filletTypeValue, doc, false);
+                FabFillet fab = new FabFillet(brepRef.Brep(), millSize, segments, (FilletType)filletTypeValue, doc, false);
                 var fabBreps = fab.GetFabFillet();
                 if (fabBreps.Count > 0)
                 {
@@ -77,19 +77,19 @@ namespace AlvoZo
 
         private int GetIntInput(string prompt, int val, int max)
         {
-            var _GetInteger = new GetInteger();
-            _GetInteger.SetCommandPrompt(prompt);
+            var getInteger = new GetInteger();
+            getInteger.SetCommandPrompt(prompt);
             // Both limits are inclusive, so types 0 to 4 are accepted.
-            _GetInteger.SetLowerLimit(0, false);
-            _GetInteger.SetUpperLimit(max, false);
-            _GetInteger.SetDefaultNumber(val);
-            _GetInteger.Get();
+            getInteger.SetLowerLimit(0, false);
+            getInteger.SetUpperLimit(max, false);
+            getInteger.SetDefaultNumber(val);
+            getInteger.Get();
 
-            if (_GetInteger.CommandResult() != Rhino.Commands.Result.Success) return -1;
-            return _GetInteger.Number();
+            if (getInteger.CommandResult() != Rhino.Commands.Result.Success) return -1;
+            return getInteger.Number();
         }
 
-        private ObjRef[] GetSurfaces(string prompt, Rhino.RhinoDoc doc)
+        private ObjRef[] GetPolysurfaces(string prompt, Rhino.RhinoDoc doc)
         {
             var gs = new GetObject();
             gs.SetCommandPrompt(prompt);
