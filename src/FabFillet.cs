@@ -117,7 +117,7 @@ namespace AlvoZo
                     {
                         Point3d pt = pointsList[i][j];
                         Point3d flatPt = new Point3d(pt.X, pt.Y, 0);
-                        bool flag = true;
+                        bool order = true;
                         for (int m = 0; m < guideSrfs.Count; m++)
                         {
                             // A corner point is marked false when it lies on a face whose height
@@ -126,10 +126,10 @@ namespace AlvoZo
                             // turn direction at that point.
                             if (guideSrfs[m].ClosestPoint(flatPt).DistanceTo(flatPt) < 0.01 && guideSrfHeights[m] - curHeight < -0.01)
                             {
-                                flag = false;
+                                order = false;
                             }
                         }
-                        orderListItem.Add(flag);
+                        orderListItem.Add(order);
                     }
                     ordersList.Add(orderListItem);
                 }
@@ -196,7 +196,7 @@ namespace AlvoZo
                         }
                     }
                 }
-                List<Brep> breps2 = new List<Brep>();
+                List<Brep> pocketCutters = new List<Brep>();
                 for (int i = 0; i < allSrfs.Count; i++)
                 {
                     Brep brep = allSrfs[i];
@@ -206,9 +206,9 @@ namespace AlvoZo
                     // face.
                     brep.Translate(new Vector3d(0, 0, height));
                     List<Brep> cutBrep = TalvidorDesignToolsUtility.CreateSolidExtrusion(brep, Vector3d.ZAxis, depth * 2);
-                    breps2.AddRange(cutBrep);
+                    pocketCutters.AddRange(cutBrep);
                 }
-                Brep[] cutBreps = Brep.JoinBreps(breps2.ToArray(), doc.ModelAbsoluteTolerance);
+                Brep[] cutBreps = Brep.JoinBreps(pocketCutters.ToArray(), doc.ModelAbsoluteTolerance);
                 if(cutBreps != null)
                 {
                     // The pocket volumes are removed from the base tool solid with a boolean
@@ -304,16 +304,16 @@ namespace AlvoZo
             List<List<Point3d>> polyPts = new List<List<Point3d>>();
             foreach (var ecv in edgesList)
             {
-                List<Point3d> px = new List<Point3d>();
-                List<Point3d> pxs = ecv.ToPolyline().ToList(); 
-                foreach (Point3d pt in pxs)
+                List<Point3d> flatPts = new List<Point3d>();
+                List<Point3d> loopPts = ecv.ToPolyline().ToList(); 
+                foreach (Point3d pt in loopPts)
                 {
                     // Every point is flattened to Z 0, so all later angle and winding tests are
                     // purely 2D.
                     Point3d ptNew = new Point3d(pt.X, pt.Y, 0);
-                    px.Add(ptNew);
+                    flatPts.Add(ptNew);
                 }
-                polyPts.Add(px);
+                polyPts.Add(flatPts);
             }
 
             List<List<Point3d>> deduplicatedPolyPts = new List<List<Point3d>>();
@@ -326,10 +326,10 @@ namespace AlvoZo
                 // last points are always kept, so the closing duplicate stays.
                 for (int i = 1; i < plPts.Count - 1; i++)
                 {
-                    Point3d lastNinPts = newPlPts[newPlPts.Count - 1];
+                    Point3d lastKeptPt = newPlPts[newPlPts.Count - 1];
                     Point3d pt = plPts[i];
                     Point3d nextPt = plPts[i + 1];
-                    Vector3d vector1 = new Vector3d(pt - lastNinPts);
+                    Vector3d vector1 = new Vector3d(pt - lastKeptPt);
                     Vector3d vector2 = new Vector3d(nextPt - pt);
                     vector1.Unitize();
                     vector2.Unitize();
@@ -377,10 +377,10 @@ namespace AlvoZo
 
             foreach (var edge in edgesList)
             {
-                BoundingBox bbox1 = edge.GetBoundingBox(false);
-                Point3d p000 = bbox1.Corner(true, true, true);
-                Point3d p001 = bbox1.Corner(false, true, true);
-                Point3d p010 = bbox1.Corner(true, false, true);
+                BoundingBox bbox = edge.GetBoundingBox(false);
+                Point3d p000 = bbox.Corner(true, true, true);
+                Point3d p001 = bbox.Corner(false, true, true);
+                Point3d p010 = bbox.Corner(true, false, true);
                 List<double> lens = new List<double>() { p000.DistanceTo(p001), p000.DistanceTo(p010)};
                 // This is the bounding box width plus its height. For a 100 by 40 loop it is 140.
                 double diagA = lens[0] + lens[1];
@@ -499,10 +499,10 @@ namespace AlvoZo
             {
                 List<int> filleterPosition = new List<int>();
                 List<bool> filleterCut = new List<bool>();
-                int inrec = inexList[i];
+                int inex = inexList[i];
                 if (allInside)
                 {
-                    inrec = 1;
+                    inex = 1;
                 }
                 int clw = IsClockwise(pointsList[i]);
                 // if the curve is too small, skip
@@ -571,7 +571,7 @@ namespace AlvoZo
                                     clw = -1;
                                 }
                             }
-                            bool yn = false;
+                            bool needsRelief = false;
                             double angle = CheckAngle(vecBs[0], vecBs[1]);
                             // Only corners between 30 and angleThresh degrees, which defaults to
                             // 150, get a relief. Very sharp spikes and nearly straight bends are
@@ -586,50 +586,50 @@ namespace AlvoZo
                                 {
                                     if (cp > 0)
                                     {
-                                        if (inrec == 1 || inrec == 2)
-                                            yn = true;
+                                        if (inex == 1 || inex == 2)
+                                            needsRelief = true;
                                         else
-                                            yn = false;
+                                            needsRelief = false;
                                     }
                                     else if (cp < 0)
                                     {
-                                        if (inrec == 0)
-                                            yn = true;
+                                        if (inex == 0)
+                                            needsRelief = true;
                                         else
-                                            yn = false;
+                                            needsRelief = false;
                                     }
                                     else
                                     {
-                                        yn = false;
+                                        needsRelief = false;
                                     }
                                 }
                                 else if (clw < 0)
                                 {
                                     if (cp > 0)
                                     {
-                                        if (inrec == 0)
-                                            yn = true;
+                                        if (inex == 0)
+                                            needsRelief = true;
                                         else
-                                            yn = false;
+                                            needsRelief = false;
                                     }
                                     else if (cp < 0)
                                     {
-                                        if (inrec == 1)
-                                            yn = true;
+                                        if (inex == 1)
+                                            needsRelief = true;
                                         else
-                                            yn = false;
+                                            needsRelief = false;
                                     }
                                     else
                                     {
-                                        yn = false;
+                                        needsRelief = false;
                                     }
                                 }
                                 else if (clw == 0)
                                 {
-                                    yn = false;
+                                    needsRelief = false;
                                 }
 
-                                if (yn)
+                                if (needsRelief)
                                 {
                                     filleterPosition.Add(j);
                                     // cutsList records the turn side of each chosen corner in the
@@ -826,7 +826,7 @@ namespace AlvoZo
         {
             Point3d dogbonePtOri = pointsList[i][pt_index];
             int nexttopLen = pt_index;
-            Point3d half = new Point3d(pointsList[i][pt_index]);
+            Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d prevtop;
             Point3d nexttop;
             if (nexttopLen == 0)
@@ -847,9 +847,9 @@ namespace AlvoZo
                 nexttop = new Point3d(pointsList[i][pt_index + 1]);
             }
 
-            Vector3d vtop = prevtop - half;
+            Vector3d vtop = prevtop - corner;
             vtop.Unitize();
-            Vector3d vnexttop = nexttop - half;
+            Vector3d vnexttop = nexttop - corner;
             vnexttop.Unitize();
 
             double toplen = Math.Sqrt(Math.Pow(vtop[0], 2) + Math.Pow(vtop[1], 2) + Math.Pow(vtop[2], 2));
@@ -857,19 +857,19 @@ namespace AlvoZo
             // Both vectors are already unit length, so the weights are equal and this gives the
             // corner bisector. For a corner at (0,0) with neighbours along +X and +Y, the bisector
             // is (0.707, 0.707), and a 6 mm mill puts the centre at (2.12, 2.12).
-            double xx = (nexttoplen) / (toplen + nexttoplen) * vtop[0] + (toplen) / (toplen + nexttoplen) * vnexttop[0];
-            double xy = (nexttoplen) / (toplen + nexttoplen) * vtop[1] + (toplen) / (toplen + nexttoplen) * vnexttop[1];
-            Vector3d vhalf = new Vector3d(xx, xy, 0);
+            double x = (nexttoplen) / (toplen + nexttoplen) * vtop[0] + (toplen) / (toplen + nexttoplen) * vnexttop[0];
+            double y = (nexttoplen) / (toplen + nexttoplen) * vtop[1] + (toplen) / (toplen + nexttoplen) * vnexttop[1];
+            Vector3d vhalf = new Vector3d(x, y, 0);
             vhalf.Unitize();
-            xx = half[0] + vhalf[0] * (mill / 2);
-            xy = half[1] + vhalf[1] * (mill / 2);
-            return new Vector3d(xx, xy, 0);
+            x = corner[0] + vhalf[0] * (mill / 2);
+            y = corner[1] + vhalf[1] * (mill / 2);
+            return new Vector3d(x, y, 0);
         }
 
         Vector3d tboneA(int i, int pt_index, List<List<Point3d>> pointsList, double mill)
         {
             int nexttopLen = pt_index;
-            Point3d half = new Point3d(pointsList[i][pt_index]);
+            Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d prevtop;
             if (nexttopLen == 0)
             {
@@ -886,19 +886,19 @@ namespace AlvoZo
                 prevtop = new Point3d(pointsList[i][pt_index - 1]);
             }
 
-            Vector3d vtop = prevtop - half;
+            Vector3d vtop = prevtop - corner;
             vtop.Unitize();
             // The centre sits mill/2 along the edge toward the previous point. For a corner at
             // (0,0) with the previous point at (10,0) and a 6 mm mill, the centre is (3,0).
-            double xx = half[0] + vtop[0] * (mill / 2);
-            double xy = half[1] + vtop[1] * (mill / 2);
-            return new Vector3d(xx, xy, 0);
+            double x = corner[0] + vtop[0] * (mill / 2);
+            double y = corner[1] + vtop[1] * (mill / 2);
+            return new Vector3d(x, y, 0);
         }
 
         Vector3d tboneB(int i, int pt_index, List<List<Point3d>> pointsList, double mill)
         {
             int nexttopLen = pt_index;
-            Point3d half = new Point3d(pointsList[i][pt_index]);
+            Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d nexttop;
             if (nexttopLen == 0)
             {
@@ -915,13 +915,13 @@ namespace AlvoZo
                 nexttop = new Point3d(pointsList[i][pt_index + 1]);
             }
 
-            Vector3d vnexttop = nexttop - half;
+            Vector3d vnexttop = nexttop - corner;
             vnexttop.Unitize();
             // This mirrors tboneA, but offsets along the edge toward the next point. At the
             // closing index that next point is index 1.
-            double xx = half[0] + vnexttop[0] * (mill / 2);
-            double xy = half[1] + vnexttop[1] * (mill / 2);
-            return new Vector3d(xx, xy, 0);
+            double x = corner[0] + vnexttop[0] * (mill / 2);
+            double y = corner[1] + vnexttop[1] * (mill / 2);
+            return new Vector3d(x, y, 0);
         }
     }
 }
