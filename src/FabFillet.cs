@@ -226,7 +226,6 @@ namespace AlvoZo
         {
             originalSrf.GetBoundingBox(Plane.WorldXY, out Box bbox);
             brep.MergeCoplanarFaces(doc.ModelAbsoluteTolerance);
-            BrepFaceList faces = brep.Faces;
             List<Brep> topBreps = new List<Brep>();
             List<Brep> cutBreps = new List<Brep>();
             List<Brep> inPockets = new List<Brep>();
@@ -242,7 +241,6 @@ namespace AlvoZo
                 // Vertical walls are ignored.
                 if (Math.Abs(Vector3d.Multiply(cBrep.Surfaces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis)) > 0.1)
                 {
-                    double area = cBrep.GetArea();
                     AreaMassProperties amv = AreaMassProperties.Compute(cBrep);
                     // A face whose centroid is within 0.1 of the lowest Z goes to topBreps and
                     // becomes the base outline. A face at the highest Z is only a cut reference.
@@ -269,13 +267,11 @@ namespace AlvoZo
 
             if (inPockets.Count > 0)
             {
-                List<Brep> pocketTops = Brep.JoinBreps(inPockets, 0.01).ToList();
-                this.pocketTops = pocketTops;
+                this.pocketTops = Brep.JoinBreps(inPockets, 0.01).ToList();
             }
             if (cutBreps.Count > 0)
             {
-                List<Brep> allTops = Brep.JoinBreps(cutBreps, 0.01).ToList();
-                this.allTops = allTops;
+                this.allTops = Brep.JoinBreps(cutBreps, 0.01).ToList();
             }
 
             return returnBrep;
@@ -720,7 +716,6 @@ namespace AlvoZo
 
                         if (allInside)
                         {
-                            bool allowtoCut = ordersList[i][pt_index];
                             // The union and difference are swapped compared with the outer part.
                             // For pocket outlines the reliefs must grow the pocket region that
                             // gets removed.
@@ -824,18 +819,16 @@ namespace AlvoZo
 
         Vector3d dogbone(int i, int pt_index, List<List<Point3d>> pointsList, double mill)
         {
-            Point3d dogbonePtOri = pointsList[i][pt_index];
-            int nexttopLen = pt_index;
             Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d prevtop;
             Point3d nexttop;
-            if (nexttopLen == 0)
+            if (pt_index == 0)
             {
                 // 始端の場合
                 prevtop = new Point3d(pointsList[i][pointsList[i].Count - 2]);
                 nexttop = new Point3d(pointsList[i][(pt_index + 1)]);
             }
-            else if (nexttopLen == pointsList[i].Count - 1)
+            else if (pt_index == pointsList[i].Count - 1)
             {
                 // 終端の場合
                 prevtop = new Point3d(pointsList[i][(pt_index - 1)]);
@@ -868,15 +861,14 @@ namespace AlvoZo
 
         Vector3d tboneA(int i, int pt_index, List<List<Point3d>> pointsList, double mill)
         {
-            int nexttopLen = pt_index;
             Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d prevtop;
-            if (nexttopLen == 0)
+            if (pt_index == 0)
             {
                 // 始端の場合
                 prevtop = new Point3d(pointsList[i][pointsList[i].Count - 2]);
             }
-            else if (nexttopLen == pointsList[i].Count - 1)
+            else if (pt_index == pointsList[i].Count - 1)
             {
                 // 終端の場合
                 prevtop = new Point3d(pointsList[i][(pt_index - 1)]);
@@ -897,15 +889,14 @@ namespace AlvoZo
 
         Vector3d tboneB(int i, int pt_index, List<List<Point3d>> pointsList, double mill)
         {
-            int nexttopLen = pt_index;
             Point3d corner = new Point3d(pointsList[i][pt_index]);
             Point3d nexttop;
-            if (nexttopLen == 0)
+            if (pt_index == 0)
             {
                 // 始端の場合
                 nexttop = new Point3d(pointsList[i][(pt_index + 1)]);
             }
-            else if (nexttopLen == pointsList[i].Count - 1)
+            else if (pt_index == pointsList[i].Count - 1)
             {
                 // 終端の場合
                 nexttop = new Point3d(pointsList[i][1]);
