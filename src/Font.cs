@@ -36,15 +36,14 @@ namespace AlvoZo
             var result = new List<List<Point3d>>();
             for (int i = 0; i < coords.Count; i++)
             {
-                var numbers = new List<Point3d>();
-                var vs = coords[i];
-                for (int j = 0; j < vs.Count; j++)
+                var points = new List<Point3d>();
+                var stroke = coords[i];
+                for (int j = 0; j < stroke.Count; j++)
                 {
-                    var v = vs[j];
-                    var number = new Point3d(v[0], v[1], v[2]);
-                    numbers.Add(number);
+                    var xyz = stroke[j];
+                    points.Add(new Point3d(xyz[0], xyz[1], xyz[2]));
                 }
-                result.Add(numbers);
+                result.Add(points);
             }
             return result;
         }
