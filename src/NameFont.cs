@@ -91,17 +91,16 @@ namespace AlvoZo
 
                 }else{
                     // PartNumberが1以下なら元の名前で良いので別途指定しておく
-                    new_name = origin_letter.ToString();
+                    new_name = origin_letter;
                 }
 
                 //始めは文字の大きさを1と捉えて、文字数分のパスを決める（オリジナルのパス）
-                double scale_factor = _scale_factor(origin_letter.ToString(), size, out warningMsg);
+                double scale_factor = _scale_factor(origin_letter, size, out warningMsg);
                 List<PolylineCurve> base_paths = new List<PolylineCurve>();
                 double shift_x = 0;
                 get_name(new_name, out shift_x, out base_paths);
 
-                List<PolylineCurve> _paths = deform_font(base_paths, shift_x, start_point, angle, scale_factor);
-                paths.AddRange(_paths);
+                paths.AddRange(deform_font(base_paths, shift_x, start_point, angle, scale_factor));
             }
             draw_paths.AddRange(paths);
 
@@ -172,7 +171,7 @@ namespace AlvoZo
         /// 100 is the font's design size, so size 50 gives scale 0.5.
         /// </summary>
         public double _scale_factor(string name, double size, out string warningMsg){
-            double scale_factor = size / 100; // 100: default letter size
+            double scale_factor = size / defalt_letter_size; // 100: default letter size
 
             // Depends on _calc_minimum_scale having run first; before that minimum_scale is 0.
             if(scale_factor < minimum_scale){ // if minimum of scaling factor is under minimum_scale, set minimum_scale
