@@ -24,7 +24,6 @@ namespace AlvoZo
             e.Display.EnableDepthWriting(false);
             e.Display.EnableDepthTesting(false);
             base.PreDrawObjects(e);
-            var view_port = e.Display.Viewport;
 
             e.Display.DrawBrepWires(b_brep, b_color);
 

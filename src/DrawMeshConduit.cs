@@ -26,7 +26,6 @@ namespace AlvoZo
             e.Display.EnableDepthWriting(false);
             e.Display.EnableDepthTesting(false);
             base.PreDrawObjects(e);
-            var view_port = e.Display.Viewport;
 
             e.Display.DrawMeshShaded(m_mesh, m_material);
 
