@@ -76,8 +76,7 @@ namespace AlvoZo.Commands
 
                     // Numbering starts at 0 and follows the order of this selection only. Running
                     // the command again adds new dots and leaves the old ones in place.
-                    TextDot td = new TextDot($"{i}", faceCenter);
-                    doc.Objects.AddTextDot(td);
+                    doc.Objects.AddTextDot(new TextDot($"{i}", faceCenter));
                 }
 
                 doc.Views.Redraw();
