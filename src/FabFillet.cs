@@ -136,8 +136,7 @@ namespace AlvoZo
             }
             List <List<bool>> cutsList = new List<List<bool>>();
             List<List<int>> filletPosition = GetFilletPosition(pointsList, inexList, allInside, extCrvs, ordersList, out cutsList);
-            Brep[] returnSrfs = MakeSurfaceWithFillet(pointsList, filletPosition, realMill, segments, filletTypes, inexList, allInside, ordersList);
-            return returnSrfs;
+            return MakeSurfaceWithFillet(pointsList, filletPosition, realMill, segments, filletTypes, inexList, allInside, ordersList);
         }
 
         void CheckMaterialHeight()
@@ -288,8 +287,7 @@ namespace AlvoZo
             {
                 // The polyline conversion uses a 0.01 angle tolerance, a 0.01 chord tolerance,
                 // segments between 0.1 and 10000 long, and a tolerance of 0.01.
-                PolylineCurve plc = ecv.ToPolyline(0.01, 0.01, 0.1, 10000);
-                edgesList.Add(plc);
+                edgesList.Add(ecv.ToPolyline(0.01, 0.01, 0.1, 10000));
             }
             return edgesList;
         }
@@ -306,8 +304,7 @@ namespace AlvoZo
                 {
                     // Every point is flattened to Z 0, so all later angle and winding tests are
                     // purely 2D.
-                    Point3d ptNew = new Point3d(pt.X, pt.Y, 0);
-                    flatPts.Add(ptNew);
+                    flatPts.Add(new Point3d(pt.X, pt.Y, 0));
                 }
                 polyPts.Add(flatPts);
             }

@@ -34,8 +34,7 @@ namespace AlvoZo
                 // "TalvidorDesignToolsLab" registers "emLabFillet2D"; any other title registers
                 // "emFillet2D".
                 string productName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
-                string name = (productName == "TalvidorDesignToolsLab") ? "emLabFillet2D" : "emFillet2D";
-                return name;
+                return (productName == "TalvidorDesignToolsLab") ? "emLabFillet2D" : "emFillet2D";
             }
         }
 

@@ -31,8 +31,7 @@ namespace AlvoZo
             get
             {
                 string productName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
-                string name = (productName == "TalvidorDesignToolsLab") ? "emLabFillet3D" : "emFillet3D";
-                return name;
+                return (productName == "TalvidorDesignToolsLab") ? "emLabFillet3D" : "emFillet3D";
             }
         }
 
