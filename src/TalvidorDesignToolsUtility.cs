@@ -49,12 +49,12 @@ namespace AlvoZo
             {
                 for (int i = 0; i < thicknessList.Length; i++)
                 {
-                    var num = thicknessList[i];
+                    var listedThickness = thicknessList[i];
                     // Strict comparison, so a value equal to a listed thickness moves up to the
                     // next one.
-                    if (val < num)
+                    if (val < listedThickness)
                     {
-                        closestNumber = num;
+                        closestNumber = listedThickness;
                         break;
                     }
                 }
@@ -71,8 +71,8 @@ namespace AlvoZo
             var breps = new List<Brep>();
             try
             {
-                var c = AreaMassProperties.Compute(srf);
-                var center = c.Centroid;
+                var areaProperties = AreaMassProperties.Compute(srf);
+                var center = areaProperties.Centroid;
 
                 dir.Unitize();
 
@@ -107,7 +107,7 @@ namespace AlvoZo
             rotatedBrep.MergeCoplanarFaces(tolerance);
             var faceBreps = GetBrepFaces(rotatedBrep);
 
-            var bboxCurves = rotatedBrep.GetBoundingBox(true).ToBrep();
+            var bboxBrep = rotatedBrep.GetBoundingBox(true).ToBrep();
 
             // Walks backwards because faces are removed from faceBreps while iterating.
             for (var i = faceBreps.Count - 1; i >= 0; i--)
@@ -118,17 +118,17 @@ namespace AlvoZo
                 // Drops faces whose sample point lies on the bounding box (outer skin) and
                 // near-vertical faces, where |normal·Z| < 0.5, about more than 60° from
                 // horizontal.
-                if (bboxCurves.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
+                if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
                     Math.Abs(Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var surfaceNormal = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                var normalZ = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
                 // An inner horizontal face pointing downward means material is cut from below the
                 // surface, which counts as a side pocket.
-                if (surfaceNormal < -0.5)
+                if (normalZ < -0.5)
                 {
                     hasSidePocket = true;
                 }
@@ -139,20 +139,20 @@ namespace AlvoZo
             foreach (var face in faceBreps)
             {
                 var faceCenter = GetSurfaceCentroid(face);
-                var tmpFaceBreps = new List<Brep>(faceBreps);
-                tmpFaceBreps.Remove(face);
-                if (tmpFaceBreps.Count > 0)
+                var otherFaceBreps = new List<Brep>(faceBreps);
+                otherFaceBreps.Remove(face);
+                if (otherFaceBreps.Count > 0)
                 {
                     // The other faces are joined first so shared edges do not produce extra
                     // separate hits.
-                    tmpFaceBreps = Brep.JoinBreps(tmpFaceBreps, 0.01).ToList();
+                    otherFaceBreps = Brep.JoinBreps(otherFaceBreps, 0.01).ToList();
 
                     // 10000 stands in for an unbounded upward ray; parts taller than that would be
                     // missed.
-                    var createdCurve = new LineCurve(faceCenter, faceCenter + Vector3d.ZAxis * 10000);
-                    foreach (var tmpFace in tmpFaceBreps)
+                    var ray = new LineCurve(faceCenter, faceCenter + Vector3d.ZAxis * 10000);
+                    foreach (var otherFace in otherFaceBreps)
                     {
-                        Intersection.CurveBrep(createdCurve, tmpFace, 0.01, out var crvOverlaps, out var crvPts);
+                        Intersection.CurveBrep(ray, otherFace, 0.01, out var crvOverlaps, out var crvPts);
                         if (crvPts.Count() != 0)
                             hasSidePocket = true;
                     }
@@ -175,22 +175,22 @@ namespace AlvoZo
             rotatedBrep.MergeCoplanarFaces(tolerance);
             var faceBreps = GetBrepFaces(rotatedBrep);
 
-            var bboxCurves = rotatedBrep.GetBoundingBox(true).ToBrep();
+            var bboxBrep = rotatedBrep.GetBoundingBox(true).ToBrep();
 
             for (var i = faceBreps.Count - 1; i >= 0; i--)
             {
                 var face = faceBreps[i];
                 var faceCenter = GetSurfaceCentroid(face, tolerance);
 
-                if (bboxCurves.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
+                if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
                     Math.Abs(Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var surfaceNormal = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
-                if (surfaceNormal < -0.5)
+                var normalZ = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                if (normalZ < -0.5)
                 {
                     hasSidePocket = true;
                 }
@@ -198,16 +198,16 @@ namespace AlvoZo
             foreach (var face in faceBreps)
             {
                 var faceCenter = GetSurfaceCentroid(face);
-                var tmpFaceBreps = new List<Brep>(faceBreps);
-                tmpFaceBreps.Remove(face);
-                if (tmpFaceBreps.Count > 0)
+                var otherFaceBreps = new List<Brep>(faceBreps);
+                otherFaceBreps.Remove(face);
+                if (otherFaceBreps.Count > 0)
                 {
-                    tmpFaceBreps = Brep.JoinBreps(tmpFaceBreps, 0.01).ToList();
+                    otherFaceBreps = Brep.JoinBreps(otherFaceBreps, 0.01).ToList();
 
-                    var createdCurve = new LineCurve(faceCenter, faceCenter + Vector3d.ZAxis * 10000);
-                    foreach (var tmpFace in tmpFaceBreps)
+                    var ray = new LineCurve(faceCenter, faceCenter + Vector3d.ZAxis * 10000);
+                    foreach (var otherFace in otherFaceBreps)
                     {
-                        Intersection.CurveBrep(createdCurve, tmpFace, 0.01, out var crvOverlaps, out var crvPts);
+                        Intersection.CurveBrep(ray, otherFace, 0.01, out var crvOverlaps, out var crvPts);
                         if (crvPts.Count() != 0)
                             hasSidePocket = true;
                     }
@@ -225,13 +225,13 @@ namespace AlvoZo
         public static bool HasBackPocket(Brep brep, RhinoDoc doc)
         {
             var hasBackPocket = false;
-            var brepWorldXY = new List<Brep>();
+            var joinedUpperSurfaces = new List<Brep>();
             var allFace = new List<Brep>();
-            Box rotatedBbox;
-            brep.GetBoundingBox(Rhino.Geometry.Plane.WorldXY, out rotatedBbox);
+            Box worldBbox;
+            brep.GetBoundingBox(Rhino.Geometry.Plane.WorldXY, out worldBbox);
 
-            var topSurfaces = new List<Brep>();
             var bottomSurfaces = new List<Brep>();
+            var upperSurfaces = new List<Brep>();
             var XYFaces = new List<Brep>();
             // Faces are extracted from a duplicate, as in GetBrepFaces, so the caller's brep is not
             // changed.
@@ -249,20 +249,19 @@ namespace AlvoZo
                 if (Math.Abs(Vector3d.Multiply(face.Surfaces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis)) > 0.999 && face.Surfaces[0].IsPlanar())
                 {
                     var mass = AreaMassProperties.Compute(face);
-                    // Faces at Z.Min go to topSurfaces and faces at Z.Max go to bottomSurfaces, so
-                    // the naming is the reverse of world height. topSurfaces is never read
-                    // afterwards.
-                    if (Math.Abs(rotatedBbox.Z.Min - mass.Centroid.Z) < 0.1)
-                        topSurfaces.Add(face);
-                    else if (Math.Abs(rotatedBbox.Z.Max - mass.Centroid.Z) < 0.1)
-                    {
+                    // Faces at Z.Min go to bottomSurfaces and faces at Z.Max go to upperSurfaces.
+                    // bottomSurfaces is never read afterwards.
+                    if (Math.Abs(worldBbox.Z.Min - mass.Centroid.Z) < 0.1)
                         bottomSurfaces.Add(face);
+                    else if (Math.Abs(worldBbox.Z.Max - mass.Centroid.Z) < 0.1)
+                    {
+                        upperSurfaces.Add(face);
                     }
                     else
                     {
-                        // Intermediate faces are both ray targets (bottomSurfaces) and ray sources
+                        // Intermediate faces are both ray targets (upperSurfaces) and ray sources
                         // (XYFaces).
-                        bottomSurfaces.Add(face);
+                        upperSurfaces.Add(face);
                         {
                             XYFaces.Add(face);
                         }
@@ -272,20 +271,20 @@ namespace AlvoZo
                 }
             }
 
-            if (bottomSurfaces.Count > 0)
+            if (upperSurfaces.Count > 0)
             {
-                brepWorldXY = Brep.JoinBreps(bottomSurfaces, 0.01).ToList();
+                joinedUpperSurfaces = Brep.JoinBreps(upperSurfaces, 0.01).ToList();
             }
 
             for (int i = 0; i < XYFaces.Count; i++)
             {
                 var faceCenter = GetSurfaceCentroid(XYFaces[i]);
                 // The ray starts 0.1 above the face so it does not hit the face it starts from.
-                var createLine = new LineCurve(faceCenter + Vector3d.ZAxis * 0.1, faceCenter + Vector3d.ZAxis * 10000);
-                for (int j = 0; j < brepWorldXY.Count; j++)
+                var ray = new LineCurve(faceCenter + Vector3d.ZAxis * 0.1, faceCenter + Vector3d.ZAxis * 10000);
+                for (int j = 0; j < joinedUpperSurfaces.Count; j++)
                 {
-                    var tmpface = brepWorldXY[j];
-                    Rhino.Geometry.Intersect.Intersection.CurveBrep(createLine, tmpface, 0.01, out var crvOverlaps, out var crvPts);
+                    var otherFace = joinedUpperSurfaces[j];
+                    Rhino.Geometry.Intersect.Intersection.CurveBrep(ray, otherFace, 0.01, out var crvOverlaps, out var crvPts);
                     if (crvPts.Count() != 0)
                     {
                         hasBackPocket = true;
@@ -294,14 +293,14 @@ namespace AlvoZo
                 
                 for (int j = 0; j < XYFaces.Count; j++)
                 {
-                    var tmpface = XYFaces[j];
-                    var tmpfacecenter = GetSurfaceCentroid(tmpface);
+                    var otherFace = XYFaces[j];
+                    var otherFaceCenter = GetSurfaceCentroid(otherFace);
                     // Skips the source face itself and any face with the same sample point.
                     // GetSurfaceCentroid can return a random point, so this equality rarely holds
                     // for separate faces.
-                    if (i == j || faceCenter == tmpfacecenter)
+                    if (i == j || faceCenter == otherFaceCenter)
                         continue;
-                    Rhino.Geometry.Intersect.Intersection.CurveBrep(createLine, tmpface, 0.01, out var crvOverlaps, out var crvPts);
+                    Rhino.Geometry.Intersect.Intersection.CurveBrep(ray, otherFace, 0.01, out var crvOverlaps, out var crvPts);
                     if (crvPts.Count() != 0)
                         hasBackPocket = true;
                 }
@@ -326,13 +325,13 @@ namespace AlvoZo
             {
                 foreach (var face in faceList)
                 {
-                    var face_ = faceList.ExtractFace(face.FaceIndex);
-                    if (face_ == null)    //納まり部材でFace得ようとするとなぜかわからんけどNULL出す
+                    var faceBrep = faceList.ExtractFace(face.FaceIndex);
+                    if (faceBrep == null)    //納まり部材でFace得ようとするとなぜかわからんけどNULL出す
                     {
-                        face_ = face.Brep;
+                        faceBrep = face.Brep;
                     }
 
-                    faceBreps.Add(face_);
+                    faceBreps.Add(faceBrep);
                 }
             }
             catch (Exception e)
@@ -352,11 +351,11 @@ namespace AlvoZo
             try
             {
                 var faces = GetBrepFaces(brep);
-                var firstFace = GetBiggestSurface(brep);
+                var biggestFace = GetBiggestSurface(brep);
 
                 foreach (var face in faces)
                 {
-                    if (Math.Abs(Vector3d.Multiply(face.Surfaces[0].NormalAt(0.5, 0.5), firstFace.Surfaces[0].NormalAt(0.5, 0.5))) <= 0.1 || face.Surfaces[0].IsPlanar(0.1))
+                    if (Math.Abs(Vector3d.Multiply(face.Surfaces[0].NormalAt(0.5, 0.5), biggestFace.Surfaces[0].NormalAt(0.5, 0.5))) <= 0.1 || face.Surfaces[0].IsPlanar(0.1))
                         continue;
                     return false;
                 }
@@ -423,8 +422,8 @@ namespace AlvoZo
                         continue;
                     }
 
-                    var firstFace = face.Surfaces[0];
-                    if (Math.Abs(Vector3d.Multiply(firstFace.NormalAt(0.5, 0.5), bottomFace.Surfaces[0].NormalAt(0.5, 0.5))) <= 0.1 || firstFace.IsPlanar(0.1))
+                    var surface = face.Surfaces[0];
+                    if (Math.Abs(Vector3d.Multiply(surface.NormalAt(0.5, 0.5), bottomFace.Surfaces[0].NormalAt(0.5, 0.5))) <= 0.1 || surface.IsPlanar(0.1))
                         continue;
 
                     return false;
@@ -722,20 +721,20 @@ namespace AlvoZo
             {
                 inputBrep.MergeCoplanarFaces(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
                 var faceList = GetBrepFaces(inputBrep).OrderBy(brep => brep.GetArea()).Reverse().ToList();
-                var faceList1 = new List<Brep>(faceList);
+                var facesBeforeSwap = new List<Brep>(faceList);
 
-                if (faceList1.Count > 1)
+                if (facesBeforeSwap.Count > 1)
                 {
-                    var distance = Math.Abs(faceList[0].GetArea() - faceList[1].GetArea());
-                    var faceListItem0 = faceList1[0];
-                    var faceListItem1 = faceList1[1];
+                    var areaDifference = Math.Abs(faceList[0].GetArea() - faceList[1].GetArea());
+                    var faceListItem0 = facesBeforeSwap[0];
+                    var faceListItem1 = facesBeforeSwap[1];
 
                     var firstCentroid = AreaMassProperties.Compute(faceListItem0).Centroid;
                     var secondCentroid = AreaMassProperties.Compute(faceListItem1).Centroid;
 
                     // When the two largest faces are equal within 0.1 area, as the two sides of a
                     // sheet are, the lower one is preferred.
-                    if (firstCentroid.Z > secondCentroid.Z && distance < 0.1)
+                    if (firstCentroid.Z > secondCentroid.Z && areaDifference < 0.1)
                     {
                         faceList[0] = faceListItem1;
                         faceList[1] = faceListItem0;
@@ -758,27 +757,27 @@ namespace AlvoZo
 
                         // The ray starts 0.1 off the face so it does not intersect the face
                         // itself.
-                        var line1 = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
+                        var ray = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
 
                         var planeBBoxBrep = planeBBox.ToBrep();
                         if (planeBBoxBrep == null) continue;
 
-                        Intersection.CurveBrep(line1, inputBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var pts);
-                        Intersection.CurveBrep(line1, planeBBoxBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var pts_);
+                        Intersection.CurveBrep(ray, inputBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var brepHits);
+                        Intersection.CurveBrep(ray, planeBBoxBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var bboxHits);
 
-                        if (pts_.Length == 0 || pts.Length == 0) continue;
+                        if (bboxHits.Length == 0 || brepHits.Length == 0) continue;
 
-                        inputBrep.ClosestPoint(pts[0], out var cc, out var ci_, out var t1_, out var t2_, 10, out var normal_);
+                        inputBrep.ClosestPoint(brepHits[0], out var cc, out var ci_, out var t1_, out var t2_, 10, out var hitNormal);
 
-                        if (Vector3d.Multiply(normal, normal_) <= 0.99) continue;
+                        if (Vector3d.Multiply(normal, hitNormal) <= 0.99) continue;
 
                         return face;
                     }
                     else
                     {
-                        var tmp = Brep.CreatePlanarBreps(GetPolylineCurvesFromBrep(face, true, true), 0.01);
-                        if (tmp != null && tmp.Length == 1)
-                            return tmp[0];
+                        var planarPatches = Brep.CreatePlanarBreps(GetPolylineCurvesFromBrep(face, true, true), 0.01);
+                        if (planarPatches != null && planarPatches.Length == 1)
+                            return planarPatches[0];
                     }
                 }
 
@@ -804,18 +803,18 @@ namespace AlvoZo
             {
                 inputBrep.MergeCoplanarFaces(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
                 var faceList = GetBrepFaces(inputBrep).OrderBy(brep => brep.GetArea()).Reverse().ToList();
-                var faceList1 = new List<Brep>(faceList);
+                var facesBeforeSwap = new List<Brep>(faceList);
 
-                if (faceList1.Count > 1)
+                if (facesBeforeSwap.Count > 1)
                 {
-                    var distance = Math.Abs(faceList[0].GetArea() - faceList[1].GetArea());
-                    var faceListItem0 = faceList1[0];
-                    var faceListItem1 = faceList1[1];
+                    var areaDifference = Math.Abs(faceList[0].GetArea() - faceList[1].GetArea());
+                    var faceListItem0 = facesBeforeSwap[0];
+                    var faceListItem1 = facesBeforeSwap[1];
 
                     var firstCentroid = AreaMassProperties.Compute(faceListItem0).Centroid;
                     var secondCentroid = AreaMassProperties.Compute(faceListItem1).Centroid;
 
-                    if (firstCentroid.Z > secondCentroid.Z && distance < 0.1)
+                    if (firstCentroid.Z > secondCentroid.Z && areaDifference < 0.1)
                     {
                         faceList[0] = faceListItem1;
                         faceList[1] = faceListItem0;
@@ -836,27 +835,27 @@ namespace AlvoZo
 
                         inputBrep.GetBoundingBox(new Rhino.Geometry.Plane(calcCentroid, -normal), out var planeBBox);
 
-                        var line1 = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
+                        var ray = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
 
                         var planeBBoxBrep = planeBBox.ToBrep();
                         if (planeBBoxBrep == null) continue;
 
-                        Intersection.CurveBrep(line1, inputBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var pts);
-                        Intersection.CurveBrep(line1, planeBBoxBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var pts_);
+                        Intersection.CurveBrep(ray, inputBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var brepHits);
+                        Intersection.CurveBrep(ray, planeBBoxBrep, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out var _, out var bboxHits);
 
-                        if (pts_.Length == 0 || pts.Length == 0) continue;
+                        if (bboxHits.Length == 0 || brepHits.Length == 0) continue;
 
-                        inputBrep.ClosestPoint(pts[0], out var cc, out var ci_, out var t1_, out var t2_, 10, out var normal_);
+                        inputBrep.ClosestPoint(brepHits[0], out var cc, out var ci_, out var t1_, out var t2_, 10, out var hitNormal);
 
-                        if (Vector3d.Multiply(normal, normal_) <= 0.99) continue;
+                        if (Vector3d.Multiply(normal, hitNormal) <= 0.99) continue;
 
                         return face;
                     }
                     else
                     {
-                        var tmp = Brep.CreatePlanarBreps(GetPolylineCurvesFromBrep(face, true, true), 0.01);
-                        if (tmp != null && tmp.Length == 1)
-                            return tmp[0];
+                        var planarPatches = Brep.CreatePlanarBreps(GetPolylineCurvesFromBrep(face, true, true), 0.01);
+                        if (planarPatches != null && planarPatches.Length == 1)
+                            return planarPatches[0];
                     }
                 }
 
@@ -898,7 +897,7 @@ namespace AlvoZo
             {
                 if (srf == null)
                     srf = GetBiggestSurface(brep);
-                var srfEdges = Curve.JoinCurves(srf.DuplicateNakedEdgeCurves(true, false)).OrderBy(crv => crv.GetLength()).Reverse().ToArray()[0].Rebuild(10, 1, false);
+                var outerEdge = Curve.JoinCurves(srf.DuplicateNakedEdgeCurves(true, false)).OrderBy(crv => crv.GetLength()).Reverse().ToArray()[0].Rebuild(10, 1, false);
 
                 var minArea = Double.PositiveInfinity;
 
@@ -908,10 +907,10 @@ namespace AlvoZo
 
                 var centroid = AreaMassProperties.Compute(srf).Centroid;
 
-                for (var i = 0; i < srfEdges.Points.Count - 1; i++)
+                for (var i = 0; i < outerEdge.Points.Count - 1; i++)
                 {
-                    var p0 = srfEdges.Points[i].Location;
-                    var p1 = srfEdges.Points[i + 1].Location;
+                    var p0 = outerEdge.Points[i].Location;
+                    var p1 = outerEdge.Points[i + 1].Location;
 
                     var edgeDir = new Vector3d(p1 - p0);
                     edgeDir.Unitize();
@@ -922,20 +921,20 @@ namespace AlvoZo
                     if (!srf.Faces[0].OrientationIsReversed)
                         normal *= -1;
 
-                    var tmpDir = new Vector3d(edgeDir);
-                    tmpDir.Rotate(Math.PI / 2, normal);
+                    var perpDir = new Vector3d(edgeDir);
+                    perpDir.Rotate(Math.PI / 2, normal);
 
-                    var _plane = new Plane(centroid, edgeDir, tmpDir);
+                    var edgePlane = new Plane(centroid, edgeDir, perpDir);
 
-                    var _bbox = TalvidorDesignToolsUtility.GetBoundingBox(brep, _plane);
+                    var edgeBox = TalvidorDesignToolsUtility.GetBoundingBox(brep, edgePlane);
 
-                    if (minArea > _bbox.Area)
+                    if (minArea > edgeBox.Area)
                     {
-                        minArea = _bbox.Area;
-                        bbox = _bbox;
+                        minArea = edgeBox.Area;
+                        bbox = edgeBox;
 
                         dirFinalX = edgeDir;
-                        dirFinalY = tmpDir;
+                        dirFinalY = perpDir;
                     }
                 }
 
@@ -1548,11 +1547,11 @@ namespace AlvoZo
                     ObjRef textObjref = null;
                     foreach (var t in textObjrefs)
                     {
-                        var tmpTextDot = t.TextDot();
-                        if (brep.ClosestPoint(tmpTextDot.Point).DistanceTo(tmpTextDot.Point) < 0.01)
+                        var candidateDot = t.TextDot();
+                        if (brep.ClosestPoint(candidateDot.Point).DistanceTo(candidateDot.Point) < 0.01)
                         {
                             textObjref = t;
-                            textDot = tmpTextDot;
+                            textDot = candidateDot;
                         }
                     }
                     textObjrefList.Add(textObjref);
@@ -1578,22 +1577,22 @@ namespace AlvoZo
                 var minDis = Double.PositiveInfinity;
                 var removalIndex = new List<int>();
 
-                var tmpPolyline = polyline.Duplicate();
+                var trimmedPolyline = polyline.Duplicate();
 
-                for (var i = 0; i < tmpPolyline.Count; i++)
+                for (var i = 0; i < trimmedPolyline.Count; i++)
                 {
                     var p0 = polyline[i];
                     // Neighbours wrap around with modulo, so the outline is treated as closed.
                     var p1 = polyline[(i + 1) % polyline.Count];
                     var p2 = polyline[(i + 2) % polyline.Count];
 
-                    var dist = new Vector3d(p1 - p0);
-                    dist.Unitize();
+                    var segmentDir = new Vector3d(p1 - p0);
+                    segmentDir.Unitize();
 
-                    var dist1 = new Vector3d(p2 - p1);
-                    dist1.Unitize();
+                    var nextSegmentDir = new Vector3d(p2 - p1);
+                    nextSegmentDir.Unitize();
 
-                    if (Vector3d.Multiply(dist, dist1) > 0.95f)
+                    if (Vector3d.Multiply(segmentDir, nextSegmentDir) > 0.95f)
                         removalIndex.Add((i + 1) % polyline.Count);
                 }
 
@@ -1603,13 +1602,13 @@ namespace AlvoZo
                 for (int i = removalIndex.Count - 1; i >= 0; i--)
                 {
                     var index = removalIndex[i];
-                    tmpPolyline.RemoveAt(index);
+                    trimmedPolyline.RemoveAt(index);
                 }
                 // The closing segment from the last point back to the first is not measured.
-                for (var i = 0; i < tmpPolyline.Count - 1; i++)
+                for (var i = 0; i < trimmedPolyline.Count - 1; i++)
                 {
-                    var p0 = tmpPolyline[i];
-                    var p1 = tmpPolyline[i + 1];
+                    var p0 = trimmedPolyline[i];
+                    var p1 = trimmedPolyline[i + 1];
                     double dist = p0.DistanceTo(p1);
                     if (minDis > dist) minDis = dist;
                 }
