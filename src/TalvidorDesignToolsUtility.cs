@@ -119,13 +119,13 @@ namespace AlvoZo
                 // near-vertical faces, where |normal·Z| < 0.5, about more than 60° from
                 // horizontal.
                 if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
-                    Math.Abs(Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
+                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var normalZ = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
                 // An inner horizontal face pointing downward means material is cut from below the
                 // surface, which counts as a side pocket.
                 if (normalZ < -0.5)
@@ -170,12 +170,10 @@ namespace AlvoZo
         {
             var hasSidePocket = false;
 
-            var rotatedBrep = brep;
+            brep.MergeCoplanarFaces(tolerance);
+            var faceBreps = GetBrepFaces(brep);
 
-            rotatedBrep.MergeCoplanarFaces(tolerance);
-            var faceBreps = GetBrepFaces(rotatedBrep);
-
-            var bboxBrep = rotatedBrep.GetBoundingBox(true).ToBrep();
+            var bboxBrep = brep.GetBoundingBox(true).ToBrep();
 
             for (var i = faceBreps.Count - 1; i >= 0; i--)
             {
@@ -183,13 +181,13 @@ namespace AlvoZo
                 var faceCenter = GetSurfaceCentroid(face, tolerance);
 
                 if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
-                    Math.Abs(Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
+                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var normalZ = Vector3d.Multiply((face.Faces[0] as Surface).NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
                 if (normalZ < -0.5)
                 {
                     hasSidePocket = true;
@@ -459,9 +457,9 @@ namespace AlvoZo
                 brepPoint = massProperty.Centroid;
             }
 
-            if ((brep.Faces[0] as Surface).IsPlanar())
+            if (brep.Faces[0].IsPlanar())
             {
-                var normal = -(brep.Faces[0] as Surface).NormalAt(0.5, 0.5);
+                var normal = -brep.Faces[0].NormalAt(0.5, 0.5);
 
                 var plane = new Plane(brepPoint, normal);
 
@@ -611,7 +609,7 @@ namespace AlvoZo
                         continue;
                     }
 
-                    if (!(face.Faces[0] as Surface).IsPlanar())
+                    if (!face.Faces[0].IsPlanar())
                     {
                         RhinoApp.WriteLine($"Face is not planar: {faceIndex}");
                         continue;
@@ -639,7 +637,7 @@ namespace AlvoZo
                         RhinoApp.WriteLine($"Bottom Candidate Added: {faceIndex}");
                     }
                     // Check if face is a top face
-                    else if (Math.Abs((face.Faces[0] as Surface).NormalAt(0.5, 0.5).Z) > 0.5)
+                    else if (Math.Abs(face.Faces[0].NormalAt(0.5, 0.5).Z) > 0.5)
                     {
                         if (Math.Abs(boundingBox.Max.Z - centroidZ) > 0.1)
                         {
