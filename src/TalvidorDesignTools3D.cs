@@ -46,9 +46,9 @@ namespace AlvoZo
             for(int i = 0; i < breps.Count; i++)//each joinned brep
             {
                 Brep brep = breps[i];
-                // Heights that GetClosestHeight returns as -1 are dropped, so those parts are not
+                // Heights that GetNextListedHeight returns as -1 are dropped, so those parts are not
                 // sent at all.
-                int height = TalvidorDesignToolsUtility.GetClosestHeight( TalvidorDesignToolsUtility.GetBrepHeight( brep, true ) );
+                int height = TalvidorDesignToolsUtility.GetNextListedHeight( TalvidorDesignToolsUtility.GetBrepHeight( brep, true ) );
 
                 if(height != -1)
                 {
@@ -65,7 +65,7 @@ namespace AlvoZo
             for(int i = 0; i < meshes.Count; i++)
             {
                 var mesh = meshes[i];
-                int height = TalvidorDesignToolsUtility.GetClosestHeight( TalvidorDesignToolsUtility.GetMeshHeight( mesh ) );
+                int height = TalvidorDesignToolsUtility.GetNextListedHeight( TalvidorDesignToolsUtility.GetMeshHeight( mesh ) );
 
                 if(height != -1)
                 {

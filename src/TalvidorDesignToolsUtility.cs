@@ -42,9 +42,9 @@ namespace AlvoZo
         /// Returns the first entry of thicknessList strictly greater than val, not the nearest one.
         /// Example: 18 gives 24 and 17.9 gives 18. Any val of 36 or more gives -1.
         /// </summary>
-        public static int GetClosestHeight(double val)
+        public static int GetNextListedHeight(double val)
         {
-            var closestNumber = -1;
+            var nextHeight = -1;
             try
             {
                 for (int i = 0; i < thicknessList.Length; i++)
@@ -54,7 +54,7 @@ namespace AlvoZo
                     // next one.
                     if (val < listedThickness)
                     {
-                        closestNumber = listedThickness;
+                        nextHeight = listedThickness;
                         break;
                     }
                 }
@@ -63,7 +63,7 @@ namespace AlvoZo
             {
                 Dialogs.ShowMessage("一番低い高さの取得に失敗しました。" + "\n" + e.ToString(), "エラー");
             }
-            return closestNumber;
+            return nextHeight;
         }
 
         public static List<Brep> CreateSolidExtrusion(Brep srf, Vector3d dir, double dist)
