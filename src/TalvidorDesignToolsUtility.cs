@@ -113,7 +113,7 @@ namespace AlvoZo
             for (var i = faceBreps.Count - 1; i >= 0; i--)
             {
                 var face = faceBreps[i];
-                var faceCenter = GetSurfaceCentroid(face, tolerance);
+                var faceCenter = GetSurfaceSamplePoint(face, tolerance);
 
                 // Drops faces whose sample point lies on the bounding box (outer skin) and
                 // near-vertical faces, where |normal·Z| < 0.5, about more than 60° from
@@ -138,7 +138,7 @@ namespace AlvoZo
             // face means pockets are stacked or overhanging.
             foreach (var face in faceBreps)
             {
-                var faceCenter = GetSurfaceCentroid(face);
+                var faceCenter = GetSurfaceSamplePoint(face);
                 var otherFaceBreps = new List<Brep>(faceBreps);
                 otherFaceBreps.Remove(face);
                 if (otherFaceBreps.Count > 0)
@@ -178,7 +178,7 @@ namespace AlvoZo
             for (var i = faceBreps.Count - 1; i >= 0; i--)
             {
                 var face = faceBreps[i];
-                var faceCenter = GetSurfaceCentroid(face, tolerance);
+                var faceCenter = GetSurfaceSamplePoint(face, tolerance);
 
                 if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
                     Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
@@ -195,7 +195,7 @@ namespace AlvoZo
             }
             foreach (var face in faceBreps)
             {
-                var faceCenter = GetSurfaceCentroid(face);
+                var faceCenter = GetSurfaceSamplePoint(face);
                 var otherFaceBreps = new List<Brep>(faceBreps);
                 otherFaceBreps.Remove(face);
                 if (otherFaceBreps.Count > 0)
@@ -276,7 +276,7 @@ namespace AlvoZo
 
             for (int i = 0; i < XYFaces.Count; i++)
             {
-                var faceCenter = GetSurfaceCentroid(XYFaces[i]);
+                var faceCenter = GetSurfaceSamplePoint(XYFaces[i]);
                 // The ray starts 0.1 above the face so it does not hit the face it starts from.
                 var ray = new LineCurve(faceCenter + Vector3d.ZAxis * 0.1, faceCenter + Vector3d.ZAxis * 10000);
                 for (int j = 0; j < joinedUpperSurfaces.Count; j++)
@@ -292,9 +292,9 @@ namespace AlvoZo
                 for (int j = 0; j < XYFaces.Count; j++)
                 {
                     var otherFace = XYFaces[j];
-                    var otherFaceCenter = GetSurfaceCentroid(otherFace);
+                    var otherFaceCenter = GetSurfaceSamplePoint(otherFace);
                     // Skips the source face itself and any face with the same sample point.
-                    // GetSurfaceCentroid can return a random point, so this equality rarely holds
+                    // GetSurfaceSamplePoint can return a random point, so this equality rarely holds
                     // for separate faces.
                     if (i == j || faceCenter == otherFaceCenter)
                         continue;
@@ -442,7 +442,7 @@ namespace AlvoZo
         /// between calls. This keeps it on the material for L-shaped or holed faces where the
         /// centroid itself lies outside.
         /// </summary>
-        public static Point3d GetSurfaceCentroid(Brep brep, double tolerance = 0.001)
+        public static Point3d GetSurfaceSamplePoint(Brep brep, double tolerance = 0.001)
         {
             var massProperty = AreaMassProperties.Compute(brep);
             Point3d brepPoint;
@@ -746,16 +746,16 @@ namespace AlvoZo
 
                     if (surface.IsPlanar())
                     {
-                        var calcCentroid = GetSurfaceCentroid(face);
-                        face.ClosestPoint(calcCentroid, out var closestPoint, out var ci, out var t1, out var t2, 10, out var normal);
+                        var samplePoint = GetSurfaceSamplePoint(face);
+                        face.ClosestPoint(samplePoint, out var closestPoint, out var ci, out var t1, out var t2, 10, out var normal);
 
                         normal *= -1;
 
-                        inputBrep.GetBoundingBox(new Rhino.Geometry.Plane(calcCentroid, -normal), out var planeBBox);
+                        inputBrep.GetBoundingBox(new Rhino.Geometry.Plane(samplePoint, -normal), out var planeBBox);
 
                         // The ray starts 0.1 off the face so it does not intersect the face
                         // itself.
-                        var ray = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
+                        var ray = new LineCurve(samplePoint + normal * 0.1, samplePoint + normal * 100000);
 
                         var planeBBoxBrep = planeBBox.ToBrep();
                         if (planeBBoxBrep == null) continue;
@@ -826,14 +826,14 @@ namespace AlvoZo
 
                     if (surface.IsPlanar())
                     {
-                        var calcCentroid = GetSurfaceCentroid(face);
-                        face.ClosestPoint(calcCentroid, out var closestPoint, out var ci, out var t1, out var t2, 10, out var normal);
+                        var samplePoint = GetSurfaceSamplePoint(face);
+                        face.ClosestPoint(samplePoint, out var closestPoint, out var ci, out var t1, out var t2, 10, out var normal);
 
                         normal *= -1;
 
-                        inputBrep.GetBoundingBox(new Rhino.Geometry.Plane(calcCentroid, -normal), out var planeBBox);
+                        inputBrep.GetBoundingBox(new Rhino.Geometry.Plane(samplePoint, -normal), out var planeBBox);
 
-                        var ray = new LineCurve(calcCentroid + normal * 0.1, calcCentroid + normal * 100000);
+                        var ray = new LineCurve(samplePoint + normal * 0.1, samplePoint + normal * 100000);
 
                         var planeBBoxBrep = planeBBox.ToBrep();
                         if (planeBBoxBrep == null) continue;
