@@ -159,18 +159,18 @@ namespace AlvoZo
             var texts = new List<TextDot>();
 
             var allAttachedCrvObjRefs = new List<List<ObjRef>>();
-            var usedCrvObjRefs = new List<ObjRef>();
-            var arrAttachedTextObjs = new Dictionary<Brep, ObjRef>();
-            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out usedCrvObjRefs, out arrAttachedTextObjs);
+            var attachedTextObjRefs = new List<ObjRef>();
+            var brepObjRefs = new Dictionary<Brep, ObjRef>();
+            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out attachedTextObjRefs, out brepObjRefs);
 
             // チェック
             // アラインメント
-            int rows = 0;
-            int cols = 0;
+            int unpackedCount = 0;
+            int sheetCount = 0;
             // Alignment runs before the checks, so the parts may already be rearranged in the
             // document even if a check then fails.
             var alignObjects = new Alignment.AlignObjects(doc, breps, grooveCrvs, texts, xBound, yBound, 6.35, 33.65);
-            alignObjects.Run(false, true, ref rows, ref cols);
+            alignObjects.Run(false, true, ref unpackedCount, ref sheetCount);
 
             // ボードの厚みチェック
             if (!TalvidorDesignToolsUtility.ValidateBrepsDifferentThickness(breps, out thickness))
