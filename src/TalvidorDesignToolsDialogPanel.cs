@@ -185,11 +185,11 @@ namespace AlvoZo
       TableRow radioButtonRow = new TableRow();
       // Grouping controller only; it is not added to the layout, and each button created from it
       // joins the same exclusive group.
-      RadioButton radioButtons = new RadioButton();
+      RadioButton radioGroup = new RadioButton();
 
       int count = 0;
 
-      foreach (var rButton in iconRadioButtonData)
+      foreach (var typeAndIcon in iconRadioButtonData)
       {
         var stackLayout = new StackLayout
         {
@@ -197,8 +197,8 @@ namespace AlvoZo
           VerticalContentAlignment = VerticalAlignment.Center,
         };
 
-        var radioButton = new RadioButton(radioButtons);
-        radioButton.Properties.Add("filletType", rButton.Key);
+        var radioButton = new RadioButton(radioGroup);
+        radioButton.Properties.Add("filletType", typeAndIcon.Key);
         // The second entry, DOG, starts checked. filletType is only written by CheckedChanged, so
         // it stays at its default until a button changes state.
         if (count == 1)
@@ -207,7 +207,7 @@ namespace AlvoZo
         }
         radioButton.CheckedChanged += (a, b) =>
         {
-          if ((bool)radioButton.Checked)
+          if (radioButton.Checked)
           {
             // Each button stores its own type in Properties; DOG is the fallback if the key is
             // missing.
@@ -219,7 +219,7 @@ namespace AlvoZo
         // same fillet type.
         iconRow.Cells.Add(new ImageView()
         {
-          Image = GetBitmapFromName(rButton.Value)
+          Image = GetBitmapFromName(typeAndIcon.Value)
         });
 
         stackLayout.Items.Add(radioButton);
@@ -253,16 +253,16 @@ namespace AlvoZo
       var imageResourceStream = assembly.GetManifestResourceStream(resourceName);
 
       // Create a MemoryStream from the Stream  
-      byte[] barr;
+      byte[] imageBytes;
       // Copied into a byte array first so the Bitmap is built from memory rather than from the
       // resource stream.
       using (MemoryStream ms = new MemoryStream())
       {
         imageResourceStream.CopyTo(ms);
-        barr = ms.ToArray();
+        imageBytes = ms.ToArray();
       }
 
-      return new Bitmap(barr);
+      return new Bitmap(imageBytes);
     }
 
 
@@ -325,8 +325,8 @@ namespace AlvoZo
 
     AlignObjects RunAlignObjects(List<Brep> breps, List<List<Curve>> crvs, List<TextDot> textDots, bool sendToTalvidor)
     {
-      int padding_mm = 0;
-      int precision = 0;
+      int unpackedCount = 0;
+      int sheetCount = 0;
       var alignObjects = new AlignObjects(
         doc,
         breps,
@@ -337,7 +337,7 @@ namespace AlvoZo
         millSize,
         33.65
       );
-      alignObjects.Run(false, sendToTalvidor, ref padding_mm, ref precision);
+      alignObjects.Run(false, sendToTalvidor, ref unpackedCount, ref sheetCount);
       return alignObjects;
     }
 
@@ -503,13 +503,13 @@ namespace AlvoZo
       List<TextDot> textDots = new List<TextDot>();
 
       List<List<ObjRef>> crvsObjRefs = new List<List<ObjRef>>();
-      List<ObjRef> textObjRefs = new List<ObjRef>();
+      List<ObjRef> attachedTextObjRefs = new List<ObjRef>();
       Dictionary<Brep, ObjRef> brepObjRefDictionary = new Dictionary<Brep, ObjRef>();
 
       // Brep-to-ObjRef pairs are kept so the cutting step can refer back to the source objects.
       TalvidorDesignToolsUtility.GetAttachedObjects(
       objRefs, crvObjRefs, this.textObjRefs,
-      out breps, out crvs, out textDots, out crvsObjRefs, out textObjRefs, out brepObjRefDictionary);
+      out breps, out crvs, out textDots, out crvsObjRefs, out attachedTextObjRefs, out brepObjRefDictionary);
       // The layout receives a copy of the list, so breps stays unchanged.
       List<Brep> fabReadyBreps = new List<Brep>(breps);
       previewAlignObjects = RunAlignObjects(fabReadyBreps, crvs, textDots, true);
