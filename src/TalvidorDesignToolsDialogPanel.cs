@@ -467,10 +467,8 @@ namespace AlvoZo
       List<TextDot> textDots = new List<TextDot>();
 
       previewAlignObjects = RunAlignObjects(breps, crvs, textDots, false);
-      List<Brep> fabBreps = breps;
-      // Relief is applied to the laid-out breps, not the originals. The fabBreps = breps
-      // assignment just before is overwritten immediately.
-      fabBreps = GetFabFilletObjects(previewAlignObjects.objs, ref layerIndexes);
+      // Relief is applied to the laid-out breps, not the originals.
+      List<Brep> fabBreps = GetFabFilletObjects(previewAlignObjects.objs, ref layerIndexes);
 
       // Undoes the layout transform so the relieved parts return to where the user drew them.
       previewAlignObjects.InverseTransformObjects(fabBreps, crvs, textDots);
