@@ -119,13 +119,13 @@ namespace AlvoZo
                 // near-vertical faces, where |normal·Z| < 0.5, about more than 60° from
                 // horizontal.
                 if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
-                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
+                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis)) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis);
                 // An inner horizontal face pointing downward means material is cut from below the
                 // surface, which counts as a side pocket.
                 if (normalZ < -0.5)
@@ -181,13 +181,13 @@ namespace AlvoZo
                 var faceCenter = GetSurfaceSamplePoint(face, tolerance);
 
                 if (bboxBrep.ClosestPoint(faceCenter).DistanceTo(faceCenter) < 0.01 ||
-                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1))) < 0.5)
+                    Math.Abs(Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis)) < 0.5)
                 {
                     faceBreps.Remove(face);
                     continue;
                 }
 
-                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), new Vector3d(0, 0, 1));
+                var normalZ = Vector3d.Multiply(face.Faces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis);
                 if (normalZ < -0.5)
                 {
                     hasSidePocket = true;
