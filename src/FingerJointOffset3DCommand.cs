@@ -43,7 +43,7 @@ namespace AlvoZo
             double millSize = 6.35;
             int segments = 36;
 
-            var brepRefs = GetSurfaces(TalvidorToolsPlugin.GetLocalizedString("FJOffset3DSelectSurfacesPrompt"), doc);
+            var brepRefs = GetPolysurfaces(TalvidorToolsPlugin.GetLocalizedString("FJOffset3DSelectSurfacesPrompt"), doc);
             if (brepRefs == null) return Rhino.Commands.Result.Cancel;
 
             // The thickness and offset prompts reuse the 2D resource keys. Only the selection
@@ -84,7 +84,7 @@ namespace AlvoZo
             return getNumber.Number();
         }
 
-        private ObjRef[] GetSurfaces(string prompt, Rhino.RhinoDoc doc)
+        private ObjRef[] GetPolysurfaces(string prompt, Rhino.RhinoDoc doc)
         {
             var gs = new GetObject();
             gs.SetCommandPrompt(prompt);
