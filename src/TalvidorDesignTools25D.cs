@@ -346,8 +346,8 @@ namespace AlvoZo
 
                                 NameFont nameFont = new NameFont( textDot.Text, point, 1, 10, 0, 6.35, "Comfortaa" );
 
-                                string fontName = "";
-                                var textOutlines = nameFont.GetPaths( out fontName );
+                                string warningMsg = "";
+                                var textOutlines = nameFont.GetPaths( out warningMsg );
 
                                 foreach(var curve in textOutlines)//each polyline
                                 {

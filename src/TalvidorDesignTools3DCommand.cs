@@ -167,11 +167,11 @@ namespace AlvoZo
             List<TextDot> texts = new List<TextDot>();
 
             List<List<ObjRef>> allAttachedCrvObjRefs = new List<List<ObjRef>>();
-            List<ObjRef> usedCrvObjRefs = new List<ObjRef>();
+            List<ObjRef> attachedTextObjRefs = new List<ObjRef>();
             Dictionary<Brep, ObjRef> brepToObjRef = new Dictionary<Brep, ObjRef>();
             // Pairs each solid with the groove curves and labels that belong to it; every later
             // step uses these outputs rather than the raw picks.
-            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out usedCrvObjRefs, out brepToObjRef);
+            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out attachedTextObjRefs, out brepToObjRef);
 
             // チェック
 

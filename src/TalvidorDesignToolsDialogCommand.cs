@@ -160,8 +160,8 @@ namespace AlvoZo
 
             var allAttachedCrvObjRefs = new List<List<ObjRef>>();
             var attachedTextObjRefs = new List<ObjRef>();
-            var brepObjRefs = new Dictionary<Brep, ObjRef>();
-            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out attachedTextObjRefs, out brepObjRefs);
+            var brepToObjRef = new Dictionary<Brep, ObjRef>();
+            TalvidorDesignToolsUtility.GetAttachedObjects(objRefs, crvObjRefs, textObjRefs, out breps, out grooveCrvs, out texts, out allAttachedCrvObjRefs, out attachedTextObjRefs, out brepToObjRef);
 
             // チェック
             // アラインメント
