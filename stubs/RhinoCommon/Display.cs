@@ -24,11 +24,11 @@ namespace Rhino.Display
     protected virtual void PostDrawObjects(DrawEventArgs e) { }
 
     // One frame: every enabled conduit in the order it was enabled; a conduit that throws is reported, as the host does.
-    internal static void DrawFrame(RhinoViewport viewport)
+    internal static void DrawFrame()
     {
       DisplayConduit[] conduits;
       lock (Active) conduits = Active.ToArray();
-      var e = new DrawEventArgs(new DisplayPipeline(viewport));
+      var e = new DrawEventArgs(new DisplayPipeline());
       foreach (var c in conduits)
       {
         try { c.PreDrawObjects(e); c.PostDrawObjects(e); }
@@ -45,8 +45,6 @@ namespace Rhino.Display
 
   public partial class DisplayPipeline
   {
-    internal DisplayPipeline(RhinoViewport viewport) { Viewport = viewport; }
-    public RhinoViewport Viewport { get; }
     public void EnableDepthWriting(bool enable) { }
     public void EnableDepthTesting(bool enable) { }
     public void DrawBrepWires(Brep brep, Color color) { }
@@ -74,7 +72,7 @@ namespace Rhino.Display
   {
     internal RhinoView(string name) { ActiveViewport = new RhinoViewport(name); }
     public RhinoViewport ActiveViewport { get; }
-    public void Redraw() => DisplayConduit.DrawFrame(ActiveViewport);
+    public void Redraw() => DisplayConduit.DrawFrame();
   }
 
   public partial class RhinoViewport
